@@ -286,7 +286,7 @@ INSERT OR IGNORE INTO AppSettings (SettingKey, SettingValue) VALUES ('AllowMRPCh
             var schema = File.Exists(schemaPath) ? File.ReadAllText(schemaPath) : EmbeddedSchema;
             RunSchema(conn, schema);
         }
-        else
+        // The column migrations run on a new database too, so its first bill finds every column.
         {
             ApplyColumnMigrations(conn);
         }
@@ -782,7 +782,7 @@ WHERE ProductId IN (SELECT ProductId FROM BarcodeProducts);
     private static string RemoveSqlLineComments(string sql)
     {
         // Normalises CRLF so that lines can be found with a single split on '\n'.
-        var lines = sql.Replace("\r\n", "\n", StringComparison.Ordinal).Split('\n');
+        var lines = sql.Replace("\r\n", "\n").Split('\n');
         var sb = new List<string>(lines.Length);
         foreach (var line in lines)
         {

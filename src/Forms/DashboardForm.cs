@@ -368,7 +368,7 @@ namespace BillingApp.Forms
         // ── data ─────────────────────────────────────────────────────
         private async Task LoadDataAsync()
         {
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
 
             var today      = DateTime.Now;
@@ -382,7 +382,7 @@ namespace BillingApp.Forms
 
             async Task<T> Scalar<T>(string sql) where T : notnull
             {
-                await using var cmd = conn.CreateCommand();
+                using var cmd = conn.CreateCommand();
                 cmd.CommandText = sql;
                 var r = await cmd.ExecuteScalarAsync();
                 // A null or DBNull result becomes default(T), which is 0 for the int and decimal
@@ -392,7 +392,7 @@ namespace BillingApp.Forms
 
             async Task<object?> QueryScalar(string sql, params (string Name, string Value)[] args)
             {
-                await using var cmd = conn.CreateCommand();
+                using var cmd = conn.CreateCommand();
                 cmd.CommandText = sql;
                 foreach (var (name, value) in args) cmd.Parameters.AddWithValue(name, value);
                 return await cmd.ExecuteScalarAsync();
@@ -417,7 +417,7 @@ namespace BillingApp.Forms
             // The upper bound is tomorrow, so the window covers today and the six days before it:
             // seven dates in all.
             var e7  = DateTime.Today.AddDays(1).ToString("yyyy-MM-dd"); // exclusive upper bound
-            await using var cmd7 = conn.CreateCommand();
+            using var cmd7 = conn.CreateCommand();
             cmd7.CommandText = $"""
                 SELECT date(CreatedDate), COALESCE(SUM(FinalAmount),0)
                 FROM Invoices
@@ -427,7 +427,7 @@ namespace BillingApp.Forms
             cmd7.Parameters.AddWithValue("@S", s7);
             cmd7.Parameters.AddWithValue("@E", e7);
             var dict = new Dictionary<string, decimal>();
-            await using var r7 = await cmd7.ExecuteReaderAsync();
+            using var r7 = await cmd7.ExecuteReaderAsync();
             while (await r7.ReadAsync()) dict[r7.GetString(0)] = (decimal)r7.GetDouble(1);
             // Every one of the seven days gets an entry, and days without invoices get 0 from
             // TryGetValue. The list is therefore always 7 items long, oldest first, with today
@@ -441,7 +441,7 @@ namespace BillingApp.Forms
             }
 
             _topProds.Clear();
-            await using var cmdTop = conn.CreateCommand();
+            using var cmdTop = conn.CreateCommand();
             cmdTop.CommandText = $"""
                 SELECT p.ProductName, CAST(SUM(ii.Quantity) AS INT), COALESCE(SUM(ii.TotalAmount),0)
                 FROM InvoiceItems ii
@@ -454,7 +454,7 @@ namespace BillingApp.Forms
             // use the same month bounds as the card totals.
             cmdTop.Parameters.AddWithValue("@Ms", monthStart);
             cmdTop.Parameters.AddWithValue("@Me", monthEndExcl);
-            await using var rt = await cmdTop.ExecuteReaderAsync();
+            using var rt = await cmdTop.ExecuteReaderAsync();
             while (await rt.ReadAsync())
                 _topProds.Add((rt.GetString(0), rt.GetInt32(1), (decimal)rt.GetDouble(2)));
 
@@ -463,7 +463,7 @@ namespace BillingApp.Forms
 
         private async Task FillRecentAsync(SqliteConnection conn)
         {
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = """
                 SELECT i.InvoiceNumber, COALESCE(c.Name,'Walk-in'),
                        i.FinalAmount, i.ActualPaid, i.Status,
@@ -485,7 +485,7 @@ namespace BillingApp.Forms
             else
             {
                 dgRecent.Rows.Clear();
-                await using var r = await cmd.ExecuteReaderAsync();
+                using var r = await cmd.ExecuteReaderAsync();
                 while (await r.ReadAsync()) AddRecentRow(r.GetString(0),r.GetString(1),r.GetDouble(2),r.GetDouble(3),r.GetString(4),r.GetString(5));
             }
         }

@@ -17,4 +17,23 @@ public static class AppConstants
 
     /// <summary>Category slug for this distribution.</summary>
     public const string DefaultCatalogCategorySlug = "demo-corner-store";
+
+    /// <summary>AppSettings keys.</summary>
+    public const string KeyDorreviaLicenseKey = "DorreviaLicenseKey";
+    public const string KeyDorreviaApiSecret = "DorreviaApiSecret";
+    public const string KeyCatalogSyncDirection = "CatalogSyncDirection";
+    public const string KeyCatalogLastSyncUtc = "CatalogLastSyncUtc";
+    /// <summary>Last answer of the server's replace-catalog permission, for offline use.</summary>
+    public const string KeyAllowReplaceServerCatalog = "AllowReplaceServerCatalog";
+
+    /// <summary>Catalog sync paths under <see cref="DorreviaApiBaseUrl"/>.</summary>
+    public const string EndpointGetInstallationSyncOptionsPath = "/sync/get_installation_sync_options.php";
+    public const string EndpointGetCatalogChangesPath = "/sync/get_catalog_changes.php";
+    public const string EndpointUploadCatalogPath = "/sync/upload_catalog.php";
+    public const string EndpointPurgeTenantCatalogPath = "/sync/purge_tenant_catalog.php";
+
+    /// <summary>Request headers that carry the installation's credentials.</summary>
+    public const string HeaderAppLicense = "X-Dorrevia-License";
+    public const string HeaderAppSecret = "X-Dorrevia-Secret";
+    public const string HeaderAppMachineId = "X-Dorrevia-Machine-Id";
 }

@@ -21,9 +21,10 @@ public static class AppPaths
                 var processPath = Environment.ProcessPath;
                 if (!string.IsNullOrWhiteSpace(processPath))
                 {
-                    // Under dotnet.exe the process path points at the host, not the app, so the
-                    // base directory is used.
-                    if (Path.GetFileName(processPath).Equals("dotnet.exe", StringComparison.OrdinalIgnoreCase))
+                    // Under dotnet.exe or Mono the process path points at the host, not the app,
+                    // so the base directory is used.
+                    if (Path.GetFileName(processPath).Equals("dotnet.exe", StringComparison.OrdinalIgnoreCase)
+                        || Type.GetType("Mono.Runtime") != null)
                     {
                         return baseDir;
                     }

@@ -14,13 +14,13 @@ namespace BillingApp.Repositories
     {
         public async Task<PosBackupSchedule?> GetAsync()
         {
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = @"SELECT ScheduleId, InstallationId, ShopLabel, IsEnabled, Destination, Frequency,
        RunAtTime, RunWeekday, TimezoneName, RetentionDays, LastRunSlotKey, LastSyncedUtc
 FROM PosBackupSchedule WHERE ScheduleId = 1 LIMIT 1";
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var r = await cmd.ExecuteReaderAsync();
             // Returns null when no schedule has been saved yet.
             if (!await r.ReadAsync()) return null;
             return Map(r);
@@ -32,9 +32,9 @@ FROM PosBackupSchedule WHERE ScheduleId = 1 LIMIT 1";
             // second schedule.
             schedule.ScheduleId = 1;
             schedule.LastSyncedUtc = schedule.LastSyncedUtc ?? DateTime.UtcNow;
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             // LastRunSlotKey is inserted on the first save but left out of the update list, so
             // saving settings never resets the last-run marker; only SetLastRunSlotKeyAsync
             // changes it afterwards.
@@ -80,9 +80,9 @@ ON CONFLICT(ScheduleId) DO UPDATE SET
         /// </summary>
         public async Task SetLastRunSlotKeyAsync(string slotKey)
         {
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = @"UPDATE PosBackupSchedule SET LastRunSlotKey = @Key WHERE ScheduleId = 1";
             cmd.Parameters.AddWithValue("@Key", slotKey);
             await cmd.ExecuteNonQueryAsync();

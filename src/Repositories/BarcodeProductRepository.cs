@@ -18,9 +18,9 @@ namespace BillingApp.Repositories
             // matched after trimming, the same way it is stored.
             if (string.IsNullOrWhiteSpace(barcodeId)) return null;
 
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText =
                 @"SELECT BarcodeProductId, BarcodeId, ShopName, ShopAddress, ProductName, UnitValue, MeasureUnitCode,
        MRP, SellingPrice, PackedDate, ExpiryDate, ProductId, CreatedDate, LastUpdated
@@ -28,7 +28,7 @@ FROM BarcodeProducts
 WHERE BarcodeId=@B";
             cmd.Parameters.AddWithValue("@B", barcodeId.Trim());
 
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var r = await cmd.ExecuteReaderAsync();
             if (!await r.ReadAsync()) return null;
 
             // Prices are read as REAL and converted to decimal, so stored values carry
@@ -60,12 +60,12 @@ WHERE BarcodeId=@B";
         /// </summary>
         public async Task<int> InsertAsync(BarcodeProduct item)
         {
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
             // Local time, not UTC, unlike the category and schedule timestamps.
             var now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
 
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText =
                 @"INSERT INTO BarcodeProducts
 (BarcodeId, ShopName, ShopAddress, ProductName, UnitValue, MeasureUnitCode, MRP, SellingPrice, PackedDate, ExpiryDate, ProductId, CreatedDate, LastUpdated)
@@ -99,7 +99,7 @@ VALUES
             if (string.IsNullOrWhiteSpace(newBarcodeId)) return false;
             newBarcodeId = newBarcodeId.Trim();
 
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
             using var tx = conn.BeginTransaction();
             try
@@ -178,9 +178,9 @@ WHERE ProductId=@Id;";
             if (!item.ProductId.HasValue) return false;
             if (string.IsNullOrWhiteSpace(item.BarcodeId)) return false;
 
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText =
                 @"UPDATE BarcodeProducts
 SET BarcodeId=@BarcodeId,

@@ -16,13 +16,13 @@ namespace BillingApp.Repositories
         public async Task<List<Category>> GetAllAsync()
         {
             var list = new List<Category>();
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             // Soft-deleted rows are hidden; a NULL is_deleted counts as not deleted.
             cmd.CommandText =
                 @"SELECT CategoryId, CategoryName, CreatedDate FROM Categories WHERE COALESCE(is_deleted, 0) = 0 ORDER BY CategoryName";
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var r = await cmd.ExecuteReaderAsync();
             while (await r.ReadAsync())
                 list.Add(new Category
                 {
@@ -38,13 +38,13 @@ namespace BillingApp.Repositories
         /// </summary>
         public async Task<Category?> GetByIdAsync(int id)
         {
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText =
                 "SELECT CategoryId, CategoryName, CreatedDate FROM Categories WHERE CategoryId=@Id AND COALESCE(is_deleted, 0) = 0";
             cmd.Parameters.AddWithValue("@Id", id);
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var r = await cmd.ExecuteReaderAsync();
             if (await r.ReadAsync())
                 return new Category
                 {
@@ -57,9 +57,9 @@ namespace BillingApp.Repositories
 
         public async Task<int> InsertAsync(Category category)
         {
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText =
                 "INSERT INTO Categories (CategoryName, CreatedDate, last_updated, is_deleted, sync_status) VALUES (@Name, @Created, @SyncUpdated, 0, 'pending')";
             cmd.Parameters.AddWithValue("@Name", category.CategoryName);
@@ -75,9 +75,9 @@ namespace BillingApp.Repositories
 
         public async Task<int> UpdateAsync(Category category)
         {
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             // Setting is_deleted=0 means updating a soft-deleted category restores it.
             cmd.CommandText =
                 "UPDATE Categories SET CategoryName=@Name, last_updated=@SyncUpdated, is_deleted=0, sync_status='pending' WHERE CategoryId=@Id";
@@ -95,9 +95,9 @@ namespace BillingApp.Repositories
         /// </summary>
         public async Task<int> DeleteAsync(int id)
         {
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText =
                 "UPDATE Categories SET is_deleted=1, sync_status='pending', last_updated=@SyncUpdated WHERE CategoryId=@Id";
             cmd.Parameters.AddWithValue("@Id", id);

@@ -9,10 +9,10 @@ public class CustomerAmountDueHistoryRepository
 {
     public async Task InsertAsync(CustomerAmountDueHistory record)
     {
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
 
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
 
         cmd.CommandText = @"
             INSERT INTO CustomerAmountDueHistory
@@ -48,10 +48,10 @@ public class CustomerAmountDueHistoryRepository
     {
         var list = new List<CustomerAmountDueHistory>();
 
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
 
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
 
         cmd.CommandText = @"
             SELECT h.HistoryId, h.CustomerId, h.InvoiceId, h.InvoiceNumber,
@@ -66,7 +66,7 @@ public class CustomerAmountDueHistoryRepository
         cmd.Parameters.AddWithValue("@cid", customerId);
         cmd.Parameters.AddWithValue("@lim", limit);
 
-        await using var r = await cmd.ExecuteReaderAsync();
+        using var r = await cmd.ExecuteReaderAsync();
 
         while (await r.ReadAsync())
         {

@@ -17,12 +17,12 @@ public class CustomerRepository : ICustomerRepository
 
     public async Task<Customer?> GetByIdAsync(int id)
     {
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = "SELECT CustomerId, Name, Phone, BlockNumber, AlternateMobile, AmountDue, CreatedDate, UpdatedDate FROM Customers WHERE CustomerId=@Id AND IsActive=1";
         cmd.Parameters.AddWithValue("@Id", id);
-        await using var r = await cmd.ExecuteReaderAsync();
+        using var r = await cmd.ExecuteReaderAsync();
         return await r.ReadAsync() ? MapCustomer(r) : null;
     }
 
@@ -31,14 +31,14 @@ public class CustomerRepository : ICustomerRepository
         // Blank or null input returns null without querying, so an empty phone never matches
         // customers with an empty stored number.
         if (string.IsNullOrWhiteSpace(phone)) return null;
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         // Matches either number and takes one arbitrary row when several active customers share
         // it.
         cmd.CommandText = "SELECT CustomerId, Name, Phone, BlockNumber, AlternateMobile, AmountDue, CreatedDate, UpdatedDate FROM Customers WHERE IsActive=1 AND (Phone=@Phone OR AlternateMobile=@Phone) LIMIT 1";
         cmd.Parameters.AddWithValue("@Phone", phone.Trim());
-        await using var r = await cmd.ExecuteReaderAsync();
+        using var r = await cmd.ExecuteReaderAsync();
         return await r.ReadAsync() ? MapCustomer(r) : null;
     }
 
@@ -48,15 +48,15 @@ public class CustomerRepository : ICustomerRepository
         if (string.IsNullOrWhiteSpace(searchText))
             return await GetAllAsync();
 
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = "SELECT CustomerId, Name, Phone, BlockNumber, AlternateMobile, AmountDue, CreatedDate, UpdatedDate FROM Customers WHERE IsActive=1 AND (Name LIKE @Q OR Phone LIKE @Q OR AlternateMobile LIKE @Q OR BlockNumber LIKE @Q) ORDER BY Name";
         // The text is trimmed and wrapped in %, so "12" matches any name, phone or block
         // containing 12; % and _ typed by the user act as wildcards.
         cmd.Parameters.AddWithValue("@Q", "%" + searchText.Trim() + "%");
         var list = new List<Customer>();
-        await using var r = await cmd.ExecuteReaderAsync();
+        using var r = await cmd.ExecuteReaderAsync();
         while (await r.ReadAsync())
             list.Add(MapCustomer(r));
         return list;
@@ -72,7 +72,7 @@ public class CustomerRepository : ICustomerRepository
         if (string.IsNullOrWhiteSpace(searchText))
             return await GetAllAsync();
 
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
 
         var conditions = new List<string>();
@@ -85,11 +85,11 @@ public class CustomerRepository : ICustomerRepository
 
         var sql = "SELECT CustomerId, Name, Phone, BlockNumber, AlternateMobile, AmountDue, CreatedDate, UpdatedDate FROM Customers WHERE IsActive=1 AND (" + whereClause + ") ORDER BY Name";
 
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = sql;
         cmd.Parameters.AddWithValue("@Q", "%" + searchText.Trim() + "%");
         var list = new List<Customer>();
-        await using var r = await cmd.ExecuteReaderAsync();
+        using var r = await cmd.ExecuteReaderAsync();
         while (await r.ReadAsync())
             list.Add(MapCustomer(r));
         return list;
@@ -97,9 +97,9 @@ public class CustomerRepository : ICustomerRepository
 
     public async Task<int> InsertAsync(Customer customer)
     {
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = "INSERT INTO Customers (Name, Phone, BlockNumber, AlternateMobile, AmountDue, IsActive, CreatedDate, UpdatedDate) VALUES (@Name, @Phone, @Block, @AltMobile, @AmountDue, 1, @Created, @Updated)";
         cmd.Parameters.AddWithValue("@Name", customer.Name);
         cmd.Parameters.AddWithValue("@Phone", (object?)customer.Phone ?? DBNull.Value);
@@ -120,9 +120,9 @@ public class CustomerRepository : ICustomerRepository
     /// </summary>
     public async Task<int> UpdateAsync(Customer customer)
     {
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = @"UPDATE Customers SET Name=@Name, Phone=@Phone, BlockNumber=@Block, AlternateMobile=@AltMobile, AmountDue=@AmountDue, UpdatedDate=@Updated WHERE CustomerId=@Id";
         cmd.Parameters.AddWithValue("@Id", customer.CustomerId);
         cmd.Parameters.AddWithValue("@Name", customer.Name);
@@ -140,9 +140,9 @@ public class CustomerRepository : ICustomerRepository
     /// </summary>
     public async Task<int> DeleteAsync(int id)
     {
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = "UPDATE Customers SET IsActive=0, UpdatedDate=@Updated WHERE CustomerId=@Id";
         cmd.Parameters.AddWithValue("@Id", id);
         cmd.Parameters.AddWithValue("@Updated", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
@@ -155,9 +155,9 @@ public class CustomerRepository : ICustomerRepository
     /// </summary>
     public async Task UpdateAmountDueAsync(int customerId, decimal amountDue)
     {
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = "UPDATE Customers SET AmountDue=@AmountDue, UpdatedDate=@Updated WHERE CustomerId=@Id";
         cmd.Parameters.AddWithValue("@Id", customerId);
         cmd.Parameters.AddWithValue("@AmountDue", amountDue);
@@ -167,7 +167,7 @@ public class CustomerRepository : ICustomerRepository
 
     public async Task<List<Customer>> GetCustomersWithCouponActivityAsync(int? couponTypeId)
     {
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
         // DISTINCT and EXISTS keep each customer once even with many coupons or deliveries.
         var sql = @"SELECT DISTINCT c.CustomerId, c.Name, c.Phone, c.BlockNumber, c.AlternateMobile, c.AmountDue, c.CreatedDate, c.UpdatedDate
@@ -187,12 +187,12 @@ WHERE c.IsActive=1 AND (
         sql += @")
 )
 ORDER BY c.Name";
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = sql;
         if (couponTypeId.HasValue)
             cmd.Parameters.AddWithValue("@TypeId", couponTypeId.Value);
         var list = new List<Customer>();
-        await using var r = await cmd.ExecuteReaderAsync();
+        using var r = await cmd.ExecuteReaderAsync();
         while (await r.ReadAsync())
             list.Add(MapCustomer(r));
         return list;
@@ -201,11 +201,11 @@ ORDER BY c.Name";
     private async Task<List<Customer>> GetBySqlAsync(string sql)
     {
         var list = new List<Customer>();
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = sql;
-        await using var r = await cmd.ExecuteReaderAsync();
+        using var r = await cmd.ExecuteReaderAsync();
         while (await r.ReadAsync())
             list.Add(MapCustomer(r));
         return list;

@@ -16,10 +16,10 @@ namespace BillingApp.Repositories
     {
         public async Task InsertAsync(CustomerRewardHistory row)
         {
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
 
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = @"INSERT INTO CustomerRewardHistory (CustomerId, InvoiceId, InvoiceNumber, EntryType, PointsDelta, BalanceAfter, Note, CreatedDate)
 VALUES (@Cid, @InvId, @InvNo, @Type, @Delta, @Bal, @Note, @Created)";
             cmd.Parameters.AddWithValue("@Cid", row.CustomerId);
@@ -46,7 +46,7 @@ VALUES (@Cid, @InvId, @InvNo, @Type, @Delta, @Bal, @Note, @Created)";
             int? customerId, string? entryType)
         {
             var list = new List<CustomerRewardHistory>();
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
 
             var sql = @"SELECT h.HistoryId, h.CustomerId, h.InvoiceId, h.InvoiceNumber, h.EntryType, h.PointsDelta, h.BalanceAfter, h.Note, h.CreatedDate, c.Name
@@ -67,14 +67,14 @@ WHERE 1=1";
             // stable.
             sql += " ORDER BY h.CreatedDate DESC, h.HistoryId DESC LIMIT 5000";
 
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = sql;
             if (fromDate.HasValue) cmd.Parameters.AddWithValue("@From", fromDate.Value.ToString("yyyy-MM-dd"));
             if (toDate.HasValue) cmd.Parameters.AddWithValue("@To", toDate.Value.ToString("yyyy-MM-dd"));
             if (customerId.HasValue) cmd.Parameters.AddWithValue("@CustId", customerId.Value);
             if (!string.IsNullOrEmpty(entryType)) cmd.Parameters.AddWithValue("@EntryType", entryType);
 
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var r = await cmd.ExecuteReaderAsync();
             while (await r.ReadAsync())
             {
                 list.Add(new CustomerRewardHistory

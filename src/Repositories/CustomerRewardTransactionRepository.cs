@@ -14,14 +14,14 @@ namespace BillingApp.Repositories
         /// </summary>
         public async Task<CustomerRewardTransaction?> GetActiveByInvoiceIdAsync(int invoiceId)
         {
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = @"SELECT TransactionId, InvoiceId, CustomerId, PointsEarned, PointsRedeemed, IsActive, CreatedDate
 FROM CustomerRewardTransactions
 WHERE InvoiceId=@InvId AND IsActive=1";
             cmd.Parameters.AddWithValue("@InvId", invoiceId);
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var r = await cmd.ExecuteReaderAsync();
             if (await r.ReadAsync())
             {
                 return new CustomerRewardTransaction
@@ -44,9 +44,9 @@ WHERE InvoiceId=@InvId AND IsActive=1";
         /// </summary>
         public async Task<int> InsertAsync(CustomerRewardTransaction txn)
         {
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = @"INSERT INTO CustomerRewardTransactions
 (InvoiceId, CustomerId, PointsEarned, PointsRedeemed, IsActive, CreatedDate)
 VALUES (@InvId, @CustId, @Earned, @Redeemed, 1, @Created)";
@@ -69,9 +69,9 @@ VALUES (@InvId, @CustId, @Earned, @Redeemed, 1, @Created)";
         /// </summary>
         public async Task<int> MarkInactiveByInvoiceIdAsync(int invoiceId)
         {
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = @"UPDATE CustomerRewardTransactions
 SET IsActive=0
 WHERE InvoiceId=@InvId AND IsActive=1";

@@ -20,9 +20,9 @@ namespace BillingApp.Repositories
             // Dates are stored as yyyy-MM-dd text, so equality and ordering on BusinessDate work
             // only while every writer uses this same format.
             string key = businessDate.ToString("yyyy-MM-dd");
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText =
 @"SELECT c.ClosingId, c.BusinessDate, c.OpeningBalance, c.TotalSales, c.CashSales, c.CardSales, c.UpiSales, c.CreditSales,
        c.TotalBills, c.Count500, c.Count200, c.Count100, c.Count50, c.Count20, c.Count10, c.Count5, c.Count2, c.Count1,
@@ -33,7 +33,7 @@ LEFT JOIN Users u ON u.UserId = c.ClosedByUserId
 WHERE c.BusinessDate = @Date
 LIMIT 1";
             cmd.Parameters.AddWithValue("@Date", key);
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var r = await cmd.ExecuteReaderAsync();
             return await r.ReadAsync() ? Map(r) : null;
         }
 
@@ -44,9 +44,9 @@ LIMIT 1";
         public async Task<DayClosing?> GetLatestBeforeDateAsync(DateTime businessDate)
         {
             string key = businessDate.ToString("yyyy-MM-dd");
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText =
 @"SELECT c.ClosingId, c.BusinessDate, c.OpeningBalance, c.TotalSales, c.CashSales, c.CardSales, c.UpiSales, c.CreditSales,
        c.TotalBills, c.Count500, c.Count200, c.Count100, c.Count50, c.Count20, c.Count10, c.Count5, c.Count2, c.Count1,
@@ -58,14 +58,14 @@ WHERE c.BusinessDate < @Date
 ORDER BY c.BusinessDate DESC
 LIMIT 1";
             cmd.Parameters.AddWithValue("@Date", key);
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var r = await cmd.ExecuteReaderAsync();
             return await r.ReadAsync() ? Map(r) : null;
         }
 
         public async Task<List<DayClosing>> GetAllAsync(int limit = 365)
         {
             var list = new List<DayClosing>();
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
             string sql =
 @"SELECT c.ClosingId, c.BusinessDate, c.OpeningBalance, c.TotalSales, c.CashSales, c.CardSales, c.UpiSales, c.CreditSales,
@@ -76,12 +76,12 @@ FROM DayClosings c
 LEFT JOIN Users u ON u.UserId = c.ClosedByUserId
 ORDER BY c.BusinessDate DESC
 LIMIT @Limit";
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = sql;
             // A zero or negative limit is raised to 1, so at least the newest closing is returned
             // when any exist.
             cmd.Parameters.AddWithValue("@Limit", Math.Max(1, limit));
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var r = await cmd.ExecuteReaderAsync();
             while (await r.ReadAsync())
                 list.Add(Map(r));
             return list;
@@ -93,9 +93,9 @@ LIMIT @Limit";
         /// </summary>
         public async Task<int> InsertAsync(DayClosing closing)
         {
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText =
 @"INSERT INTO DayClosings (
     BusinessDate, OpeningBalance, TotalSales, CashSales, CardSales, UpiSales, CreditSales, TotalBills,
@@ -112,9 +112,9 @@ SELECT last_insert_rowid();";
 
         public async Task UpdateAsync(DayClosing closing)
         {
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText =
 @"UPDATE DayClosings SET
     OpeningBalance=@OpeningBalance, TotalSales=@TotalSales, CashSales=@CashSales, CardSales=@CardSales,
@@ -134,9 +134,9 @@ WHERE ClosingId=@ClosingId";
 
         public async Task InsertEditAuditAsync(DayClosingEditAudit audit)
         {
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText =
 @"INSERT INTO DayClosingEdits (ClosingId, EditedByUserId, EditReason, EditedAt)
 VALUES (@ClosingId, @EditedByUserId, @EditReason, @EditedAt)";
@@ -156,16 +156,16 @@ VALUES (@ClosingId, @EditedByUserId, @EditReason, @EditedAt)";
         {
             string key = businessDate.ToString("yyyy-MM-dd");
             var summary = new DayClosingSalesSummary();
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText =
 @"SELECT i.FinalAmount, i.IsCredit, i.BalanceAmount, pm.Name
 FROM Invoices i
 LEFT JOIN PaymentModes pm ON pm.PaymentModeId = i.PaymentModeId
 WHERE date(i.CreatedDate) = @Date AND i.Status <> 'Edited'";
             cmd.Parameters.AddWithValue("@Date", key);
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var r = await cmd.ExecuteReaderAsync();
             while (await r.ReadAsync())
             {
                 // Amounts are read as REAL and cast to decimal, so they carry binary float

@@ -10,7 +10,7 @@ public class HoldBillRepository : IHoldBillRepository
     // ── Upsert (save / update a hold) ─────────────────────────────────
     public async Task<int> UpsertHeldAsync(HoldBill holdBill)
     {
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
         // Timestamps are stored as local-time text in a fixed sortable format, so ordering by
         // CreatedDate as a string matches chronological order and Map can parse it back.
@@ -20,7 +20,7 @@ public class HoldBillRepository : IHoldBillRepository
         // negative inserts a new row. HoldCode and CreatedDate are never changed on update.
         if (holdBill.HoldBillId > 0)
         {
-            await using var update = conn.CreateCommand();
+            using var update = conn.CreateCommand();
             update.CommandText = """
 UPDATE HoldBills
 SET CustomerId=@CustomerId, CustomerName=@CustomerName, FinalAmount=@FinalAmount, ItemCount=@ItemCount,
@@ -46,7 +46,7 @@ WHERE HoldBillId=@HoldBillId
             return holdBill.HoldBillId;
         }
 
-        await using var insert = conn.CreateCommand();
+        using var insert = conn.CreateCommand();
         insert.CommandText = """
 INSERT INTO HoldBills
 (HoldCode, CustomerId, CustomerName, FinalAmount, ItemCount, Status, SnapshotJson, CreatedDate, LastUpdated)
@@ -72,14 +72,14 @@ VALUES (@HoldCode, @CustomerId, @CustomerName, @FinalAmount, @ItemCount, 'Held',
     public async Task<List<HoldBill>> GetHeldAsync()
     {
         var list = new List<HoldBill>();
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = """
 SELECT HoldBillId, HoldCode, CustomerId, CustomerName, FinalAmount, ItemCount, Status, SnapshotJson, CreatedDate, LastUpdated
 FROM HoldBills WHERE Status='Held' ORDER BY CreatedDate DESC
 """;
-        await using var r = await cmd.ExecuteReaderAsync();
+        using var r = await cmd.ExecuteReaderAsync();
         while (await r.ReadAsync())
             list.Add(Map(r));
         return list;
@@ -87,15 +87,15 @@ FROM HoldBills WHERE Status='Held' ORDER BY CreatedDate DESC
 
     public async Task<HoldBill?> GetByIdAsync(int holdBillId)
     {
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = """
 SELECT HoldBillId, HoldCode, CustomerId, CustomerName, FinalAmount, ItemCount, Status, SnapshotJson, CreatedDate, LastUpdated
 FROM HoldBills WHERE HoldBillId=@Id
 """;
         cmd.Parameters.AddWithValue("@Id", holdBillId);
-        await using var r = await cmd.ExecuteReaderAsync();
+        using var r = await cmd.ExecuteReaderAsync();
         // Returns null when no row has this id, whatever its status.
         if (!await r.ReadAsync())
             return null;
@@ -104,9 +104,9 @@ FROM HoldBills WHERE HoldBillId=@Id
 
     public async Task<int> DeleteAsync(int holdBillId)
     {
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = "DELETE FROM HoldBills WHERE HoldBillId=@Id";
         cmd.Parameters.AddWithValue("@Id", holdBillId);
         // Returns the number of rows removed, 0 when the id does not exist.
@@ -118,9 +118,9 @@ FROM HoldBills WHERE HoldBillId=@Id
     /// </summary>
     public async Task<int> MarkConvertedAsync(int holdBillId)
     {
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = "UPDATE HoldBills SET Status='Converted', LastUpdated=@U WHERE HoldBillId=@Id";
         cmd.Parameters.AddWithValue("@Id", holdBillId);
         cmd.Parameters.AddWithValue("@U", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));

@@ -206,7 +206,7 @@ FROM Invoices i LEFT JOIN Customers c ON i.CustomerId = c.CustomerId WHERE 1=1";
             return list;
         }
 
-        public async Task<(List<Invoice> Page, int TotalCount, decimal TotalAmount)> GetFilteredPagedAsync(
+        public async Task<(List<Invoice> Invoices, int TotalCount, decimal SumFilteredBillValue)> GetFilteredPagedAsync(
             DateTime? fromDate, DateTime? toDate, int? customerId, bool? isCredit, string? invoiceNumber,
             int pageIndex, int pageSize, bool hideEditedOriginalBills = false, int? paymentModeId = null)
         {

@@ -17,12 +17,12 @@ public class MeasureUnitRepository : IMeasureUnitRepository
     public async Task<List<MeasureUnit>> GetActiveOrderedAsync()
     {
         var list = new List<MeasureUnit>();
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = @"SELECT UnitId, Code, Name, SortOrder, IsActive, CreatedDate, LastUpdated
 FROM MeasureUnits WHERE IsActive = 1 ORDER BY SortOrder, Code";
-        await using var r = await cmd.ExecuteReaderAsync();
+        using var r = await cmd.ExecuteReaderAsync();
         while (await r.ReadAsync())
             list.Add(Map(r));
         return list;
@@ -34,12 +34,12 @@ FROM MeasureUnits WHERE IsActive = 1 ORDER BY SortOrder, Code";
     public async Task<List<MeasureUnit>> GetAllOrderedAsync()
     {
         var list = new List<MeasureUnit>();
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = @"SELECT UnitId, Code, Name, SortOrder, IsActive, CreatedDate, LastUpdated
 FROM MeasureUnits ORDER BY SortOrder, Code";
-        await using var r = await cmd.ExecuteReaderAsync();
+        using var r = await cmd.ExecuteReaderAsync();
         while (await r.ReadAsync())
             list.Add(Map(r));
         return list;
@@ -47,25 +47,25 @@ FROM MeasureUnits ORDER BY SortOrder, Code";
 
     public async Task<MeasureUnit?> GetByIdAsync(int id)
     {
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = @"SELECT UnitId, Code, Name, SortOrder, IsActive, CreatedDate, LastUpdated
 FROM MeasureUnits WHERE UnitId = @Id";
         cmd.Parameters.AddWithValue("@Id", id);
-        await using var r = await cmd.ExecuteReaderAsync();
+        using var r = await cmd.ExecuteReaderAsync();
         // Returns null when no row has the id, and reads at most the first row.
         return await r.ReadAsync() ? Map(r) : null;
     }
 
     public async Task<int> InsertAsync(MeasureUnit unit)
     {
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
         // Timestamps are stored as text in the form yyyy-MM-dd HH:mm:ss, local time, which Map
         // parses back with DateTime.Parse.
         var now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = @"INSERT INTO MeasureUnits (Code, Name, SortOrder, IsActive, CreatedDate, LastUpdated)
 VALUES (@Code, @Name, @Sort, @Active, @Created, @Updated)";
         // Codes are trimmed and upper-cased on every write, so " kg" is stored as "KG". A null
@@ -85,11 +85,11 @@ VALUES (@Code, @Name, @Sort, @Active, @Created, @Updated)";
 
     public async Task UpdateAsync(MeasureUnit unit)
     {
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
         // CreatedDate is left untouched on update, and only LastUpdated takes the new time.
         var now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = @"UPDATE MeasureUnits SET Code=@Code, Name=@Name, SortOrder=@Sort, IsActive=@Active, LastUpdated=@Updated
 WHERE UnitId=@Id";
         cmd.Parameters.AddWithValue("@Id", unit.UnitId);
@@ -106,9 +106,9 @@ WHERE UnitId=@Id";
     /// </summary>
     public async Task SetActiveAsync(int id, bool active)
     {
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText =
             "UPDATE MeasureUnits SET IsActive=@A, LastUpdated=@U WHERE UnitId=@Id";
         cmd.Parameters.AddWithValue("@Id", id);

@@ -12,9 +12,9 @@ public class MilkCouponDeliveryRepository : IMilkCouponDeliveryRepository
     /// </summary>
     public async Task<bool> DeliveryExistsAsync(int couponId, DateTime deliveryDate)
     {
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = @"SELECT 1 FROM MilkCouponDeliveries
 WHERE CouponId=@Id AND date(DeliveryDate)=date(@Dt)
 LIMIT 1";
@@ -33,9 +33,9 @@ LIMIT 1";
     public async Task<List<MilkCouponDueDelivery>> GetDueDeliveriesAsync(DateTime date)
     {
         var list = new List<MilkCouponDueDelivery>();
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         // Column positions are read by index below, so adding or reordering columns here means
         // changing the reader as well.
         cmd.CommandText = @"SELECT c.CouponId, c.CouponTypeId, c.CustomerId, cu.Name, c.StartDate, c.EndDate,
@@ -52,7 +52,7 @@ AND NOT EXISTS (
 )
 ";
         cmd.Parameters.AddWithValue("@Dt", date.ToString("yyyy-MM-dd"));
-        await using var r = await cmd.ExecuteReaderAsync();
+        using var r = await cmd.ExecuteReaderAsync();
         while (await r.ReadAsync())
         {
             var start = DateTime.Parse(r.GetString(4));
@@ -82,9 +82,9 @@ AND NOT EXISTS (
 
     public async Task<int> InsertDeliveryAsync(MilkCouponDelivery delivery)
     {
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = @"INSERT INTO MilkCouponDeliveries (CouponId, DeliveryDate, MilkProductId, PriceCharged, CreatedDate)
 VALUES (@CouponId, @Dt, @ProdId, @Price, @Created)";
         cmd.Parameters.AddWithValue("@CouponId", delivery.CouponId);
@@ -102,9 +102,9 @@ VALUES (@CouponId, @Dt, @ProdId, @Price, @Created)";
     public async Task<List<MilkCouponDelivery>> GetDeliveriesByCustomerAndDateRangeAsync(int customerId, DateTime fromDate, DateTime toDate, int? couponTypeId)
     {
         var list = new List<MilkCouponDelivery>();
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         // Both range ends are inclusive and compared by calendar day. Coupon ownership comes
         // through the join, because a delivery row has no customer column.
         var q = @"SELECT d.DeliveryId, d.CouponId, d.DeliveryDate, d.MilkProductId, d.PriceCharged, d.CreatedDate
@@ -125,7 +125,7 @@ AND date(d.DeliveryDate) <= date(@To)";
         if (couponTypeId.HasValue)
             cmd.Parameters.AddWithValue("@TypeId", couponTypeId.Value);
 
-        await using var r = await cmd.ExecuteReaderAsync();
+        using var r = await cmd.ExecuteReaderAsync();
         while (await r.ReadAsync())
         {
             list.Add(new MilkCouponDelivery
@@ -144,9 +144,9 @@ AND date(d.DeliveryDate) <= date(@To)";
     public async Task<List<MilkCouponDelivery>> GetDeliveriesByDateAsync(DateTime date, int? couponTypeId)
     {
         var list = new List<MilkCouponDelivery>();
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         var q = @"SELECT d.DeliveryId, d.CouponId, d.DeliveryDate, d.MilkProductId, d.PriceCharged, d.CreatedDate
 FROM MilkCouponDeliveries d
 JOIN MilkCoupons c ON c.CouponId = d.CouponId
@@ -160,7 +160,7 @@ WHERE date(d.DeliveryDate)=date(@Dt)";
         if (couponTypeId.HasValue)
             cmd.Parameters.AddWithValue("@TypeId", couponTypeId.Value);
 
-        await using var r = await cmd.ExecuteReaderAsync();
+        using var r = await cmd.ExecuteReaderAsync();
         while (await r.ReadAsync())
         {
             list.Add(new MilkCouponDelivery
@@ -177,9 +177,9 @@ WHERE date(d.DeliveryDate)=date(@Dt)";
     }
     public async Task UpdateDeliveryAsync(MilkCouponDelivery delivery)
     {
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         // Every editable field is overwritten from the object, including the coupon. CreatedDate
         // is kept. No duplicate check runs here for the new coupon and date.
         cmd.CommandText = @"UPDATE MilkCouponDeliveries SET CouponId=@C, DeliveryDate=@Dt, MilkProductId=@P, PriceCharged=@Price WHERE DeliveryId=@Id";
@@ -192,9 +192,9 @@ WHERE date(d.DeliveryDate)=date(@Dt)";
     }
     public async Task DeleteDeliveryAsync(int deliveryId)
     {
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         // Deleting the row makes that coupon and date show as due again in GetDueDeliveriesAsync.
         cmd.CommandText = "DELETE FROM MilkCouponDeliveries WHERE DeliveryId=@Id";
         cmd.Parameters.AddWithValue("@Id", deliveryId);
@@ -204,9 +204,9 @@ WHERE date(d.DeliveryDate)=date(@Dt)";
         DateTime? fromDate, DateTime? toDate, int? customerId, int? couponTypeId, string searchText)
     {
         var list = new List<MilkCouponDeliveryListRow>();
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         // The LEFT JOIN keeps deliveries whose product row is missing, and COALESCE turns their
         // name into an empty string for GetString. Customer and type use inner joins, so
         // deliveries whose customer or coupon-type row is missing are dropped from the results.
@@ -235,7 +235,7 @@ WHERE 1=1";
         if (couponTypeId.HasValue) cmd.Parameters.AddWithValue("@TypeId", couponTypeId.Value);
         if (!string.IsNullOrWhiteSpace(searchText)) cmd.Parameters.AddWithValue("@Q", "%" + searchText.Trim() + "%");
 
-        await using var r = await cmd.ExecuteReaderAsync();
+        using var r = await cmd.ExecuteReaderAsync();
         while (await r.ReadAsync())
         {
             list.Add(new MilkCouponDeliveryListRow

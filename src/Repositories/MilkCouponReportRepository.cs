@@ -15,10 +15,10 @@ public class MilkCouponReportRepository : IMilkCouponReportRepository
         DateTime fromDate, DateTime toDate, int? couponTypeId)
     {
         var rows = new List<MilkCouponImpactRow>();
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
 
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         // The doubled braces in {{W}} and {{T}} come out of interpolation as literal {W} and {T},
         // which the Replace calls below fill in. The two EXISTS filters in iAgg and opAgg get the
         // type condition directly from interpolation instead.
@@ -114,7 +114,7 @@ LEFT JOIN (
         // case opAgg leaves out only items whose ProductId is 0.
         if (couponTypeId.HasValue)
         {
-            await using var pcmd = conn.CreateCommand();
+            using var pcmd = conn.CreateCommand();
             pcmd.CommandText = "SELECT MilkProductId FROM MilkCouponTypes WHERE CouponTypeId=@Id";
             pcmd.Parameters.AddWithValue("@Id", couponTypeId.Value);
             var ret = await pcmd.ExecuteScalarAsync();
@@ -128,7 +128,7 @@ LEFT JOIN (
         cmd.Parameters.AddWithValue("@MilkProductId", milkProductId);
         if (couponTypeId.HasValue) cmd.Parameters.AddWithValue("@TypeId", couponTypeId.Value);
 
-        await using var r = await cmd.ExecuteReaderAsync();
+        using var r = await cmd.ExecuteReaderAsync();
         while (await r.ReadAsync())
         {
             // Each delivery row counts as one packet. An invoice is counted once even when several
@@ -164,9 +164,9 @@ LEFT JOIN (
         int customerId, DateTime fromDate, DateTime toDate)
     {
         var list = new List<Invoice>();
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = @"
 SELECT i.InvoiceId, i.InvoiceNumber, i.CustomerId, i.ParentBillNumber,
        i.TotalAmount, i.DiscountAmount, i.FinalAmount, i.ActualPaid,
@@ -184,7 +184,7 @@ ORDER BY i.CreatedDate DESC";
         cmd.Parameters.AddWithValue("@Id", customerId);
         cmd.Parameters.AddWithValue("@From", fromDate.ToString("yyyy-MM-dd"));
         cmd.Parameters.AddWithValue("@To", toDate.ToString("yyyy-MM-dd"));
-        await using var r = await cmd.ExecuteReaderAsync();
+        using var r = await cmd.ExecuteReaderAsync();
         while (await r.ReadAsync())
         {
             list.Add(new Invoice

@@ -19,13 +19,13 @@ namespace BillingApp.Repositories
         /// </summary>
         public async Task<MilkMembership?> GetByCustomerIdAsync(int customerId)
         {
-            await using var conn = CreateConnection(); await conn.OpenAsync();
-            await using var cmd  = conn.CreateCommand();
+            using var conn = CreateConnection(); await conn.OpenAsync();
+            using var cmd  = conn.CreateCommand();
             // EndDate is stored as "yyyy-MM-dd" text, so sorting the strings gives date order; a
             // different stored format would break "latest".
             cmd.CommandText = "SELECT MembershipId, CustomerId, StartDate, EndDate, FreeMilkPacketsGiven, PurchasesMade, TotalPurchaseAmount FROM MilkMembership WHERE CustomerId=@Id ORDER BY EndDate DESC LIMIT 1";
             cmd.Parameters.AddWithValue("@Id", customerId);
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var r = await cmd.ExecuteReaderAsync();
             if (!await r.ReadAsync()) return null;
             // DateTime.Parse follows the current culture, and GetInt32 or GetString throw if a
             // column holds NULL.
@@ -46,10 +46,10 @@ namespace BillingApp.Repositories
         public async Task<List<MilkMembership>> GetAllAsync()
         {
             var list = new List<MilkMembership>();
-            await using var conn = CreateConnection(); await conn.OpenAsync();
-            await using var cmd  = conn.CreateCommand();
+            using var conn = CreateConnection(); await conn.OpenAsync();
+            using var cmd  = conn.CreateCommand();
             cmd.CommandText = "SELECT MembershipId, CustomerId, StartDate, EndDate, FreeMilkPacketsGiven, PurchasesMade, TotalPurchaseAmount FROM MilkMembership ORDER BY EndDate DESC";
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var r = await cmd.ExecuteReaderAsync();
             while (await r.ReadAsync())
                 list.Add(new MilkMembership
                 {
@@ -63,8 +63,8 @@ namespace BillingApp.Repositories
 
         public async Task<int> InsertAsync(MilkMembership membership)
         {
-            await using var conn = CreateConnection(); await conn.OpenAsync();
-            await using var cmd  = conn.CreateCommand();
+            using var conn = CreateConnection(); await conn.OpenAsync();
+            using var cmd  = conn.CreateCommand();
             // MembershipId is left to SQLite to assign.
             cmd.CommandText = "INSERT INTO MilkMembership (CustomerId, StartDate, EndDate, FreeMilkPacketsGiven, PurchasesMade, TotalPurchaseAmount) VALUES (@CustId, @Start, @End, @Given, @Purchases, @Total)";
             cmd.Parameters.AddWithValue("@CustId",    membership.CustomerId);
@@ -86,8 +86,8 @@ namespace BillingApp.Repositories
         /// </summary>
         public async Task<int> UpdateAsync(MilkMembership membership)
         {
-            await using var conn = CreateConnection(); await conn.OpenAsync();
-            await using var cmd  = conn.CreateCommand();
+            using var conn = CreateConnection(); await conn.OpenAsync();
+            using var cmd  = conn.CreateCommand();
             cmd.CommandText = "UPDATE MilkMembership SET FreeMilkPacketsGiven=@Given, PurchasesMade=@Purchases, TotalPurchaseAmount=@Total WHERE MembershipId=@Id";
             cmd.Parameters.AddWithValue("@Id",        membership.MembershipId);
             cmd.Parameters.AddWithValue("@Given",     membership.FreeMilkPacketsGiven);

@@ -14,12 +14,12 @@ namespace BillingApp.Repositories
         public async Task<List<PaymentMode>> GetActiveOrderedAsync()
         {
             var list = new List<PaymentMode>();
-            await using var conn = CreateConnection(); await conn.OpenAsync();
-            await using var cmd = conn.CreateCommand();
+            using var conn = CreateConnection(); await conn.OpenAsync();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText =
                 @"SELECT PaymentModeId, Name, FeePercent, SortOrder, IsActive, CreatedDate, LastUpdated
                   FROM PaymentModes WHERE IsActive = 1 ORDER BY SortOrder, Name";
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var r = await cmd.ExecuteReaderAsync();
             while (await r.ReadAsync()) list.Add(Map(r));
             return list;
         }
@@ -28,36 +28,36 @@ namespace BillingApp.Repositories
         public async Task<List<PaymentMode>> GetAllOrderedAsync()
         {
             var list = new List<PaymentMode>();
-            await using var conn = CreateConnection(); await conn.OpenAsync();
-            await using var cmd = conn.CreateCommand();
+            using var conn = CreateConnection(); await conn.OpenAsync();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText =
                 @"SELECT PaymentModeId, Name, FeePercent, SortOrder, IsActive, CreatedDate, LastUpdated
                   FROM PaymentModes ORDER BY SortOrder, Name";
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var r = await cmd.ExecuteReaderAsync();
             while (await r.ReadAsync()) list.Add(Map(r));
             return list;
         }
 
         public async Task<PaymentMode?> GetByIdAsync(int id)
         {
-            await using var conn = CreateConnection(); await conn.OpenAsync();
-            await using var cmd = conn.CreateCommand();
+            using var conn = CreateConnection(); await conn.OpenAsync();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText =
                 @"SELECT PaymentModeId, Name, FeePercent, SortOrder, IsActive, CreatedDate, LastUpdated
                   FROM PaymentModes WHERE PaymentModeId = @Id";
             cmd.Parameters.AddWithValue("@Id", id);
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var r = await cmd.ExecuteReaderAsync();
             // A missing id gives null rather than an exception.
             return await r.ReadAsync() ? Map(r) : null;
         }
 
         public async Task<int> InsertAsync(PaymentMode mode)
         {
-            await using var conn = CreateConnection(); await conn.OpenAsync();
+            using var conn = CreateConnection(); await conn.OpenAsync();
             // One timestamp is used for both CreatedDate and LastUpdated, so a new row shows the
             // two as equal; it is local time with no zone.
             string now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText =
                 @"INSERT INTO PaymentModes (Name, FeePercent, SortOrder, IsActive, CreatedDate, LastUpdated)
                   VALUES (@Name, @Fee, @Sort, @Active, @Created, @Updated)";
@@ -82,9 +82,9 @@ namespace BillingApp.Repositories
         /// </summary>
         public async Task UpdateAsync(PaymentMode mode)
         {
-            await using var conn = CreateConnection(); await conn.OpenAsync();
+            using var conn = CreateConnection(); await conn.OpenAsync();
             string now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText =
                 @"UPDATE PaymentModes SET Name=@Name, FeePercent=@Fee, SortOrder=@Sort, IsActive=@Active, LastUpdated=@Updated
                   WHERE PaymentModeId=@Id";
@@ -102,8 +102,8 @@ namespace BillingApp.Repositories
         /// </summary>
         public async Task SetActiveAsync(int id, bool active)
         {
-            await using var conn = CreateConnection(); await conn.OpenAsync();
-            await using var cmd = conn.CreateCommand();
+            using var conn = CreateConnection(); await conn.OpenAsync();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = "UPDATE PaymentModes SET IsActive=@A, LastUpdated=@U WHERE PaymentModeId=@Id";
             cmd.Parameters.AddWithValue("@Id", id);
             cmd.Parameters.AddWithValue("@A",  active ? 1 : 0);

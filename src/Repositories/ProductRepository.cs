@@ -20,17 +20,17 @@ p.CgstPercent, p.SgstPercent, p.HsnCode";
             // A null or blank barcode returns null without opening a connection. Lookups use the
             // trimmed barcode.
             if (string.IsNullOrWhiteSpace(barcode)) return null;
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
             const string sql = @"SELECT p.ProductId, p.BarcodeId, p.ProductName, p.CategoryId, p.IsBranded, p.IsBarcodeGenerated, p.Unit, p.PackedDate, p.ExpiryDate,
 p.MRP, p.SellingPrice, p.PurchasePrice, p.CreatedDate, p.LastUpdated, p.StockQuantity AS StockQuantity,
 p.CgstPercent, p.SgstPercent, p.HsnCode, c.CategoryName AS CategoryName
 FROM Products p LEFT JOIN Categories c ON p.CategoryId = c.CategoryId
 WHERE p.BarcodeId=@Barcode AND COALESCE(p.is_deleted, 0) = 0";
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = sql;
             cmd.Parameters.AddWithValue("@Barcode", barcode.Trim());
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var r = await cmd.ExecuteReaderAsync();
             return await r.ReadAsync() ? MapProduct(r) : null;
         }
 
@@ -40,7 +40,7 @@ WHERE p.BarcodeId=@Barcode AND COALESCE(p.is_deleted, 0) = 0";
         public async Task<Product?> GetDeletedByBarcodeAsync(string barcode)
         {
             if (string.IsNullOrWhiteSpace(barcode)) return null;
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
             const string sql = @"SELECT p.ProductId, p.BarcodeId, p.ProductName, p.CategoryId, p.IsBranded, p.IsBarcodeGenerated, p.Unit, p.PackedDate, p.ExpiryDate,
 p.MRP, p.SellingPrice, p.PurchasePrice, p.CreatedDate, p.LastUpdated, p.StockQuantity AS StockQuantity,
@@ -48,10 +48,10 @@ p.CgstPercent, p.SgstPercent, p.HsnCode, c.CategoryName AS CategoryName
 FROM Products p LEFT JOIN Categories c ON p.CategoryId = c.CategoryId
 WHERE p.BarcodeId=@Barcode AND COALESCE(p.is_deleted, 0) = 1
 LIMIT 1";
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = sql;
             cmd.Parameters.AddWithValue("@Barcode", barcode.Trim());
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var r = await cmd.ExecuteReaderAsync();
             return await r.ReadAsync() ? MapProduct(r) : null;
         }
 
@@ -63,23 +63,23 @@ LIMIT 1";
 
         public async Task<Product?> GetByIdAsync(int id)
         {
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
             // This select has no category join, so CategoryName stays unset on the result.
             const string sql = @"SELECT p.ProductId, p.BarcodeId, p.ProductName, p.CategoryId, p.IsBranded, p.IsBarcodeGenerated, p.Unit, p.PackedDate, p.ExpiryDate,
 p.MRP, p.SellingPrice, p.PurchasePrice, p.CreatedDate, p.LastUpdated, p.StockQuantity AS StockQuantity,
 p.CgstPercent, p.SgstPercent, p.HsnCode FROM Products p WHERE p.ProductId=@Id AND COALESCE(p.is_deleted, 0) = 0";
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = sql;
             cmd.Parameters.AddWithValue("@Id", id);
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var r = await cmd.ExecuteReaderAsync();
             return await r.ReadAsync() ? MapProduct(r) : null;
         }
 
         public async Task<List<Product>> GetAllAsync()
         {
             var list = new List<Product>();
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
             const string sql = @"SELECT p.ProductId, p.BarcodeId, p.ProductName, p.CategoryId, p.IsBranded, p.IsBarcodeGenerated, p.Unit, p.PackedDate, p.ExpiryDate,
 p.MRP, p.SellingPrice, p.PurchasePrice, p.CreatedDate, p.LastUpdated, p.StockQuantity AS StockQuantity,
@@ -87,9 +87,9 @@ p.CgstPercent, p.SgstPercent, p.HsnCode, c.CategoryName AS CategoryName
 FROM Products p LEFT JOIN Categories c ON p.CategoryId = c.CategoryId
 WHERE COALESCE(p.is_deleted, 0) = 0
 ORDER BY p.ProductName";
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = sql;
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var r = await cmd.ExecuteReaderAsync();
             while (await r.ReadAsync())
                 list.Add(MapProduct(r));
             return list;
@@ -104,7 +104,7 @@ ORDER BY p.ProductName";
             // The text is wrapped in % for a contains match; % or _ typed by the user act as LIKE
             // wildcards.
             var q = "%" + searchText.Trim() + "%";
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
             const string sql = @"SELECT p.ProductId, p.BarcodeId, p.ProductName, p.CategoryId, p.IsBranded, p.IsBarcodeGenerated, p.Unit, p.PackedDate, p.ExpiryDate,
 p.MRP, p.SellingPrice, p.PurchasePrice, p.CreatedDate, p.LastUpdated, p.StockQuantity AS StockQuantity,
@@ -112,10 +112,10 @@ p.CgstPercent, p.SgstPercent, p.HsnCode, c.CategoryName AS CategoryName
 FROM Products p LEFT JOIN Categories c ON p.CategoryId = c.CategoryId
 WHERE COALESCE(p.is_deleted, 0) = 0 AND (p.ProductName LIKE @Q OR p.BarcodeId LIKE @Q)
 ORDER BY p.ProductName";
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = sql;
             cmd.Parameters.AddWithValue("@Q", q);
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var r = await cmd.ExecuteReaderAsync();
             while (await r.ReadAsync())
                 list.Add(MapProduct(r));
             return list;
@@ -124,7 +124,7 @@ ORDER BY p.ProductName";
         public async Task<List<Product>> SearchStockAvailabilityAsync(string? searchText, DateTime? expiresOnOrBefore, bool lowStockOnly, decimal maxQuantityForLowStock)
         {
             var list = new List<Product>();
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
             var hasText = !string.IsNullOrWhiteSpace(searchText);
             var q = hasText ? "%" + searchText!.Trim() + "%" : "";
@@ -146,7 +146,7 @@ WHERE COALESCE(p.is_deleted, 0) = 0";
             // Products without an expiry date sort first in SQLite, since nulls order before
             // values.
             sql += " ORDER BY p.ExpiryDate, p.ProductName";
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = sql;
             if (hasText)
             {
@@ -157,7 +157,7 @@ WHERE COALESCE(p.is_deleted, 0) = 0";
                 cmd.Parameters.AddWithValue("@ExpBefore", expiresOnOrBefore.Value.ToString("yyyy-MM-dd"));
             if (lowStockOnly)
                 cmd.Parameters.AddWithValue("@LowMax", (double)maxQuantityForLowStock);
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var r = await cmd.ExecuteReaderAsync();
             while (await r.ReadAsync())
                 list.Add(MapProduct(r));
             return list;
@@ -167,7 +167,7 @@ WHERE COALESCE(p.is_deleted, 0) = 0";
         public async Task<List<Product>> GetNonBrandedOrderedAsync()
         {
             var list = new List<Product>();
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
             const string sql = @"SELECT p.ProductId, p.BarcodeId, p.ProductName, p.CategoryId, p.IsBranded, p.IsBarcodeGenerated, p.Unit, p.PackedDate, p.ExpiryDate,
 p.MRP, p.SellingPrice, p.PurchasePrice, p.CreatedDate, p.LastUpdated, p.StockQuantity AS StockQuantity,
@@ -177,9 +177,9 @@ INNER JOIN BarcodeProducts bp ON bp.ProductId = p.ProductId
 LEFT JOIN Categories c ON p.CategoryId = c.CategoryId
 WHERE p.IsBranded = 0 AND p.IsBarcodeGenerated = 1 AND COALESCE(p.is_deleted, 0) = 0
 ORDER BY p.ProductName";
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = sql;
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var r = await cmd.ExecuteReaderAsync();
             while (await r.ReadAsync())
                 list.Add(MapProduct(r));
             return list;
@@ -187,11 +187,11 @@ ORDER BY p.ProductName";
 
         public async Task<int> InsertAsync(Product product)
         {
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
             const string sql = @"INSERT INTO Products (BarcodeId, ProductName, CategoryId, IsBranded, IsBarcodeGenerated, Unit, PackedDate, ExpiryDate, MRP, SellingPrice, PurchasePrice, StockQuantity, CgstPercent, SgstPercent, HsnCode, CreatedDate, LastUpdated, last_updated, is_deleted, sync_status)
 VALUES (@Barcode, @Name, @CatId, @IsBranded, @IsBarcodeGenerated, @Unit, @Packed, @Expiry, @MRP, @Selling, @Purchase, @Stock, @Cgst, @Sgst, @Hsn, @Created, @Updated, @SyncUpdated, 0, 'pending')";
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = sql;
             // LastUpdated and CreatedDate use local time, while the sync column last_updated uses
             // UTC; both are written as yyyy-MM-dd HH:mm:ss.
@@ -228,14 +228,14 @@ VALUES (@Barcode, @Name, @CatId, @IsBranded, @IsBarcodeGenerated, @Unit, @Packed
 
         public async Task<int> UpdateAsync(Product product)
         {
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
             // This always clears is_deleted, so updating a soft-deleted row by id also brings it
             // back into every live query.
             const string sql = @"UPDATE Products SET BarcodeId=@Barcode, ProductName=@Name, CategoryId=@CatId, IsBranded=@IsBranded, IsBarcodeGenerated=@IsBarcodeGenerated, Unit=@Unit, PackedDate=@Packed, ExpiryDate=@Expiry,
 MRP=@MRP, SellingPrice=@Selling, PurchasePrice=@Purchase, StockQuantity=@Stock, CgstPercent=@Cgst, SgstPercent=@Sgst, HsnCode=@Hsn, LastUpdated=@Updated,
 last_updated=@SyncUpdated, is_deleted=0, sync_status='pending' WHERE ProductId=@Id";
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = sql;
             cmd.Parameters.AddWithValue("@Id", product.ProductId);
             cmd.Parameters.AddWithValue("@Barcode", product.BarcodeId);
@@ -264,12 +264,12 @@ last_updated=@SyncUpdated, is_deleted=0, sync_status='pending' WHERE ProductId=@
 
         public async Task<int> UpdateMRPAsync(int productId, decimal mrp)
         {
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
             // Unlike UpdateAsync this leaves is_deleted alone, so price changes on a soft-deleted
             // row keep it deleted but still mark it pending.
             const string sql = "UPDATE Products SET MRP=@MRP, LastUpdated=@Updated, last_updated=@SyncUpdated, sync_status='pending' WHERE ProductId=@Id";
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = sql;
             cmd.Parameters.AddWithValue("@Id", productId);
             cmd.Parameters.AddWithValue("@MRP", mrp);
@@ -282,10 +282,10 @@ last_updated=@SyncUpdated, is_deleted=0, sync_status='pending' WHERE ProductId=@
 
         public async Task<int> UpdateSellingPriceAsync(int productId, decimal sellingPrice)
         {
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
             const string sql = "UPDATE Products SET SellingPrice=@Price, LastUpdated=@Updated, last_updated=@SyncUpdated, sync_status='pending' WHERE ProductId=@Id";
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = sql;
             cmd.Parameters.AddWithValue("@Id", productId);
             cmd.Parameters.AddWithValue("@Price", sellingPrice);
@@ -298,10 +298,10 @@ last_updated=@SyncUpdated, is_deleted=0, sync_status='pending' WHERE ProductId=@
 
         public async Task<int> UpdatePurchasePriceAsync(int productId, decimal purchasePrice)
         {
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
             const string sql = "UPDATE Products SET PurchasePrice=@Price, LastUpdated=@Updated, last_updated=@SyncUpdated, sync_status='pending' WHERE ProductId=@Id";
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = sql;
             cmd.Parameters.AddWithValue("@Id", productId);
             cmd.Parameters.AddWithValue("@Price", purchasePrice);
@@ -314,12 +314,12 @@ last_updated=@SyncUpdated, is_deleted=0, sync_status='pending' WHERE ProductId=@
 
         public async Task<int> DeleteAsync(int id)
         {
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
             // Soft delete: the row stays in the table with is_deleted=1, which every read here
             // filters out, and is queued for sync.
             const string sql = "UPDATE Products SET is_deleted=1, sync_status='pending', last_updated=@SyncUpdated, LastUpdated=@Updated WHERE ProductId=@Id";
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = sql;
             cmd.Parameters.AddWithValue("@Id", id);
             cmd.Parameters.AddWithValue("@SyncUpdated", DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss"));
@@ -334,14 +334,14 @@ last_updated=@SyncUpdated, is_deleted=0, sync_status='pending' WHERE ProductId=@
             // A zero delta is reported as success without touching the row, so no sync mark or
             // timestamp change happens.
             if (delta == 0) return true;
-            await using var conn = DbConnectionFactory.CreateConnection();
+            using var conn = DbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
             // The update only applies when the product is live, its stock is not negative, and the
             // result stays at or above zero. For example, stock 3 with delta -5 matches no row,
             // while stock 3 with delta -2 leaves 1.
             const string inc = @"UPDATE Products SET StockQuantity = StockQuantity + @Delta, LastUpdated = @U, last_updated=@SU, sync_status='pending'
 WHERE ProductId = @Id AND COALESCE(is_deleted,0)=0 AND StockQuantity >= 0 AND StockQuantity + @Delta >= 0";
-            await using (var cmd = conn.CreateCommand())
+            using (var cmd = conn.CreateCommand())
             {
                 cmd.CommandText = inc;
                 cmd.Parameters.AddWithValue("@Id", productId);
@@ -357,7 +357,7 @@ WHERE ProductId = @Id AND COALESCE(is_deleted,0)=0 AND StockQuantity >= 0 AND St
             // Reached only when the guarded update changed no row; this read tells a refused
             // change apart from an unlimited-stock product. It does not filter on is_deleted, so a
             // soft-deleted product with negative stock also returns true.
-            await using (var cmd = conn.CreateCommand())
+            using (var cmd = conn.CreateCommand())
             {
                 cmd.CommandText = "SELECT StockQuantity FROM Products WHERE ProductId=@Id";
                 cmd.Parameters.AddWithValue("@Id", productId);

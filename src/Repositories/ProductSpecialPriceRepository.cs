@@ -14,16 +14,16 @@ public class ProductSpecialPriceRepository : IProductSpecialPriceRepository
     public async Task<List<ProductSpecialPrice>> GetByProductIdAsync(int productId)
     {
         var list = new List<ProductSpecialPrice>();
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
 
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         // COALESCE treats a NULL is_deleted as live, so rows written before the flag existed still
         // show up.
         cmd.CommandText = "SELECT Id, ProductId, SpecialPriceTypeId, Price FROM ProductSpecialPrices WHERE ProductId=@Pid AND COALESCE(is_deleted, 0) = 0";
         cmd.Parameters.AddWithValue("@Pid", productId);
 
-        await using var r = await cmd.ExecuteReaderAsync();
+        using var r = await cmd.ExecuteReaderAsync();
         while (await r.ReadAsync())
         {
             list.Add(new ProductSpecialPrice
@@ -43,16 +43,16 @@ public class ProductSpecialPriceRepository : IProductSpecialPriceRepository
     /// </summary>
     public async Task ReplacePricesAsync(int productId, IEnumerable<ProductSpecialPrice> prices)
     {
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
 
         // The soft-delete and the upserts commit together, so a failure midway leaves the old
         // prices in place.
-        await using var tx = await conn.BeginTransactionAsync();
+        using var tx = conn.BeginTransaction();
 
         // Soft-delete old prices so the upsert below can reuse the row,
         // avoiding UNIQUE(ProductId, SpecialPriceTypeId) constraint violation.
-        await using (var del = conn.CreateCommand())
+        using (var del = conn.CreateCommand())
         {
             del.CommandText = "UPDATE ProductSpecialPrices SET is_deleted=1, sync_status='pending', last_updated=@SyncUpdated, UpdatedAt=strftime('%Y-%m-%d %H:%M:%S','now') WHERE ProductId=@Pid";
             del.Parameters.AddWithValue("@Pid", productId);
@@ -64,7 +64,7 @@ public class ProductSpecialPriceRepository : IProductSpecialPriceRepository
         // keeps its last price.
         foreach (var p in prices)
         {
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             // Upsert on SpecialPriceTypeId: UPDATE the existing row even if it was
             // soft-deleted (is_deleted=1).
             cmd.CommandText = "INSERT INTO ProductSpecialPrices (ProductId, SpecialPriceTypeId, Price, CreatedAt, UpdatedAt, last_updated, is_deleted, sync_status) " +
@@ -83,7 +83,7 @@ public class ProductSpecialPriceRepository : IProductSpecialPriceRepository
         }
 
         // The sync trigger runs only after the commit, so it never sees a half-replaced set.
-        await tx.CommitAsync();
+        tx.Commit();
         await CatalogSyncTrigger.AfterCatalogMutationAsync();
     }
 
@@ -93,10 +93,10 @@ public class ProductSpecialPriceRepository : IProductSpecialPriceRepository
     /// </summary>
     public async Task UpsertPriceAsync(int productId, int specialPriceTypeId, decimal price)
     {
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
 
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = "INSERT INTO ProductSpecialPrices (ProductId, SpecialPriceTypeId, Price, CreatedAt, UpdatedAt, last_updated, is_deleted, sync_status) " +
             "VALUES (@Pid, @TypeId, @Price, strftime('%Y-%m-%d %H:%M:%S','now'), strftime('%Y-%m-%d %H:%M:%S','now'), @SyncUpdated, 0, 'pending') " +
             "ON CONFLICT(ProductId, SpecialPriceTypeId) DO UPDATE SET " +

@@ -12,15 +12,15 @@ public class RewardPointsRepository : IRewardPointsRepository
     /// </summary>
     public async Task<CustomerRewardPoints?> GetByCustomerIdAsync(int customerId)
     {
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
 
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = "SELECT RewardId, CustomerId, PointsEarned, PointsRedeemed, PointsBalance, LastUpdated " +
                           "FROM CustomerRewardPoints WHERE CustomerId=@Id";
         cmd.Parameters.AddWithValue("@Id", customerId);
 
-        await using var r = await cmd.ExecuteReaderAsync();
+        using var r = await cmd.ExecuteReaderAsync();
         if (await r.ReadAsync())
         {
             return new CustomerRewardPoints
@@ -42,7 +42,7 @@ public class RewardPointsRepository : IRewardPointsRepository
     /// </summary>
     public async Task<int> UpsertAsync(CustomerRewardPoints reward)
     {
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
 
         // Reads on its own connection, separate from this one, with no transaction; two concurrent
@@ -53,7 +53,7 @@ public class RewardPointsRepository : IRewardPointsRepository
 
         if (existing != null)
         {
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = "UPDATE CustomerRewardPoints SET PointsEarned=@Earned, PointsRedeemed=@Redeemed, " +
                               "PointsBalance=@Balance, LastUpdated=@Updated WHERE CustomerId=@CustId";
             cmd.Parameters.AddWithValue("@CustId", reward.CustomerId);
@@ -66,7 +66,7 @@ public class RewardPointsRepository : IRewardPointsRepository
         }
         else
         {
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = "INSERT INTO CustomerRewardPoints (CustomerId, PointsEarned, PointsRedeemed, PointsBalance, LastUpdated) " +
                               "VALUES (@CustId, @Earned, @Redeemed, @Balance, @Updated)";
             cmd.Parameters.AddWithValue("@CustId", reward.CustomerId);

@@ -10,16 +10,16 @@ public class ShopDetailRepository : IShopDetailRepository
     /// </summary>
     public async Task<ShopDetail?> GetOrCreateDefaultAsync()
     {
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
 
-        await using var selectCmd = conn.CreateCommand();
+        using var selectCmd = conn.CreateCommand();
         selectCmd.CommandText = @"SELECT ShopId, ShopName, Address, CreatedDate, LastUpdated
 FROM ShopDetails
 ORDER BY ShopId
 LIMIT 1";
 
-        await using var r = await selectCmd.ExecuteReaderAsync();
+        using var r = await selectCmd.ExecuteReaderAsync();
         if (await r.ReadAsync())
         {
             return new ShopDetail
@@ -34,7 +34,7 @@ LIMIT 1";
 
         // Reached only when the table had no row; the reader above is still open on this
         // connection.
-        await using var insertCmd = conn.CreateCommand();
+        using var insertCmd = conn.CreateCommand();
         insertCmd.CommandText = @"INSERT INTO ShopDetails (ShopName, Address, CreatedDate, LastUpdated)
 VALUES (@Name, @Address, datetime('now'), datetime('now'))";
         insertCmd.Parameters.AddWithValue("@Name", "Sample Store");
@@ -58,10 +58,10 @@ VALUES (@Name, @Address, datetime('now'), datetime('now'))";
     /// </summary>
     public async Task UpdateAsync(ShopDetail detail)
     {
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
 
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = @"UPDATE ShopDetails
 SET ShopName = @Name, Address = @Address, LastUpdated = @Updated
 WHERE ShopId = @Id";

@@ -12,13 +12,13 @@ public class SpecialPriceTypeRepository : ISpecialPriceTypeRepository
     public async Task<List<SpecialPriceType>> GetAllActiveAsync()
     {
         var list = new List<SpecialPriceType>();
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync();
 
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = "SELECT Id, Code, Name, Description, IsActive FROM SpecialPriceTypes WHERE IsActive = 1 AND COALESCE(is_deleted, 0) = 0 ORDER BY Id";
 
-        await using var r = await cmd.ExecuteReaderAsync();
+        using var r = await cmd.ExecuteReaderAsync();
         while (await r.ReadAsync())
         {
             list.Add(new SpecialPriceType

@@ -16,7 +16,8 @@ namespace BillingApp.Security
             // Empty passwords are rejected outright, so no stored hash is ever made from one.
             if (string.IsNullOrEmpty(password)) throw new ArgumentNullException(nameof(password));
             var salt = RandomNumberGenerator.GetBytes(SaltSize);
-            var key = Rfc2898DeriveBytes.Pbkdf2(Encoding.UTF8.GetBytes(password), salt, Pbkdf2Iterations, HashAlgorithmName.SHA256, KeySize);
+            using var kdf = new Rfc2898DeriveBytes(Encoding.UTF8.GetBytes(password), salt, Pbkdf2Iterations, HashAlgorithmName.SHA256);
+            var key = kdf.GetBytes(KeySize);
             // Stored format is PBKDF2$iterations$salt$key, which Verify splits on '$'; base64
             // never contains '$'.
             return $"{Pbkdf2Prefix}${Pbkdf2Iterations}${Convert.ToBase64String(salt)}${Convert.ToBase64String(key)}";
@@ -39,7 +40,8 @@ namespace BillingApp.Security
                     if (expected.Length == 0) return false;
                     // The derived length follows the stored key, so keys of other sizes still
                     // compare.
-                    var actual = Rfc2898DeriveBytes.Pbkdf2(Encoding.UTF8.GetBytes(password), salt, iterations, HashAlgorithmName.SHA256, expected.Length);
+                    using var kdf = new Rfc2898DeriveBytes(Encoding.UTF8.GetBytes(password), salt, iterations, HashAlgorithmName.SHA256);
+                    var actual = kdf.GetBytes(expected.Length);
                     return CryptographicOperations.FixedTimeEquals(actual, expected);
                 }
                 catch (FormatException)

@@ -7,6 +7,6 @@ internal static partial class RegexValidationRegistry
     /// <summary>
     /// Matches "P" followed by one or more digits, culture-invariant.
     /// </summary>
-    [GeneratedRegex(@"^P\d+$", RegexOptions.CultureInvariant)]
-    internal static partial Regex GstRegistrationCategory();
+    private static readonly Regex GstRegistrationCategoryRegex = new(@"^P\d+$", RegexOptions.CultureInvariant);
+    internal static Regex GstRegistrationCategory() => GstRegistrationCategoryRegex;
 }

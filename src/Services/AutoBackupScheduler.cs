@@ -3,6 +3,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using BillingApp.Helpers;
 using BillingApp.Models;
+using Timer = System.Threading.Timer;
 
 namespace BillingApp.Services;
 

@@ -19,6 +19,9 @@ public static class BackupService
     /// </summary>
     public static event EventHandler<bool>? InProgressChanged;
 
+    /// <summary>Destination of <see cref="RunScheduledBackupAsync"/> that uploads without a local copy.</summary>
+    public const string TargetServer = "server";
+
     private static void SetInProgress(bool busy) => InProgressChanged?.Invoke(null, busy);
 
     public static async Task<(bool Success, string Message, string? BackupPath)> BackupAsync(

@@ -1,4 +1,3 @@
-using BillingApp.Constants;
 using BillingApp.Database;
 using BillingApp.Helpers;
 using Microsoft.Data.Sqlite;
@@ -117,7 +116,7 @@ public sealed partial class CatalogSyncService
 
     public async Task<LocalCatalogSummary> GetLocalCatalogSummaryAsync(CancellationToken ct = default)
     {
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync(ct);
 
         return new LocalCatalogSummary
@@ -174,7 +173,7 @@ public sealed partial class CatalogSyncService
         // The backup failing does not stop the sync. It only turns into a warning in the report.
         var backupResult = await BackupService.RunScheduledBackupAsync(
             BackupService.TargetServer,
-            forceBackupNow: true,
+            manualUpload: true,
             ct).ConfigureAwait(false);
         report.BackupMessage = backupResult.Success
             ? $"Local database backup uploaded to server."
@@ -285,7 +284,7 @@ public sealed partial class CatalogSyncService
         });
         var backupResult = await BackupService.RunScheduledBackupAsync(
             BackupService.TargetServer,
-            forceBackupNow: true,
+            manualUpload: true,
             ct).ConfigureAwait(false);
         if (backupResult.Success)
         {
@@ -412,9 +411,9 @@ public sealed partial class CatalogSyncService
     private async Task RefreshLocalCatalogForForceUploadAsync(CancellationToken ct)
     {
         var now = SyncTimeHelper.UtcNowString();
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync(ct);
-        await using var tx = await conn.BeginTransactionAsync(ct);
+        using var tx = conn.BeginTransaction();
 
         var statements = new[]
         {
@@ -426,14 +425,14 @@ public sealed partial class CatalogSyncService
 
         foreach (var sql in statements)
         {
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.Transaction = (SqliteTransaction)tx;
             cmd.CommandText = sql;
             cmd.Parameters.AddWithValue("@Now", now);
             await cmd.ExecuteNonQueryAsync(ct);
         }
 
-        await tx.CommitAsync(ct);
+        tx.Commit();
     }
 
     private async Task MarkAllActiveCatalogSyncedAsync(
@@ -443,7 +442,7 @@ public sealed partial class CatalogSyncService
     {
         foreach (var table in new[] { "Categories", "Products", "SpecialPriceTypes", "ProductSpecialPrices" })
         {
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.Transaction = tx;
             cmd.CommandText = $"UPDATE {table} SET sync_status='synced' WHERE COALESCE(is_deleted,0)=0";
             await cmd.ExecuteNonQueryAsync(ct);
@@ -497,7 +496,7 @@ public sealed partial class CatalogSyncService
         bool uploadAllLocalRows,
         CancellationToken ct)
     {
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync(ct);
 
         var categories = uploadAllLocalRows
@@ -575,7 +574,7 @@ public sealed partial class CatalogSyncService
     {
         // One transaction for the status change and the new timestamps, so a failure leaves both
         // as they were.
-        await using var tx = (SqliteTransaction)await conn.BeginTransactionAsync(ct);
+        using var tx = (SqliteTransaction)conn.BeginTransaction();
 
         // Full upload marks every active row synced. An incremental upload marks only rows still
         // pending.
@@ -592,14 +591,14 @@ public sealed partial class CatalogSyncService
         // server edits then lose the next timestamp check against these rows.
         await AlignLocalCatalogTimestampsAsync(conn, tx, serverTimeUtc, ct);
 
-        await tx.CommitAsync(ct);
+        tx.Commit();
     }
 
     private async Task MarkAllPendingSyncedAsync(SqliteConnection conn, SqliteTransaction tx, CancellationToken ct)
     {
         foreach (var table in new[] { "Categories", "Products", "SpecialPriceTypes", "ProductSpecialPrices" })
         {
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.Transaction = tx;
             // Pending rows read but filtered out, such as products without a valid barcode, are
             // marked synced here as well.
@@ -622,7 +621,7 @@ public sealed partial class CatalogSyncService
                      "UPDATE ProductSpecialPrices SET last_updated=@T WHERE COALESCE(is_deleted,0)=0"
                  })
         {
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.Transaction = tx;
             cmd.CommandText = sql;
             cmd.Parameters.AddWithValue("@T", serverTimeUtc);
@@ -668,11 +667,11 @@ public sealed partial class CatalogSyncService
             return (0, null);
         }
 
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync(ct);
         // All four tables are applied in one transaction, so an exception rolls back the whole
         // download. Rows skipped inside a pass do not.
-        await using var tx = (SqliteTransaction)await conn.BeginTransactionAsync(ct);
+        using var tx = (SqliteTransaction)conn.BeginTransaction();
 
         var total = 0;
         var categoryIdMap = new Dictionary<int, int>();
@@ -685,7 +684,7 @@ public sealed partial class CatalogSyncService
         total += await ApplySpecialPriceTypesAsync(conn, tx, resp.Root.Value, report, ct);
         total += await ApplyProductSpecialPricesAsync(conn, tx, resp.Root.Value, report, ct);
 
-        await tx.CommitAsync(ct);
+        tx.Commit();
 
         // The server clock is preferred so the next download window follows server time, not the
         // local clock.
@@ -937,9 +936,9 @@ ORDER BY psp.Id",
         CancellationToken ct)
     {
         var list = new List<Dictionary<string, object?>>();
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = sql;
-        await using var r = await cmd.ExecuteReaderAsync(ct);
+        using var r = await cmd.ExecuteReaderAsync(ct);
         while (await r.ReadAsync(ct))
         {
             list.Add(map(r));
@@ -990,7 +989,7 @@ ORDER BY psp.Id",
                     continue;
                 }
 
-                await using var mergeCmd = conn.CreateCommand();
+                using var mergeCmd = conn.CreateCommand();
                 mergeCmd.Transaction = tx;
                 mergeCmd.CommandText = @"UPDATE Categories
 SET CategoryName = @Name,
@@ -1021,7 +1020,7 @@ WHERE CategoryId = @ExistingId";
             }
 
             var existed = await RowExistsAsync(conn, tx, "Categories", "CategoryId", id, ct);
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.Transaction = tx;
             // Upsert on CategoryId. CreatedDate is only set on insert and keeps its local value on
             // conflict.
@@ -1144,7 +1143,7 @@ ON CONFLICT(CategoryId) DO UPDATE SET
             // Makes sure the chosen category row exists so the product's CategoryId points at a
             // real row. INSERT OR IGNORE leaves an existing category untouched. A missing name
             // becomes "Category {id}", for example "Category 7".
-            await using (var ensureCat = conn.CreateCommand())
+            using (var ensureCat = conn.CreateCommand())
             {
                 ensureCat.Transaction = tx;
                 ensureCat.CommandText = @"INSERT OR IGNORE INTO Categories (CategoryId, CategoryName, CreatedDate, last_updated, is_deleted, sync_status)
@@ -1165,7 +1164,7 @@ VALUES (@Id, @Name, datetime('now'), @Last, 0, 'synced')";
             {
                 if (existingId > 0)
                 {
-                    await using var cmd = conn.CreateCommand();
+                    using var cmd = conn.CreateCommand();
                     cmd.Transaction = tx;
                     cmd.CommandText = @"UPDATE Products SET
     ProductName = @Name,
@@ -1201,7 +1200,7 @@ WHERE ProductId = @Id";
                 }
                 else
                 {
-                    await using var cmd = conn.CreateCommand();
+                    using var cmd = conn.CreateCommand();
                     cmd.Transaction = tx;
                     // New products get fixed defaults: branded, no generated barcode, no unit or
                     // dates, zero CGST and SGST, and an empty HSN code.
@@ -1245,7 +1244,7 @@ VALUES (
 
     private async Task<int> GetCategoryIdByNameAsync(SqliteConnection conn, SqliteTransaction tx, string name, CancellationToken ct)
     {
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.Transaction = tx;
         cmd.CommandText = @"SELECT CategoryId
 FROM Categories
@@ -1299,7 +1298,7 @@ LIMIT 1";
 
             var existed = localTypeId > 0 || await RowExistsAsync(conn, tx, "SpecialPriceTypes", "Id", id, ct);
 
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.Transaction = tx;
             cmd.CommandText = @"INSERT INTO SpecialPriceTypes (Id, Code, Name, Description, IsActive, CreatedAt, UpdatedAt, last_updated, is_deleted, sync_status)
 VALUES (@Id, @Code, @Name, @Desc, @IsActive, datetime('now'), @Last, @Last, @Del, 'synced')
@@ -1392,7 +1391,7 @@ ON CONFLICT(Id) DO UPDATE SET
             // updated one.
             var existed = await ProductSpecialPriceExistsAsync(conn, tx, productId, typeId, ct);
 
-            await using var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.Transaction = tx;
             // The conflict target (ProductId, SpecialPriceTypeId) means one price per product and
             // type pair.
@@ -1439,7 +1438,7 @@ ON CONFLICT(ProductId, SpecialPriceTypeId) DO UPDATE SET
         string incomingLast,
         CancellationToken ct)
     {
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.Transaction = tx;
         // A NULL last_updated counts as the epoch, so any server timestamp wins over it.
         cmd.CommandText = $@"SELECT COALESCE(last_updated, '1970-01-01 00:00:00')
@@ -1476,7 +1475,7 @@ LIMIT 1";
             return true;
         }
 
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.Transaction = tx;
         cmd.CommandText = @"SELECT COALESCE(last_updated, '1970-01-01 00:00:00')
 FROM ProductSpecialPrices
@@ -1801,7 +1800,7 @@ LIMIT 1";
     private static Dictionary<string, string> ParseSnapshotFields(string snapshot)
     {
         var fields = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        foreach (var part in snapshot.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (var part in snapshot.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
         {
             var eq = part.IndexOf('=');
             if (eq > 0)
@@ -1878,14 +1877,14 @@ LIMIT 1";
     /// </summary>
     private async Task ScanMissingLocalBarcodesAsync(CatalogSyncReport report, CancellationToken ct)
     {
-        await using var conn = DbConnectionFactory.CreateConnection();
+        using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync(ct);
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = $@"SELECT p.ProductId, p.BarcodeId, p.ProductName, c.CategoryName
 FROM Products p
 LEFT JOIN Categories c ON c.CategoryId = p.CategoryId
 WHERE COALESCE(p.is_deleted, 0) = 0";
-        await using var r = await cmd.ExecuteReaderAsync(ct);
+        using var r = await cmd.ExecuteReaderAsync(ct);
         while (await r.ReadAsync(ct))
         {
             var barcode = r.IsDBNull(1) ? "" : r.GetString(1);
@@ -1914,7 +1913,7 @@ WHERE COALESCE(p.is_deleted, 0) = 0";
     /// </summary>
     private static async Task<int> GetProductIdByBarcodeAsync(SqliteConnection conn, SqliteTransaction tx, string barcode, CancellationToken ct)
     {
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.Transaction = tx;
         cmd.CommandText = "SELECT ProductId FROM Products WHERE BarcodeId = @B LIMIT 1";
         cmd.Parameters.AddWithValue("@B", barcode.Trim());
@@ -1924,7 +1923,7 @@ WHERE COALESCE(p.is_deleted, 0) = 0";
 
     private static async Task<int> GetSpecialPriceTypeIdByCodeAsync(SqliteConnection conn, SqliteTransaction tx, string code, CancellationToken ct)
     {
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.Transaction = tx;
         // Codes match ignoring case and surrounding spaces.
         cmd.CommandText = "SELECT Id FROM SpecialPriceTypes WHERE lower(trim(Code)) = lower(trim(@C)) LIMIT 1";
@@ -1935,7 +1934,7 @@ WHERE COALESCE(p.is_deleted, 0) = 0";
 
     private static async Task<bool> RowExistsAsync(SqliteConnection conn, SqliteTransaction tx, string table, string keyCol, int key, CancellationToken ct)
     {
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.Transaction = tx;
         cmd.CommandText = $"SELECT 1 FROM {table} WHERE {keyCol} = @Id LIMIT 1";
         cmd.Parameters.AddWithValue("@Id", key);
@@ -1945,7 +1944,7 @@ WHERE COALESCE(p.is_deleted, 0) = 0";
 
     private static async Task<bool> ProductSpecialPriceExistsAsync(SqliteConnection conn, SqliteTransaction tx, int productId, int typeId, CancellationToken ct)
     {
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.Transaction = tx;
         cmd.CommandText = "SELECT 1 FROM ProductSpecialPrices WHERE ProductId = @P AND SpecialPriceTypeId = @T LIMIT 1";
         cmd.Parameters.AddWithValue("@P", productId);
@@ -1962,7 +1961,7 @@ WHERE COALESCE(p.is_deleted, 0) = 0";
             return "";
         }
 
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.Transaction = tx;
         cmd.CommandText = "SELECT BarcodeId FROM Products WHERE ProductId = @Id LIMIT 1";
         cmd.Parameters.AddWithValue("@Id", id);
@@ -1973,14 +1972,14 @@ WHERE COALESCE(p.is_deleted, 0) = 0";
     private static async Task<string?> ReadProductSnapshotAsync(
         SqliteConnection conn, SqliteTransaction tx, int productId, CancellationToken ct)
     {
-        await using var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.Transaction = tx;
         cmd.CommandText = @"SELECT p.ProductName, p.BarcodeId, c.CategoryName, p.MRP, p.SellingPrice, p.PurchasePrice, p.StockQuantity, COALESCE(p.is_deleted,0)
 FROM Products p
 LEFT JOIN Categories c ON c.CategoryId = p.CategoryId
 WHERE p.ProductId = @Id";
         cmd.Parameters.AddWithValue("@Id", productId);
-        await using var r = await cmd.ExecuteReaderAsync(ct);
+        using var r = await cmd.ExecuteReaderAsync(ct);
         if (!await r.ReadAsync(ct))
         {
             return null;
@@ -2013,8 +2012,8 @@ WHERE p.ProductId = @Id";
         return $"name={name}; barcode={barcode}; category={category}; mrp={mrp:0.##}; sell={selling:0.##}; buy={purchase:0.##}; stock={stock}; deleted={(deleted ? 1 : 0)}";
     }
 
-    [System.Text.RegularExpressions.GeneratedRegex("^P\\d+$", System.Text.RegularExpressions.RegexOptions.CultureInvariant)]
-    private static partial System.Text.RegularExpressions.Regex GeneratedBarcodeRegex();
+    private static readonly System.Text.RegularExpressions.Regex GeneratedBarcodeRegexInstance = new("^P\\d+$", System.Text.RegularExpressions.RegexOptions.CultureInvariant);
+    private static System.Text.RegularExpressions.Regex GeneratedBarcodeRegex() => GeneratedBarcodeRegexInstance;
 
     /// <summary>
     /// Returns Ok only when the body is JSON with "ok": true. An error body still returns its
@@ -2069,7 +2068,7 @@ WHERE p.ProductId = @Id";
 
     internal static async Task<int> CountActiveRowsAsync(SqliteConnection connection, string table, CancellationToken token)
     {
-        await using var cmd = connection.CreateCommand();
+        using var cmd = connection.CreateCommand();
         // The table name is put straight into the SQL text, so callers must pass a fixed table
         // name.
         cmd.CommandText = $"SELECT COUNT(*) FROM {table} WHERE COALESCE(is_deleted,0)=0";

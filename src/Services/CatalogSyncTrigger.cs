@@ -1,4 +1,4 @@
-using BillingApp.AppServices;
+using static BillingApp.Services.AppServices;
 
 namespace BillingApp.Services
 {
@@ -67,7 +67,7 @@ namespace BillingApp.Services
 
             try
             {
-                await CatalogSyncService.RunImmediateUploadAsync().ConfigureAwait(false);
+                await AppServices.CatalogSyncService.RunImmediateUploadAsync().ConfigureAwait(false);
             }
             catch
             {

@@ -13,6 +13,13 @@ namespace BillingApp.Services
         Task<DayClosing> SaveAsync(DayClosing closing, int userId, string? editReason = null);
 
         Task<List<DayClosing>> GetReportRowsAsync(int limit = 365);
+    }
+
+    public sealed class DayClosingService : IDayClosingService
+    {
+        private readonly IDayClosingRepository _repo;
+
+        public DayClosingService(IDayClosingRepository repo) => _repo = repo;
 
         /// <summary>
         /// Cash in hand is the sum of note counts times face value, e.g. 3×500 + 4×100 + 7×1 =
@@ -21,13 +28,6 @@ namespace BillingApp.Services
         public static decimal CalculateCashInHand(DayClosing c) =>
             c.Count500 * 500m + c.Count200 * 200m + c.Count100 * 100m
             + c.Count50 * 50m + c.Count20 * 20m + (decimal)c.Count10 * 10m + c.Count5 * 5m + c.Count2 * 2m + c.Count1 * 1m;
-    }
-
-    public sealed class DayClosingService : IDayClosingService
-    {
-        private readonly IDayClosingRepository _repo;
-
-        public DayClosingService(IDayClosingRepository repo) => _repo = repo;
 
         public async Task<(DayClosingSalesSummary Summary, decimal AutoOpeningBalance, DayClosing? Existing)> LoadForDateAsync(
             DateTime businessDate)
@@ -51,7 +51,7 @@ namespace BillingApp.Services
             // Derived totals are recomputed on every save, so values set by the caller for these
             // fields are overwritten. Example: opening 1000, cash sales 4000, counted 4900 gives
             // expected 5000 and difference -100.
-            closing.CashInHand = IDayClosingService.CalculateCashInHand(closing);
+            closing.CashInHand = CalculateCashInHand(closing);
             closing.ExpectedCash = closing.OpeningBalance + closing.CashSales;
             closing.CashDifference = closing.CashInHand - closing.ExpectedCash;
             closing.LastUpdated = now;

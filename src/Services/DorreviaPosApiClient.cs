@@ -506,7 +506,7 @@ public static class DorreviaPosApiClient
 
         // The file is opened before the request is built, so a locked or missing file throws out
         // of this method instead of returning a failed tuple.
-        await using var fs = await OpenBackupFileForUploadAsync(localFilePath, ct).ConfigureAwait(false);
+        using var fs = await OpenBackupFileForUploadAsync(localFilePath, ct).ConfigureAwait(false);
         using var streamContent = new StreamContent(fs);
         streamContent.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/octet-stream");
 
@@ -601,7 +601,7 @@ public static class DorreviaPosApiClient
 
         // This reuses the retry-on-lock opener, because the report file may also still be held by
         // the app that wrote it.
-        await using var fs = await OpenBackupFileForUploadAsync(localFilePath, ct).ConfigureAwait(false);
+        using var fs = await OpenBackupFileForUploadAsync(localFilePath, ct).ConfigureAwait(false);
         using var streamContent = new StreamContent(fs);
         streamContent.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue(
             "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet");
@@ -765,10 +765,10 @@ public static class DorreviaPosApiClient
         if (!string.IsNullOrEmpty(dest))
             Directory.CreateDirectory(dest);
 
-        await using var stream = await resp.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
+        using var stream = await resp.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
         // FileMode.Create truncates any existing file at this path. If the copy fails midway, a
         // partial file is left behind and the exception reaches the caller.
-        await using var fs = new FileStream(localDestPath, FileMode.Create, FileAccess.Write, FileShare.None);
+        using var fs = new FileStream(localDestPath, FileMode.Create, FileAccess.Write, FileShare.None);
 
         // The 80 KB buffer size is chosen to stay under the 85,000-byte large-object-heap
         // threshold.

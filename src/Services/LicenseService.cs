@@ -31,7 +31,7 @@ namespace BillingApp.Services
             return true;
         }
 
-        public async Task<(bool IsValid, string WarningMessage, int? DaysRemaining)> ValidateLicenseAsync()
+        public async Task<(bool IsValid, string Message, int? DaysUntilExpiry)> ValidateLicenseAsync()
         {
             // Ensuring a default row first means a fresh database gets a trial licence before it
             // is read.
