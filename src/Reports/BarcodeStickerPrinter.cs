@@ -287,8 +287,8 @@ public static class BarcodeStickerPrinter
     private static string TsplEsc(string? s)
     {
         if (string.IsNullOrEmpty(s)) return "";
-        return s.Replace("\\", " ", StringComparison.Ordinal)
-                .Replace("\"", "'", StringComparison.Ordinal)
+        return s.Replace("\\", " ")
+                .Replace("\"", "'")
                 .Trim();
     }
 
