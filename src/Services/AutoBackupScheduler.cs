@@ -97,9 +97,10 @@ public sealed class AutoBackupScheduler : IDisposable
         var freq = schedule.Frequency.Trim().ToLowerInvariant();
         if (freq == "weekly")
         {
-            // RunWeekday uses DayOfWeek numbering, where 0 is Sunday. A weekly schedule with no
-            // weekday never runs.
-            if (schedule.RunWeekday == null || (int)nowTz.DayOfWeek != schedule.RunWeekday.Value)
+            // RunWeekday uses the server's numbering, Monday=1..Sunday=7, so Sunday (DayOfWeek 0)
+            // is compared as 7. A weekly schedule with no weekday never runs.
+            var isoWeekday = nowTz.DayOfWeek == DayOfWeek.Sunday ? 7 : (int)nowTz.DayOfWeek;
+            if (schedule.RunWeekday == null || isoWeekday != schedule.RunWeekday.Value)
                 return false;
         }
 
