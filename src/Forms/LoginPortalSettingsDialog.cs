@@ -40,11 +40,9 @@ public sealed class LoginPortalSettingsDialog : Form
         // Running vertical position; each block below advances it so controls stack without
         // overlapping.
         var y = 72;
-        _txtLicense.PlaceholderText = "License key (matches MySQL license_key)";
         AddLabeledTextBox("License key", _txtLicense, ref y);
 
         _txtSecret.UseSystemPasswordChar = true;
-        _txtSecret.PlaceholderText = "API secret (matches MySQL api_secret)";
         AddLabeledTextBox("API secret", _txtSecret, ref y);
 
         Controls.Add(new Label

@@ -127,9 +127,9 @@ public sealed class LoginRestoreForm : Form
                 license,
                 _txtUsername.Text.Trim(),
                 _txtPassword.Text);
-            if (!login.Ok)
+            if (!login.ok)
             {
-                MessageBox.Show(this, login.Message ?? "Invalid username or password.", "Restore", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                MessageBox.Show(this, login.error ?? "Invalid username or password.", "Restore", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
             if (string.IsNullOrWhiteSpace(secret))
@@ -140,14 +140,14 @@ public sealed class LoginRestoreForm : Form
 
             _lblStatus.Text = "Loading backup list…";
             var list = await DorreviaPosApiClient.ListBackupsAsync(PortalApiBaseUrl, license, secret);
-            if (!list.Ok)
+            if (!list.ok)
             {
-                MessageBox.Show(this, list.Message ?? "Could not load backups.", "Restore", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(this, list.error ?? "Could not load backups.", "Restore", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
             }
 
             // List box rows are rebuilt in the same order as this list to keep indexes aligned.
-            _files = list.Files;
+            _files = list.files;
             _lstBackups.Items.Clear();
             foreach (var file in _files)
             {
@@ -160,15 +160,15 @@ public sealed class LoginRestoreForm : Form
             {
                 // Prefers the folder the server resolved over the configured one when reporting
                 // where it looked.
-                var searched = !string.IsNullOrWhiteSpace(list.ResolvedShopFolder)
-                    ? list.ResolvedShopFolder
-                    : list.ShopFolder;
+                var searched = !string.IsNullOrWhiteSpace(list.searchedFolder)
+                    ? list.searchedFolder
+                    : list.shopSlug;
                 var extra = !string.IsNullOrWhiteSpace(searched)
                     ? $" Expected folder: {searched}."
                     : string.Empty;
                 // At most three searched folders are listed to keep the status text short.
-                if (list.SearchedFolders.Count > 0)
-                    extra += $" Server searched: {string.Join("; ", list.SearchedFolders.Take(3))}";
+                if (list.searchedDirs.Count > 0)
+                    extra += $" Server searched: {string.Join("; ", list.searchedDirs.Take(3))}";
                 _lblStatus.Text = "No backups found for this installation." + extra;
             }
             else
@@ -227,9 +227,9 @@ public sealed class LoginRestoreForm : Form
 
         // Re-enabled before the result check so a failed download can be retried.
         _btnRestore.Enabled = true;
-        if (!download.Ok)
+        if (!download.ok)
         {
-            MessageBox.Show(this, download.Message ?? "Download failed.", "Restore", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            MessageBox.Show(this, download.error ?? "Download failed.", "Restore", MessageBoxButtons.OK, MessageBoxIcon.Error);
             return;
         }
 
