@@ -8,6 +8,13 @@ public static class AppConstants
     /// </summary>
     public const string DorreviaApiBaseUrl = "https://pos-vendor.example/SmartPOSAPI";
 
+    /// <summary>
+    /// The portal base URL to call: the environment variable BILLINGAPP_PORTAL_URL when it is set
+    /// (for example the local stand-in stubs/portal_stub.py), else the fixed URL given.
+    /// </summary>
+    public static string PortalUrl(string fixedUrl) =>
+        Environment.GetEnvironmentVariable("BILLINGAPP_PORTAL_URL") is { } url && !string.IsNullOrWhiteSpace(url) ? url.Trim() : fixedUrl;
+
     public const string SupportPhoneDisplay = "+91 90000 00000";
     /// <summary>
     /// This must hold the same number as SupportPhoneDisplay, written as digits only with no plus

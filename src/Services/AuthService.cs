@@ -91,7 +91,7 @@ public class AuthService : IAuthService
         if (string.IsNullOrWhiteSpace(username) || string.IsNullOrWhiteSpace(password))
             return (false, "Please enter username and password.", null);
 
-        const string apiBase = "https://pos-portal.example/PosApi";
+        var apiBase = BillingApp.Helpers.AppConstants.PortalUrl("https://pos-portal.example/PosApi");
         // A missing license key triggers one recovery attempt, then a re-read, before the login is
         // refused.
         var license = (await _settingsRepo.GetValueAsync("DorreviaLicenseKey")).Trim();
@@ -150,7 +150,7 @@ public class AuthService : IAuthService
         if (normalizedRequested != "Admin" && normalizedRequested != "SuperAdmin")
             return (false, "Invalid role.");
 
-        const string apiBase = "https://pos-portal.example/PosApi";
+        var apiBase = BillingApp.Helpers.AppConstants.PortalUrl("https://pos-portal.example/PosApi");
         var licenseKey = (await _settingsRepo.GetValueAsync("DorreviaLicenseKey")).Trim();
         var api = await _settingsRepo.GetValueAsync("DorreviaApiSecret");
         if (string.IsNullOrWhiteSpace(licenseKey) || string.IsNullOrWhiteSpace(api))

@@ -34,7 +34,7 @@ public static class BackupScheduleSyncService
                 return false;
 
             var (ok, err, schedule, installId, shopLabel) = await DorreviaPosApiClient
-                .GetBackupScheduleAsync("https://pos-portal.example/PosApi", license, api, ct)
+                .GetBackupScheduleAsync(AppConstants.PortalUrl("https://pos-portal.example/PosApi"), license, api, ct)
                 .ConfigureAwait(false);
             if (!ok || schedule == null)
             {

@@ -76,7 +76,7 @@ public static class BackupService
                     destPath);
 
             var (okUp, upMsg, _) = await DorreviaPosApiClient.UploadBackupAsync(
-                    "https://smartpos-api.example/DorreViaSmartPOSAPI",
+                    AppConstants.PortalUrl("https://smartpos-api.example/DorreViaSmartPOSAPI"),
                     license,
                     secret,
                     destPath,

@@ -65,7 +65,7 @@ public static class CatalogSyncReportWriter
             if (license.Length == 0 || secret.Length == 0)
                 return null;
             var (ok, error, savedPath) = await DorreviaPosApiClient.UploadSyncReportAsync(
-                AppConstants.DorreviaApiBaseUrl, license, secret, path, ct).ConfigureAwait(false);
+                AppConstants.PortalUrl(AppConstants.DorreviaApiBaseUrl), license, secret, path, ct).ConfigureAwait(false);
             if (!ok)
                 Logger.Warning("Sync report upload failed: " + error);
             return ok ? savedPath : null;

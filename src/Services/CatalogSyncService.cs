@@ -2038,7 +2038,7 @@ WHERE p.ProductId = @Id";
         }
 
         var token = timeoutCts?.Token ?? ct;
-        var url = $"{AppConstants.DorreviaApiBaseUrl.TrimEnd('/')}{relativePath}";
+        var url = $"{AppConstants.PortalUrl(AppConstants.DorreviaApiBaseUrl).TrimEnd('/')}{relativePath}";
         using var req = new HttpRequestMessage(HttpMethod.Post, url);
         req.Headers.TryAddWithoutValidation(AppConstants.HeaderAppLicense, license);
         req.Headers.TryAddWithoutValidation(AppConstants.HeaderAppSecret, secret);

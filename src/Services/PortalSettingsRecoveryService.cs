@@ -32,7 +32,7 @@ namespace BillingApp.Services
             }
 
             const string poApiUrl = "https://portal.example/posapi";
-            string? poApiBase = poApiUrl;
+            string? poApiBase = BillingApp.Helpers.AppConstants.PortalUrl(poApiUrl);
             var (ok, error, licenseKey, apiSecret, _, _, _) =
                 await DorreviaPosApiClient.RecoverPortalSettingsByMachineAsync(poApiBase);
             if (!ok)
