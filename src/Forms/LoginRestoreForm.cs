@@ -7,7 +7,7 @@ namespace BillingApp.Forms;
 /// <summary>Download and restore a backup from the DorreVia portal on the login screen.</summary>
 public sealed class LoginRestoreForm : Form
 {
-    private const string PortalApiBaseUrl = "https://pos-portal.example/SmartPOSAPI";
+    private static string PortalApiBaseUrl => AppConstants.PortalUrl("https://pos-portal.example/SmartPOSAPI");
 
     private readonly TextBox _txtUsername = new();
     private readonly TextBox _txtPassword = new();

@@ -1,0 +1,140 @@
+using System.Diagnostics;
+using System.Reflection;
+using BillingApp.Forms;
+using BillingApp.Helpers;
+using BillingApp.Services;
+
+namespace BillingApp.Tests;
+
+/// <summary>The sign-in screen and its dialogs, driven against the portal stand-in.</summary>
+public class LoginTests
+{
+    /// <summary>Shows the form with a WinForms context, so its async handlers resume on this thread.</summary>
+    private static T Open<T>(T form) where T : Form
+    {
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        form.Show();
+        return form;
+    }
+
+    private static void Until(Func<bool> done)
+    {
+        var clock = Stopwatch.StartNew();
+        while (!done())
+        {
+            if (clock.Elapsed > TimeSpan.FromSeconds(15)) throw new TimeoutException();
+            Application.DoEvents();
+            Thread.Sleep(10);
+        }
+    }
+
+    private static T Field<T>(object form, string name) =>
+        (T)form.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form);
+
+    /// <summary>Closes every message box as it appears (they block under Xvfb) and keeps its caption.</summary>
+    private static System.Windows.Forms.Timer DismissMessageBoxes(List<string> captions)
+    {
+        var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (_, _) =>
+        {
+            foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList())
+            {
+                captions.Add(box.Text);
+                box.Close();
+            }
+        };
+        timer.Start();
+        return timer;
+    }
+
+    private static PortalStub StartSignedUp()
+    {
+        TestDb.Reset();
+        var portal = PortalStub.Start();
+        Task.Run(portal.SignUpAsync).GetAwaiter().GetResult();
+        return portal;
+    }
+
+    [Fact]
+    public void Sign_in_shows_the_portal_refusal_for_a_wrong_password_then_returns_the_user()
+    {
+        using var portal = StartSignedUp();
+        using var form = Open(new LoginForm());
+        var message = Field<Label>(form, "_lblMessage");
+        Field<TextBox>(form, "_txtUsername").Text = PortalStub.User;
+        Field<TextBox>(form, "_txtPassword").Text = "not-it";
+        Field<Button>(form, "_btnSignIn").PerformClick();
+        Until(() => message.Text != "");
+        Assert.Equal("Invalid licence key, username or password.", message.Text);
+        Assert.Null(form.LoggedInUser);
+        Assert.NotEqual(DialogResult.OK, form.DialogResult);
+
+        Field<TextBox>(form, "_txtPassword").Text = PortalStub.Password;
+        Field<Button>(form, "_btnSignIn").PerformClick();
+        Until(() => form.DialogResult == DialogResult.OK);
+        Assert.Equal(PortalStub.User, form.LoggedInUser!.Username);
+        Assert.True(form.LoggedInUser.UserId > 0);
+    }
+
+    [Fact]
+    public void Registration_form_registers_the_user_with_the_portal()
+    {
+        TestDb.Reset();
+        using var portal = PortalStub.Start();
+        Task.Run(async () =>
+        {
+            await AppServices.AppSettingsRepository.SetValueAsync("DorreviaLicenseKey", PortalStub.License);
+            await AppServices.AppSettingsRepository.SetValueAsync("DorreviaApiSecret", PortalStub.Secret);
+        }).GetAwaiter().GetResult();
+        var captions = new List<string>();
+        using var form = Open(new RegistrationForm());
+        using var dismiss = DismissMessageBoxes(captions);
+        Field<TextBox>(form, "txtUsername").Text = "cashier";
+        Field<TextBox>(form, "txtPassword").Text = "pw-1";
+        Field<TextBox>(form, "txtConfirmPassword").Text = "pw-1";
+        Field<Button>(form, "btnRegister").PerformClick();
+        Until(() => form.DialogResult == DialogResult.OK);
+        Assert.Equal(new[] { "Registration" }, captions);
+        var user = Task.Run(() => AppServices.UserRepository.GetByUsernameAsync("cashier")).GetAwaiter().GetResult();
+        Assert.True(user!.IsApproved);
+        Assert.Equal("Admin", user.Role);
+    }
+
+    [Fact]
+    public void Settings_dialog_shows_the_machine_id_and_saves_the_licence_key_and_secret()
+    {
+        TestDb.Reset();
+        using var portal = PortalStub.Start();
+        var captions = new List<string>();
+        using var form = Open(new LoginPortalSettingsDialog());
+        using var dismiss = DismissMessageBoxes(captions);
+        var deviceId = Field<TextBox>(form, "_txtDeviceId");
+        Until(() => deviceId.Text != "");
+        Assert.Equal(MachineIdProvider.GetMachineId(), deviceId.Text);
+        Field<TextBox>(form, "_txtLicense").Text = "  LIC-9 ";
+        Field<TextBox>(form, "_txtSecret").Text = " s3cret";
+        Field<Button>(form, "_btnSave").PerformClick();
+        Until(() => form.DialogResult == DialogResult.OK);
+        Assert.Equal(new[] { "Online license settings" }, captions);
+        var settings = AppServices.AppSettingsRepository;
+        Assert.Equal("LIC-9", Task.Run(() => settings.GetValueAsync("DorreviaLicenseKey")).GetAwaiter().GetResult());
+        Assert.Equal(" s3cret", Task.Run(() => settings.GetValueAsync("DorreviaApiSecret")).GetAwaiter().GetResult());
+    }
+
+    [Fact]
+    public void Restore_form_lists_the_backups_the_portal_holds()
+    {
+        using var portal = StartSignedUp();
+        var folder = Directory.CreateDirectory(Path.Combine(portal.DataDir, "backups", PortalStub.License));
+        File.WriteAllBytes(Path.Combine(folder.FullName, "RBillingApp_20260101.db"), new byte[3 * 1048576]);
+        using var form = Open(new LoginRestoreForm());
+        Field<TextBox>(form, "_txtUsername").Text = PortalStub.User;
+        Field<TextBox>(form, "_txtPassword").Text = PortalStub.Password;
+        Field<Button>(form, "_btnLoad").PerformClick();
+        var status = Field<Label>(form, "_lblStatus");
+        Until(() => status.Text.EndsWith("found."));
+        Assert.Equal("1 backup(s) found.", status.Text);
+        var row = (string)Field<ListBox>(form, "_lstBackups").Items[0];
+        Assert.EndsWith("—  RBillingApp_20260101.db  (3.0 MB)", row);
+    }
+}
