@@ -25,10 +25,11 @@ namespace BillingApp.Forms
         private readonly bool _isSignOutFlow;
         private DayClosing _closing = new() { BusinessDate = DateTime.Today };
         private DayClosingSalesSummary _summary = new();
-        private readonly TableLayoutPanel _layout = new() { Dock = DockStyle.Fill, Padding = new Padding(14), ColumnCount = 4, AutoScroll = true };
+        private readonly TableLayoutPanel _left = new() { ColumnCount = 2, Dock = DockStyle.Fill, Padding = new Padding(14) };
+        private readonly TableLayoutPanel _right = new() { ColumnCount = 2, Dock = DockStyle.Right, Width = 220, Padding = new Padding(14) };
         private readonly Label _lblSales = new() { Name = "lblSales", AutoSize = true };
-        private readonly NumericUpDown _numOpening = new() { Name = "numOpening", Maximum = 1_000_000_000, DecimalPlaces = 2, Width = 130 };
-        private readonly NumericUpDown[] _numCounts = NoteCounts.Select(n => new NumericUpDown { Name = "num" + n.Note, Maximum = 100_000, Width = 80 }).ToArray();
+        private readonly TextBox _txtOpening = new() { Name = "txtOpening", Width = 130 };
+        private readonly TextBox[] _txtCounts = NoteCounts.Select(n => new TextBox { Name = "txt" + n.Note, Width = 80 }).ToArray();
         private readonly Label _lblCash = new() { Name = "lblCash", AutoSize = true, Font = UITheme.HeaderFont };
         private readonly TextBox _txtNotes = new() { Name = "txtNotes", Multiline = true, Width = 260, Height = 54 };
         private readonly TextBox _txtReason = new() { Name = "txtEditReason", Width = 260, Enabled = false };
@@ -52,18 +53,18 @@ namespace BillingApp.Forms
             ClientSize = new Size(760, 500);
             UITheme.ApplyForm(this);
 
-            Place(0, 0, "Today's sales", _lblSales);
-            Place(0, 1, "Opening balance", _numOpening);
-            Place(0, 2, "Cash check", _lblCash);
-            Place(0, 3, "Notes", _txtNotes);
-            Place(0, 4, "Reason for edit", _txtReason);
-            Place(0, 5, "", _lblStatus);
+            Place(_left, "Today's sales", _lblSales);
+            Place(_left, "Opening balance", _txtOpening);
+            Place(_left, "Cash check", _lblCash);
+            Place(_left, "Notes", _txtNotes);
+            Place(_left, "Reason for edit", _txtReason);
+            Place(_left, "", _lblStatus);
             for (int i = 0; i < NoteCounts.Length; i++)
             {
-                Place(2, i, "₹" + NoteCounts[i].Note + " ×", _numCounts[i]);
-                _numCounts[i].ValueChanged += (_, _) => ShowCash();
+                Place(_right, "₹" + NoteCounts[i].Note + " ×", _txtCounts[i]);
+                _txtCounts[i].TextChanged += (_, _) => ShowCash();
             }
-            _numOpening.ValueChanged += (_, _) => ShowCash();
+            _txtOpening.TextChanged += (_, _) => ShowCash();
 
             var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, FlowDirection = FlowDirection.RightToLeft, Height = 48, Padding = new Padding(8) };
             if (isSignOutFlow)
@@ -77,17 +78,18 @@ namespace BillingApp.Forms
             }
             buttons.Controls.Add(_btnSave);
             UITheme.ApplySuccessButton(_btnSave);
-            Controls.Add(_layout);
+            Controls.Add(_left);
+            Controls.Add(_right);
             Controls.Add(buttons);
 
             _btnSave.Click += async (_, _) => await SaveAsync();
             Load += async (_, _) => await LoadClosingAsync();
         }
 
-        private void Place(int column, int row, string label, Control input)
+        private static void Place(TableLayoutPanel table, string label, Control input)
         {
-            _layout.Controls.Add(new Label { Text = label, AutoSize = true, Anchor = AnchorStyles.Left }, column, row);
-            _layout.Controls.Add(input, column + 1, row);
+            table.Controls.Add(new Label { Text = label, AutoSize = true, Margin = new Padding(3, 6, 3, 0) });
+            table.Controls.Add(input);
         }
 
         private Button MakeButton(string name, string text, Action click)
@@ -105,9 +107,9 @@ namespace BillingApp.Forms
             // Each value set below reads every input back into _closing, so the saved closing is
             // taken over only once the inputs show it.
             var loaded = existing ?? _closing;
-            _numOpening.Value = opening;
+            _txtOpening.Text = opening.ToString("0.##");
             for (int i = 0; i < NoteCounts.Length; i++)
-                _numCounts[i].Value = NoteCounts[i].Get(loaded);
+                _txtCounts[i].Text = NoteCounts[i].Get(loaded).ToString();
             _txtNotes.Text = loaded.ClosingNotes;
             _closing = loaded;
             _txtReason.Enabled = _closing.ClosingId > 0;
@@ -117,12 +119,12 @@ namespace BillingApp.Forms
             _btnSave.Enabled = true;
         }
 
-        /// <summary>Copies the inputs and today's sales into the closing.</summary>
+        /// <summary>Copies the inputs and today's sales into the closing; text that is no number counts as 0.</summary>
         private void ReadInputs()
         {
             for (int i = 0; i < NoteCounts.Length; i++)
-                NoteCounts[i].Set(_closing, (int)_numCounts[i].Value);
-            _closing.OpeningBalance = _numOpening.Value;
+                NoteCounts[i].Set(_closing, int.TryParse(_txtCounts[i].Text, out var count) ? count : 0);
+            _closing.OpeningBalance = decimal.TryParse(_txtOpening.Text, out var opening) ? opening : 0;
             _closing.ClosingNotes = _txtNotes.Text.Trim();
             _closing.TotalSales = _summary.TotalSales;
             _closing.CashSales = _summary.CashSales;

@@ -12,7 +12,7 @@ namespace BillingApp.Forms
         {
             Name = "gridClosings", Dock = DockStyle.Fill, ReadOnly = true, AllowUserToAddRows = false,
             RowHeadersVisible = false, SelectionMode = DataGridViewSelectionMode.FullRowSelect,
-            AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.AllCells
+            AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill
         };
 
         public DayClosingReportForm(User user)

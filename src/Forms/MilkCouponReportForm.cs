@@ -74,7 +74,7 @@ namespace BillingApp.Forms
         private static DataGridView NewGrid(string name) => new()
         {
             Name = name, Dock = DockStyle.Fill, ReadOnly = true, AllowUserToAddRows = false, RowHeadersVisible = false, MultiSelect = false,
-            SelectionMode = DataGridViewSelectionMode.FullRowSelect, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.AllCells
+            SelectionMode = DataGridViewSelectionMode.FullRowSelect, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill
         };
 
         private static Button ActionButton(string name, string text, Func<Task> run)

@@ -30,10 +30,10 @@ namespace BillingApp.Forms
                 top.Controls.Add(input);
             }
             top.Controls.Add(btnSearch);
-            var split = new SplitContainer { Dock = DockStyle.Fill, SplitterDistance = 600 };
-            split.Panel1.Controls.Add(_gridHistory);
-            split.Panel2.Controls.Add(_gridBalances);
-            Controls.Add(split);
+            _gridBalances.Dock = DockStyle.Right;
+            _gridBalances.Width = 420;
+            Controls.Add(_gridHistory);
+            Controls.Add(_gridBalances);
             Controls.Add(top);
             ManagementScreenTheme.Apply(this);
 
@@ -59,7 +59,7 @@ namespace BillingApp.Forms
         private static DataGridView NewGrid(string name) => new()
         {
             Name = name, Dock = DockStyle.Fill, ReadOnly = true, AllowUserToAddRows = false, RowHeadersVisible = false,
-            SelectionMode = DataGridViewSelectionMode.FullRowSelect, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.AllCells
+            SelectionMode = DataGridViewSelectionMode.FullRowSelect, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill
         };
 
         private async Task SearchAsync()

@@ -58,10 +58,10 @@ public class ReportsTests
         var form = Open(new DayClosingForm(Admin, isSignOutFlow: true));
         var save = Get<Button>(form, "btnSave");
         Until(() => save.Enabled);
-        Get<NumericUpDown>(form, "numOpening").Value = 500;
-        Get<NumericUpDown>(form, "num500").Value = 1;
-        Get<NumericUpDown>(form, "num100").Value = 1;
-        Get<NumericUpDown>(form, "num10").Value = 1;
+        Get<TextBox>(form, "txtOpening").Text = "500";
+        Get<TextBox>(form, "txt500").Text = "1";
+        Get<TextBox>(form, "txt100").Text = "1";
+        Get<TextBox>(form, "txt10").Text = "1";
         Assert.StartsWith("Cash in hand ₹ 610.00", Get<Label>(form, "lblCash").Text);
         save.PerformClick();
         Until(() => form.IsDisposed);
@@ -72,7 +72,7 @@ public class ReportsTests
         var edit = Open(new DayClosingForm(Admin, isSignOutFlow: false));
         save = Get<Button>(edit, "btnSave");
         Until(() => save.Enabled);
-        Get<NumericUpDown>(edit, "num10").Value = 2;
+        Get<TextBox>(edit, "txt10").Text = "2";
         var status = Get<Label>(edit, "lblStatus");
         save.PerformClick();
         Until(() => status.Text != "");
