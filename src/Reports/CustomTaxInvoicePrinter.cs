@@ -11,7 +11,7 @@ namespace BillingApp.Reports;
 /// </summary>
 public static class CustomTaxInvoicePrinter
 {
-    // Hundredths of an inch on A4.
+    // Hundredths of an inch (the printer's unit) on A4.
     private const float Margin = 40f;
     private const float PageW = 827f, PageH = 1169f;
     private const float Width = PageW - 2 * Margin;
@@ -62,36 +62,30 @@ public static class CustomTaxInvoicePrinter
         doc.BeginPrint += (_, _) => nextLine = 0;
         doc.PrintPage += (_, e) =>
         {
-            var g = e.Graphics!;
-            g.PageUnit = GraphicsUnit.Inch;
-            g.PageScale = 0.01f;
-            using var w = new Writer(g);
-            if (nextLine == 0) DrawHeader(w, r);
+            using var fonts = new Fonts();
+            using var w = new PageWriter(e.Graphics!, !doc.PrintController.IsPreview, Margin, Width, Margin);
+            if (nextLine == 0) DrawHeader(w, fonts, r);
             if (nextLine < r.Lines.Count)
             {
-                w.Cells(ItemCols, w.Bold, true, "#", "Item", "HSN", "Qty", "Rate", "Tax", "Amount");
+                w.Cells(ItemCols, fonts.Bold, 3, true, true, "#", "Item", "HSN", "Qty", "Rate", "Tax", "Amount");
                 while (nextLine < r.Lines.Count && w.Y < PageH - Margin - 40)
                 {
                     var l = r.Lines[nextLine++];
                     var tax = l.CgstAmt + l.SgstAmt;
-                    w.Cells(ItemCols, w.Body, false, l.Serial.ToString(CultureInfo.InvariantCulture), l.ItemName, l.Hsn,
+                    w.Cells(ItemCols, fonts.Body, 3, true, false, l.Serial.ToString(CultureInfo.InvariantCulture), l.ItemName, l.Hsn,
                         Q(l.Qty), M(l.Rate), tax > 0 ? $"{M(tax)} ({Q(l.CgstPct + l.SgstPct)}%)" : "—", M(l.LineTotal));
                 }
                 if (nextLine < r.Lines.Count) { e.HasMorePages = true; return; }
-                w.Cells(ItemCols, w.Bold, true, "", "Total", "", Q(r.Lines.Sum(l => l.Qty)), "",
+                w.Cells(ItemCols, fonts.Bold, 3, true, true, "", "Total", "", Q(r.Lines.Sum(l => l.Qty)), "",
                     M(r.Lines.Sum(l => l.CgstAmt + l.SgstAmt)), M(r.Lines.Sum(l => l.LineTotal)));
             }
 
             // The closing blocks go on a page of their own when they do not fit under the table.
             float footerH;
-            using (var bmp = new Bitmap(1, 1))
-            using (var mg = Graphics.FromImage(bmp))
+            using (var mw = new PageWriter(null, false, Margin, Width, 0))
             {
-                mg.PageUnit = GraphicsUnit.Inch;
-                mg.PageScale = 0.01f;
-                using var mw = new Writer(mg);
-                DrawFooter(mw, r);
-                footerH = mw.Y - Margin;
+                DrawFooter(mw, fonts, r);
+                footerH = mw.Y;
             }
             if (w.Y > Margin && w.Y + footerH > PageH - Margin)
             {
@@ -99,7 +93,7 @@ public static class CustomTaxInvoicePrinter
                 e.HasMorePages = true;
                 return;
             }
-            DrawFooter(w, r);
+            DrawFooter(w, fonts, r);
             e.HasMorePages = false;
         };
         return doc;
@@ -108,68 +102,64 @@ public static class CustomTaxInvoicePrinter
     private static string M(decimal d) => d.ToString("N2", CultureInfo.InvariantCulture);
     private static string Q(decimal d) => d.ToString("0.##", CultureInfo.InvariantCulture);
 
-    private static void DrawHeader(Writer w, CustomTaxInvoiceRequest r)
+    private static void DrawHeader(PageWriter w, Fonts f, CustomTaxInvoiceRequest r)
     {
         var textLeft = 0f;
         var top = w.Y;
-        if (!string.IsNullOrWhiteSpace(r.LogoPath) && File.Exists(r.LogoPath))
+        using (var logo = PageWriter.LoadImage(r.LogoPath))
         {
-            try
+            if (logo != null)
             {
-                using var fs = File.OpenRead(r.LogoPath);
-                using var img = Image.FromStream(fs);
-                var h = 90f;
-                var iw = Math.Min(150f, h * img.Width / img.Height);
-                w.G.DrawImage(img, Margin, top, iw, h);
+                var iw = Math.Min(150f, 90f * logo.Width / logo.Height);
+                w.Image(logo, 0, top, iw);
                 textLeft = iw + 15;
             }
-            catch (Exception) { /* no logo */ }
         }
-        w.Text(r.ShopName, w.Title, textLeft);
-        if (!string.IsNullOrWhiteSpace(r.ShopAddress)) w.Text(r.ShopAddress, w.Body, textLeft);
-        if (!string.IsNullOrWhiteSpace(r.ShopMobile)) w.Text("Mobile: " + r.ShopMobile, w.Body, textLeft);
+        w.Text(r.ShopName, f.Title, textLeft);
+        if (!string.IsNullOrWhiteSpace(r.ShopAddress)) w.Text(r.ShopAddress, f.Body, textLeft);
+        if (!string.IsNullOrWhiteSpace(r.ShopMobile)) w.Text("Mobile: " + r.ShopMobile, f.Body, textLeft);
         w.Y = Math.Max(w.Y, textLeft > 0 ? top + 90 : 0) + 10;
-        w.Text("TAX INVOICE", w.Title, 0, StringAlignment.Center);
-        w.Line();
+        w.Text("TAX INVOICE", f.Title, 0, StringAlignment.Center);
+        w.Rule(false);
 
         var blockTop = w.Y;
-        w.Text("Bill to:", w.Bold);
-        w.Text(string.IsNullOrWhiteSpace(r.CustomerName) ? "Cash customer" : r.CustomerName, w.Body);
-        if (!string.IsNullOrWhiteSpace(r.CustomerAddress)) w.Text(r.CustomerAddress, w.Body);
-        if (!string.IsNullOrWhiteSpace(r.CustomerMobile)) w.Text("Mobile: " + r.CustomerMobile, w.Body);
+        w.Text("Bill to:", f.Bold);
+        w.Text(string.IsNullOrWhiteSpace(r.CustomerName) ? "Cash customer" : r.CustomerName, f.Body);
+        if (!string.IsNullOrWhiteSpace(r.CustomerAddress)) w.Text(r.CustomerAddress, f.Body);
+        if (!string.IsNullOrWhiteSpace(r.CustomerMobile)) w.Text("Mobile: " + r.CustomerMobile, f.Body);
         var leftBottom = w.Y;
         w.Y = blockTop;
         var inv = CultureInfo.InvariantCulture;
-        w.Text("Invoice No: " + r.InvoiceNumber, w.Bold, Width / 2);
-        w.Text("Invoice date: " + r.BillDate.ToString("dd/MM/yyyy", inv), w.Body, Width / 2);
-        w.Text("Due date: " + r.DueDate.ToString("dd/MM/yyyy", inv), w.Body, Width / 2);
+        w.Text("Invoice No: " + r.InvoiceNumber, f.Bold, Width / 2);
+        w.Text("Invoice date: " + r.BillDate.ToString("dd/MM/yyyy", inv), f.Body, Width / 2);
+        w.Text("Due date: " + r.DueDate.ToString("dd/MM/yyyy", inv), f.Body, Width / 2);
         w.Y = Math.Max(leftBottom, w.Y) + 10;
     }
 
-    private static void DrawFooter(Writer w, CustomTaxInvoiceRequest r)
+    private static void DrawFooter(PageWriter w, Fonts f, CustomTaxInvoiceRequest r)
     {
         w.Y += 10;
         var x = Width * 0.55f;
-        if (r.DiscountAmount > 0) w.Pair("Discount", "-" + M(r.DiscountAmount), w.Body, x);
-        if (r.RewardDiscountAmount > 0) w.Pair("Reward discount", "-" + M(r.RewardDiscountAmount), w.Body, x);
-        if (r.RoundOffAmount != 0) w.Pair("Round off", (r.RoundOffAmount > 0 ? "+" : "") + M(r.RoundOffAmount), w.Body, x);
-        w.Pair("Total amount", "₹ " + M(r.FinalAmount), w.Bold, x);
+        if (r.DiscountAmount > 0) w.Row("Discount", "-" + M(r.DiscountAmount), f.Body, null, x);
+        if (r.RewardDiscountAmount > 0) w.Row("Reward discount", "-" + M(r.RewardDiscountAmount), f.Body, null, x);
+        if (r.RoundOffAmount != 0) w.Row("Round off", (r.RoundOffAmount > 0 ? "+" : "") + M(r.RoundOffAmount), f.Body, null, x);
+        w.Row("Total amount", "₹ " + M(r.FinalAmount), f.Bold, null, x);
         if (r.ShowPaidBalanceOnReceipt)
         {
-            w.Pair("Received", M(r.ActualPaidForReceipt), w.Body, x);
-            w.Pair("Balance", M(r.FinalAmount - r.ActualPaidForReceipt), w.Body, x);
+            w.Row("Received", M(r.ActualPaidForReceipt), f.Body, null, x);
+            w.Row("Balance", M(r.FinalAmount - r.ActualPaidForReceipt), f.Body, null, x);
         }
         w.Y += 6;
-        w.Text("Amount in words: " + RupeesInWords.Format(r.FinalAmount), w.Bold);
+        w.Text("Amount in words: " + RupeesInWords.Format(r.FinalAmount), f.Bold);
 
         if (r.ShowGstTables && r.GstRows.Count > 0)
         {
             w.Y += 10;
-            w.Text("GST summary", w.Bold);
-            w.Cells(GstCols, w.Bold, true, "HSN", "Taxable", "CGST %", "CGST", "SGST %", "SGST", "Total tax");
+            w.Text("GST summary", f.Bold);
+            w.Cells(GstCols, f.Bold, 1, true, true, "HSN", "Taxable", "CGST %", "CGST", "SGST %", "SGST", "Total tax");
             foreach (var g in r.GstRows)
-                w.Cells(GstCols, w.Body, false, g.Hsn, M(g.Taxable), Q(g.CgstRate), M(g.CgstAmt), Q(g.SgstRate), M(g.SgstAmt), M(g.TotalTax));
-            w.Cells(GstCols, w.Bold, true, "Total", M(r.GstRows.Sum(g => g.Taxable)), "", M(r.GstRows.Sum(g => g.CgstAmt)), "",
+                w.Cells(GstCols, f.Body, 1, true, false, g.Hsn, M(g.Taxable), Q(g.CgstRate), M(g.CgstAmt), Q(g.SgstRate), M(g.SgstAmt), M(g.TotalTax));
+            w.Cells(GstCols, f.Bold, 1, true, true, "Total", M(r.GstRows.Sum(g => g.Taxable)), "", M(r.GstRows.Sum(g => g.CgstAmt)), "",
                 M(r.GstRows.Sum(g => g.SgstAmt)), M(r.GstRows.Sum(g => g.TotalTax)));
         }
 
@@ -177,92 +167,36 @@ public static class CustomTaxInvoicePrinter
         var blockTop = w.Y;
         if (r.BankName != null || r.BankAccount != null || r.BankIfsc != null || r.BankHolderName != null)
         {
-            w.Text("Bank details", w.Bold);
-            if (r.BankHolderName != null) w.Text("Account name: " + r.BankHolderName, w.Body);
-            if (r.BankName != null) w.Text("Bank: " + r.BankName, w.Body);
-            if (r.BankAccount != null) w.Text("A/c No: " + r.BankAccount, w.Body);
-            if (r.BankIfsc != null) w.Text("IFSC: " + r.BankIfsc, w.Body);
+            w.Text("Bank details", f.Bold);
+            if (r.BankHolderName != null) w.Text("Account name: " + r.BankHolderName, f.Body);
+            if (r.BankName != null) w.Text("Bank: " + r.BankName, f.Body);
+            if (r.BankAccount != null) w.Text("A/c No: " + r.BankAccount, f.Body);
+            if (r.BankIfsc != null) w.Text("IFSC: " + r.BankIfsc, f.Body);
         }
         var leftBottom = w.Y;
         w.Y = blockTop;
-        w.Text("For " + r.ShopName, w.Bold, x);
-        if (!string.IsNullOrWhiteSpace(r.SignaturePath) && File.Exists(r.SignaturePath))
+        w.Text("For " + r.ShopName, f.Bold, x);
+        using (var sign = PageWriter.LoadImage(r.SignaturePath))
         {
-            try
-            {
-                using var fs = File.OpenRead(r.SignaturePath);
-                using var img = Image.FromStream(fs);
-                var iw = Math.Min(200f, 60f * img.Width / img.Height);
-                w.G.DrawImage(img, Margin + x, w.Y + 4, iw, 60f);
-            }
-            catch (Exception) { /* no signature */ }
+            if (sign != null)
+                w.Image(sign, x, w.Y + 4, Math.Min(200f, 60f * sign.Width / sign.Height));
         }
         w.Y += 70;
-        w.Text("Authorised signatory", w.Body, x);
+        w.Text("Authorised signatory", f.Body, x);
         w.Y = Math.Max(w.Y, leftBottom);
     }
 
-    /// <summary>Writes top to bottom within the margins, advancing Y; fonts live as long as the page.</summary>
-    private sealed class Writer : IDisposable
+    private sealed class Fonts : IDisposable
     {
-        public readonly Graphics G;
-        public float Y = Margin;
         public readonly Font Title = new("Segoe UI", 14f, FontStyle.Bold);
         public readonly Font Body = new("Segoe UI", 9f);
         public readonly Font Bold = new("Segoe UI", 9f, FontStyle.Bold);
-
-        public Writer(Graphics g) => G = g;
 
         public void Dispose()
         {
             Title.Dispose();
             Body.Dispose();
             Bold.Dispose();
-        }
-
-        public void Text(string text, Font font, float x = 0, StringAlignment align = StringAlignment.Near)
-        {
-            using var sf = new StringFormat { Alignment = align };
-            var h = G.MeasureString(text, font, (int)(Width - x), sf).Height;
-            G.DrawString(text, font, Brushes.Black, new RectangleF(Margin + x, Y, Width - x, h), sf);
-            Y += h;
-        }
-
-        public void Pair(string label, string value, Font font, float x)
-        {
-            using var sf = new StringFormat { Alignment = StringAlignment.Far };
-            var h = font.GetHeight(G) + 2;
-            G.DrawString(label, font, Brushes.Black, new RectangleF(Margin + x, Y, Width - x, h));
-            G.DrawString(value, font, Brushes.Black, new RectangleF(Margin + x, Y, Width - x, h), sf);
-            Y += h;
-        }
-
-        public void Line()
-        {
-            Y += 4;
-            G.DrawLine(Pens.Black, Margin, Y, Margin + Width, Y);
-            Y += 6;
-        }
-
-        /// <summary>A boxed table row; text cells (the second column) wrap, the rest are right-aligned.</summary>
-        public void Cells(float[] widths, Font font, bool shaded, params string[] cells)
-        {
-            var h = 0f;
-            for (var i = 0; i < cells.Length; i++)
-                h = Math.Max(h, G.MeasureString(cells[i], font, (int)(widths[i] * Width - 6)).Height);
-            h += 6;
-            if (shaded) G.FillRectangle(Brushes.Gainsboro, Margin, Y, Width, h);
-            using var sfRight = new StringFormat { Alignment = StringAlignment.Far };
-            var x = Margin;
-            for (var i = 0; i < cells.Length; i++)
-            {
-                var cw = widths[i] * Width;
-                G.DrawRectangle(Pens.Gray, x, Y, cw, h);
-                G.DrawString(cells[i], font, Brushes.Black, new RectangleF(x + 3, Y + 3, cw - 6, h - 6),
-                    i <= 2 ? StringFormat.GenericDefault : sfRight);
-                x += cw;
-            }
-            Y += h;
         }
     }
 }

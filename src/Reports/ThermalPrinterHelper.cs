@@ -77,20 +77,16 @@ public static class ThermalPrinterHelper
         doc.Print();
     }
 
-    /// <summary>The page is as long as the receipt: the layout is measured once on a bitmap first.</summary>
+    /// <summary>The page is as long as the receipt: the layout is measured once first.</summary>
     private static PrintDocument CreateDocument(ThermalReceiptRequest r, bool printUnit)
     {
-        float height;
-        using (var bmp = new Bitmap(1, 1))
-        using (var g = Graphics.FromImage(bmp))
-            height = Draw(g, r, printUnit);
-
+        var height = Draw(null, false, r, printUnit);
         var doc = new PrintDocument { DocumentName = "Bill " + r.InvoiceNumber, OriginAtMargins = false };
         doc.DefaultPageSettings.PaperSize = new PaperSize("Receipt80mm", PaperWidth, (int)Math.Ceiling(height + 2 * Top));
         doc.DefaultPageSettings.Margins = new Margins(0, 0, 0, 0);
         doc.PrintPage += (_, e) =>
         {
-            Draw(e.Graphics!, r, printUnit);
+            Draw(e.Graphics!, !doc.PrintController.IsPreview, r, printUnit);
             e.HasMorePages = false;
         };
         return doc;
@@ -98,45 +94,43 @@ public static class ThermalPrinterHelper
 
     private static string M(decimal d) => d.ToString("N2", CultureInfo.InvariantCulture);
 
-    /// <summary>Draws the receipt and returns the height used below the top margin.</summary>
-    private static float Draw(Graphics g, ThermalReceiptRequest r, bool printUnit)
+    /// <summary>Draws the receipt (only measures when g is null) and returns the height used below the top margin.</summary>
+    private static float Draw(Graphics? g, bool toPrinter, ThermalReceiptRequest r, bool printUnit)
     {
-        g.PageUnit = GraphicsUnit.Inch;
-        g.PageScale = 0.01f;
         using var fShop = new Font("Segoe UI", 11f, FontStyle.Bold);
         using var fBody = new Font("Segoe UI", 8f);
         using var fBold = new Font("Segoe UI", 8f, FontStyle.Bold);
         using var fSmall = new Font("Segoe UI", 7f);
         using var fPayLabel = new Font("Segoe UI", r.TotalPayableLabelFontPt, FontStyle.Bold);
         using var fPayAmount = new Font("Segoe UI", r.TotalPayableAmountFontPt, FontStyle.Bold);
-        var w = new Writer(g);
+        using var w = new PageWriter(g, toPrinter, Left, PrintWidth, Top);
 
         if (r.PrintLogo)
-            w.Image(LoadImage(r.LogoImagePath), 0.4f * r.LogoScalePercent / 100f);
-        w.Text(r.ShopName, fShop, StringAlignment.Center);
-        if (!string.IsNullOrWhiteSpace(r.ShopAddress)) w.Text(r.ShopAddress!, fBody, StringAlignment.Center);
-        if (!string.IsNullOrWhiteSpace(r.ShopPhone)) w.Text("Ph: " + r.ShopPhone, fBody, StringAlignment.Center);
-        w.Rule();
+            Image(w, PageWriter.LoadImage(r.LogoImagePath), 0.4f * r.LogoScalePercent / 100f);
+        w.Text(r.ShopName, fShop, 0, StringAlignment.Center);
+        if (!string.IsNullOrWhiteSpace(r.ShopAddress)) w.Text(r.ShopAddress!, fBody, 0, StringAlignment.Center);
+        if (!string.IsNullOrWhiteSpace(r.ShopPhone)) w.Text("Ph: " + r.ShopPhone, fBody, 0, StringAlignment.Center);
+        w.Rule(true);
         w.Row("Bill No: " + r.InvoiceNumber, r.BillDate.ToString("dd-MM-yyyy HH:mm", CultureInfo.InvariantCulture), fBody);
         if (r.PrintCustomerDetailLines)
         {
             if (!string.IsNullOrWhiteSpace(r.CustomerBlock)) w.Text("Block: " + r.CustomerBlock, fBody);
             if (!string.IsNullOrWhiteSpace(r.CustomerMobile)) w.Text("Mobile: " + r.CustomerMobile, fBody);
         }
-        w.Rule();
+        w.Rule(true);
 
-        float[] cols = { 0.40f, 0.12f, 0.16f, 0.16f, 0.16f };
-        w.Columns(cols, fBold, "Item", "Qty", "MRP", "Rate", "Amount");
-        w.Rule();
+        float[] cols = { 0.36f, 0.10f, 0.17f, 0.17f, 0.20f };
+        w.Cells(cols, fBold, 1, false, false, "Item", "Qty", "MRP", "Rate", "Amount");
+        w.Rule(true);
         foreach (var l in r.Lines)
         {
             var name = l.Name;
             if (printUnit && !string.IsNullOrWhiteSpace(l.Unit)) name += " (" + l.Unit + ")";
             if (r.ShowHsnOnReceipt && !string.IsNullOrWhiteSpace(l.Hsn)) name += " HSN " + l.Hsn;
-            w.Columns(cols, fBody, name, l.Quantity.ToString("0.###", CultureInfo.InvariantCulture),
+            w.Cells(cols, fBody, 1, false, false, name, l.Quantity.ToString("0.###", CultureInfo.InvariantCulture),
                 M(l.Mrp), M(l.SellingPrice), M(l.Total));
         }
-        w.Rule();
+        w.Rule(true);
 
         w.Row($"Items: {r.Lines.Count}  Qty: {r.Lines.Sum(l => l.Quantity).ToString("0.###", CultureInfo.InvariantCulture)}",
             "Sub total " + M(r.Lines.Sum(l => l.Total)), fBody);
@@ -144,9 +138,9 @@ public static class ThermalPrinterHelper
         if (r.RewardDiscountAmount > 0) w.Row("Reward discount", "-" + M(r.RewardDiscountAmount), fBody);
         if (!string.IsNullOrWhiteSpace(r.PaymentFeeLabel)) w.Row(r.PaymentFeeLabel!, "+" + M(r.PaymentFeeAmount), fBody);
         if (r.RoundOffAmount != 0) w.Row("Round off", (r.RoundOffAmount > 0 ? "+" : "") + M(r.RoundOffAmount), fBody);
-        w.Rule();
+        w.Rule(true);
         w.Row("TOTAL PAYABLE", "₹ " + M(r.FinalAmount), fPayLabel, fPayAmount);
-        w.Rule();
+        w.Rule(true);
         if (r.ShowPaidBalanceOnReceipt)
         {
             w.Row("Paid", M(r.ActualPaid), fBody);
@@ -159,8 +153,8 @@ public static class ThermalPrinterHelper
 
         if (r.ShowGstSummaryOnReceipt)
         {
-            w.Rule();
-            w.Text("GST summary", fBold, StringAlignment.Center);
+            w.Rule(true);
+            w.Text("GST summary", fBold, 0, StringAlignment.Center);
             w.Row("Taxable value", M(r.ReceiptTaxableSubtotal), fSmall);
             w.Row("CGST", M(r.ReceiptTotalCgst), fSmall);
             w.Row("SGST", M(r.ReceiptTotalSgst), fSmall);
@@ -168,27 +162,23 @@ public static class ThermalPrinterHelper
         }
 
         if (r.PrintQrCode)
-            w.Image(LoadImage(r.QrImagePath), 0.45f * r.QrScalePercent / 100f);
+            Image(w, PageWriter.LoadImage(r.QrImagePath), 0.45f * r.QrScalePercent / 100f);
         if (!string.IsNullOrWhiteSpace(r.UpiPaymentUri))
         {
-            w.Image(UpiQr(r.UpiPaymentUri!), 0.45f * r.QrScalePercent / 100f);
-            w.Text("Scan to pay (UPI)", fSmall, StringAlignment.Center);
+            Image(w, UpiQr(r.UpiPaymentUri!), 0.45f * r.QrScalePercent / 100f);
+            w.Text("Scan to pay (UPI)", fSmall, 0, StringAlignment.Center);
         }
         return w.Y - Top;
     }
 
-    private static Bitmap? LoadImage(string? path)
+    /// <summary>Draws the image centred at the given share of the width (at most all of it), then disposes it.</summary>
+    private static void Image(PageWriter w, Bitmap? img, float widthShare)
     {
-        try
+        if (img == null) return;
+        using (img)
         {
-            if (string.IsNullOrWhiteSpace(path) || !File.Exists(path)) return null;
-            using var fs = File.OpenRead(path);
-            using var img = Image.FromStream(fs);
-            return new Bitmap(img);
-        }
-        catch (Exception)
-        {
-            return null;
+            var iw = PrintWidth * Math.Min(1f, widthShare);
+            w.Y += 4 + w.Image(img, (PrintWidth - iw) / 2, w.Y + 4, iw) + 4;
         }
     }
 
@@ -198,73 +188,5 @@ public static class ThermalPrinterHelper
         using var data = gen.CreateQrCode(uri, QRCodeGenerator.ECCLevel.M);
         using var qr = new QRCode(data);
         return qr.GetGraphic(8);
-    }
-
-    /// <summary>Writes top to bottom across the printed width, advancing Y.</summary>
-    private sealed class Writer
-    {
-        private readonly Graphics _g;
-        public float Y = Top;
-
-        public Writer(Graphics g) => _g = g;
-
-        public void Text(string text, Font font, StringAlignment align = StringAlignment.Near)
-        {
-            using var sf = new StringFormat { Alignment = align };
-            var h = _g.MeasureString(text, font, (int)PrintWidth, sf).Height;
-            _g.DrawString(text, font, Brushes.Black, new RectangleF(Left, Y, PrintWidth, h), sf);
-            Y += h;
-        }
-
-        /// <summary>Left text and right-aligned text on one line (the left one wraps when long).</summary>
-        public void Row(string left, string right, Font font, Font? rightFont = null)
-        {
-            rightFont ??= font;
-            using var sfRight = new StringFormat { Alignment = StringAlignment.Far };
-            var rw = _g.MeasureString(right, rightFont).Width;
-            var lh = _g.MeasureString(left, font, (int)Math.Max(1, PrintWidth - rw)).Height;
-            var h = Math.Max(lh, rightFont.GetHeight(_g));
-            _g.DrawString(left, font, Brushes.Black, new RectangleF(Left, Y, PrintWidth - rw, h));
-            _g.DrawString(right, rightFont, Brushes.Black, new RectangleF(Left, Y, PrintWidth, h), sfRight);
-            Y += h;
-        }
-
-        /// <summary>A table row: the first cell wraps, the others are right-aligned numbers.</summary>
-        public void Columns(float[] widths, Font font, params string[] cells)
-        {
-            var h = 0f;
-            for (var i = 0; i < cells.Length; i++)
-                h = Math.Max(h, _g.MeasureString(cells[i], font, (int)(widths[i] * PrintWidth)).Height);
-            var x = Left;
-            using var sfRight = new StringFormat { Alignment = StringAlignment.Far };
-            for (var i = 0; i < cells.Length; i++)
-            {
-                var cw = widths[i] * PrintWidth;
-                _g.DrawString(cells[i], font, Brushes.Black, new RectangleF(x, Y, cw, h), i == 0 ? StringFormat.GenericDefault : sfRight);
-                x += cw;
-            }
-            Y += h;
-        }
-
-        public void Rule()
-        {
-            Y += 3;
-            using var pen = new Pen(Color.Black, 1f) { DashStyle = System.Drawing.Drawing2D.DashStyle.Dash };
-            _g.DrawLine(pen, Left, Y, Left + PrintWidth, Y);
-            Y += 4;
-        }
-
-        /// <summary>Draws the image centred at the given share of the width (at most all of it), then disposes it.</summary>
-        public void Image(Bitmap? img, float widthShare)
-        {
-            if (img == null) return;
-            using (img)
-            {
-                var iw = PrintWidth * Math.Min(1f, widthShare);
-                var ih = iw * img.Height / img.Width;
-                _g.DrawImage(img, Left + (PrintWidth - iw) / 2, Y + 4, iw, ih);
-                Y += ih + 8;
-            }
-        }
     }
 }

@@ -48,7 +48,7 @@ namespace Microsoft.Web.WebView2.WinForms
             set
             {
                 _source = value;
-                _address.Text = value?.ToString() ?? "";
+                _address.Text = value?.OriginalString ?? "";
             }
         }
     }
