@@ -23,6 +23,8 @@ namespace Microsoft.Web.WebView2.WinForms
         {
             Dock = DockStyle.Top,
             ReadOnly = true,
+            Multiline = true,
+            Height = 64,
             Font = new Font("Segoe UI", 10f)
         };
 
