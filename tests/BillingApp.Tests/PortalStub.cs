@@ -7,8 +7,10 @@ namespace BillingApp.Tests;
 /// The portal stand-in (stubs/portal_stub.py) for one test: <c>using var portal = PortalStub.Start();</c>
 /// runs it on a free 127.0.0.1 port with a fresh temp data folder (<see cref="DataDir"/>, e.g. for
 /// schedule.json) and points BILLINGAPP_PORTAL_URL at it (<see cref="Url"/>); Dispose stops it and
-/// unsets the variable. After TestDb.Reset(), <c>await portal.SignUpAsync()</c> stores the licence
-/// key/secret in AppSettings and registers <see cref="User"/>/<see cref="Password"/> through AuthService.
+/// unsets the variable; Stop() alone leaves the variable pointing at the stopped port. After
+/// TestDb.Reset(), <c>await portal.SignUpAsync()</c> stores the licence key/secret in AppSettings and
+/// registers <see cref="User"/>/<see cref="Password"/> through AuthService; <c>SignInAsync()</c> then
+/// signs in through AuthService and waits for the backup schedule sync that sign-in starts.
 /// </summary>
 public sealed class PortalStub : IDisposable
 {
@@ -41,11 +43,25 @@ public sealed class PortalStub : IDisposable
         Assert.True(ok, message);
     }
 
+    public async Task<Models.User> SignInAsync()
+    {
+        var (ok, message, user) = await AppServices.AuthService.LoginAsync(User, Password);
+        Assert.True(ok, message);
+        for (var i = 0; i < 100 && await AppServices.BackupScheduleRepository.GetAsync() is null; i++)
+            await Task.Delay(100);
+        return user!;
+    }
+
+    public void Stop()
+    {
+        if (!_process.HasExited) _process.Kill();
+        _process.WaitForExit();
+    }
+
     public void Dispose()
     {
         Environment.SetEnvironmentVariable("BILLINGAPP_PORTAL_URL", null);
-        if (!_process.HasExited) _process.Kill();
-        _process.WaitForExit();
+        Stop();
         _process.Dispose();
         try { Directory.Delete(DataDir, true); } catch (IOException) { }
     }

@@ -1,6 +1,8 @@
+using BillingApp.Database;
 using BillingApp.Helpers;
-using BillingApp.Models;
 using BillingApp.Services;
+using Microsoft.Data.Sqlite;
+using static BillingApp.Tests.PortalStub;
 
 namespace BillingApp.Tests;
 
@@ -8,13 +10,6 @@ namespace BillingApp.Tests;
 public class PortalTests
 {
     private static string Api => AppConstants.PortalUrl(AppConstants.DorreviaApiBaseUrl);
-
-    private static async Task<T> WaitForAsync<T>(Func<Task<T>> read) where T : class
-    {
-        for (var i = 0; i < 100; i++, await Task.Delay(100))
-            if (await read() is { } value) return value;
-        throw new TimeoutException();
-    }
 
     [Fact]
     public async Task Register_then_sign_in_brings_the_backup_schedule_and_a_wrong_password_is_refused()
@@ -25,17 +20,124 @@ public class PortalTests
             "{\"is_enabled\": true, \"destination\": \"both\", \"frequency\": \"weekly\", \"run_at_time\": \"9:05\", \"run_weekday\": 3, \"retention_days\": 14}");
         await portal.SignUpAsync();
 
-        var (ok, message, user) = await AppServices.AuthService.LoginAsync(PortalStub.User, PortalStub.Password);
-        Assert.True(ok, message);
-        Assert.Equal("Admin", user!.Role);
-        // Sign-in fetches the server's backup schedule in the background.
-        var schedule = await WaitForAsync(() => AppServices.BackupScheduleRepository.GetAsync());
+        Assert.Equal("Admin", (await portal.SignInAsync()).Role);
+        var schedule = await AppServices.BackupScheduleRepository.GetAsync();
         Assert.True(schedule.IsEnabled);
         Assert.Equal(("both", "weekly", "09:05:00", 3, 14, 1),
             (schedule.Destination, schedule.Frequency, schedule.RunAtTime, schedule.RunWeekday, schedule.RetentionDays, schedule.InstallationId));
 
-        var wrong = await AppServices.AuthService.LoginAsync(PortalStub.User, "not-it");
+        var wrong = await AppServices.AuthService.LoginAsync(User, "not-it");
         Assert.False(wrong.Success);
         Assert.Equal("Invalid licence key, username or password.", wrong.Message);
+    }
+
+    [Fact]
+    public async Task After_sign_in_the_licence_check_is_refused_by_the_server()
+    {
+        TestDb.Reset();
+        using var portal = PortalStub.Start();
+        await portal.SignUpAsync();
+        await portal.SignInAsync();
+
+        var (valid, message, _) = await AppServices.LicenseService.ValidateLicenseAsync();
+        Assert.False(valid);
+        Assert.StartsWith("Subscription not active", message);
+        await AppServices.AppSettingsRepository.SetValueAsync("LicenseServerBaseUrl", portal.Url);
+        await AppServices.AppSettingsRepository.SetValueAsync("LicenseSystemId", "SYS-1");
+        Assert.Equal((true, false, "License server returned an error."), await AppServices.ServerLicenseSyncService.TrySyncAsync(User));
+    }
+
+    [Fact]
+    public async Task A_new_database_recovers_its_licence_settings_by_machine_id_when_signing_in()
+    {
+        TestDb.Reset();
+        using var portal = PortalStub.Start();
+        Assert.Equal((false, "No installation is registered for this machine."),
+            await PortalSettingsRecoveryService.TryRecoverAsync(AppServices.AppSettingsRepository));
+        await portal.SignUpAsync();
+        await portal.SignInAsync();
+
+        TestDb.Reset();
+        await portal.SignInAsync();
+        Assert.Equal(License, await AppServices.AppSettingsRepository.GetValueAsync("DorreviaLicenseKey"));
+        Assert.Equal(Secret, await AppServices.AppSettingsRepository.GetValueAsync("DorreviaApiSecret"));
+    }
+
+    [Fact]
+    public async Task A_backup_is_uploaded_listed_downloaded_byte_for_byte_and_restored()
+    {
+        await CoreTests.SeedAsync();
+        using var portal = PortalStub.Start();
+        await portal.SignUpAsync();
+        var folder = Path.Combine(portal.DataDir, "client");
+
+        var (ok, message, backupPath) = await BackupService.BackupAsync(folder);
+        Assert.True(ok, message);
+        var list = await DorreviaPosApiClient.ListBackupsAsync(Api, License, Secret);
+        var file = Assert.Single(list.files);
+        Assert.Equal((Path.GetFileName(backupPath), new FileInfo(backupPath).Length), (file.FileName, file.SizeBytes));
+        var downloaded = Path.Combine(folder, "downloaded.db");
+        var download = await DorreviaPosApiClient.DownloadBackupAsync(Api, License, Secret, file.RelativePath, file.ShopFolder, downloaded);
+        Assert.True(download.ok, download.error);
+        Assert.Equal(File.ReadAllBytes(backupPath), File.ReadAllBytes(downloaded));
+
+        TestDb.Reset();
+        Assert.True(BackupService.Restore(downloaded).Success);
+        Assert.Equal(2, (await AppServices.ProductRepository.GetAllAsync()).Count);
+    }
+
+    [Fact]
+    public async Task On_demand_catalog_sync_carries_a_product_edit_from_one_database_to_another()
+    {
+        var (_, milk, _) = await CoreTests.SeedAsync();
+        using var portal = PortalStub.Start();
+        await portal.SignUpAsync();
+        var dbPath = DatabaseInitializer.GetDatabasePath();
+        var secondDb = Path.Combine(portal.DataDir, "second.db");
+        SqliteConnection.ClearAllPools();
+        File.Copy(dbPath, secondDb);
+        // Sync times have whole seconds: the server's stamp must come after the copy's own rows.
+        await Task.Delay(1100);
+        milk.ProductName = "Milk 1L Toned";
+        milk.SellingPrice = 58;
+        await AppServices.ProductRepository.UpdateAsync(milk);
+        var first = await AppServices.CatalogSyncService.RunOnDemandSyncAsync();
+        Assert.True(first.Ok, first.Message);
+
+        SqliteConnection.ClearAllPools();
+        File.Copy(secondDb, dbPath, true);
+        var second = await AppServices.CatalogSyncService.RunOnDemandSyncAsync();
+        Assert.True(second.Ok, second.Message);
+        var synced = await AppServices.ProductRepository.GetByIdAsync(milk.ProductId);
+        Assert.Equal(("Milk 1L Toned", 58m), (synced!.ProductName, synced.SellingPrice));
+        Assert.NotNull(second.Report!.SavedServerPath);
+    }
+
+    [Fact]
+    public async Task A_bill_is_registered_for_its_share_link_and_the_token_returned()
+    {
+        TestDb.Reset();
+        using var portal = PortalStub.Start();
+        await portal.SignUpAsync();
+
+        var payload = new Dictionary<string, object?> { ["customer_name"] = "Ravi", ["final_amount"] = 120.5m };
+        var (ok, error, token) = await DorreviaPosApiClient.RegisterBillAsync(Api, License, Secret, "42", "Demo Shop", payload);
+        Assert.True(ok, error);
+        using var web = new System.Net.WebClient();
+        var bill = web.DownloadString(DorreviaPosApiClient.BuildBillViewUrl(Api, token!));
+        Assert.Contains("\"final_amount\": 120.5", bill);
+    }
+
+    [Fact]
+    public async Task A_stopped_portal_gives_the_cannot_reach_messages()
+    {
+        TestDb.Reset();
+        using var portal = PortalStub.Start();
+        await portal.SignUpAsync();
+        portal.Stop();
+
+        Assert.StartsWith("Cannot reach portal API: ", (await AppServices.AuthService.LoginAsync(User, Password)).Message);
+        var backup = await BackupService.BackupAsync(Path.Combine(portal.DataDir, "client"));
+        Assert.StartsWith("Local backup created but server upload failed: Cannot reach backup API: ", backup.Message);
     }
 }
