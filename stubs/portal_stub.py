@@ -14,7 +14,7 @@ catalog rows, bill payloads and sync reports are kept under --data.
 (allow_replace_server_catalog) and, when present, shop.json (shop_name, shop_address, shop_phone).
 Python 3 standard library only.
 """
-import argparse, datetime, hashlib, json, os, re, secrets, threading
+import argparse, datetime, hashlib, json, os, re, secrets, sys, threading
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, urlparse
 
@@ -302,7 +302,7 @@ class Handler(BaseHTTPRequestHandler):
                 answer = method(Portal(self, body))
         except Refused as r:
             return self.send(r.status, {"ok": False, "error": r.error})
-        except (ValueError, KeyError, TypeError) as e:
+        except (ValueError, KeyError, TypeError, AttributeError) as e:
             return self.send(400, {"ok": False, "error": "Bad request: %s" % e})
         if isinstance(answer, bytes):
             return self.send(200, answer, "application/octet-stream")
@@ -321,6 +321,12 @@ class Handler(BaseHTTPRequestHandler):
             super().log_message(fmt, *args)
 
 
+class Server(ThreadingHTTPServer):
+    def handle_error(self, request, client_address):
+        if not isinstance(sys.exc_info()[1], ConnectionError):  # a client that hung up is no error
+            super().handle_error(request, client_address)
+
+
 def main():
     global DATA
     p = argparse.ArgumentParser(description="Local stand-in for the vendor's portal API.")
@@ -337,7 +343,7 @@ def main():
     if not os.path.exists(path("sync_options.json")):
         save("sync_options.json", {"allow_replace_server_catalog": 0})
     Handler.quiet = a.quiet
-    server = ThreadingHTTPServer(("127.0.0.1", a.port), Handler)
+    server = Server(("127.0.0.1", a.port), Handler)
     print("http://127.0.0.1:%d" % server.server_address[1], flush=True)
     server.serve_forever()
 

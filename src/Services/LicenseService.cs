@@ -49,7 +49,7 @@ namespace BillingApp.Services
             // Portal (online) path: a portal session is required and is verified against the API.
             const string poApiUrl = "https://portal.example/posapi";
             string? poApiBase = BillingApp.Helpers.AppConstants.PortalUrl(poApiUrl);
-            // The portal URL is a non-empty constant, so this block always runs and returns; the
+            // The portal URL is never blank, so this block always runs and returns; the
             // settings-based path below is never reached from here.
             if (!string.IsNullOrWhiteSpace(poApiBase))
             {
