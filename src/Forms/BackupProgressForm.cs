@@ -57,7 +57,7 @@ public sealed class BackupProgressForm : Form
         var (ok, message, _) = await BackupService.BackupAsync(
             BackupService.GetAutoBackupLocalFolder(),
             _uploadToServer,
-            includeDownload: true,
+            manualUpload: true,
             progress: progress);
 
         if (ok)
