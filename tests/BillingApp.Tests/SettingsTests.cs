@@ -1,0 +1,135 @@
+using System.Diagnostics;
+using BillingApp.Forms;
+using BillingApp.Helpers;
+using BillingApp.Models;
+using BillingApp.Services;
+
+namespace BillingApp.Tests;
+
+/// <summary>The settings screens driven as a user would, on the test thread's message loop.</summary>
+public class SettingsTests
+{
+    private static T Run<T>(Func<Task<T>> work) => Task.Run(work).GetAwaiter().GetResult();
+
+    private static string Setting(string key) => Run(() => AppServices.AppSettingsRepository.GetValueAsync(key))!;
+
+    private static T Get<T>(Form form, string name) where T : Control => (T)form.Controls.Find(name, true).Single();
+
+    private static void Until(Func<bool> done)
+    {
+        var clock = Stopwatch.StartNew();
+        while (!done())
+        {
+            if (clock.Elapsed > TimeSpan.FromSeconds(15)) throw new TimeoutException();
+            Application.DoEvents();
+            Thread.Sleep(10);
+        }
+    }
+
+    /// <summary>Shows the form with a WinForms context (its async handlers resume on this thread) and waits for its stored values.</summary>
+    private static T Open<T>(T form) where T : Form
+    {
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        form.Show();
+        Until(() => Get<Button>(form, "btnSave").Enabled);
+        return form;
+    }
+
+    private static void Save(Form form)
+    {
+        var status = Get<Label>(form, "lblStatus");
+        status.Text = "";
+        Get<Button>(form, "btnSave").PerformClick();
+        Until(() => status.Text != "");
+    }
+
+    [Fact]
+    public void Settings_saved_are_what_billing_reads()
+    {
+        var milk = Run(CoreTests.SeedAsync).Milk;
+        using var form = Open(new SettingsForm());
+        Assert.False(Get<ToggleSwitch>(form, "RoundOffBillAmount").Checked);
+        Assert.Equal(48, Get<NumericUpDown>(form, "BillingColWidth_Qty").Value);
+        Get<ToggleSwitch>(form, "RoundOffBillAmount").Checked = true;
+        Get<NumericUpDown>(form, "BillingColWidth_Qty").Value = 90;
+        Save(form);
+        Assert.Equal("Settings saved.", Get<Label>(form, "lblStatus").Text);
+
+        Assert.Equal(90, Run(BillingGridColumnSettings.LoadWidthsAsync)["Qty"]);
+        var id = Run(() => AppServices.BillingService.SaveInvoiceAsync(new Invoice
+        {
+            InvoiceNumber = "1", TotalAmount = 60.4m, FinalAmount = 60.4m, ActualPaid = 60, CreatedDate = DateTime.Now, LastUpdated = DateTime.Now
+        }, [CoreTests.Line(milk, 1)], null));
+        var saved = Run(() => AppServices.InvoiceRepository.GetByIdAsync(id))!;
+        Assert.Equal((60m, "Paid"), (saved.FinalAmount, saved.Status));
+    }
+
+    [Fact]
+    public void Saving_settings_tells_the_main_window_about_navigation()
+    {
+        TestDb.Reset();
+        using var form = Open(new SettingsForm());
+        Assert.True(Get<ToggleSwitch>(form, "ShowDashboard").Checked);
+        Get<ToggleSwitch>(form, "ShowDashboard").Checked = false;
+        Get<ComboBox>(form, "HomeScreen").SelectedItem = "Billing";
+        var raised = false;
+        EventHandler onSaved = (_, _) => raised = Setting("ShowDashboard") == "0";
+        SettingsForm.NavigationSettingsSaved += onSaved;
+        try { Save(form); }
+        finally { SettingsForm.NavigationSettingsSaved -= onSaved; }
+        Assert.True(raised);
+        Assert.Equal("Billing", Setting("HomeScreen"));
+    }
+
+    [Fact]
+    public void Next_bill_number_set_in_the_dialog_is_used_by_the_next_bill()
+    {
+        TestDb.Reset();
+        using var form = Open(new BillNumberSettingsForm());
+        var next = Get<NumericUpDown>(form, "numNext");
+        Assert.Equal(1, next.Value);
+        Assert.Equal("", Setting("InvoiceNumberNext"));
+        next.Value = 500;
+        Save(form);
+        Assert.Equal("500", Run(AppServices.BillingService.GetNextInvoiceNumberAsync));
+        Assert.Equal("501", Run(AppServices.BillingService.GetNextInvoiceNumberAsync));
+    }
+
+    [Fact]
+    public void Profile_bank_details_are_saved_for_the_tax_invoice()
+    {
+        TestDb.Reset();
+        using var form = Open(new MyProfileForm());
+        Assert.Equal("My Billing Store", Get<TextBox>(form, "ShopName").Text);
+        (string Key, string Value)[] values =
+        [
+            ("ProfileBankName", "State Bank"), ("ProfileBankIfsc", "SBIN0001234"),
+            ("ProfileBankAccount", "12345678901"), ("ProfileBankHolderName", "Ravi Stores")
+        ];
+        foreach (var (key, value) in values) Get<TextBox>(form, key).Text = value;
+        Save(form);
+        Assert.Equal("Profile saved.", Get<Label>(form, "lblStatus").Text);
+        foreach (var (key, value) in values) Assert.Equal(value, Setting(key));
+    }
+
+    [Fact]
+    public void Admin_is_approved_then_disabled()
+    {
+        TestDb.Reset();
+        var id = Run(() => AppServices.UserRepository.InsertAsync(new User { Username = "clerk", PasswordHash = "x", CreatedDate = DateTime.Now }));
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        using var form = new UserManagementForm();
+        form.Show();
+        var grid = form.Controls.OfType<DataGridView>().Single();
+        Button Button(string text) => form.Controls.OfType<Button>().Single(b => b.Text == text);
+        User Clerk() => Run(() => AppServices.UserRepository.GetByIdAsync(id))!;
+
+        Until(() => grid.Rows.Count == 1);
+        Button("Approve").PerformClick();
+        Until(() => Clerk().IsApproved);
+        Until(() => (string)grid.Rows[0].Cells["Approved"].Value == "Yes");
+        Button("Disable").PerformClick();
+        Until(() => !Clerk().IsActive);
+        Assert.True(Clerk().IsApproved);
+    }
+}
