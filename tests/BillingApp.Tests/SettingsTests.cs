@@ -132,4 +132,42 @@ public class SettingsTests
         Until(() => !Clerk().IsActive);
         Assert.True(Clerk().IsApproved);
     }
+
+    [Fact]
+    public void Backup_is_uploaded_and_restores_the_database()
+    {
+        using var portal = PortalStub.Start();
+        TestDb.Reset();
+        Run(async () => { await portal.SignUpAsync(); return 0; });
+        var folder = Path.Combine(Path.GetTempPath(), "settings-backup-" + Guid.NewGuid().ToString("N"));
+        var (ok, message, path) = Run(() => BackupService.BackupAsync(folder));
+        Assert.True(ok, message);
+        Assert.True(File.Exists(Path.Combine(portal.DataDir, "backups", PortalStub.License, Path.GetFileName(path))));
+
+        Run(async () => { await AppServices.AppSettingsRepository.SetValueAsync("ShopName", "Changed later"); return 0; });
+        var (restored, restoreMessage) = BackupService.Restore(path!);
+        Assert.True(restored, restoreMessage);
+        Assert.Equal("My Billing Store", Setting("ShopName"));
+        Directory.Delete(folder, true);
+    }
+
+    [Fact]
+    public void Licence_sync_is_refused_and_leaves_the_licence_as_it_was()
+    {
+        using var portal = PortalStub.Start();
+        TestDb.Reset();
+        AppLicense License() => Run(() => AppServices.LicenseService.GetCurrentLicenseAsync())!;
+        Run(async () => { await AppServices.AppLicenseRepository.EnsureDefaultLicenseAsync(); return 0; });
+        var before = License();
+        using var form = Open(new LicenseEditForm());
+        Get<TextBox>(form, "LicenseServerBaseUrl").Text = portal.Url;
+        Get<TextBox>(form, "LicenseSystemId").Text = "SYS-1";
+        var status = Get<Label>(form, "lblStatus");
+        Get<Button>(form, "btnSync").PerformClick();
+        Until(() => status.Text.StartsWith("Not synced"));
+        Assert.Equal("Not synced: License server returned an error.", status.Text);
+        Assert.Equal(portal.Url, Setting("LicenseServerBaseUrl"));
+        var after = License();
+        Assert.Equal((before.ValidToDate, before.IsTrialExpired, before.LastCheckedDate), (after.ValidToDate, after.IsTrialExpired, after.LastCheckedDate));
+    }
 }
