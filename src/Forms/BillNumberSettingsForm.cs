@@ -21,7 +21,7 @@ public sealed class BillNumberSettingsForm : Form
         ClientSize = new Size(380, 150);
         UITheme.ApplyForm(this);
 
-        var layout = new TableLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(14), ColumnCount = 2 };
+        var layout = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, Padding = new Padding(14), ColumnCount = 2 };
         layout.Controls.Add(new Label { Text = "Next bill number", AutoSize = true, Anchor = AnchorStyles.Left });
         layout.Controls.Add(_numNext);
         var buttons = new FlowLayoutPanel { AutoSize = true };

@@ -22,9 +22,10 @@ public sealed class MyProfileForm : Form
         Text = "My Profile";
         StartPosition = FormStartPosition.CenterParent;
         Size = new Size(640, 620);
+        AutoScroll = true;
         UITheme.ApplyForm(this);
 
-        var layout = new TableLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(16), ColumnCount = 2, AutoScroll = true, BackColor = UITheme.PanelBackColor };
+        var layout = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, Padding = new Padding(16), ColumnCount = 2, BackColor = UITheme.PanelBackColor };
         void Row(string label, Control input)
         {
             layout.Controls.Add(new Label { Text = label, AutoSize = true, Anchor = AnchorStyles.Left, Margin = new Padding(3, 8, 12, 3) });

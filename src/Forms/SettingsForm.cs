@@ -22,7 +22,7 @@ public sealed class SettingsForm : Form
     private readonly ComboBox _cmbDirection = new() { Name = "CatalogSyncDirection", DropDownStyle = ComboBoxStyle.DropDownList, Width = 260 };
     private readonly Label _lblSummary = new() { AutoSize = true };
     private readonly ProgressBar _syncBar = new() { Width = 300, Height = 20 };
-    private readonly Label _lblSync = new() { Name = "lblSync", AutoSize = true, MaximumSize = new Size(520, 0) };
+    private readonly Label _lblSync = new() { Name = "lblSync", AutoSize = true, MaximumSize = new Size(420, 0) };
     private readonly Button _btnSync = new() { Text = "Sync now", Width = 130, Height = 30 };
     private readonly Button _btnForce = new() { Text = "Force replicate to server", Width = 200, Height = 30 };
     private ToggleSwitch _printPaidBalance = null!, _printCustomer = null!;
@@ -135,8 +135,8 @@ public sealed class SettingsForm : Form
 
     private TableLayoutPanel Page(string title)
     {
-        var page = new TabPage(title) { BackColor = UITheme.PanelBackColor };
-        var table = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, AutoScroll = true, Padding = new Padding(12) };
+        var page = new TabPage(title) { BackColor = UITheme.PanelBackColor, AutoScroll = true };
+        var table = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 2, Padding = new Padding(12) };
         page.Controls.Add(table);
         _tabs.TabPages.Add(page);
         return table;
@@ -193,6 +193,10 @@ public sealed class SettingsForm : Form
         _printCustomer.Checked = string.IsNullOrWhiteSpace(printCustomer)
             ? await repo.GetValueAsync("BillingCustomerShowName") != "0"
             : printCustomer != "0";
+        // The billing screen shows all three customer parts when all are off.
+        var customerParts = new[] { "BillingCustomerShowName", "BillingCustomerShowBlock", "BillingCustomerShowMobile" }
+            .Select(k => (ToggleSwitch)Controls.Find(k, true)[0]).ToList();
+        if (customerParts.All(t => !t.Checked)) customerParts.ForEach(t => t.Checked = true);
         foreach (var (key, width) in await BillingGridColumnSettings.LoadWidthsAsync())
             _widths[key].Value = width;
         _cmbDirection.SelectedIndex = await AppServices.CatalogSyncService.GetDirectionAsync() switch
