@@ -58,7 +58,7 @@ namespace BillingApp.Forms
             var fontBold = new Font("Segoe UI", 11f, FontStyle.Bold);
             var fontNormal = new Font("Segoe UI", 10f);
 
-            this.grpDatabase.Text = "Database backup & restore";
+            this.grpDatabase.Text = "Database backup && restore";
             this.grpDatabase.Font = fontBold;
             this.grpDatabase.ForeColor = Color.FromArgb(50, 50, 50);
             this.grpDatabase.Location = new Point(24, 20);

@@ -22,7 +22,7 @@ public sealed class LicenseEditForm : Form
         FormBorderStyle = FormBorderStyle.FixedDialog;
         StartPosition = FormStartPosition.CenterParent;
         MaximizeBox = MinimizeBox = false;
-        ClientSize = new Size(520, 300);
+        ClientSize = new Size(520, 250);
         UITheme.ApplyForm(this);
 
         var layout = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, Padding = new Padding(16), ColumnCount = 2 };
