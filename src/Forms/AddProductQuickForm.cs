@@ -29,7 +29,6 @@ public class AddProductQuickForm : Form
         // example from a scan, is locked so the product is saved under that exact code.
         if (string.IsNullOrWhiteSpace(barcode))
         {
-            txtBarcode.PlaceholderText = "Enter barcode";
             txtBarcode.ReadOnly = false;
         }
         else

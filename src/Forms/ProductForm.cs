@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using BillingApp.Helpers;
 using BillingApp.Models;
-using BillingApp.Services.AppServices;
+using static BillingApp.Services.AppServices;
 using BillingApp.Reports;
 using ZXing.Common;
 using ZXing.Rendering;

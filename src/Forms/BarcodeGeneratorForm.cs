@@ -1,0 +1,6 @@
+namespace BillingApp.Forms;
+
+/// <summary>Barcodes for loose (non-branded) products.</summary>
+public class BarcodeGeneratorForm : Form
+{
+}
