@@ -10,13 +10,13 @@ namespace BillingApp.Forms
     public class AddMeasureUnitForm : Form
     {
         private readonly string _originalCode;
-        private readonly TextBox _txtCode = new() { Width = 220, CharacterCasing = CharacterCasing.Upper };
-        private readonly TextBox _txtName = new() { Width = 220 };
-        private readonly NumericUpDown _numSort = new() { Width = 100, Minimum = 0, Maximum = 9999 };
-        private readonly CheckBox _chkActive = new() { Text = "Active", AutoSize = true };
-        private readonly Label _lblError = new() { AutoSize = true, ForeColor = BillingScreenTheme.DiscountFore };
-        private readonly Button _btnOk = new() { Text = "Save", Width = 100, Height = 32 };
-        private readonly Button _btnCancel = new() { Text = "Cancel", Width = 100, Height = 32, DialogResult = DialogResult.Cancel };
+        private readonly TextBox _txtCode = new() { Name = "txtCode", Width = 220, CharacterCasing = CharacterCasing.Upper };
+        private readonly TextBox _txtName = new() { Name = "txtName", Width = 220 };
+        private readonly NumericUpDown _numSort = new() { Name = "numSort", Width = 100, Minimum = 0, Maximum = 9999 };
+        private readonly CheckBox _chkActive = new() { Name = "chkActive", Text = "Active", AutoSize = true };
+        private readonly Label _lblError = new() { Name = "lblError", AutoSize = true, ForeColor = BillingScreenTheme.DiscountFore };
+        private readonly Button _btnOk = new() { Name = "btnOk", Text = "Save", Width = 100, Height = 32 };
+        private readonly Button _btnCancel = new() { Name = "btnCancel", Text = "Cancel", Width = 100, Height = 32, DialogResult = DialogResult.Cancel };
 
         public string UnitCode => _txtCode.Text.Trim().ToUpperInvariant();
         public string UnitName => _txtName.Text.Trim();

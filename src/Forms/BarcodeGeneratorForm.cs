@@ -12,19 +12,19 @@ namespace BillingApp.Forms;
 /// </summary>
 public class BarcodeGeneratorForm : Form
 {
-    private readonly DataGridView dgProducts = new();
-    private readonly TextBox txtName = new() { Width = 220 };
-    private readonly ComboBox cmbCategory = new() { Width = 220, DropDownStyle = ComboBoxStyle.DropDownList };
-    private readonly TextBox txtUnitValue = new() { Width = 220 };
-    private readonly ComboBox cmbUnit = new() { Width = 220, DropDownStyle = ComboBoxStyle.DropDownList };
-    private readonly NumericUpDown numMRP = new() { Width = 120, DecimalPlaces = 2, Maximum = 999999 };
-    private readonly NumericUpDown numSelling = new() { Width = 120, DecimalPlaces = 2, Maximum = 999999 };
-    private readonly DateTimePicker dtPacked = new() { Width = 140, Format = DateTimePickerFormat.Short };
-    private readonly DateTimePicker dtExpiry = new() { Width = 140, Format = DateTimePickerFormat.Short };
-    private readonly TextBox txtBarcode = new() { Width = 220, Enabled = false };
-    private readonly Button btnNew = new() { Text = "New", Size = new Size(80, 32) };
-    private readonly Button btnSave = new() { Text = "Save", Size = new Size(80, 32) };
-    private readonly Button btnPrint = new() { Text = "Print sticker", Size = new Size(110, 32) };
+    private readonly DataGridView dgProducts = new() { Name = "dgProducts" };
+    private readonly TextBox txtName = new() { Name = "txtName", Width = 220 };
+    private readonly ComboBox cmbCategory = new() { Name = "cmbCategory", Width = 220, DropDownStyle = ComboBoxStyle.DropDownList };
+    private readonly TextBox txtUnitValue = new() { Name = "txtUnitValue", Width = 220 };
+    private readonly ComboBox cmbUnit = new() { Name = "cmbUnit", Width = 220, DropDownStyle = ComboBoxStyle.DropDownList };
+    private readonly NumericUpDown numMRP = new() { Name = "numMRP", Width = 120, DecimalPlaces = 2, Maximum = 999999 };
+    private readonly NumericUpDown numSelling = new() { Name = "numSelling", Width = 120, DecimalPlaces = 2, Maximum = 999999 };
+    private readonly DateTimePicker dtPacked = new() { Name = "dtPacked", Width = 140, Format = DateTimePickerFormat.Short };
+    private readonly DateTimePicker dtExpiry = new() { Name = "dtExpiry", Width = 140, Format = DateTimePickerFormat.Short };
+    private readonly TextBox txtBarcode = new() { Name = "txtBarcode", Width = 220, Enabled = false };
+    private readonly Button btnNew = new() { Name = "btnNew", Text = "New", Size = new Size(80, 32) };
+    private readonly Button btnSave = new() { Name = "btnSave", Text = "Save", Size = new Size(80, 32) };
+    private readonly Button btnPrint = new() { Name = "btnPrint", Text = "Print sticker", Size = new Size(110, 32) };
     private List<Product> _list = new();
     /// <summary>The entry being edited; null while a new one is entered.</summary>
     private BarcodeProduct? _current;

@@ -11,11 +11,11 @@ namespace BillingApp.Forms;
 /// </summary>
 public class CategoryForm : Form
 {
-    private readonly DataGridView dgCategories = new();
-    private readonly TextBox txtName = new() { Location = new Point(130, 22), Width = 260 };
-    private readonly Button btnAdd = new() { Text = "Add", Location = new Point(400, 18), Size = new Size(90, 30) };
-    private readonly Button btnRename = new() { Text = "Rename", Location = new Point(498, 18), Size = new Size(90, 30) };
-    private readonly Button btnDelete = new() { Text = "Delete", Location = new Point(596, 18), Size = new Size(90, 30) };
+    private readonly DataGridView dgCategories = new() { Name = "dgCategories" };
+    private readonly TextBox txtName = new() { Name = "txtName", Location = new Point(130, 22), Width = 260 };
+    private readonly Button btnAdd = new() { Name = "btnAdd", Text = "Add", Location = new Point(400, 18), Size = new Size(90, 30) };
+    private readonly Button btnRename = new() { Name = "btnRename", Text = "Rename", Location = new Point(498, 18), Size = new Size(90, 30) };
+    private readonly Button btnDelete = new() { Name = "btnDelete", Text = "Delete", Location = new Point(596, 18), Size = new Size(90, 30) };
     private List<Category> _all = new();
 
     public CategoryForm()

@@ -10,15 +10,15 @@ namespace BillingApp.Forms;
 /// </summary>
 public class CustomerForm : Form
 {
-    private readonly DataGridView dgCustomers = new();
-    private readonly DataGridView dgHistory = new();
-    private readonly TextBox txtSearch = new() { Location = new Point(82, 20), Width = 240 };
-    private readonly Button btnAdd = new() { Text = "Add", Location = new Point(334, 16), Size = new Size(80, 30) };
-    private readonly Button btnEdit = new() { Text = "Edit", Location = new Point(420, 16), Size = new Size(80, 30) };
-    private readonly Button btnDelete = new() { Text = "Delete", Location = new Point(506, 16), Size = new Size(80, 30) };
-    private readonly NumericUpDown numDue = new() { Location = new Point(700, 20), Width = 110, DecimalPlaces = 2, Minimum = -9999999, Maximum = 9999999 };
-    private readonly Button btnSetDue = new() { Text = "Set due", Location = new Point(818, 16), Size = new Size(90, 30) };
-    private readonly Label lblHistory = new() { Dock = DockStyle.Top, Height = 26, Text = "Due history", TextAlign = ContentAlignment.MiddleLeft, Font = UITheme.HeaderFont };
+    private readonly DataGridView dgCustomers = new() { Name = "dgCustomers" };
+    private readonly DataGridView dgHistory = new() { Name = "dgHistory" };
+    private readonly TextBox txtSearch = new() { Name = "txtSearch", Location = new Point(82, 20), Width = 240 };
+    private readonly Button btnAdd = new() { Name = "btnAdd", Text = "Add", Location = new Point(334, 16), Size = new Size(80, 30) };
+    private readonly Button btnEdit = new() { Name = "btnEdit", Text = "Edit", Location = new Point(420, 16), Size = new Size(80, 30) };
+    private readonly Button btnDelete = new() { Name = "btnDelete", Text = "Delete", Location = new Point(506, 16), Size = new Size(80, 30) };
+    private readonly NumericUpDown numDue = new() { Name = "numDue", Location = new Point(700, 20), Width = 110, DecimalPlaces = 2, Minimum = -9999999, Maximum = 9999999 };
+    private readonly Button btnSetDue = new() { Name = "btnSetDue", Text = "Set due", Location = new Point(818, 16), Size = new Size(90, 30) };
+    private readonly Label lblHistory = new() { Name = "lblHistory", Dock = DockStyle.Top, Height = 26, Text = "Due history", TextAlign = ContentAlignment.MiddleLeft, Font = UITheme.HeaderFont };
     private List<Customer> _list = new();
 
     public CustomerForm()

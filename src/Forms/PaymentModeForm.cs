@@ -11,13 +11,13 @@ namespace BillingApp.Forms;
 /// </summary>
 public class PaymentModeForm : Form
 {
-    private readonly DataGridView dgModes = new();
-    private readonly TextBox txtName = new() { Location = new Point(70, 22), Width = 200 };
-    private readonly NumericUpDown numFee = new() { Location = new Point(330, 22), Width = 80, DecimalPlaces = 2, Maximum = 100 };
-    private readonly NumericUpDown numOrder = new() { Location = new Point(470, 22), Width = 70, Maximum = 9999 };
-    private readonly Button btnAdd = new() { Text = "Add", Location = new Point(556, 18), Size = new Size(80, 30) };
-    private readonly Button btnSave = new() { Text = "Save", Location = new Point(642, 18), Size = new Size(80, 30) };
-    private readonly Button btnActive = new() { Text = "Deactivate", Location = new Point(728, 18), Size = new Size(100, 30) };
+    private readonly DataGridView dgModes = new() { Name = "dgModes" };
+    private readonly TextBox txtName = new() { Name = "txtName", Location = new Point(70, 22), Width = 200 };
+    private readonly NumericUpDown numFee = new() { Name = "numFee", Location = new Point(330, 22), Width = 80, DecimalPlaces = 2, Maximum = 100 };
+    private readonly NumericUpDown numOrder = new() { Name = "numOrder", Location = new Point(470, 22), Width = 70, Maximum = 9999 };
+    private readonly Button btnAdd = new() { Name = "btnAdd", Text = "Add", Location = new Point(556, 18), Size = new Size(80, 30) };
+    private readonly Button btnSave = new() { Name = "btnSave", Text = "Save", Location = new Point(642, 18), Size = new Size(80, 30) };
+    private readonly Button btnActive = new() { Name = "btnActive", Text = "Deactivate", Location = new Point(728, 18), Size = new Size(100, 30) };
     private List<PaymentMode> _all = new();
 
     public PaymentModeForm()

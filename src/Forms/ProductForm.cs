@@ -466,12 +466,13 @@ public class ProductForm : Form
     private object[] BuildAddNewRowValues(Image addIcon)
     {
         // The order must match the columns from SetupGridColumns. The barcode cell gets "" for a
-        // text column and DBNull for an image column, which shows no image. The last two cells are
-        // the add icon in the Edit column and nothing in the Delete column.
+        // text column and null for an image column, which shows no image (Mono cannot paint a
+        // DBNull image cell). The last two cells are the add icon in the Edit column and nothing
+        // in the Delete column.
         var list = new List<object>
         {
             DBNull.Value, "[Add new]",
-            _showBarcodeAsNumber ? "" : DBNull.Value,
+            _showBarcodeAsNumber ? "" : null!,
             "", "", "", "", ""
         };
         if (_showHsnOnProducts) list.Add("");
@@ -479,7 +480,7 @@ public class ProductForm : Form
         list.Add("");
         list.Add("");
         list.Add(addIcon);
-        list.Add(DBNull.Value);
+        list.Add(null!);
         return list.ToArray();
     }
 

@@ -10,13 +10,13 @@ namespace BillingApp.Forms;
 /// </summary>
 public class StockAvailabilityForm : Form
 {
-    private readonly DataGridView dgStock = new();
-    private readonly TextBox txtSearch = new() { Location = new Point(82, 20), Width = 220 };
-    private readonly DateTimePicker dtExpiry = new() { Location = new Point(470, 20), Width = 140, Format = DateTimePickerFormat.Short, ShowCheckBox = true, Checked = false };
-    private readonly CheckBox chkLowStock = new() { Text = "Low stock, qty up to", AutoSize = true, Location = new Point(626, 22) };
-    private readonly NumericUpDown numLowQty = new() { Location = new Point(790, 20), Width = 80, DecimalPlaces = 3, Maximum = 9999999, Value = 5 };
-    private readonly Button btnSearch = new() { Text = "Search", Location = new Point(882, 16), Size = new Size(90, 30) };
-    private readonly Label lblCount = new() { AutoSize = true, Location = new Point(12, 52) };
+    private readonly DataGridView dgStock = new() { Name = "dgStock" };
+    private readonly TextBox txtSearch = new() { Name = "txtSearch", Location = new Point(82, 20), Width = 220 };
+    private readonly DateTimePicker dtExpiry = new() { Name = "dtExpiry", Location = new Point(470, 20), Width = 140, Format = DateTimePickerFormat.Short, ShowCheckBox = true, Checked = false };
+    private readonly CheckBox chkLowStock = new() { Name = "chkLowStock", Text = "Low stock, qty up to", AutoSize = true, Location = new Point(626, 22) };
+    private readonly NumericUpDown numLowQty = new() { Name = "numLowQty", Location = new Point(790, 20), Width = 80, DecimalPlaces = 3, Maximum = 9999999, Value = 5 };
+    private readonly Button btnSearch = new() { Name = "btnSearch", Text = "Search", Location = new Point(882, 16), Size = new Size(90, 30) };
+    private readonly Label lblCount = new() { Name = "lblCount", AutoSize = true, Location = new Point(12, 52) };
 
     public StockAvailabilityForm()
     {

@@ -58,7 +58,7 @@ namespace BillingApp.Forms
                 list = list.Where(u => u.Code.ToUpperInvariant().Contains(f) || (u.Name ?? "").ToUpperInvariant().Contains(f));
             }
 
-            dgUnits.Rows.Add(new object[] { DBNull.Value, "[Add new]", "", "", "", addIcon, DBNull.Value });
+            dgUnits.Rows.Add(new object[] { DBNull.Value, "[Add new]", "", "", "", addIcon, null! });
             foreach (var u in list)
             {
                 dgUnits.Rows.Add(new object[] { u.UnitId, u.Code, u.Name, u.SortOrder, u.IsActive ? "Yes" : "No", editIcon, deleteIcon });
