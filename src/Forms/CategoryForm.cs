@@ -48,11 +48,7 @@ public class CategoryForm : Form
 
         Load += async (_, _) => await LoadGridAsync(null);
         // Picking a row puts its name in the box, ready to be renamed.
-        dgCategories.SelectionChanged += (_, _) =>
-        {
-            var c = Selected();
-            if (c != null) txtName.Text = c.CategoryName;
-        };
+        dgCategories.SelectionChanged += (_, _) => ShowSelected();
         btnAdd.Click += async (_, _) => await AddAsync();
         btnRename.Click += async (_, _) => await RenameAsync();
         btnDelete.Click += async (_, _) => await DeleteAsync();
@@ -68,6 +64,13 @@ public class CategoryForm : Form
             if (c.CategoryId == selectId)
                 dgCategories.CurrentCell = dgCategories.Rows[i].Cells["CategoryName"];
         }
+        ShowSelected();
+    }
+
+    private void ShowSelected()
+    {
+        var c = Selected();
+        if (c != null) txtName.Text = c.CategoryName;
     }
 
     private Category? Selected()

@@ -53,15 +53,7 @@ public class PaymentModeForm : Form
         ManagementScreenTheme.Apply(this);
 
         Load += async (_, _) => await LoadGridAsync(null);
-        dgModes.SelectionChanged += (_, _) =>
-        {
-            var m = Selected();
-            if (m == null) return;
-            txtName.Text = m.Name;
-            numFee.Value = Math.Min(Math.Max(m.FeePercent, 0), numFee.Maximum);
-            numOrder.Value = Math.Min(Math.Max(m.SortOrder, 0), numOrder.Maximum);
-            btnActive.Text = m.IsActive ? "Deactivate" : "Activate";
-        };
+        dgModes.SelectionChanged += (_, _) => ShowSelected();
         btnAdd.Click += async (_, _) => await SaveAsync(null);
         btnSave.Click += async (_, _) =>
         {
@@ -87,6 +79,18 @@ public class PaymentModeForm : Form
             if (m.PaymentModeId == selectId)
                 dgModes.CurrentCell = dgModes.Rows[i].Cells["ModeName"];
         }
+        ShowSelected();
+    }
+
+    /// <summary>Puts the selected mode in the edit boxes.</summary>
+    private void ShowSelected()
+    {
+        var m = Selected();
+        if (m == null) return;
+        txtName.Text = m.Name;
+        numFee.Value = Math.Min(Math.Max(m.FeePercent, 0), numFee.Maximum);
+        numOrder.Value = Math.Min(Math.Max(m.SortOrder, 0), numOrder.Maximum);
+        btnActive.Text = m.IsActive ? "Deactivate" : "Activate";
     }
 
     private PaymentMode? Selected()
