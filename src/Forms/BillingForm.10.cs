@@ -4,7 +4,6 @@ using System.Drawing.Printing;
 using System.Net.NetworkInformation;
 using System.Text.Json;
 using System.Windows.Forms;
-using BillingApp.Data;
 using BillingApp.Models;
 using BillingApp.Services;
 using ClosedXML.Excel;

@@ -12,9 +12,6 @@ namespace BillingApp.Forms
 {
     public partial class BillingForm : Form
     {
-        private static readonly Font BillingToolbarFont = new Font("Segoe UI", 9.5f, FontStyle.Bold);
-        private static readonly Color InvalidPriceRowBack = Color.FromArgb(255, 220, 220);
-
         private void AddBillingToolbarIconButton(Button btn, string tooltip)
         {
             if (btn == null) return;
@@ -131,6 +128,46 @@ namespace BillingApp.Forms
         {
             private NoPaymentModeItem() { }
             public static readonly NoPaymentModeItem Instance = new NoPaymentModeItem();
+        }
+
+        private enum BillingToolbarButtonKind { Icon, Share, Action, Primary }
+
+        /// <summary>One open bill tab: its grid and search box, amounts, customer and share choices.</summary>
+        private sealed class BillingTabState
+        {
+            public DataGridView? Grid { get; set; }
+            public Controls.BillingSpEditorOverlay? SpEditor { get; set; }
+            public TextBox? SearchTextBox { get; set; }
+            public ListBox? SuggestionList { get; set; }
+            public string TabRandomLabel { get; set; } = "";
+            public bool GridAddBusy { get; set; }
+            public int? SelectedCustomerId { get; set; }
+            public Customer? SelectedCustomer { get; set; }
+            public int? SelectedPaymentModeId { get; set; }
+            public decimal PaymentFeePercent { get; set; }
+            public decimal PaymentFeeAmount { get; set; }
+            public decimal TotalAmount { get; set; }
+            public bool DiscountIsPercent { get; set; }
+            public decimal DiscountPercent { get; set; }
+            public decimal DiscountAmount { get; set; }
+            public decimal RoundOffAmount { get; set; }
+            public decimal FinalAmount { get; set; }
+            public decimal PaidInputValue { get; set; }
+            public bool IsCredit { get; set; }
+            public decimal RedeemedPoints { get; set; }
+            public decimal RewardDiscountAmount { get; set; }
+            public decimal PriorBalanceAtSelection { get; set; }
+            public decimal PriorBalanceRepayment { get; set; }
+            public int? PriorBalanceLastCustomerId { get; set; }
+            public bool SendPrint { get; set; }
+            public bool SendSms { get; set; }
+            public bool SendWhatsApp { get; set; }
+            public bool DeliveryVanSelected { get; set; }
+            public int? HoldBillId { get; set; }
+            public string? HoldCode { get; set; }
+            public int? EditingInvoiceId { get; set; }
+            public string? EditingParentBillNumber { get; set; }
+            public Dictionary<int, decimal>? EditingReleasedQtyByProductId { get; set; }
         }
 
         private class SpecialPriceOption

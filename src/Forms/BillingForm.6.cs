@@ -1,5 +1,4 @@
 using BillingApp.Forms.Controls;
-using BillingApp.Forms.Dialogs;
 using BillingApp.Helpers;
 using BillingApp.Models;
 using BillingApp.Services;

@@ -20,19 +20,6 @@ namespace BillingApp.Forms
 {
     public partial class BillingForm : Form
     {
-        private bool _allowMRPChange;
-        private bool _allowSellingPriceChange;
-        private const string SpSelectorMrp = "MRP";
-
-        private const string SpSelectorCustom = "Custom";
-        private const string SpKeyMrp = "mrp";
-        private const string SpKeyCustom = "custom";
-        private bool _gstIncludeInCalculations;
-        private List<SpecialPriceType> _specialPriceTypes = new();
-        private bool _allowCustomSpecialPrice;
-        private bool _showMrpInBillingSpDropdown = true;
-        private readonly Dictionary<int, List<SpecialPriceOption>> _specialPriceCache = new();
-
         private async Task AddProductToGridAsync(TabPage tab, BillingTabState state, Product product)
         {
             // Re-reads the product so the row gets current price, stock and tax values; falls back

@@ -1,9 +1,5 @@
-using BillingApp.Data;
-using BillingApp.Forms.PaddyTrade;
-using BillingApp.Forms.Staff;
 using BillingApp.Helpers;
 using BillingApp.Models;
-using BillingApp.Printing;
 using BillingApp.Services;
 using ZXing;
 using ZXing.QrCode;

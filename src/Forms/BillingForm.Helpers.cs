@@ -1,4 +1,3 @@
-using BillingApp.Data;
 using Microsoft.Web.WebView2.WinForms;
 using BillingApp.Helpers;
 using ZXing;
