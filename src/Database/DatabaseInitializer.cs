@@ -576,6 +576,12 @@ CREATE TABLE IF NOT EXISTS CustomerRewardHistory (
         TryInsertSetting("BillReportColWidth_LastUpdated", "148");
         TryInsertSetting("BillReportColWidth_BillDate", "148");
         TryInsertSetting("BillReportColWidth_PaymentMode", "108");
+        // Billing reads these as on (or as its default) when missing, but a missing key reads "0".
+        TryInsertSetting("ShowCustomerPriorBalancePopup", "1");
+        TryInsertSetting("BillingAddExactBarcodeMatchDirect", "1");
+        TryInsertSetting("PrintCustomerDetailsOnBill", "");
+        TryInsertSetting("ThermalTotalPayableLabelFontPt", "9");
+        TryInsertSetting("ThermalTotalPayableAmountFontPt", "9");
         // Has no try block, so this fails if AppSettings is missing. It removes these keys on
         // every start of an upgraded database, so any value written to them does not outlive a
         // restart.

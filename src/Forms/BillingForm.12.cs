@@ -13,25 +13,14 @@ namespace BillingApp.Forms
 {
     public partial class BillingForm : Form
     {
-        private async void dg_CellValueChanged(object sender, DataGridViewCellEventArgs e)
+        /// <summary>Applies a committed MRP, purchase price or quantity edit of one bill line.</summary>
+        private async Task RefreshRowValuesAsync(DataGridViewRow row, string columnName)
         {
-            // Detach the quantity editor's KeyDown handler once a value is committed, so the
-            // handler is never left attached to an editing control the grid may reuse for another
-            // cell.
-            if (qtyEditHook != null && qtyEditKeyDown != null)
-            {
-                qtyEditHook.KeyDown -= qtyEditKeyDown;
-                qtyEditHook = null;
-                qtyEditKeyDown = null;
-            }
-
+            var dg = row.DataGridView;
+            var tab = tabsBilling.TabPages.Cast<TabPage>().FirstOrDefault(p => p.Tag is BillingTabState ts && ts.Grid == dg);
+            if (dg == null || tab?.Tag is not BillingTabState state) return;
             try
             {
-                // A negative row index means a header cell, which has no bill line.
-                if (e.RowIndex < 0) return;
-                var columnName = dg.Columns[e.ColumnIndex].Name;
-                var row = dg.Rows[e.RowIndex];
-
                 if (columnName == SpSelectorMrp ||
                     columnName == "PurchasePrice")
                 {
@@ -73,7 +62,7 @@ namespace BillingApp.Forms
                         return;
                     }
 
-                    var maxQ = await GetMaxSellableQtyForLineAsync(state, pid, e.RowIndex, dg);
+                    var maxQ = await GetMaxSellableQtyForLineAsync(state, pid, row.Index, dg);
                     // decimal.MaxValue means the line has no stock limit, so only a real limit can
                     // clamp the quantity.
                     if (maxQ < decimal.MaxValue && newQty > maxQ)
@@ -101,8 +90,11 @@ namespace BillingApp.Forms
         }
 
         // ==================== SUGGESTION & SEARCH ====================
-        private async void CommitSearchEntry()
+        /// <summary>Adds what the search box holds: the picked suggestion, else the product the text finds.</summary>
+        private async void CommitSearchEntry(TabPage tab, BillingTabState state)
         {
+            var txtSearch = state.SearchTextBox!;
+            var lstSuggestions = state.SuggestionList!;
             if (TryAddSelectedSuggestion(tab, state, lstSuggestions, txtSearch)) return;
             if (!string.IsNullOrWhiteSpace(txtSearch.Text))
             {
@@ -112,90 +104,6 @@ namespace BillingApp.Forms
                 lstSuggestions.Visible = false;
             }
             ResetBillingSearchScannerDetect();
-        }
-
-        private async void txtSearch_KeyDown(object? sender, KeyEventArgs ev)
-        {
-            // Only character keys count toward scanner timing. Navigation and modifier keys would
-            // distort the typing-speed check.
-            if (ev.KeyCode is not (Keys.Back or Keys.Tab or Keys.Enter or Keys.ShiftKey or Keys.ControlKey or Keys.Menu or Keys.Escape
-                or Keys.End or Keys.Home or Keys.Left or Keys.Up or Keys.Right or Keys.Down or Keys.Delete))
-                TrackBillingSearchScannerKey();
-            if (ev.KeyCode == Keys.Enter && !string.IsNullOrWhiteSpace(txtSearch.Text))
-            {
-                ev.SuppressKeyPress = true;
-                // A fast, scanner-like entry first tries an exact barcode match. If that fails, it
-                // searches by the raw code and ignores the suggestion list.
-                var entryLooksLikeBarcodeScan = IsLikelyBillingBarcodeScannerEnter();
-                bool barcodeHandled = entryLooksLikeBarcodeScan && await TryAddExactBarcodeMatchAsync(tab, state, lstSuggestions, txtSearch);
-                if (barcodeHandled)
-                {
-                    ResetBillingSearchScannerDetect();
-                    return;
-                }
-                // Any Enter scan must NOT use suggestion list → otherwise wrong product (e.g. total bill row) gets the scanned code.
-                if (entryLooksLikeBarcodeScan)
-                {
-                    lstSuggestions.Visible = false;
-                    var code = txtSearch.Text.Trim();
-                    txtSearch.Clear();
-                    AddProductBySearch(tab, code, state);
-                    ResetBillingSearchScannerDetect();
-                    return;
-                }
-                if (TryAddSelectedSuggestion(tab, state, lstSuggestions, txtSearch))
-                {
-                    ResetBillingSearchScannerDetect();
-                    return;
-                }
-                // Manual Enter with no selected suggestion falls back to a free-text search.
-                AddProductBySearch(tab, txtSearch.Text.Trim(), state);
-                txtSearch.Clear();
-                lstSuggestions.Visible = false;
-                ResetBillingSearchScannerDetect();
-            }
-            else if (ev.KeyCode == Keys.Down || ev.KeyCode == (Keys)ProductSearchSuggestionRowHeight)
-            {
-                if (lstSuggestions.Visible && lstSuggestions.Items.Count > 0)
-                {
-                    ev.SuppressKeyPress = true;
-                    lstSuggestions.Focus();
-                    // Down with nothing selected starts at the first item. The other key starts at
-                    // the last.
-                    if (lstSuggestions.SelectedIndex < 0) lstSuggestions.SelectedIndex = ev.KeyCode == Keys.Down ? 0 : lstSuggestions.Items.Count - 1;
-                }
-            }
-        }
-
-        private async void lstSuggestions_DoubleClick(object? sender, MouseEventArgs e)
-        {
-            int idx = lstSuggestions.IndexFromPoint(e.Location);
-            // IndexFromPoint returns -1 when the click lands below the last item.
-            if (idx >= 0 && idx < lstSuggestions.Items.Count && lstSuggestions.Items[idx] is Product prod)
-            {
-                await AddProductToGridAsync(tab, state, prod);
-                lstSuggestions.Visible = false;
-                txtSearch.Clear();
-                txtSearch.Focus();
-            }
-        }
-
-        private async void lstSuggestions_KeyDown(object? sender, KeyEventArgs ev)
-        {
-            if (ev.KeyCode == Keys.Enter && lstSuggestions.SelectedItem is Product prod)
-            {
-                ev.SuppressKeyPress = true;
-                await AddProductToGridAsync(tab, state, prod);
-                lstSuggestions.Visible = false;
-                txtSearch.Clear();
-                txtSearch.Focus();
-            }
-            else if (ev.KeyCode == Keys.Escape)
-            {
-                ev.SuppressKeyPress = true;
-                lstSuggestions.Visible = false;
-                txtSearch.Focus();
-            }
         }
 
         private async Task<(bool, string, string)> TryBuildBillShareLinkAsync(string invoiceNumber, List<InvoiceItem> items, BillingTabState state, decimal actualPaid, Customer? committedCustomer)

@@ -175,6 +175,36 @@ namespace BillingApp.Forms
             return bmp;
         }
 
+        // The print and preview icons stand in for the Designer's images, drawn like those above.
+        private static Bitmap CreatePrintIconBitmap()
+        {
+            Bitmap bmp = new(32, 32, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+            using Graphics g = Graphics.FromImage(bmp);
+            g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+            g.Clear(Color.Transparent);
+            using Pen pen = new(BillingScreenTheme.PrimaryBlue, 2.2f);
+            g.DrawRectangle(pen, 10, 4, 12, 8);
+            using System.Drawing.Drawing2D.GraphicsPath body = RoundedRect(new RectangleF(4, 12, 24, 11), 4);
+            g.DrawPath(pen, body);
+            g.DrawRectangle(pen, 10, 19, 12, 9);
+            return bmp;
+        }
+
+        private static Bitmap CreateViewBillIconBitmap()
+        {
+            Bitmap bmp = new(32, 32, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+            using Graphics g = Graphics.FromImage(bmp);
+            g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+            g.Clear(Color.Transparent);
+            using Pen pen = new(BillingScreenTheme.PrimaryBlue, 2.2f);
+            g.DrawRectangle(pen, 6, 3, 16, 22);
+            g.DrawLine(pen, 10, 9, 18, 9);
+            g.DrawLine(pen, 10, 14, 16, 14);
+            g.DrawEllipse(pen, 16, 17, 8, 8);
+            g.DrawLine(pen, 23, 24, 28, 29);
+            return bmp;
+        }
+
         /// <summary>
         /// Each corner is an arc of diameter radius, so the curve spans radius pixels. Example:
         /// radius 6 on a 20×16 rectangle rounds 6 px at each corner.
@@ -438,7 +468,7 @@ namespace BillingApp.Forms
             }
 
             await PopulatePaymentModesAsync();
-            await LoadRewardPointsForSelectedCustomerAsync(forceDefaults: true);
+            await LoadRewardPointsForSelectedCustomerAsync();
 
             // The final amount is applied first, because the balance below is that amount minus
             // the paid value.
@@ -466,7 +496,7 @@ namespace BillingApp.Forms
             state.PriorBalanceRepayment = 0m;
             state.PriorBalanceAtSelection = 0m;
             state.PriorBalanceLastCustomerId = null;
-            await SyncCustomerPriorBalanceUiAsync(state, forceReload: false);
+            await SyncCustomerPriorBalanceUiAsync(state, allowPriorBalancePopup: false);
             UpdateBillingTabCaption();
             RefreshShareIconDots(state);
             if (tabsBilling.SelectedTab != null)
@@ -652,7 +682,7 @@ namespace BillingApp.Forms
                     cmbCustomer.EndUpdate();
                     cmbCustomer.DroppedDown = false;
                     PreserveCustomerComboEditorText();
-                    await LoadRewardPointsForSelectedCustomerAsync(forceDefaults: true);
+                    await LoadRewardPointsForSelectedCustomerAsync();
                     var clearState = GetSelectedState();
                     if (clearState != null)
                     {

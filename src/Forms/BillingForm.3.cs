@@ -156,7 +156,7 @@ public partial class BillingForm
                     finally { _customerComboSuppressTextUpdate = false; }
                     // Prompts come in a fixed order: the dues dialog first, then the reward redeem
                     // prompt.
-                    await LoadRewardPointsForSelectedCustomerAsync(promptRedeem: true);
+                    await LoadRewardPointsForSelectedCustomerAsync();
                     UpdateBillingTabCaption();
                     return;
                 }
@@ -212,7 +212,7 @@ public partial class BillingForm
                     _customerComboSuppressTextUpdate = false;
                 }
                 cmbCustomer.DroppedDown = false;
-                await LoadRewardPointsForSelectedCustomerAsync(promptRedeem: true);
+                await LoadRewardPointsForSelectedCustomerAsync();
                 UpdateBillingTabCaption();
                 return;
             }
@@ -237,7 +237,7 @@ public partial class BillingForm
                     var tabForCustomer = GetSelectedState();
                     if (tabForCustomer != null)
                         await SyncCustomerPriorBalanceUiAsync(tabForCustomer, allowPriorBalancePopup: true);
-                    await LoadRewardPointsForSelectedCustomerAsync(promptRedeem: true);
+                    await LoadRewardPointsForSelectedCustomerAsync();
                 }
                 finally
                 {
@@ -245,7 +245,7 @@ public partial class BillingForm
                 }
             }
             else
-                await LoadRewardPointsForSelectedCustomerAsync(promptRedeem: true);
+                await LoadRewardPointsForSelectedCustomerAsync();
             UpdateBillingTabCaption();
         };
     }
@@ -409,7 +409,7 @@ public partial class BillingForm
                 await SyncCustomerPriorBalanceUiAsync(tabSel, allowPriorBalancePopup: true);
             }
             UpdateBillingTabCaption();
-            await LoadRewardPointsForSelectedCustomerAsync(promptRedeem: true);
+            await LoadRewardPointsForSelectedCustomerAsync();
             return;
         }
         var r = MessageBox.Show($"Customer \"{query}\" not found.\n\nAdd new customer?", "Customer", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
@@ -424,7 +424,7 @@ public partial class BillingForm
         // After the add, selection tries the new phone first, then an exact match on the typed
         // text. If neither matches, the placeholder is selected.
         await RefreshCustomerComboAsync(query, phone);
-        await LoadRewardPointsForSelectedCustomerAsync(promptRedeem: true);
+        await LoadRewardPointsForSelectedCustomerAsync();
     }
 
     /// <summary>

@@ -524,32 +524,38 @@ public partial class BillingForm : Form
         {
             var grid = bts.Grid;
             if (grid == null) continue;
-            if (grid.Columns[SpSelectorMrp] is DataGridViewTextBoxColumn mrpCol)
-                mrpCol.ReadOnly = !_allowMRPChange;
-            if (grid.Columns["PurchasePrice"] != null)
-            {
-                grid.Columns["PurchasePrice"].Visible = _showPurchasePriceInBilling;
-                // Purchase price is editable whenever shown, independent of the price-change
-                // settings.
-                grid.Columns["PurchasePrice"].ReadOnly = false;
-            }
-
-            if (grid.Columns["GstCgstPct"] != null)
-                grid.Columns["GstCgstPct"].Visible = _showGstOnBilling;
-            if (grid.Columns["GstSgstPct"] != null)
-                grid.Columns["GstSgstPct"].Visible = _showGstOnBilling;
-            if (grid.Columns["HsnCode"] != null)
-                grid.Columns["HsnCode"].Visible = _showHsnOnBilling;
-            if (grid.Columns["Unit"] != null)
-                grid.Columns["Unit"].Visible = _printUnitOnBillingGrid;
-            if (grid.Columns["Stock"] != null)
-                grid.Columns["Stock"].Visible = _showStockInBillingGrid;
+            ApplyBillingGridColumnModeFromSettings(grid);
             var gridForLayout = grid;
             // Width and order layout is deferred to run on the UI thread once it is ready.
             RunOnUiWhenReady(() => ApplyBillingGridColumnLayout(gridForLayout));
         }
 
         ApplyCustomerComboPresentationAfterSettingsLoaded();
+    }
+
+    /// <summary>Which columns show and which price cells are editable, as the settings say.</summary>
+    private void ApplyBillingGridColumnModeFromSettings(DataGridView grid)
+    {
+        if (grid.Columns[SpSelectorMrp] is DataGridViewTextBoxColumn mrpCol)
+            mrpCol.ReadOnly = !_allowMRPChange;
+        if (grid.Columns["PurchasePrice"] != null)
+        {
+            grid.Columns["PurchasePrice"].Visible = _showPurchasePriceInBilling;
+            // Purchase price is editable whenever shown, independent of the price-change
+            // settings.
+            grid.Columns["PurchasePrice"].ReadOnly = false;
+        }
+
+        if (grid.Columns["GstCgstPct"] != null)
+            grid.Columns["GstCgstPct"].Visible = _showGstOnBilling;
+        if (grid.Columns["GstSgstPct"] != null)
+            grid.Columns["GstSgstPct"].Visible = _showGstOnBilling;
+        if (grid.Columns["HsnCode"] != null)
+            grid.Columns["HsnCode"].Visible = _showHsnOnBilling;
+        if (grid.Columns["Unit"] != null)
+            grid.Columns["Unit"].Visible = _printUnitOnBillingGrid;
+        if (grid.Columns["Stock"] != null)
+            grid.Columns["Stock"].Visible = _showStockInBillingGrid;
     }
 
     private void ApplyBillingGridColumnLayout(DataGridView grid)

@@ -238,7 +238,7 @@ public partial class BillingForm : Form
                     e.SuppressKeyPress = true;
                     // Enter on Qty adds whatever is in the search box, then hands focus back to
                     // search for the next item.
-                    await AddProductToGridAsync(tab, state);
+                    CommitSearchEntry(tab, state);
                     state.SearchTextBox!.Focus();
                 }
                 return;
@@ -339,7 +339,6 @@ public partial class BillingForm : Form
             BackColor = Color.White,
             ForeColor = BillingScreenTheme.TextDark
         };
-        txtSearch.PlaceholderText = "Search or scan product — barcode, name, or ID";
         var txtSearchHost = new Panel
         {
             Location = new System.Drawing.Point(96, 10),
@@ -410,7 +409,7 @@ public partial class BillingForm : Form
         state.SearchTextBox = txtSearch;
         state.SuggestionList = lstSuggestions;
 
-        btnAddSearch.Click += async (_, _) => await AddProductToGridAsync(tab, state);
+        btnAddSearch.Click += async (_, _) => CommitSearchEntry(tab, state);
         txtSearch.KeyDown += async (_, e) =>
         {
             // For a scanner Enter, the full scanned text is resolved directly instead of taking
@@ -480,7 +479,7 @@ public partial class BillingForm : Form
                     e.SuppressKeyPress = true;
                     ResetBillingSearchScannerDetect();
                     if (!string.IsNullOrEmpty(txtSearch.Text?.Trim()))
-                        await AddProductToGridAsync(tab, state);
+                        CommitSearchEntry(tab, state);
                     txtSearch.Focus();
                     return;
                 }
@@ -574,6 +573,93 @@ public partial class BillingForm : Form
         ConfigureBillingTabOrder();
         FocusSearchBox();
     }
+
+    private static void HideSuggestions(TabPage tab)
+    {
+        if (tab.Tag is BillingTabState { SuggestionList: { } list })
+            list.Visible = false;
+    }
+
+    /// <summary>
+    /// Lists the products whose name or barcode contains the typed text. A search finishing after
+    /// the text has changed again is dropped; the later keystroke runs its own.
+    /// </summary>
+    private async void UpdateSuggestions(TabPage tab, BillingTabState state)
+    {
+        if (state.SearchTextBox is not { } txt || state.SuggestionList is not { } list) return;
+        var term = txt.Text.Trim();
+        if (term.Length == 0)
+        {
+            list.Visible = false;
+            return;
+        }
+        var products = await AppServices.ProductRepository.SearchAsync(term);
+        if (txt.IsDisposed || txt.Text.Trim() != term) return;
+        list.BeginUpdate();
+        list.Items.Clear();
+        foreach (var p in products)
+            list.Items.Add(p);
+        list.EndUpdate();
+        list.Visible = products.Count > 0;
+        if (!list.Visible) return;
+        PositionSuggestionList(tab, state);
+        list.BringToFront();
+    }
+
+    /// <summary>Places the list under the search box, as wide as it, within the tab's height.</summary>
+    private void PositionSuggestionList(TabPage tab, BillingTabState state)
+    {
+        var list = state.SuggestionList;
+        var host = state.SearchTextBox?.Parent;
+        var bar = host?.Parent;
+        if (list?.Parent == null || host == null || bar == null) return;
+        var top = bar.Top + host.Bottom;
+        var room = Math.Max(ProductSearchSuggestionRowHeight + 4, list.Parent.ClientSize.Height - top - 4);
+        list.SetBounds(bar.Left + host.Left, top, host.Width,
+            Math.Min(4 + _billingSearchSuggestionVisibleRows * ProductSearchSuggestionRowHeight, room));
+    }
+
+    private static void SelectSuggestionByDelta(ListBox list, int delta)
+    {
+        if (list.Items.Count == 0) return;
+        var i = list.SelectedIndex < 0 ? (delta > 0 ? 0 : list.Items.Count - 1) : list.SelectedIndex + delta;
+        list.SelectedIndex = Math.Max(0, Math.Min(list.Items.Count - 1, i));
+    }
+
+    private static void DrawSuggestionText(Graphics g, Rectangle bounds, string text, Font font, TextFormatFlags flags) =>
+        TextRenderer.DrawText(g, text, font, bounds, BillingScreenTheme.TextDark, flags | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis);
+
+    private string BuildProductSuggestionDisplayText(BillingApp.Models.Product p)
+    {
+        var unit = string.IsNullOrWhiteSpace(p.Unit) ? "" : $" ({p.Unit.Trim()})";
+        return $"{p.ProductName}{unit}   |   {p.BarcodeId}   |   MRP ₹{p.MRP:N2}   |   SP ₹{p.SellingPrice:N2}   |   Stock {FormatProductStockDisplay(p)}";
+    }
+
+    private static void PositionSpEditor(BillingTabState state)
+    {
+        if (state.SpEditor?.Visible == true)
+            state.SpEditor.Reposition();
+    }
+
+    /// <summary>The Act cell's menu: edit the line's product or remove the line.</summary>
+    private void ShowRowActionMenu(Rectangle cellOnScreen, DataGridView dg, DataGridViewRow row)
+    {
+        var tab = tabsBilling.TabPages.Cast<TabPage>().FirstOrDefault(p => p.Tag is BillingTabState ts && ts.Grid == dg);
+        if (tab?.Tag is not BillingTabState state || row.DataGridView != dg) return;
+        var menu = new ContextMenuStrip();
+        menu.Items.Add("Edit product", null, async (_, _) => await OpenBillingLineProductEditAsync(state, tab, dg, row.Index));
+        menu.Items.Add("Remove line", null, (_, _) =>
+        {
+            if (row.DataGridView != dg) return;
+            if (state.SpEditor?.Visible == true) HideSpEditor(state, tab);
+            dg.Rows.Remove(row);
+            RecalcTabTotal(tab);
+        });
+        menu.Closed += (_, _) => BeginInvoke(new Action(menu.Dispose));
+        menu.Show(cellOnScreen.Left, cellOnScreen.Bottom);
+    }
+
+    private static void LogError(Exception ex) => Logger.Error("Billing grid", ex);
 
     /// <returns>true if product was added and search reset.</returns>
     private async Task<bool> TryAddExactBarcodeMatchAsync(TabPage tab, BillingTabState state, ListBox lstSuggestions, TextBox txtSearch)

@@ -395,8 +395,8 @@ public partial class BillingForm : Form
             return;
 
         await SyncCustomerComboFromTabStateAsync(state);
-        await LoadRewardPointsForSelectedCustomerAsync(updateUi: false);
-        await SyncCustomerPriorBalanceUiAsync(state, updateUi: false);
+        await LoadRewardPointsForSelectedCustomerAsync(resetRedemption: false);
+        await SyncCustomerPriorBalanceUiAsync(state, allowPriorBalancePopup: false);
         RefreshPaymentFromState(state);
         UpdateEarnPointsLabel(state);
         RefreshShareIconDots(state);
@@ -638,7 +638,7 @@ public partial class BillingForm : Form
         state.DiscountAmount = snap.DiscountAmount;
         state.PaidInputValue = snap.PaidInputValue;
         await SyncCustomerComboFromTabStateAsync(state);
-        await LoadRewardPointsForSelectedCustomerAsync(updateUi: false);
+        await LoadRewardPointsForSelectedCustomerAsync(resetRedemption: false);
         RefreshPaymentFromState(state);
         RefreshShareIconDots(state);
         UpdateBillingTabCaption();

@@ -1,6 +1,7 @@
 using BillingApp.Helpers;
 using BillingApp.Models;
 using BillingApp.Reports;
+using BillingApp.Services;
 using Microsoft.Data.Sqlite;
 using System;
 using System.Collections.Generic;
@@ -61,7 +62,7 @@ namespace BillingApp.Forms
             await RefreshCustomerComboAsync();
             await PopulatePaymentModesAsync();
             SyncPaymentModeToCombo(state);
-            await LoadRewardPointsForSelectedCustomerAsync(updateStatusLabelOnly: true);
+            await LoadRewardPointsForSelectedCustomerAsync();
             await SyncCustomerPriorBalanceUiAsync(state, false);
             RefreshPaymentFromState(state);
             UpdateBillingTabCaption();
@@ -74,6 +75,112 @@ namespace BillingApp.Forms
             if (state == null) return;
             state.SendPrint = !state.SendPrint;
             RefreshShareIconDots(state);
+        }
+
+        /// <summary>
+        /// Save (button, Ctrl+S): runs the preview's checks, stores the bill (a replacement when the
+        /// tab edits a saved bill), then prints and sends it as the tab's share choices say and
+        /// starts a fresh bill in the tab.
+        /// </summary>
+        private async void btnSavePrint_Click(object? sender, EventArgs e)
+        {
+            if (tabsBilling.SelectedTab?.Tag is not BillingTabState state || state.Grid is not { } grid) return;
+            if (grid.RowCount == 0)
+            {
+                MessageBox.Show("Add at least one product to save the bill.", "Save", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                FocusSearchBox();
+                return;
+            }
+            if (HasLineWithMissingRate(grid, out var missingRateMsg, out var missingRateRowIdx))
+            {
+                MessageBox.Show(missingRateMsg, "Save", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                FocusGridSpecialPriceCell(grid, missingRateRowIdx);
+                return;
+            }
+            if (HasLinesWithZeroOrNegativeMrpOrSp(grid, out var invalidMrpSpMsg, out var invalidMrpSpRowIdx))
+            {
+                MessageBox.Show(invalidMrpSpMsg, "Save", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                FocusGridSpecialPriceCell(grid, invalidMrpSpRowIdx);
+                return;
+            }
+            if ((state.SendWhatsApp || state.SendSms) && !TryValidateCustomerAndPhoneForMessaging(out var phoneMsg))
+            {
+                MessageBox.Show(phoneMsg, "Save", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return;
+            }
+            string? editReason = null;
+            if (state.EditingInvoiceId != null)
+            {
+                // A blank reason, as Cancel gives, leaves the saved bill as it was.
+                editReason = Microsoft.VisualBasic.Interaction.InputBox(
+                    $"Reason for editing bill {state.EditingParentBillNumber}:", "Edit bill", "").Trim();
+                if (editReason.Length == 0) return;
+            }
+
+            CaptureCustomerComboIntoTabState(state);
+            ShowLoading("Saving and printing, please wait...");
+            try
+            {
+                await PersistProductMasterPricesFromGridAsync(grid);
+                var items = new List<InvoiceItem>();
+                foreach (DataGridViewRow row in grid.Rows)
+                {
+                    if (row.IsNewRow) continue;
+                    items.Add(BuildInvoiceItemFromGridRow(row));
+                }
+                var actualPaid = GetEffectiveCashPaidRupees(state);
+                var customer = state.SelectedCustomer;
+                var invoice = new Invoice
+                {
+                    InvoiceNumber = await AppServices.BillingService.GetNextInvoiceNumberAsync(),
+                    TotalAmount = state.TotalAmount,
+                    DiscountAmount = state.DiscountAmount,
+                    FinalAmount = state.FinalAmount,
+                    RoundOffAmount = state.RoundOffAmount,
+                    ActualPaid = actualPaid,
+                    IsCredit = state.IsCredit,
+                    DeliveryVanSelected = state.DeliveryVanSelected,
+                    CreatedDate = DateTime.Now,
+                    LastUpdated = DateTime.Now,
+                    PaymentModeId = state.SelectedPaymentModeId ?? GetSelectedPaymentModeId(),
+                    PaymentFeePercent = state.PaymentFeePercent,
+                    PaymentFeeAmount = state.PaymentFeeAmount,
+                    PriorBalanceRepayment = state.PriorBalanceRepayment
+                };
+                if (state.EditingInvoiceId is int editingId)
+                    await AppServices.BillingService.SaveInvoiceEditedAsync(invoice, items, editingId, editReason!, state.RedeemedPoints);
+                else
+                    await AppServices.BillingService.SaveInvoiceAsync(invoice, items, GetSelectedCustomerId(), state.RedeemedPoints);
+                if (state.HoldBillId is int holdId)
+                    await AppServices.HoldBillRepository.MarkConvertedAsync(holdId);
+
+                if (state.SendPrint)
+                {
+                    if (_useCustomTaxInvoice)
+                        CustomTaxInvoicePrinter.Print(await BuildCustomTaxInvoiceRequestAsync(invoice.InvoiceNumber, invoice.CreatedDate, items, state, actualPaid));
+                    else
+                        ThermalPrinterHelper.Print(BuildThermalReceiptRequest(invoice.InvoiceNumber, invoice.CreatedDate, items, state, actualPaid, invoice.CustomerBalanceAfterBill), _printUnitOnBillPrint);
+                }
+                if ((state.SendWhatsApp || state.SendSms) && GetSelectedCustomerPhone() is { } phone)
+                {
+                    var (linkOk, link, _) = await TryBuildBillShareLinkAsync(invoice.InvoiceNumber, items, state, actualPaid, customer);
+                    var text = BuildShortSmsText(invoice, state) + (linkOk ? "\n" + link : "");
+                    if (state.SendWhatsApp)
+                        SendViaWhatsApp(phone, text);
+                    if (state.SendSms)
+                        SendViaSMS(phone, text);
+                }
+                await ResetCurrentBillToFreshAsync(state, grid);
+            }
+            catch (Exception ex)
+            {
+                Logger.Error("Saving the bill failed", ex);
+                MessageBox.Show("The bill could not be saved: " + ex.Message, "Save", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+            finally
+            {
+                HideLoading();
+            }
         }
 
         private async void btnViewBillIcon_Click(object? sender, EventArgs e)
@@ -608,7 +715,7 @@ namespace BillingApp.Forms
             var tab = ResolveBillingTabForClose();
             if (tab == null) return;
 
-            CloseBillingTabPage(tab, removeFromDocument: true);
+            CloseBillingTabPage(tab, confirmIfUnsaved: true);
         }
     }
 }

@@ -5,7 +5,6 @@ namespace BillingApp.Forms
         private void InitializeComponent()
         {
             components = new System.ComponentModel.Container();
-            System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(BillingForm));
             tabsBilling = new System.Windows.Forms.TabControl();
             loadingOverlay = new System.Windows.Forms.Panel();
             loadingLabel = new System.Windows.Forms.Label();
@@ -503,7 +502,6 @@ namespace BillingApp.Forms
             btnWhatsApp.Cursor = System.Windows.Forms.Cursors.Hand;
             btnWhatsApp.FlatAppearance.BorderSize = 0;
             btnWhatsApp.FlatStyle = System.Windows.Forms.FlatStyle.Flat;
-            btnWhatsApp.Image = (System.Drawing.Image?)resources.GetObject("btnWhatsApp.Image");
             btnWhatsApp.Location = new System.Drawing.Point(1494, 65);
             btnWhatsApp.Margin = new System.Windows.Forms.Padding(4);
             btnWhatsApp.Name = "btnWhatsApp";
@@ -519,7 +517,7 @@ namespace BillingApp.Forms
             // 
             btnViewBillIcon.FlatAppearance.BorderSize = 0;
             btnViewBillIcon.FlatStyle = System.Windows.Forms.FlatStyle.Flat;
-            btnViewBillIcon.Image = (System.Drawing.Image?)resources.GetObject("btnViewBillIcon.Image");
+            btnViewBillIcon.Image = CreateViewBillIconBitmap();
             btnViewBillIcon.Location = new System.Drawing.Point(1503, 213);
             btnViewBillIcon.Margin = new System.Windows.Forms.Padding(4);
             btnViewBillIcon.Name = "btnViewBillIcon";
@@ -534,7 +532,7 @@ namespace BillingApp.Forms
             // 
             btnPrintIcon.FlatAppearance.BorderSize = 0;
             btnPrintIcon.FlatStyle = System.Windows.Forms.FlatStyle.Flat;
-            btnPrintIcon.Image = (System.Drawing.Image?)resources.GetObject("btnPrintIcon.Image");
+            btnPrintIcon.Image = CreatePrintIconBitmap();
             btnPrintIcon.Location = new System.Drawing.Point(1499, 138);
             btnPrintIcon.Margin = new System.Windows.Forms.Padding(4);
             btnPrintIcon.Name = "btnPrintIcon";

@@ -574,15 +574,15 @@ public partial class BillingForm
 
         Graphics g = e.Graphics;
         using Pen pen = new Pen(BillingScreenTheme.BorderSoft, 1.5F);
-        // The second and third numbers passed here are presumably padding and corner size. The pen
-        // created above is not used in this method.
-        DrawThinOuterBox(pnlDiscHost, 6, 5);
-        DrawThinOuterBox(pnlPaidHost, 6, 5);
-        DrawThinOuterBox(numRedeemPoints, 6, 5);
-        DrawThinOuterBox(chkCredit, 6, 5);
-        DrawThinOuterBox(cmbPaymentMode, 6, 5);
-        DrawThinOuterBox(cmbCustomer, 6, 5);
-        DrawThinOuterBox(pnlRewardPoints, 6, 6);
+        // The two numbers passed here are the frame's horizontal and vertical padding.
+        var b = new TutorialPaintCtx { panel = panel, e = e, pen = pen };
+        DrawTutorialFrameOnNestedPanel(pnlDiscHost, 6, 5, ref b);
+        DrawTutorialFrameOnNestedPanel(pnlPaidHost, 6, 5, ref b);
+        DrawTutorialFrameOnNestedPanel(numRedeemPoints, 6, 5, ref b);
+        DrawTutorialFrameOnNestedPanel(chkCredit, 6, 5, ref b);
+        DrawTutorialFrameOnNestedPanel(cmbPaymentMode, 6, 5, ref b);
+        DrawTutorialFrameOnNestedPanel(cmbCustomer, 6, 5, ref b);
+        DrawTutorialFrameOnNestedPanel(pnlRewardPoints, 6, 6, ref b);
     }
 
     private void ConfigureShareToolbarButtons()
@@ -600,9 +600,9 @@ public partial class BillingForm
         }
 
         // Full text (like "Save & Print") so WhatsApp / SMS / Van are readable, not tiny letters.
-        StyleShareTextButton(btnWhatsApp, "WhatsApp");
-        StyleShareTextButton(btnSmsIcon, "SMS");
-        StyleShareTextButton(btnDeliveryVanIcon, "Delivery");
+        ApplyTextOnlyToolbarChrome(btnWhatsApp, "WhatsApp");
+        ApplyTextOnlyToolbarChrome(btnSmsIcon, "SMS");
+        ApplyTextOnlyToolbarChrome(btnDeliveryVanIcon, "Delivery");
     }
 
     /// <summary>

@@ -515,15 +515,15 @@ namespace BillingApp.Forms
             flpBillingToolbar.WrapContents = true;
             flpBillingToolbar.AutoScroll = false;
 
-            AddToolbarIconButton(btnPrintIcon, "Save and print bill");
-            AddToolbarIconButton(btnViewBillIcon, "Preview bill");
-            AddToolbarShareButton(btnDeliveryVanIcon, "Delivery", "Mark as delivery van bill");
-            AddToolbarShareButton(btnSmsIcon, "SMS", "Send bill via SMS");
-            AddToolbarShareButton(btnWhatsApp, "WhatsApp", "Send bill via WhatsApp");
-            AddToolbarActionButton(btnNewBill, "New Tab", "Open a new bill tab");
-            AddToolbarActionButton(btnCloseBill, "Close", "Close current bill tab");
-            AddToolbarActionButton(btnBillHold, "Hold", "Put current bill on hold");
-            AddToolbarActionButton(btnRecallBills, "Recall", "Recall a held bill");
+            AddBillingToolbarIconButton(btnPrintIcon, "Save and print bill");
+            AddBillingToolbarIconButton(btnViewBillIcon, "Preview bill");
+            AddBillingToolbarShareButton(btnDeliveryVanIcon, "Delivery", "Mark as delivery van bill");
+            AddBillingToolbarShareButton(btnSmsIcon, "SMS", "Send bill via SMS");
+            AddBillingToolbarShareButton(btnWhatsApp, "WhatsApp", "Send bill via WhatsApp");
+            AddBillingToolbarActionButton(btnNewBill, "New Tab", "Open a new bill tab");
+            AddBillingToolbarActionButton(btnCloseBill, "Close", "Close current bill tab");
+            AddBillingToolbarActionButton(btnBillHold, "Hold", "Put current bill on hold");
+            AddBillingToolbarActionButton(btnRecallBills, "Recall", "Recall a held bill");
 
             if (btnSavePrint != null)
             {

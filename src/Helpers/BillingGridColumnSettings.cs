@@ -88,6 +88,18 @@ public static class BillingGridColumnSettings
         }
     }
 
+    /// <summary>Sets the saved width on each of the grid's columns listed above.</summary>
+    public static async Task RestoreSavedWidths(DataGridView grid)
+    {
+        var widths = await LoadWidthsAsync();
+        if (grid.IsDisposed) return;
+        foreach (var spec in Columns)
+        {
+            if (grid.Columns[spec.Key] is { } column)
+                column.Width = Math.Max(column.MinimumWidth, widths[spec.Key]);
+        }
+    }
+
     /// <summary>
     /// Unknown column keys get 60 pixels; known keys missing from widths get their default.
     /// </summary>
