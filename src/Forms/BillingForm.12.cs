@@ -42,7 +42,10 @@ namespace BillingApp.Forms
                         else if (columnName == "PurchasePrice" && TryReadDecimalFromGridCell(dg, row.Cells["PurchasePrice"], out var newPP))
                         {
                             // Sanitize display DataGridViewCell.Value with code value
-                            row.Cells["PurchasePrice"].Value = newPP;
+                            // Written only when it differs: under Mono an equal write raises the
+                            // change event, which would run this refresh again without end.
+                            if (!Equals(row.Cells["PurchasePrice"].Value, newPP))
+                                row.Cells["PurchasePrice"].Value = newPP;
                             await AppServices.ProductRepository.UpdatePurchasePriceAsync(pid, newPP);
                         }
                     }

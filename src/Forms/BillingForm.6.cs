@@ -606,7 +606,8 @@ public partial class BillingForm : Form
         list.BringToFront();
     }
 
-    /// <summary>Places the list under the search box, as wide as it, within the tab's height.</summary>
+    /// <summary>Places the list under the search box, as wide as it, one row per product up to the
+    /// configured rows and within the tab's height.</summary>
     private void PositionSuggestionList(TabPage tab, BillingTabState state)
     {
         var list = state.SuggestionList;
@@ -616,7 +617,7 @@ public partial class BillingForm : Form
         var top = bar.Top + host.Bottom;
         var room = Math.Max(ProductSearchSuggestionRowHeight + 4, list.Parent.ClientSize.Height - top - 4);
         list.SetBounds(bar.Left + host.Left, top, host.Width,
-            Math.Min(4 + _billingSearchSuggestionVisibleRows * ProductSearchSuggestionRowHeight, room));
+            Math.Min(4 + Math.Min(Math.Max(1, list.Items.Count), _billingSearchSuggestionVisibleRows) * ProductSearchSuggestionRowHeight, room));
     }
 
     private static void SelectSuggestionByDelta(ListBox list, int delta)

@@ -343,9 +343,10 @@ namespace BillingApp.Forms
 
             // The cache must be loaded before the default key is chosen from it.
             await PreloadProductSpecialPriceExtrasAsync(productId);
-            // Default choice: the first cached special price, then custom if allowed, else MRP.
-            var defaultKey = _specialPriceCache.TryGetValue(productId, out var cfg) && cfg.Count > 0
-                ? cfg[0].Key
+            // Default choice: the first cached special price the product has a price for (types
+            // without one are listed at 0), then custom if allowed, else MRP.
+            var defaultKey = _specialPriceCache.TryGetValue(productId, out var cfg) && cfg.FirstOrDefault(o => o.Price > 0m) is { } priced
+                ? priced.Key
                 : (_allowCustomSpecialPrice ? SpKeyCustom : SpKeyMrp);
             row.Cells["SpSelector"].Value = defaultKey;
             ApplySpRateFromSelector(row, productId);

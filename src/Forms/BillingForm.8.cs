@@ -71,7 +71,10 @@ public partial class BillingForm : Form
                 lineTotal = lineNet;
             else
                 GstCalculationHelper.ComputeLineGst(lineNet, cg, sg, out _, out _, out lineTotal);
-            row.Cells["Total"].Value = lineTotal;
+            // Mono raises CellValueChanged even for an equal value, and that handler recalculates
+            // again, so equal values are not written back.
+            if (!Equals(row.Cells["Total"].Value, lineTotal))
+                row.Cells["Total"].Value = lineTotal;
 
             // Maintain BaseProductName for display stability
             var baseName = row.Cells["BaseProductName"]?.Value?.ToString();
@@ -94,7 +97,9 @@ public partial class BillingForm : Form
             // price counts as profit.
             var profitPercent = purchase > 0 ? (profitRupees / purchase) * 100 : 0;
             var plType = profitRupees >= 0 ? "Profit" : "Loss";
-            row.Cells["ProductName"].Value = $"{baseName}\n{plType}: {profitPercent:N2}% | ₹{profitRupees:N2}";
+            var nameWithProfit = $"{baseName}\n{plType}: {profitPercent:N2}% | ₹{profitRupees:N2}";
+            if (!Equals(row.Cells["ProductName"].Value, nameWithProfit))
+                row.Cells["ProductName"].Value = nameWithProfit;
 
             total += lineTotal;
         }

@@ -201,7 +201,6 @@ namespace BillingApp.Forms
             SizeChanged += (_, _) => AlignPaymentPanelContent();
             SizeChanged += (_, _) => ScheduleBillingFooterLayoutSync();
             Shown += (_, _) => ScheduleBillingFooterLayoutSync();
-            DpiChanged += (_, _) => ScheduleBillingFooterLayoutSync();
             AlignPaymentPanelContent();
             // Tab order is assigned last, after every optional button has been created.
             // NormalizeBillingActionStrip reapplies it after rebuilding the toolbar.
@@ -671,7 +670,8 @@ namespace BillingApp.Forms
             // Toolbar sizes are designed at 144 DPI, so they halve at 96 DPI and grow above 144.
             // At 96 DPI a 50 px design height becomes round(50 * 96 / 144) = 33 px; at 192 DPI it
             // becomes 67 px. The result is never below 1.
-            var dpi = DeviceDpi;
+            // CurrentAutoScaleDimensions is the screen DPI here (AutoScaleMode.Dpi); Mono has no DeviceDpi.
+            var dpi = CurrentAutoScaleDimensions.Width;
             return Math.Max(1, (int)Math.Round(designPx * (dpi / 144.0)));
         }
 

@@ -18,6 +18,9 @@ public sealed class BillingSpCell : DataGridViewCell
         Style.Padding = new Padding(3, 4, 3, 4);
     }
 
+    // Mono formats each cell's value before painting it and fails when no formatted type is given.
+    public override Type FormattedValueType => typeof(string);
+
     protected override void Paint(
         Graphics graphics,
         Rectangle clipBounds,
