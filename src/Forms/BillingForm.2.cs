@@ -351,6 +351,7 @@ namespace BillingApp.Forms
 
             // Stores the quantities the original bill already took, per product, for this edit.
             state.EditingReleasedQtyByProductId = releasedByProduct;
+            state.GridAddBusy = true;
             foreach (InvoiceItem item in oldItems)
             {
                 var prod = await AppServices.ProductRepository.GetByIdAsync(item.ProductId);
@@ -404,6 +405,7 @@ namespace BillingApp.Forms
                 // price the line was billed at.
                 await SetSpRowFromHistoricalRateAsync(row, item.ProductId, item.SellingPrice, item.MRP);
             }
+            state.GridAddBusy = false;
 
             state.TotalAmount = oldInvoice.TotalAmount;
             state.DiscountAmount = oldInvoice.DiscountAmount;

@@ -87,7 +87,9 @@ namespace BillingApp.Forms
                 }
 
                 // The values are positional and must match the grid's column order exactly; a
-                // column added or moved elsewhere shifts every value after it.
+                // column added or moved elsewhere shifts every value after it. While the add fills
+                // the row, the grid's change handler leaves its cells alone.
+                state.GridAddBusy = true;
                 var newRowIndex = state.Grid.Rows.Add(
                     freshProduct.ProductId,
                     freshProduct.BarcodeId,
@@ -111,6 +113,7 @@ namespace BillingApp.Forms
                 // Set again by column name so the purchase price lands in the right cell even if
                 // the positional order drifts.
                 newRow.Cells["PurchasePrice"].Value = freshProduct.PurchasePrice;
+                state.GridAddBusy = false;
                 _ = BindSpRowAsync(freshProduct.ProductId, newRow);
                 addedRowIndex = newRowIndex;
             }

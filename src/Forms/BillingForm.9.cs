@@ -156,10 +156,11 @@ namespace BillingApp.Forms
 
                 if (state.SendPrint)
                 {
+                    var printerName = await AppServices.AppSettingsRepository.GetValueAsync("BillingPrinterName");
                     if (_useCustomTaxInvoice)
-                        CustomTaxInvoicePrinter.Print(await BuildCustomTaxInvoiceRequestAsync(invoice.InvoiceNumber, invoice.CreatedDate, items, state, actualPaid));
+                        CustomTaxInvoicePrinter.Print(await BuildCustomTaxInvoiceRequestAsync(invoice.InvoiceNumber, invoice.CreatedDate, items, state, actualPaid), printerName);
                     else
-                        ThermalPrinterHelper.Print(BuildThermalReceiptRequest(invoice.InvoiceNumber, invoice.CreatedDate, items, state, actualPaid, invoice.CustomerBalanceAfterBill), _printUnitOnBillPrint);
+                        ThermalPrinterHelper.Print(BuildThermalReceiptRequest(invoice.InvoiceNumber, invoice.CreatedDate, items, state, actualPaid, invoice.CustomerBalanceAfterBill), printerName, _printUnitOnBillPrint);
                 }
                 if ((state.SendWhatsApp || state.SendSms) && GetSelectedCustomerPhone() is { } phone)
                 {
