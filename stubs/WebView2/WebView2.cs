@@ -23,6 +23,8 @@ namespace Microsoft.Web.WebView2.WinForms
         {
             Dock = DockStyle.Top,
             ReadOnly = true,
+            Multiline = true,
+            Height = 64,
             Font = new Font("Segoe UI", 10f)
         };
 
@@ -48,7 +50,7 @@ namespace Microsoft.Web.WebView2.WinForms
             set
             {
                 _source = value;
-                _address.Text = value?.ToString() ?? "";
+                _address.Text = value?.OriginalString ?? "";
             }
         }
     }
