@@ -580,6 +580,9 @@ CREATE TABLE IF NOT EXISTS CustomerRewardHistory (
         TryInsertSetting("ShowCustomerPriorBalancePopup", "1");
         TryInsertSetting("BillingAddExactBarcodeMatchDirect", "1");
         TryInsertSetting("PrintCustomerDetailsOnBill", "");
+        TryInsertSetting("BillingCustomerShowName", "1");
+        TryInsertSetting("BillingCustomerShowBlock", "1");
+        TryInsertSetting("BillingCustomerShowMobile", "1");
         TryInsertSetting("ThermalTotalPayableLabelFontPt", "9");
         TryInsertSetting("ThermalTotalPayableAmountFontPt", "9");
         // Has no try block, so this fails if AppSettings is missing. It removes these keys on

@@ -406,6 +406,12 @@ namespace BillingApp.Forms
                 await SetSpRowFromHistoricalRateAsync(row, item.ProductId, item.SellingPrice, item.MRP);
             }
             state.GridAddBusy = false;
+            // Recalculating the lines clears the discount and paid inputs, so it runs before the
+            // bill's own values are put back below.
+            if (tabsBilling.SelectedTab != null)
+            {
+                RecalcTabTotal(tabsBilling.SelectedTab);
+            }
 
             state.TotalAmount = oldInvoice.TotalAmount;
             state.DiscountAmount = oldInvoice.DiscountAmount;
@@ -475,6 +481,9 @@ namespace BillingApp.Forms
             // The final amount is applied first, because the balance below is that amount minus
             // the paid value.
             ApplyFinalAmountToUi(state);
+            // Ticking credit clears the paid input, so it is set before the paid amount.
+            state.IsCredit = oldInvoice.IsCredit;
+            chkCredit.Checked = oldInvoice.IsCredit;
             state.PaidInputValue = oldInvoice.ActualPaid;
             // Same guard for the paid input. Its value is read back after capping, so the state
             // matches what is shown when the saved payment was over the maximum.
@@ -491,8 +500,6 @@ namespace BillingApp.Forms
             }
 
             lblBalance.Text = (state.FinalAmount - GetEffectiveCashPaidRupees(state)).ToString("N2");
-            state.IsCredit = oldInvoice.IsCredit;
-            chkCredit.Checked = oldInvoice.IsCredit;
             // Prior-balance repayment is reset rather than loaded from the bill. The sync below
             // recalculates it for the loaded customer.
             state.PriorBalanceRepayment = 0m;
@@ -501,10 +508,6 @@ namespace BillingApp.Forms
             await SyncCustomerPriorBalanceUiAsync(state, allowPriorBalancePopup: false);
             UpdateBillingTabCaption();
             RefreshShareIconDots(state);
-            if (tabsBilling.SelectedTab != null)
-            {
-                RecalcTabTotal(tabsBilling.SelectedTab);
-            }
         }
 
         // Show loading overlay with message

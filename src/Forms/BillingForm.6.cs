@@ -151,6 +151,12 @@ public partial class BillingForm : Form
         state.SpEditor = spEditor;
         dg.CellClick += (_, e) =>
         {
+            // The SP cell only paints the line's price choice; a click opens the shared editor on it.
+            if (e.RowIndex >= 0 && e.ColumnIndex >= 0 && e.ColumnIndex < dg.Columns.Count && dg.Columns[e.ColumnIndex].Name == "Sp")
+            {
+                ShowSpEditor(state, tab, dg, e.RowIndex);
+                return;
+            }
             if (e.RowIndex < 0 || e.ColumnIndex < 0 || e.ColumnIndex >= dg.Columns.Count || dg.Columns[e.ColumnIndex].Name != "Act")
                 return;
             var row = dg.Rows[e.RowIndex];
