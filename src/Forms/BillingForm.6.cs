@@ -180,7 +180,8 @@ public partial class BillingForm : Form
             if (e.Column != null)
                 PositionSpEditor(state);
         };
-        dg.MouseDown += BillingGrid_MouseDown;
+        // BillingGrid_MouseDown (edit or delete by half of the two-icon Act cell) is not wired: this
+        // cell draws one X whose click opens the row menu, and both would act on one click.
         EventHandler? qtyEditHook = null;
         KeyEventHandler? qtyEditKeyDown = null;
         dg.EditingControlShowing += (s, e) =>

@@ -18,9 +18,9 @@ public static class BillWhatsAppShareHelper
             return (false, "", "License key / API secret not configured.");
 
         var (ok, error, token) = await DorreviaPosApiClient.RegisterBillAsync(
-            AppConstants.DorreviaApiBaseUrl, license, secret, invoiceNumber, shopName, payload);
+            AppConstants.PortalUrl(AppConstants.DorreviaApiBaseUrl), license, secret, invoiceNumber, shopName, payload);
         if (!ok || string.IsNullOrWhiteSpace(token))
             return (false, "", error ?? "The portal returned no bill token.");
-        return (true, DorreviaPosApiClient.BuildBillViewUrl(AppConstants.DorreviaApiBaseUrl, token!), "");
+        return (true, DorreviaPosApiClient.BuildBillViewUrl(AppConstants.PortalUrl(AppConstants.DorreviaApiBaseUrl), token!), "");
     }
 }
