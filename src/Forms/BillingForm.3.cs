@@ -132,7 +132,7 @@ public partial class BillingForm
                 if (cmbCustomer.SelectedItem is Customer selected)
                 {
                     // Held across the awaits below so that the Text writes, the dues dialog and
-                    // the rewards prompt don't send events back into the filter handlers. It is
+                    // the rewards load don't send events back into the filter handlers. It is
                     // cleared in the finally.
                     _customerComboCommittingSelection = true;
                     var tab = GetSelectedState();
@@ -154,8 +154,7 @@ public partial class BillingForm
                         cmbCustomer.SelectionLength = 0;
                     }
                     finally { _customerComboSuppressTextUpdate = false; }
-                    // Prompts come in a fixed order: the dues dialog first, then the reward redeem
-                    // prompt.
+                    // The dues dialog comes first, then the customer's reward points are loaded.
                     await LoadRewardPointsForSelectedCustomerAsync();
                     UpdateBillingTabCaption();
                     return;
