@@ -175,6 +175,36 @@ namespace BillingApp.Forms
             return bmp;
         }
 
+        // The print and preview icons stand in for the Designer's images, drawn like those above.
+        private static Bitmap CreatePrintIconBitmap()
+        {
+            Bitmap bmp = new(32, 32, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+            using Graphics g = Graphics.FromImage(bmp);
+            g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+            g.Clear(Color.Transparent);
+            using Pen pen = new(BillingScreenTheme.PrimaryBlue, 2.2f);
+            g.DrawRectangle(pen, 10, 4, 12, 8);
+            using System.Drawing.Drawing2D.GraphicsPath body = RoundedRect(new RectangleF(4, 12, 24, 11), 4);
+            g.DrawPath(pen, body);
+            g.DrawRectangle(pen, 10, 19, 12, 9);
+            return bmp;
+        }
+
+        private static Bitmap CreateViewBillIconBitmap()
+        {
+            Bitmap bmp = new(32, 32, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+            using Graphics g = Graphics.FromImage(bmp);
+            g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+            g.Clear(Color.Transparent);
+            using Pen pen = new(BillingScreenTheme.PrimaryBlue, 2.2f);
+            g.DrawRectangle(pen, 6, 3, 16, 22);
+            g.DrawLine(pen, 10, 9, 18, 9);
+            g.DrawLine(pen, 10, 14, 16, 14);
+            g.DrawEllipse(pen, 16, 17, 8, 8);
+            g.DrawLine(pen, 23, 24, 28, 29);
+            return bmp;
+        }
+
         /// <summary>
         /// Each corner is an arc of diameter radius, so the curve spans radius pixels. Example:
         /// radius 6 on a 20×16 rectangle rounds 6 px at each corner.
@@ -321,6 +351,7 @@ namespace BillingApp.Forms
 
             // Stores the quantities the original bill already took, per product, for this edit.
             state.EditingReleasedQtyByProductId = releasedByProduct;
+            state.GridAddBusy = true;
             foreach (InvoiceItem item in oldItems)
             {
                 var prod = await AppServices.ProductRepository.GetByIdAsync(item.ProductId);
@@ -373,6 +404,13 @@ namespace BillingApp.Forms
                 // Runs after BaseListPrice is set, so the row's selling price is then set from the
                 // price the line was billed at.
                 await SetSpRowFromHistoricalRateAsync(row, item.ProductId, item.SellingPrice, item.MRP);
+            }
+            state.GridAddBusy = false;
+            // Recalculating the lines clears the discount and paid inputs, so it runs before the
+            // bill's own values are put back below.
+            if (tabsBilling.SelectedTab != null)
+            {
+                RecalcTabTotal(tabsBilling.SelectedTab);
             }
 
             state.TotalAmount = oldInvoice.TotalAmount;
@@ -438,11 +476,14 @@ namespace BillingApp.Forms
             }
 
             await PopulatePaymentModesAsync();
-            await LoadRewardPointsForSelectedCustomerAsync(forceDefaults: true);
+            await LoadRewardPointsForSelectedCustomerAsync();
 
             // The final amount is applied first, because the balance below is that amount minus
             // the paid value.
             ApplyFinalAmountToUi(state);
+            // Ticking credit clears the paid input, so it is set before the paid amount.
+            state.IsCredit = oldInvoice.IsCredit;
+            chkCredit.Checked = oldInvoice.IsCredit;
             state.PaidInputValue = oldInvoice.ActualPaid;
             // Same guard for the paid input. Its value is read back after capping, so the state
             // matches what is shown when the saved payment was over the maximum.
@@ -459,20 +500,14 @@ namespace BillingApp.Forms
             }
 
             lblBalance.Text = (state.FinalAmount - GetEffectiveCashPaidRupees(state)).ToString("N2");
-            state.IsCredit = oldInvoice.IsCredit;
-            chkCredit.Checked = oldInvoice.IsCredit;
             // Prior-balance repayment is reset rather than loaded from the bill. The sync below
             // recalculates it for the loaded customer.
             state.PriorBalanceRepayment = 0m;
             state.PriorBalanceAtSelection = 0m;
             state.PriorBalanceLastCustomerId = null;
-            await SyncCustomerPriorBalanceUiAsync(state, forceReload: false);
+            await SyncCustomerPriorBalanceUiAsync(state, allowPriorBalancePopup: false);
             UpdateBillingTabCaption();
             RefreshShareIconDots(state);
-            if (tabsBilling.SelectedTab != null)
-            {
-                RecalcTabTotal(tabsBilling.SelectedTab);
-            }
         }
 
         // Show loading overlay with message
@@ -652,7 +687,7 @@ namespace BillingApp.Forms
                     cmbCustomer.EndUpdate();
                     cmbCustomer.DroppedDown = false;
                     PreserveCustomerComboEditorText();
-                    await LoadRewardPointsForSelectedCustomerAsync(forceDefaults: true);
+                    await LoadRewardPointsForSelectedCustomerAsync();
                     var clearState = GetSelectedState();
                     if (clearState != null)
                     {

@@ -132,7 +132,7 @@ public partial class BillingForm
                 if (cmbCustomer.SelectedItem is Customer selected)
                 {
                     // Held across the awaits below so that the Text writes, the dues dialog and
-                    // the rewards prompt don't send events back into the filter handlers. It is
+                    // the rewards load don't send events back into the filter handlers. It is
                     // cleared in the finally.
                     _customerComboCommittingSelection = true;
                     var tab = GetSelectedState();
@@ -154,9 +154,8 @@ public partial class BillingForm
                         cmbCustomer.SelectionLength = 0;
                     }
                     finally { _customerComboSuppressTextUpdate = false; }
-                    // Prompts come in a fixed order: the dues dialog first, then the reward redeem
-                    // prompt.
-                    await LoadRewardPointsForSelectedCustomerAsync(promptRedeem: true);
+                    // The dues dialog comes first, then the customer's reward points are loaded.
+                    await LoadRewardPointsForSelectedCustomerAsync();
                     UpdateBillingTabCaption();
                     return;
                 }
@@ -212,7 +211,7 @@ public partial class BillingForm
                     _customerComboSuppressTextUpdate = false;
                 }
                 cmbCustomer.DroppedDown = false;
-                await LoadRewardPointsForSelectedCustomerAsync(promptRedeem: true);
+                await LoadRewardPointsForSelectedCustomerAsync();
                 UpdateBillingTabCaption();
                 return;
             }
@@ -237,7 +236,7 @@ public partial class BillingForm
                     var tabForCustomer = GetSelectedState();
                     if (tabForCustomer != null)
                         await SyncCustomerPriorBalanceUiAsync(tabForCustomer, allowPriorBalancePopup: true);
-                    await LoadRewardPointsForSelectedCustomerAsync(promptRedeem: true);
+                    await LoadRewardPointsForSelectedCustomerAsync();
                 }
                 finally
                 {
@@ -245,7 +244,7 @@ public partial class BillingForm
                 }
             }
             else
-                await LoadRewardPointsForSelectedCustomerAsync(promptRedeem: true);
+                await LoadRewardPointsForSelectedCustomerAsync();
             UpdateBillingTabCaption();
         };
     }
@@ -409,7 +408,7 @@ public partial class BillingForm
                 await SyncCustomerPriorBalanceUiAsync(tabSel, allowPriorBalancePopup: true);
             }
             UpdateBillingTabCaption();
-            await LoadRewardPointsForSelectedCustomerAsync(promptRedeem: true);
+            await LoadRewardPointsForSelectedCustomerAsync();
             return;
         }
         var r = MessageBox.Show($"Customer \"{query}\" not found.\n\nAdd new customer?", "Customer", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
@@ -424,7 +423,7 @@ public partial class BillingForm
         // After the add, selection tries the new phone first, then an exact match on the typed
         // text. If neither matches, the placeholder is selected.
         await RefreshCustomerComboAsync(query, phone);
-        await LoadRewardPointsForSelectedCustomerAsync(promptRedeem: true);
+        await LoadRewardPointsForSelectedCustomerAsync();
     }
 
     /// <summary>

@@ -20,19 +20,6 @@ namespace BillingApp.Forms
 {
     public partial class BillingForm : Form
     {
-        private bool _allowMRPChange;
-        private bool _allowSellingPriceChange;
-        private const string SpSelectorMrp = "MRP";
-
-        private const string SpSelectorCustom = "Custom";
-        private const string SpKeyMrp = "mrp";
-        private const string SpKeyCustom = "custom";
-        private bool _gstIncludeInCalculations;
-        private List<SpecialPriceType> _specialPriceTypes = new();
-        private bool _allowCustomSpecialPrice;
-        private bool _showMrpInBillingSpDropdown = true;
-        private readonly Dictionary<int, List<SpecialPriceOption>> _specialPriceCache = new();
-
         private async Task AddProductToGridAsync(TabPage tab, BillingTabState state, Product product)
         {
             // Re-reads the product so the row gets current price, stock and tax values; falls back
@@ -100,7 +87,9 @@ namespace BillingApp.Forms
                 }
 
                 // The values are positional and must match the grid's column order exactly; a
-                // column added or moved elsewhere shifts every value after it.
+                // column added or moved elsewhere shifts every value after it. While the add fills
+                // the row, the grid's change handler leaves its cells alone.
+                state.GridAddBusy = true;
                 var newRowIndex = state.Grid.Rows.Add(
                     freshProduct.ProductId,
                     freshProduct.BarcodeId,
@@ -124,6 +113,7 @@ namespace BillingApp.Forms
                 // Set again by column name so the purchase price lands in the right cell even if
                 // the positional order drifts.
                 newRow.Cells["PurchasePrice"].Value = freshProduct.PurchasePrice;
+                state.GridAddBusy = false;
                 _ = BindSpRowAsync(freshProduct.ProductId, newRow);
                 addedRowIndex = newRowIndex;
             }
@@ -356,9 +346,10 @@ namespace BillingApp.Forms
 
             // The cache must be loaded before the default key is chosen from it.
             await PreloadProductSpecialPriceExtrasAsync(productId);
-            // Default choice: the first cached special price, then custom if allowed, else MRP.
-            var defaultKey = _specialPriceCache.TryGetValue(productId, out var cfg) && cfg.Count > 0
-                ? cfg[0].Key
+            // Default choice: the first cached special price the product has a price for (types
+            // without one are listed at 0), then custom if allowed, else MRP.
+            var defaultKey = _specialPriceCache.TryGetValue(productId, out var cfg) && cfg.FirstOrDefault(o => o.Price > 0m) is { } priced
+                ? priced.Key
                 : (_allowCustomSpecialPrice ? SpKeyCustom : SpKeyMrp);
             row.Cells["SpSelector"].Value = defaultKey;
             ApplySpRateFromSelector(row, productId);
