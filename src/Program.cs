@@ -67,7 +67,9 @@ static class Program
                 user = login.LoggedInUser;
             }
 
-            var (licOk, licError, _) = AppServices.LicenseService.ValidateLicenseAsync().GetAwaiter().GetResult();
+            // Run on the thread pool: the splash and sign-in forms installed the UI context on
+            // this thread, and waiting on it here would deadlock the check's continuations.
+            var (licOk, licError, _) = Task.Run(() => AppServices.LicenseService.ValidateLicenseAsync()).GetAwaiter().GetResult();
             if (!licOk)
             {
                 MessageBox.Show(licError, "License", MessageBoxButtons.OK, MessageBoxIcon.Error);
