@@ -7,9 +7,10 @@ dotnet build tests/BillingApp.Tests/BillingApp.Tests.csproj -nologo -v q
 runner=$(ls -d ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe)
 run=(mono "$runner" tests/BillingApp.Tests/bin/Debug/net48/BillingApp.Tests.dll -noshadow "$@")
 [ -n "${DISPLAY:-}" ] || run=(xvfb-run -a "${run[@]}")
+log=$(mktemp)
 status=0
-"${run[@]}" | tee /tmp/billingapp-tests.log || status=$?
+"${run[@]}" | tee "$log" || status=$?
 # The runner's totals as one plain line: "N passed, N failed".
-sed -n 's/.*Total: \([0-9]*\), Errors: \([0-9]*\), Failed: \([0-9]*\), Skipped: \([0-9]*\).*/\1 \2 \3 \4/p' /tmp/billingapp-tests.log |
+sed -n 's/.*Total: \([0-9]*\), Errors: \([0-9]*\), Failed: \([0-9]*\), Skipped: \([0-9]*\).*/\1 \2 \3 \4/p' "$log" |
   awk '{ print "tests: " $1 - $2 - $3 - $4 " passed, " $2 + $3 " failed, " $4 " skipped" }'
 exit $status

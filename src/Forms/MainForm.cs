@@ -132,10 +132,18 @@ namespace BillingApp.Forms
             btnToggleSidebar.Click += (_, _) => ToggleSidebar();
             // SettingsForm raises this as a static event, so a save in any settings window updates
             // this sidebar.
-            SettingsForm.NavigationSettingsSaved += async (_, _) => await ApplyNavigationSettingsAsync();
+            EventHandler navigationSaved = async (_, _) => await ApplyNavigationSettingsAsync();
+            SettingsForm.NavigationSettingsSaved += navigationSaved;
             // Backup progress is reported through a static event that may fire off the UI thread;
             // the handler marshals back.
             BillingApp.Services.BackupService.InProgressChanged += OnBackupInProgressChanged;
+            // Both static events outlive this window (sign-out opens a new one): unhook them when
+            // it goes, or a later backup or settings save reaches a disposed form.
+            Disposed += (_, _) =>
+            {
+                SettingsForm.NavigationSettingsSaved -= navigationSaved;
+                BillingApp.Services.BackupService.InProgressChanged -= OnBackupInProgressChanged;
+            };
 
             _autoBackupScheduler = new BillingApp.Services.AutoBackupScheduler();
             _autoBackupScheduler.Start();

@@ -4,6 +4,7 @@ using System.Text.Json;
 using BillingApp.Forms;
 using BillingApp.Models;
 using BillingApp.Services;
+using static BillingApp.Tests.TestUi;
 
 namespace BillingApp.Tests;
 
@@ -11,8 +12,6 @@ namespace BillingApp.Tests;
 public class BillingTests
 {
     private static readonly User Cashier = new() { UserId = 1, Username = "cashier" };
-
-    private static T Run<T>(Func<Task<T>> work) => Task.Run(work).GetAwaiter().GetResult();
 
     /// <summary>Creates and shows the form with a WinForms context, so its async work resumes on this thread.</summary>
     private static T Open<T>(Func<T> create) where T : Form
@@ -23,36 +22,12 @@ public class BillingTests
         return form;
     }
 
-    private static void Until(Func<bool> done, int seconds = 15)
-    {
-        var clock = Stopwatch.StartNew();
-        while (!done())
-        {
-            if (clock.Elapsed > TimeSpan.FromSeconds(seconds)) throw new TimeoutException();
-            Application.DoEvents();
-            Thread.Sleep(10);
-        }
-    }
-
     private static IEnumerable<Control> All(Control root) =>
         root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
 
     private static T Get<T>(Control root, string name) where T : Control => (T)root.Controls.Find(name, true).First();
 
     private static Button Button(Control root, string text) => All(root).OfType<Button>().First(b => b.Text == text);
-
-    /// <summary>Runs act on the first dialog of type T once ready says so (modal dialogs block the caller).</summary>
-    private static void WhenShown<T>(Func<T, bool> ready, Action<T> act) where T : Form
-    {
-        var timer = new System.Windows.Forms.Timer { Interval = 50 };
-        timer.Tick += (_, _) =>
-        {
-            if (Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible && ready(f)) is not { } dialog) return;
-            timer.Dispose();
-            act(dialog);
-        };
-        timer.Start();
-    }
 
     /// <summary>Raises a key press or a combo pick on a control, as the keyboard or mouse does.</summary>
     private static void Raise(Control c, string method, EventArgs e) =>

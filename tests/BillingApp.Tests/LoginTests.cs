@@ -1,52 +1,13 @@
-using System.Diagnostics;
-using System.Reflection;
 using BillingApp.Forms;
 using BillingApp.Helpers;
 using BillingApp.Services;
+using static BillingApp.Tests.TestUi;
 
 namespace BillingApp.Tests;
 
 /// <summary>The sign-in screen and its dialogs, driven against the portal stand-in.</summary>
 public class LoginTests
 {
-    /// <summary>Shows the form with a WinForms context, so its async handlers resume on this thread.</summary>
-    private static T Open<T>(T form) where T : Form
-    {
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-        form.Show();
-        return form;
-    }
-
-    private static void Until(Func<bool> done)
-    {
-        var clock = Stopwatch.StartNew();
-        while (!done())
-        {
-            if (clock.Elapsed > TimeSpan.FromSeconds(15)) throw new TimeoutException();
-            Application.DoEvents();
-            Thread.Sleep(10);
-        }
-    }
-
-    private static T Field<T>(object form, string name) =>
-        (T)form.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form);
-
-    /// <summary>Closes every message box as it appears (they block under Xvfb) and keeps its caption.</summary>
-    private static System.Windows.Forms.Timer DismissMessageBoxes(List<string> captions)
-    {
-        var timer = new System.Windows.Forms.Timer { Interval = 50 };
-        timer.Tick += (_, _) =>
-        {
-            foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList())
-            {
-                captions.Add(box.Text);
-                box.Close();
-            }
-        };
-        timer.Start();
-        return timer;
-    }
-
     private static PortalStub StartSignedUp()
     {
         TestDb.Reset();
@@ -88,13 +49,13 @@ public class LoginTests
         }).GetAwaiter().GetResult();
         var captions = new List<string>();
         using var form = Open(new RegistrationForm());
-        using var dismiss = DismissMessageBoxes(captions);
+        using var dismiss = AnswerMessageBoxes(captions);
         Field<TextBox>(form, "txtUsername").Text = "cashier";
         Field<TextBox>(form, "txtPassword").Text = "pw-1";
         Field<TextBox>(form, "txtConfirmPassword").Text = "pw-1";
         Field<Button>(form, "btnRegister").PerformClick();
         Until(() => form.DialogResult == DialogResult.OK);
-        Assert.Equal(new[] { "Registration" }, captions);
+        Assert.Equal(new[] { "Registration" }, captions.Select(c => c.Split(':')[0]));
         var user = Task.Run(() => AppServices.UserRepository.GetByUsernameAsync("cashier")).GetAwaiter().GetResult();
         Assert.True(user!.IsApproved);
         Assert.Equal("Admin", user.Role);
@@ -107,7 +68,7 @@ public class LoginTests
         using var portal = PortalStub.Start();
         var captions = new List<string>();
         using var form = Open(new LoginPortalSettingsDialog());
-        using var dismiss = DismissMessageBoxes(captions);
+        using var dismiss = AnswerMessageBoxes(captions);
         var deviceId = Field<TextBox>(form, "_txtDeviceId");
         Until(() => deviceId.Text != "");
         Assert.Equal(MachineIdProvider.GetMachineId(), deviceId.Text);
@@ -115,7 +76,7 @@ public class LoginTests
         Field<TextBox>(form, "_txtSecret").Text = " s3cret";
         Field<Button>(form, "_btnSave").PerformClick();
         Until(() => form.DialogResult == DialogResult.OK);
-        Assert.Equal(new[] { "Online license settings" }, captions);
+        Assert.Equal(new[] { "Online license settings" }, captions.Select(c => c.Split(':')[0]));
         var settings = AppServices.AppSettingsRepository;
         Assert.Equal("LIC-9", Task.Run(() => settings.GetValueAsync("DorreviaLicenseKey")).GetAwaiter().GetResult());
         Assert.Equal(" s3cret", Task.Run(() => settings.GetValueAsync("DorreviaApiSecret")).GetAwaiter().GetResult());

@@ -1,50 +1,14 @@
-using System.Diagnostics;
 using System.Reflection;
 using BillingApp.Forms;
 using BillingApp.Models;
 using BillingApp.Services;
+using static BillingApp.Tests.TestUi;
 
 namespace BillingApp.Tests;
 
 /// <summary>The master screens driven as a user would, on the test thread's message loop.</summary>
 public class MastersTests
 {
-    private static T Run<T>(Func<Task<T>> work) => Task.Run(work).GetAwaiter().GetResult();
-
-    /// <summary>Shows the form with a WinForms context, so its async handlers resume on this thread.</summary>
-    private static T Open<T>(T form) where T : Form
-    {
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-        form.Show();
-        return form;
-    }
-
-    private static void Until(Func<bool> done, int seconds = 10)
-    {
-        var clock = Stopwatch.StartNew();
-        while (!done())
-        {
-            if (clock.Elapsed > TimeSpan.FromSeconds(seconds)) throw new TimeoutException();
-            Application.DoEvents();
-            Thread.Sleep(10);
-        }
-    }
-
-    private static T Get<T>(Control root, string name) where T : Control => (T)root.Controls.Find(name, true).Single();
-
-    /// <summary>Runs act on the first dialog of type T once it is shown (modal dialogs block the caller).</summary>
-    private static void WhenShown<T>(Action<T> act) where T : Form
-    {
-        var timer = new System.Windows.Forms.Timer { Interval = 50 };
-        timer.Tick += (_, _) =>
-        {
-            if (Application.OpenForms.OfType<T>().FirstOrDefault() is not { Visible: true } dialog) return;
-            timer.Dispose();
-            act(dialog);
-        };
-        timer.Start();
-    }
-
     /// <summary>A mouse click on a grid cell, as the grid raises it.</summary>
     private static void ClickCell(DataGridView grid, string column, int row) =>
         typeof(DataGridView).GetMethod("OnCellClick", BindingFlags.Instance | BindingFlags.NonPublic)!
@@ -60,7 +24,7 @@ public class MastersTests
         var form = Open(new CustomerForm());
         var grid = Get<DataGridView>(form, "dgCustomers");
         Until(() => grid.Rows.Count == 1);
-        WhenShown<CustomerEditForm>(d =>
+        WhenShown<CustomerEditForm>(_ => true, d =>
         {
             var boxes = d.Controls[0].Controls.OfType<TextBox>().ToList();
             boxes[0].Text = "Asha";
@@ -137,7 +101,7 @@ public class MastersTests
         Until(() => grid.Rows.Count > 1);
         void AddUnit(Action<AddMeasureUnitForm> fill)
         {
-            WhenShown(fill);
+            WhenShown(_ => true, fill);
             ClickCell(grid, "ColEdit", 0);
         }
 
@@ -172,7 +136,7 @@ public class MastersTests
         var form = Open(new ProductForm());
         var grid = form.Controls.OfType<DataGridView>().Single();
         Until(() => grid.Rows.Count == 3);
-        WhenShown<ProductEditForm>(d =>
+        WhenShown<ProductEditForm>(_ => true, d =>
         {
             var category = d.Controls.OfType<ComboBox>().First();
             Until(() => category.SelectedValue != null);
@@ -191,7 +155,7 @@ public class MastersTests
         var start = DateTime.Now.AddSeconds(-1);
         bool StickerPdfAppeared() => Directory.Exists(pdfDir) && new DirectoryInfo(pdfDir).GetFiles("*.pdf")
             .Any(f => f.LastWriteTime >= start && File.ReadAllText(f.FullName).Contains("/MediaBox [0 0 289 70]"));
-        WhenShown<StickerPreviewForm>(d => d.AcceptButton.PerformClick());
+        WhenShown<StickerPreviewForm>(_ => true, d => d.AcceptButton.PerformClick());
         ClickCell(grid, "ColBarcodePreview", Column(grid, "ProductName").IndexOf("Sticker Soap"));
         Until(StickerPdfAppeared, seconds: 60);
         form.Close();

@@ -1,7 +1,7 @@
-using System.Diagnostics;
 using BillingApp.Forms;
 using BillingApp.Models;
 using BillingApp.Services;
+using static BillingApp.Tests.TestUi;
 
 namespace BillingApp.Tests;
 
@@ -9,8 +9,6 @@ namespace BillingApp.Tests;
 public class ReportsTests
 {
     private static readonly User Admin = new() { UserId = 1, Username = "admin" };
-
-    private static T Run<T>(Func<Task<T>> work) => Task.Run(work).GetAwaiter().GetResult();
 
     private static async Task<int> BillAsync(Product p, decimal qty, int paymentModeId, int? customerId = null)
     {
@@ -22,27 +20,6 @@ public class ReportsTests
         };
         return await AppServices.BillingService.SaveInvoiceAsync(invoice, [CoreTests.Line(p, qty)], customerId);
     }
-
-    /// <summary>Shows the form with a WinForms context, so its async handlers resume on this thread.</summary>
-    private static T Open<T>(T form) where T : Form
-    {
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-        form.Show();
-        return form;
-    }
-
-    private static void Until(Func<bool> done)
-    {
-        var clock = Stopwatch.StartNew();
-        while (!done())
-        {
-            if (clock.Elapsed > TimeSpan.FromSeconds(10)) throw new TimeoutException();
-            Application.DoEvents();
-            Thread.Sleep(10);
-        }
-    }
-
-    private static T Get<T>(Form form, string name) where T : Control => (T)form.Controls.Find(name, true).Single();
 
     private static DayClosing Today() => Run(() => AppServices.DayClosingRepository.GetByBusinessDateAsync(DateTime.Today))!;
 

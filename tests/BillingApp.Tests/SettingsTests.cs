@@ -1,30 +1,15 @@
-using System.Diagnostics;
 using BillingApp.Forms;
 using BillingApp.Helpers;
 using BillingApp.Models;
 using BillingApp.Services;
+using static BillingApp.Tests.TestUi;
 
 namespace BillingApp.Tests;
 
 /// <summary>The settings screens driven as a user would, on the test thread's message loop.</summary>
 public class SettingsTests
 {
-    private static T Run<T>(Func<Task<T>> work) => Task.Run(work).GetAwaiter().GetResult();
-
     private static string Setting(string key) => Run(() => AppServices.AppSettingsRepository.GetValueAsync(key))!;
-
-    private static T Get<T>(Form form, string name) where T : Control => (T)form.Controls.Find(name, true).Single();
-
-    private static void Until(Func<bool> done)
-    {
-        var clock = Stopwatch.StartNew();
-        while (!done())
-        {
-            if (clock.Elapsed > TimeSpan.FromSeconds(15)) throw new TimeoutException();
-            Application.DoEvents();
-            Thread.Sleep(10);
-        }
-    }
 
     /// <summary>Shows the form with a WinForms context (its async handlers resume on this thread) and waits for its stored values.</summary>
     private static T Open<T>(T form) where T : Form

@@ -31,6 +31,8 @@ public class StartTests
         driver.Start();
         using var boxes = AnswerMessageBoxes(seen);
 
+        // As in the program, the forms' async work resumes on this thread's WinForms context.
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         typeof(MainForm).Assembly.EntryPoint!.Invoke(null, null);
 
         driver.Dispose();

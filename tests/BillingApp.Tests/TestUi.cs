@@ -37,6 +37,19 @@ internal static class TestUi
     public static T Field<T>(object owner, string name) =>
         (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(owner);
 
+    /// <summary>Runs act on the first dialog of type T once ready says so (modal dialogs block the caller).</summary>
+    public static void WhenShown<T>(Func<T, bool> ready, Action<T> act) where T : Form
+    {
+        var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (_, _) =>
+        {
+            if (Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible && ready(f)) is not { } dialog) return;
+            timer.Dispose();
+            act(dialog);
+        };
+        timer.Start();
+    }
+
     /// <summary>
     /// Answers every message box as it appears (they block under Xvfb) by clicking the button whose
     /// text is given, or closing it; keeps each box's caption and message (Mono's msgbox_text).
