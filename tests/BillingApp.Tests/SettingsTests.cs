@@ -95,6 +95,16 @@ public class SettingsTests
         Save(form);
         Assert.Equal("Profile saved.", Get<Label>(form, "lblStatus").Text);
         foreach (var (key, value) in values) Assert.Equal(value, Setting(key));
+
+        // The billing screen puts them on the A4 tax invoice it builds.
+        using var billing = TestUi.Open(new BillingForm(new User { UserId = 1, Username = "owner" }));
+        var tabs = Get<TabControl>(billing, "tabsBilling");
+        Until(() => tabs.SelectedTab?.Tag is not null && Get<ComboBox>(billing, "cmbCustomer").Items.Count > 0);
+        var build = typeof(BillingForm).GetMethod("BuildCustomTaxInvoiceRequestAsync", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
+        var request = ((Task<BillingApp.Reports.CustomTaxInvoiceRequest>)build.Invoke(billing, ["7", DateTime.Now, new List<InvoiceItem>(), tabs.SelectedTab!.Tag, 0m])!);
+        Until(() => request.IsCompleted);
+        Assert.Equal("State Bank", request.Result.BankName);
+        Assert.Equal("Ravi Stores", request.Result.BankHolderName);
     }
 
     [Fact]
