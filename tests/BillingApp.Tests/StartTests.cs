@@ -32,6 +32,7 @@ public class StartTests
         using var boxes = AnswerMessageBoxes(seen);
 
         // As in the program, the forms' async work resumes on this thread's WinForms context.
+        OwnUiContext();
         SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         typeof(MainForm).Assembly.EntryPoint!.Invoke(null, null);
 
@@ -99,7 +100,7 @@ public class StartTests
         var closing = new System.Windows.Forms.Timer { Interval = 50 };
         closing.Tick += (_, _) =>
         {
-            if (Application.OpenForms.OfType<DayClosingForm>().FirstOrDefault() is { } day && Get<Button>(day, "btnSave").Enabled)
+            if (Application.OpenForms.OfType<DayClosingForm>().FirstOrDefault(f => f.Modal) is { } day && Get<Button>(day, "btnSave").Enabled)
                 Get<Button>(day, "btnSave").PerformClick();
         };
         closing.Start();

@@ -1,7 +1,8 @@
 using BillingApp.Database;
 using Microsoft.Data.Sqlite;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
+// Forms need one UI thread: all tests run one at a time on one worker thread (see TestUi).
+[assembly: CollectionBehavior(CollectionBehavior.CollectionPerAssembly, MaxParallelThreads = 1)]
 
 namespace BillingApp.Tests;
 

@@ -6,11 +6,27 @@ namespace BillingApp.Tests;
 /// <summary>Driving forms from tests: the message loop, private controls and message boxes.</summary>
 internal static class TestUi
 {
+    private static readonly FieldInfo InvokeControl =
+        typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static)!;
+
+    /// <summary>
+    /// Mono's WindowsFormsSynchronizationContext posts to one static control, owned by whichever
+    /// thread first used the type (in tests, maybe a Task.Run thread); it is re-made on this one.
+    /// </summary>
+    public static void OwnUiContext()
+    {
+        if (InvokeControl.GetValue(null) is Control { InvokeRequired: false }) return;
+        var control = new Control();
+        control.CreateControl();
+        InvokeControl.SetValue(null, control);
+    }
+
     public static T Run<T>(Func<Task<T>> work) => Task.Run(work).GetAwaiter().GetResult();
 
     /// <summary>Shows the form with a WinForms context, so its async handlers resume on this thread.</summary>
     public static T Open<T>(T form) where T : Form
     {
+        OwnUiContext();
         SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         form.Show();
         return form;
@@ -19,6 +35,7 @@ internal static class TestUi
     /// <summary>Pumps the message loop until the condition holds.</summary>
     public static void Until(Func<bool> done, int seconds = 15)
     {
+        OwnUiContext();
         var clock = Stopwatch.StartNew();
         while (!done())
         {
@@ -63,7 +80,7 @@ internal static class TestUi
             {
                 seen.Add(box.Text + ": " + Field<string>(box, "msgbox_text"));
                 var answer = button is null ? null : box.Controls.OfType<Button>().FirstOrDefault(b => b.Text.Replace("&", "") == button);
-                if (answer is null) box.Close(); else answer.PerformClick();
+                if (answer is null) box.Close(); else Click(answer);
             }
         };
         timer.Start();
