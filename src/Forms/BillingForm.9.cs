@@ -85,24 +85,7 @@ namespace BillingApp.Forms
         private async void btnSavePrint_Click(object? sender, EventArgs e)
         {
             if (tabsBilling.SelectedTab?.Tag is not BillingTabState state || state.Grid is not { } grid) return;
-            if (grid.RowCount == 0)
-            {
-                MessageBox.Show("Add at least one product to save the bill.", "Save", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                FocusSearchBox();
-                return;
-            }
-            if (HasLineWithMissingRate(grid, out var missingRateMsg, out var missingRateRowIdx))
-            {
-                MessageBox.Show(missingRateMsg, "Save", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                FocusGridSpecialPriceCell(grid, missingRateRowIdx);
-                return;
-            }
-            if (HasLinesWithZeroOrNegativeMrpOrSp(grid, out var invalidMrpSpMsg, out var invalidMrpSpRowIdx))
-            {
-                MessageBox.Show(invalidMrpSpMsg, "Save", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                FocusGridSpecialPriceCell(grid, invalidMrpSpRowIdx);
-                return;
-            }
+            if (!LinesReadyForBill(grid, "Save", "Add at least one product to save the bill.")) return;
             if ((state.SendWhatsApp || state.SendSms) && !TryValidateCustomerAndPhoneForMessaging(out var phoneMsg))
             {
                 MessageBox.Show(phoneMsg, "Save", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -184,6 +167,37 @@ namespace BillingApp.Forms
             }
         }
 
+        /// <summary>
+        /// The checks a bill's lines pass before a preview or a save: at least one line, every
+        /// rate set, no zero or negative MRP or price. A failure is shown under the caption and
+        /// focus moves to the search box or the offending row's price cell.
+        /// </summary>
+        private bool LinesReadyForBill(DataGridView grid, string caption, string emptyText)
+        {
+            if (grid.RowCount == 0)
+            {
+                MessageBox.Show(emptyText, caption, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                FocusSearchBox();
+                return false;
+            }
+
+            if (HasLineWithMissingRate(grid, out var missingRateMsg, out var missingRateRowIdx))
+            {
+                MessageBox.Show(missingRateMsg, caption, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                FocusGridSpecialPriceCell(grid, missingRateRowIdx);
+                return false;
+            }
+
+            if (HasLinesWithZeroOrNegativeMrpOrSp(grid, out var invalidMrpSpMsg, out var invalidMrpSpRowIdx))
+            {
+                MessageBox.Show(invalidMrpSpMsg, caption, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                FocusGridSpecialPriceCell(grid, invalidMrpSpRowIdx);
+                return false;
+            }
+
+            return true;
+        }
+
         private async void btnViewBillIcon_Click(object? sender, EventArgs e)
         {
             var state = (tabsBilling.SelectedTab?.Tag as BillingTabState);
@@ -192,30 +206,7 @@ namespace BillingApp.Forms
 
             // A preview needs at least one product line. Invalid rates or prices stop the preview
             // and move focus to the offending row's price cell.
-            if (grid == null || grid.RowCount == 0)
-            {
-                MessageBox.Show(
-                    "Add at least one product to preview the bill.",
-                    "Preview",
-                    MessageBoxButtons.OK,
-                    MessageBoxIcon.Information);
-                FocusSearchBox();
-                return;
-            }
-
-            if (HasLineWithMissingRate(grid, out var missingRateMsg, out var missingRateRowIdx))
-            {
-                MessageBox.Show(missingRateMsg, "Preview", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                FocusGridSpecialPriceCell(grid, missingRateRowIdx);
-                return;
-            }
-
-            if (HasLinesWithZeroOrNegativeMrpOrSp(grid, out var invalidMrpSpMsg, out var invalidMrpSpRowIdx))
-            {
-                MessageBox.Show(invalidMrpSpMsg, "Preview", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                FocusGridSpecialPriceCell(grid, invalidMrpSpRowIdx);
-                return;
-            }
+            if (grid == null || !LinesReadyForBill(grid, "Preview", "Add at least one product to preview the bill.")) return;
 
             var items = new List<InvoiceItem>();
             foreach (DataGridViewRow row in grid.Rows)
