@@ -72,6 +72,9 @@ public sealed class LoginForm : Form
 
         AcceptButton = _btnSignIn;
         CancelButton = _btnClose;
+        // Application.Exit from the restore dialog would dispose this modal window under Mono and
+        // leave its message loop waiting for good; it is refused here and the link closes it instead.
+        FormClosing += (_, e) => e.Cancel = e.CloseReason == CloseReason.ApplicationExitCall;
     }
 
     private void AddLink(string text, int y, Func<Form> open)
@@ -80,7 +83,8 @@ public sealed class LoginForm : Form
         link.LinkClicked += (_, _) =>
         {
             using var dialog = open();
-            dialog.ShowDialog(this);
+            // A finished restore ends the app: this window closes, so Program ends (see FormClosing).
+            if (dialog.ShowDialog(this) == DialogResult.OK && dialog is LoginRestoreForm) Close();
         };
         Controls.Add(link);
     }

@@ -1,3 +1,4 @@
+using System.Reflection;
 using BillingApp.Forms;
 using BillingApp.Helpers;
 using BillingApp.Services;
@@ -83,19 +84,43 @@ public class LoginTests
     }
 
     [Fact]
-    public void Restore_form_lists_the_backups_the_portal_holds()
+    public void Restore_from_sign_in_lists_the_portal_backups_restores_one_and_ends_sign_in()
     {
         using var portal = StartSignedUp();
         var folder = Directory.CreateDirectory(Path.Combine(portal.DataDir, "backups", PortalStub.License));
         File.WriteAllBytes(Path.Combine(folder.FullName, "RBillingApp_20260101.db"), new byte[3 * 1048576]);
-        using var form = Open(new LoginRestoreForm());
-        Field<TextBox>(form, "_txtUsername").Text = PortalStub.User;
-        Field<TextBox>(form, "_txtPassword").Text = PortalStub.Password;
-        Field<Button>(form, "_btnLoad").PerformClick();
-        var status = Field<Label>(form, "_lblStatus");
-        Until(() => status.Text.EndsWith("found."));
-        Assert.Equal("1 backup(s) found.", status.Text);
-        var row = (string)Field<ListBox>(form, "_lstBackups").Items[0];
+        var row = "";
+        WhenShown<LoginRestoreForm>(_ => true, form =>
+        {
+            Field<TextBox>(form, "_txtUsername").Text = PortalStub.User;
+            Field<TextBox>(form, "_txtPassword").Text = PortalStub.Password;
+            Field<Button>(form, "_btnLoad").PerformClick();
+            WhenShown<LoginRestoreForm>(f => Field<Label>(f, "_lblStatus").Text == "1 backup(s) found.", f =>
+            {
+                var list = Field<ListBox>(f, "_lstBackups");
+                row = (string)list.Items[0];
+                list.SelectedIndex = 0;
+                Field<Button>(f, "_btnRestore").PerformClick();
+            });
+        });
+        var captions = new List<string>();
+        using var answer = AnswerMessageBoxes(captions, "Yes");
+        // The sign-in window runs modal as Program does; its restore link opens the dialog above.
+        WhenShown<LoginForm>(_ => true, login =>
+        {
+            var link = login.Controls.OfType<LinkLabel>().Single(l => l.Text == "Restore database from server backup");
+            typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance)!
+                .Invoke(link, [new LinkLabelLinkClickedEventArgs(link.Links[0])]);
+        });
+        OwnUiContext();
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        using var signIn = new LoginForm();
+        // A sign-in window left open after the restore fails the run instead of hanging it.
+        using (new System.Threading.Timer(_ => Environment.FailFast("The sign-in window stayed open after the restore."), null, 30000, Timeout.Infinite))
+            Assert.NotEqual(DialogResult.OK, signIn.ShowDialog());
+        Assert.False(signIn.IsDisposed, "Application.Exit tore the modal sign-in window down inside its own loop.");
         Assert.EndsWith("—  RBillingApp_20260101.db  (3.0 MB)", row);
+        Assert.Equal(["Restore database", "Restore"], captions.Select(c => c.Split(':')[0]));
+        Assert.Equal(3 * 1048576, new FileInfo(Database.DatabaseInitializer.GetDatabasePath()).Length);
     }
 }
