@@ -626,11 +626,15 @@ public partial class BillingForm : Form
                 .FirstOrDefault(r => !r.IsNewRow && Convert.ToInt32(r.Cells["ProductId"].Value ?? 0) == line.ProductId);
             if (row == null) continue;
 
+            // Marked busy as an add is, so the grid queues no row refresh for these cells; one
+            // would run after the held discount and paid values below and clear them.
+            state.GridAddBusy = true;
             // A stored quantity of zero or less comes back as 1.
             row.Cells["Qty"].Value = line.Qty <= 0 ? 1 : line.Qty;
             if (line.MRP.HasValue) row.Cells[SpSelectorMrp].Value = line.MRP.Value;
             if (line.PurchasePrice.HasValue) row.Cells["PurchasePrice"].Value = line.PurchasePrice.Value;
             RestoreSpRowFromHoldSnapshot(row, line.ProductId, line);
+            state.GridAddBusy = false;
         }
 
         // Lines were added with their restored qty and prices, so totals are rebuilt here first.

@@ -129,6 +129,8 @@ public class BillingTests
         var grid = Grid(form);
         grid.Rows.Cast<DataGridViewRow>().Single(r => (int)r.Cells["ProductId"].Value == milk.ProductId).Cells["Qty"].Value = 3m;
         Until(() => Total(form) == "580.00");
+        Get<NumericUpDown>(form, "numDiscountValue").Value = 30;
+        Get<NumericUpDown>(form, "numPaidValue").Value = 500;
 
         // The Hold button's steps short of its "held" message box.
         var state = Tab(form).Tag!;
@@ -147,7 +149,11 @@ public class BillingTests
         });
         Button(form, "Recall").PerformClick();
         Until(() => grid.Rows.Count == 2 && Total(form) == "580.00");
+        // Work the recall queued (row refreshes) runs before the amounts are read.
+        Pump(500);
         Assert.Equal(["3", "1"], grid.Rows.Cast<DataGridViewRow>().Select(r => r.Cells["Qty"].Value.ToString()));
+        Assert.Equal((30m, 500m, "550.00"), (Get<NumericUpDown>(form, "numDiscountValue").Value,
+            Get<NumericUpDown>(form, "numPaidValue").Value, Get<Label>(form, "lblFinalAmount").Text));
     }
 
     [Fact]

@@ -45,6 +45,13 @@ internal static class TestUi
         }
     }
 
+    /// <summary>Pumps the message loop for a while, so work already posted to it runs.</summary>
+    public static void Pump(int milliseconds)
+    {
+        var clock = Stopwatch.StartNew();
+        Until(() => clock.ElapsedMilliseconds > milliseconds);
+    }
+
     /// <summary>Raises a control's Click as a user's click does, also where a collapsed section hides it.</summary>
     public static void Click(Control control) =>
         typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(control, [EventArgs.Empty]);
