@@ -88,7 +88,7 @@ namespace BillingApp.Forms
         private static TabPage Page(string title, Control body, params (string Label, Control Input)[] inputs)
         {
             var page = new TabPage(title) { BackColor = UITheme.FormBackColor };
-            var top = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 46, Padding = new Padding(6) };
+            var top = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, Padding = new Padding(6) };
             foreach (var (label, input) in inputs)
             {
                 if (label.Length > 0)

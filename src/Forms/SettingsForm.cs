@@ -257,8 +257,11 @@ public sealed class SettingsForm : Form
         }
 
         _btnSync.Enabled = _btnForce.Enabled = false;
+        // Reports are posted, so one can arrive after the result; those are dropped.
+        var done = false;
         var progress = new Progress<CatalogSyncProgress>(p =>
         {
+            if (done) return;
             _syncBar.Value = Math.Clamp(p.Percent, 0, 100);
             _lblSync.Text = p.Message;
         });
@@ -267,6 +270,7 @@ public sealed class SettingsForm : Form
             var result = force
                 ? await AppServices.CatalogSyncService.RunForceReplicateToServerAsync(progress)
                 : await AppServices.CatalogSyncService.RunOnDemandSyncAsync(progress);
+            done = true;
             _lblSync.Text = result.Message + (result.Report?.SavedLocalPath is { } path ? "\nReport: " + path : "");
             await ShowSummaryAsync();
         }

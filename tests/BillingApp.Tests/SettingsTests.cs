@@ -67,6 +67,19 @@ public class SettingsTests
     }
 
     [Fact]
+    public void Catalog_sync_without_the_online_licence_shows_the_services_answer()
+    {
+        TestDb.Reset();
+        using var form = Open(new SettingsForm());
+        var label = Get<Label>(form, "lblSync");
+        Click(Field<Button>(form, "_btnSync"));
+        Until(() => label.Text.StartsWith("Online"));
+        // The service's progress reports are posted; any still queued runs here.
+        Pump(300);
+        Assert.Equal("Online license settings are missing. Please set License Key and API Secret first.", label.Text);
+    }
+
+    [Fact]
     public void Next_bill_number_set_in_the_dialog_is_used_by_the_next_bill()
     {
         TestDb.Reset();
@@ -105,6 +118,9 @@ public class SettingsTests
         Until(() => request.IsCompleted);
         Assert.Equal("State Bank", request.Result.BankName);
         Assert.Equal("Ravi Stores", request.Result.BankHolderName);
+        // The billing screen focuses its search box 300 ms after load; that runs while it is open,
+        // not in a later test's message loop.
+        Pump(400);
     }
 
     [Fact]
