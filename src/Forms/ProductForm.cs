@@ -40,6 +40,8 @@ public class ProductForm : Form
     /// clicked.
     /// </summary>
     private readonly Image _uniformBarcodePreviewImage = BuildBarcodePreviewImage("12345678");
+    /// <summary>A clear 1 x 1 image for the add row's empty image cells.</summary>
+    private static readonly Image BlankCellImage = new Bitmap(1, 1);
     private DateTime _searchLastKeyUtc = DateTime.MinValue;
     private int _searchRapidCharCount;
     private bool _searchLooksLikeScannerInput;
@@ -130,7 +132,9 @@ public class ProductForm : Form
 
     private async Task LoadGrid()
     {
-        _list = await ProductRepository.GetAllAsync();
+        // Reloads under the search box's text (blank gives every product), so the grid keeps
+        // matching the filter it shows.
+        _list = await ProductRepository.SearchAsync(txtSearch.Text);
         BindCurrentPage();
     }
 
@@ -411,9 +415,10 @@ public class ProductForm : Form
             _ = OpenEditSelectedAsync();
             return true;
         }
-        if (keyData == Keys.Delete)
+        // In the search box Delete erases text, as in any text box.
+        if (keyData == Keys.Delete && !txtSearch.Focused)
         {
-            _ = DeleteSelectedAsync();
+            DeleteSelectedAsync();
             return true;
         }
         return base.ProcessCmdKey(ref msg, keyData);
@@ -447,7 +452,8 @@ public class ProductForm : Form
             await LoadGrid();
     }
 
-    private async Task DeleteSelectedAsync()
+    /// <summary>Async void, as the grid's click handlers are, so a failed delete reaches the program's error box.</summary>
+    private async void DeleteSelectedAsync()
     {
         if (dgProducts.CurrentRow is null) return;
         var rowIndex = dgProducts.CurrentRow.Index;
@@ -466,13 +472,13 @@ public class ProductForm : Form
     private object[] BuildAddNewRowValues(Image addIcon)
     {
         // The order must match the columns from SetupGridColumns. The barcode cell gets "" for a
-        // text column and null for an image column, which shows no image (Mono cannot paint a
-        // DBNull image cell). The last two cells are the add icon in the Edit column and nothing
-        // in the Delete column.
+        // text column and a clear image for an image column, which shows no image (null shows
+        // the grid's missing-image icon, and Mono cannot paint a DBNull image cell). The last two
+        // cells are the add icon in the Edit column and the clear image in the Delete column.
         var list = new List<object>
         {
             DBNull.Value, "[Add new]",
-            _showBarcodeAsNumber ? "" : null!,
+            _showBarcodeAsNumber ? "" : BlankCellImage,
             "", "", "", "", ""
         };
         if (_showHsnOnProducts) list.Add("");
@@ -480,7 +486,7 @@ public class ProductForm : Form
         list.Add("");
         list.Add("");
         list.Add(addIcon);
-        list.Add(null!);
+        list.Add(BlankCellImage);
         return list.ToArray();
     }
 

@@ -162,6 +162,32 @@ public class MastersTests
     }
 
     [Fact]
+    public void Delete_in_the_product_search_box_is_left_to_the_box()
+    {
+        Run(CoreTests.SeedAsync);
+        var form = Open(new ProductForm());
+        var grid = form.Controls.OfType<DataGridView>().Single();
+        Until(() => grid.Rows.Count == 3);
+        var search = Field<TextBox>(form, "txtSearch");
+        search.Text = "Milk";
+        Until(() => grid.Rows.Count == 2);
+        grid.CurrentCell = grid.Rows[1].Cells["ProductName"];
+        search.Focus();
+        Until(() => search.Focused);
+        search.Select(0, 0);
+        var seen = new List<string>();
+        using var boxes = AnswerMessageBoxes(seen);
+
+        var key = Message.Create(search.Handle, 0x100, (IntPtr)Keys.Delete, IntPtr.Zero);
+        Assert.False(search.PreProcessMessage(ref key));
+        Pump(200);
+
+        Assert.Empty(seen);
+        Assert.Equal(2, Run(() => AppServices.ProductRepository.GetAllAsync()).Count);
+        form.Close();
+    }
+
+    [Fact]
     public void Barcode_generated_for_a_loose_product()
     {
         TestDb.Reset();
