@@ -69,7 +69,9 @@ namespace BillingApp.Forms
             {
                 _loaded?.Dispose();
                 _loaded = null;
+                var shown = _pic.Image;
                 _pic.Image = null;
+                shown?.Dispose();
             };
 
             main.Controls.Add(_btnLoad);
@@ -90,8 +92,9 @@ namespace BillingApp.Forms
             try
             {
                 // The displayed image is a Bitmap copy, so _pic.Image and _loaded are separate
-                // objects, each needing its own disposal.
-                _loaded = Image.FromFile(path);
+                // objects, each needing its own disposal. The file is read into memory, as
+                // Image.FromFile would hold it open and Save could not write it again.
+                _loaded = Image.FromStream(new MemoryStream(File.ReadAllBytes(path)));
                 _pic.Image = new Bitmap(_loaded);
             }
             catch { }
@@ -109,10 +112,12 @@ namespace BillingApp.Forms
             {
                 // The previous image is disposed before replacing it; if the new file fails to
                 // load, _loaded still refers to the disposed object while the box keeps its old
-                // copy.
+                // copy. The old copy is disposed once the new one is shown.
                 _loaded?.Dispose();
-                _loaded = Image.FromFile(ofd.FileName);
+                _loaded = Image.FromStream(new MemoryStream(File.ReadAllBytes(ofd.FileName)));
+                var shown = _pic.Image;
                 _pic.Image = new Bitmap(_loaded);
+                shown?.Dispose();
             }
             catch (Exception ex)
             {
