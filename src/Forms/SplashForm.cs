@@ -75,7 +75,11 @@ namespace BillingApp.Forms
             }
             header.Controls.Add(logo);
             header.Controls.Add(title);
+            // A PictureBox does not dispose its image; this releases the logo file with the splash.
+            Disposed += (_, _) => logo.Image?.Dispose();
 
+            // The labels sit in the panel, below the header, so their tops count from the header's
+            // bottom edge.
             var sub = new Label
             {
                 Text = "Smart billing for modern retail",
@@ -83,7 +87,7 @@ namespace BillingApp.Forms
                 Font = new Font("Segoe UI", 11, FontStyle.Regular),
                 AutoSize = true,
                 Left = 28,
-                Top = 110
+                Top = 110 - header.Height
             };
 
             var loader = new Label
@@ -94,7 +98,7 @@ namespace BillingApp.Forms
                 AutoSize = true
             };
             loader.Left = 28;
-            loader.Top = 150;
+            loader.Top = 150 - header.Height;
 
             var copyright = new Label
             {
@@ -104,7 +108,7 @@ namespace BillingApp.Forms
                 AutoSize = true
             };
             copyright.Left = 28;
-            copyright.Top = Height - 60;
+            copyright.Top = Height - 60 - header.Height;
 
             panel.Controls.Add(sub);
             panel.Controls.Add(loader);
