@@ -16,6 +16,14 @@ namespace BillingApp.Forms
         private static readonly Color ClrSectionText = Color.FromArgb(95, 130, 175);
         private static readonly Color ClrNavText = Color.White;
         private static readonly Color ClrDivider = Color.FromArgb(35, 65, 110);
+        // Shared by every click and sidebar toggle, so no new Font is made each time.
+        private static readonly Font FntNav = new("Segoe UI", 9.5f);
+        private static readonly Font FntNavActive = new("Segoe UI", 9.5f, FontStyle.Bold);
+        private static readonly Font FntRail = new("Segoe UI", 11f);
+        private static readonly Font FntRailActive = new("Segoe UI", 11f, FontStyle.Bold);
+        private static readonly Font FntAppName = new("Segoe UI", 13f, FontStyle.Bold);
+        private static readonly Font FntExit = new("Segoe UI", 9f, FontStyle.Bold);
+        private static readonly Font FntExitRail = new("Segoe UI", 12f, FontStyle.Bold);
 
         internal const int ExpandedWidth = 228;
         internal const int CollapsedWidth = 52;
@@ -107,11 +115,11 @@ namespace BillingApp.Forms
             if (_activeNavButton != null)
             {
                 _activeNavButton.BackColor = ClrNormal;
-                _activeNavButton.Font = new Font("Segoe UI", 9.5f, FontStyle.Regular);
+                _activeNavButton.Font = FntNav;
             }
             _activeNavButton = btn;
             btn.BackColor = ClrActive;
-            btn.Font = new Font("Segoe UI", 9.5f, FontStyle.Bold);
+            btn.Font = FntNavActive;
         }
 
         private void ToggleSidebar()
@@ -133,9 +141,7 @@ namespace BillingApp.Forms
                     btn.TextAlign = ContentAlignment.MiddleCenter;
                     btn.Padding = Padding.Empty;
                     btn.Size = new Size(CollapsedWidth, NavBtnH);
-                    btn.Font = btn == _activeNavButton
-                        ? new Font("Segoe UI", 11f, FontStyle.Bold)
-                        : new Font("Segoe UI", 11f);
+                    btn.Font = btn == _activeNavButton ? FntRailActive : FntRail;
                 }
 
                 foreach (var lbl in _sectionLabels)
@@ -157,7 +163,7 @@ namespace BillingApp.Forms
                 }
 
                 lblAppName.Text = "CB";
-                lblAppName.Font = new Font("Segoe UI", 11f, FontStyle.Bold);
+                lblAppName.Font = FntRailActive;
                 lblAppName.Location = new Point(8, 10);
                 lblAppSub.Visible = false;
                 btnToggleSidebar.Text = "►";
@@ -169,7 +175,7 @@ namespace BillingApp.Forms
                 btnExit.Text = "✕";
                 btnExit.Location = new Point(6, 7);
                 btnExit.Size = new Size(40, 40);
-                btnExit.Font = new Font("Segoe UI", 12f, FontStyle.Bold);
+                btnExit.Font = FntExitRail;
             }
             else
             {
@@ -183,9 +189,7 @@ namespace BillingApp.Forms
                     btn.TextAlign = ContentAlignment.MiddleLeft;
                     btn.Padding = new Padding(4, 0, 0, 0);
                     btn.Size = new Size(NavBtnWidth, NavBtnH);
-                    btn.Font = btn == _activeNavButton
-                        ? new Font("Segoe UI", 9.5f, FontStyle.Bold)
-                        : new Font("Segoe UI", 9.5f);
+                    btn.Font = btn == _activeNavButton ? FntNavActive : FntNav;
                 }
 
                 foreach (var lbl in _sectionLabels)
@@ -200,7 +204,7 @@ namespace BillingApp.Forms
                 }
 
                 lblAppName.Text = "DorreVia";
-                lblAppName.Font = new Font("Segoe UI", 13f, FontStyle.Bold);
+                lblAppName.Font = FntAppName;
                 lblAppName.Location = new Point(12, 10);
                 lblAppSub.Visible = true;
                 btnToggleSidebar.Text = "◄";
@@ -214,7 +218,7 @@ namespace BillingApp.Forms
                 btnExit.Text = "Sign Out";
                 btnExit.Location = new Point(10, 54);
                 btnExit.Size = new Size(ExpandedWidth - 14, 34);
-                btnExit.Font = new Font("Segoe UI", 9f, FontStyle.Bold);
+                btnExit.Font = FntExit;
 
                 if (_expandedSection != null)
                 {

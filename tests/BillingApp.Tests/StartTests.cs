@@ -113,6 +113,18 @@ public class StartTests
     }
 
     [Fact]
+    public void A_backup_after_sign_out_and_back_in_completes()
+    {
+        TestDb.Reset();
+        // Sign-out closes the main window; the next sign-in opens a new one.
+        Open(new MainForm(Admin)).Close();
+        using var main = Open(new MainForm(Admin));
+        var backup = Task.Run(() => BackupService.RunScheduledBackupAsync("local"));
+        Until(() => backup.IsCompleted);
+        Assert.True(backup.Result.Success, backup.Result.Message);
+    }
+
+    [Fact]
     public void A_weekly_backup_due_now_is_written_to_the_auto_backup_folder()
     {
         TestDb.Reset();
