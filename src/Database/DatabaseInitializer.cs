@@ -199,11 +199,11 @@ INSERT OR IGNORE INTO AppSettings (SettingKey, SettingValue) VALUES ('AllowMRPCh
             // directories.
             Directory.CreateDirectory(programData);
             // Copies a database found beside the executable only when the per-user file does not
-            // exist yet, and never overwrites it. If the copy fails the error is skipped and Open
-            // then creates an empty database there.
+            // exist yet, and never overwrites it. If the copy fails the database beside the
+            // executable is used as it is, so the shop's data is not swapped for an empty file.
             if (!File.Exists(programDataFile) && File.Exists(local))
             {
-                try { File.Copy(local, programDataFile, overwrite: false); } catch { }
+                try { File.Copy(local, programDataFile, overwrite: false); } catch { return local; }
             }
             return programDataFile;
         }
@@ -760,9 +760,10 @@ WHERE ProductId IN (SELECT ProductId FROM BarcodeProducts);
                 cmd.CommandText = sql;
                 cmd.ExecuteNonQuery();
             }
-            catch (SqliteException ex) when (ex.Message.Contains("already exists"))
+            catch (SqliteException ex) when (ex.Message.Contains("already exists") || ex.Message.Contains("no such column"))
             {
-                // Ignore — table/index already exists, safe to continue
+                // Ignore — table/index already exists, or an older table still lacks the indexed
+                // column (ApplyColumnMigrations adds it afterwards), safe to continue
             }
         }
     }

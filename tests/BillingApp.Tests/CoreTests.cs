@@ -147,6 +147,23 @@ public class CoreTests
     }
 
     [Fact]
+    public async Task An_older_database_without_the_milk_coupon_tables_and_newer_product_columns_starts()
+    {
+        TestDb.Reset();
+        TestDb.Exec("""
+DROP TABLE MilkCouponDeliveries; DROP TABLE MilkCoupons; DROP TABLE MilkCouponTypes; DROP TABLE Products;
+CREATE TABLE Products (ProductId INTEGER PRIMARY KEY AUTOINCREMENT, BarcodeId TEXT NOT NULL, ProductName TEXT NOT NULL, CategoryId INTEGER NOT NULL, Unit TEXT, PackedDate TEXT, ExpiryDate TEXT, MRP REAL NOT NULL DEFAULT 0, SellingPrice REAL NOT NULL DEFAULT 0, PurchasePrice REAL NOT NULL DEFAULT 0, CreatedDate TEXT NOT NULL, LastUpdated TEXT NOT NULL);
+INSERT INTO Categories (CategoryName, CreatedDate) VALUES ('Grocery', datetime('now'));
+INSERT INTO Products (BarcodeId, ProductName, CategoryId, MRP, SellingPrice, CreatedDate, LastUpdated) VALUES ('111', 'Old Soap', 1, 20, 18, datetime('now'), datetime('now'));
+""");
+
+        DatabaseInitializer.Initialize();
+        var soap = await AppServices.ProductRepository.GetByBarcodeAsync("111");
+        Assert.Equal(("Old Soap", 18m, true), (soap!.ProductName, soap.SellingPrice, soap.IsBranded));
+        TestDb.Exec("SELECT * FROM MilkCouponTypes");
+    }
+
+    [Fact]
     public void Password_hash_round_trips_and_rejects_a_wrong_password()
     {
         var hash = PasswordHelper.Hash("s3cret!");
