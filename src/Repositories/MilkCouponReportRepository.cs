@@ -88,6 +88,7 @@ LEFT JOIN (
     WHERE date(i.CreatedDate) >= date(@From)
       AND date(i.CreatedDate) <= date(@To)
       AND ii.ProductId <> @MilkProductId
+      {((couponTypeId.HasValue) ? "" : "AND ii.ProductId NOT IN (SELECT MilkProductId FROM MilkCouponTypes)")}
       AND EXISTS (
           SELECT 1 FROM MilkCoupons mc
           WHERE mc.CustomerId = i.CustomerId
@@ -110,8 +111,8 @@ LEFT JOIN (
 
         // Find MilkProductId from the coupon type, if one is selected
         int milkProductId = 0;
-        // milkProductId stays 0 when no type is selected or the type row is not found. In that
-        // case opAgg leaves out only items whose ProductId is 0.
+        // milkProductId stays 0 when no type is selected or the type row is not found. With no
+        // type selected opAgg leaves out the milk products of every coupon type instead.
         if (couponTypeId.HasValue)
         {
             using var pcmd = conn.CreateCommand();

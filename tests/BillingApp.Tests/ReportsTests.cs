@@ -101,7 +101,7 @@ public class ReportsTests
     [Fact]
     public void Milk_coupon_type_issue_delivery_and_impact()
     {
-        var (customerId, milk, _) = Run(CoreTests.SeedAsync);
+        var (customerId, milk, rice) = Run(CoreTests.SeedAsync);
         var form = Open(new MilkCouponReportForm());
         var tabs = Get<TabControl>(form, "tabs");
         var product = Get<ComboBox>(form, "cmbProduct");
@@ -130,12 +130,16 @@ public class ReportsTests
         Until(() => due.Rows.Count == 0);
         Assert.True(Run(() => AppServices.MilkCouponDeliveryRepository.DeliveryExistsAsync(coupon.CouponId, DateTime.Today)));
 
+        // The same customer also buys milk and rice over the counter; only the rice is another product's sale.
+        Run(() => BillAsync(milk, 1, paymentModeId: 1, customerId));
+        Run(() => BillAsync(rice, 1, paymentModeId: 1, customerId));
         tabs.SelectedIndex = 3;
         Get<Button>(form, "btnShowImpact").PerformClick();
         var impact = Get<DataGridView>(form, "gridImpact");
         Until(() => impact.Rows.Count == 1);
         var row = (MilkCouponImpactRow)impact.Rows[0].DataBoundItem;
         Assert.Equal((customerId, 1, 1, 55m), (row.CustomerId, row.ActiveCouponCount, row.MilkPacketsDelivered, row.MilkRevenue));
+        Assert.Equal((400m, 455m), (row.OtherProductsSales, row.TotalEarned));
         form.Close();
     }
 }
