@@ -140,7 +140,7 @@ public static class BarcodeStickerPrinter
         };
 
         // EndPrint releases the cached bitmap; the catch below also disposes it when Print throws
-        // before EndPrint runs.
+        // before EndPrint runs, then passes the error on to the caller.
         doc.EndPrint += (_, _) =>
         {
             cache?.Dispose();
@@ -151,6 +151,7 @@ public static class BarcodeStickerPrinter
         catch (Exception)
         {
             cache?.Dispose();
+            throw;
         }
     }
 
@@ -167,8 +168,8 @@ public static class BarcodeStickerPrinter
     }
 
     /// <summary>
-    /// Same row layout as the fallback in Print, but exceptions from Print propagate to the caller
-    /// here.
+    /// Same row layout as the fallback in Print; here too exceptions from Print propagate to the
+    /// caller.
     /// </summary>
     private static void PrintViaWindowsDriver(BarcodeStickerPayload payload, int copies, string? printerName)
     {
@@ -274,9 +275,9 @@ public static class BarcodeStickerPrinter
 
         t.AppendLine($"PRINT 1,{rows}");
 
-        // ASCII encoding turns any non-ASCII character in shop or product names into '?', despite
-        // CODEPAGE 1252 above.
-        byte[] tspl = Encoding.ASCII.GetBytes(t.ToString());
+        // Encoded in code page 1252 to match CODEPAGE 1252 above, so accented shop or product
+        // names print as written.
+        byte[] tspl = Encoding.GetEncoding(1252).GetBytes(t.ToString());
         return RawPrinterHelper.SendBytesToPrinter(printerName, tspl, "Barcode Stickers (TSPL)");
     }
 

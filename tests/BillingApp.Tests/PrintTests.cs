@@ -105,4 +105,17 @@ public class PrintTests
         Assert.Contains("MRP:60.00", job);
         Assert.Contains("PRINT 1,1", job);
     }
+
+    [Fact]
+    public void Stickers_whose_barcode_cannot_be_drawn_raise_the_error_to_the_printing_screen()
+    {
+        var payload = new BarcodeStickerPayload
+        {
+            ShopName = "Test Shop", ProductName = "Coffee", BarcodeId = "CAFÉ-250", MRP = 60m, SellingPrice = 55m,
+            PackedDate = DateTime.Today, ExpiryDate = DateTime.Today.AddDays(3)
+        };
+
+        // Code 128 has no É: the page cannot be drawn on the default printer (PDF), and the caller must hear of it.
+        Assert.ThrowsAny<Exception>(() => BarcodeStickerPrinter.Print(payload, 3));
+    }
 }
