@@ -442,9 +442,9 @@ public static class DorreviaPosApiClient
                 return (false, err, null, 0, null);
             }
 
-            // A missing or non-integer installation_id becomes 0. Callers cannot tell that case
-            // apart from a real id of 0.
-            var instId = r.TryGetProperty("installation_id", out var iid) && iid.TryGetInt32(out var parsedId) ? parsedId : 0;
+            // A missing, null, text or non-integer installation_id becomes 0. Callers cannot tell
+            // that case apart from a real id of 0.
+            var instId = r.TryGetProperty("installation_id", out var iid) && iid.ValueKind == JsonValueKind.Number && iid.TryGetInt32(out var parsedId) ? parsedId : 0;
             var shopLabel = JsonOptionalString(r, "shop_label");
             PosBackupScheduleDto? schedule = null;
             // schedule stays null when the server sends no schedule object. Each field inside
@@ -457,11 +457,11 @@ public static class DorreviaPosApiClient
                     Destination = JsonOptionalString(sch, "destination") ?? "local",
                     Frequency = JsonOptionalString(sch, "frequency") ?? "daily",
                     RunAtTime = JsonOptionalString(sch, "run_at_time") ?? "02:00:00",
-                    RunWeekday = sch.TryGetProperty("run_weekday", out var wd) && wd.ValueKind != JsonValueKind.Null
+                    RunWeekday = sch.TryGetProperty("run_weekday", out var wd) && wd.ValueKind == JsonValueKind.Number
                         ? wd.GetInt32()
                         : null,
                     TimezoneName = JsonOptionalString(sch, "timezone_name") ?? "Asia/Kolkata",
-                    RetentionDays = sch.TryGetProperty("retention_days", out var ret) && ret.TryGetInt32(out var retDays)
+                    RetentionDays = sch.TryGetProperty("retention_days", out var ret) && ret.ValueKind == JsonValueKind.Number && ret.TryGetInt32(out var retDays)
                         ? retDays : 30
                 };
             }
@@ -686,7 +686,7 @@ public static class DorreviaPosApiClient
                         FileName = JsonOptionalString(el, "file_name") ?? "",
                         RelativePath = JsonOptionalString(el, "relative_path") ?? "",
                         BackupDate = JsonOptionalString(el, "backup_date") ?? "",
-                        SizeBytes = el.TryGetProperty("size_bytes", out var sz_el) && sz_el.TryGetInt64(out var sz) ? sz : 0L,
+                        SizeBytes = el.TryGetProperty("size_bytes", out var sz_el) && sz_el.ValueKind == JsonValueKind.Number && sz_el.TryGetInt64(out var sz) ? sz : 0L,
                         ShopFolder = JsonOptionalString(el, "shop_folder") ?? ""
                     });
                 }

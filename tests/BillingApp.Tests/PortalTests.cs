@@ -31,6 +31,24 @@ public class PortalTests
         Assert.Equal("Invalid licence key, username or password.", wrong.Message);
     }
 
+    [Theory]
+    [InlineData("{\"installation_id\": \"7\"}", "{\"is_enabled\": true}")]
+    [InlineData("{}", "{\"is_enabled\": true, \"run_weekday\": \"3\", \"retention_days\": \"14\"}")]
+    [InlineData("{}", "{\"is_enabled\": true, \"retention_days\": null}")]
+    public async Task Sign_in_keeps_a_schedule_whose_numbers_come_as_text_or_null_with_their_defaults(string reply, string schedule)
+    {
+        TestDb.Reset();
+        using var portal = PortalStub.Start();
+        File.WriteAllText(Path.Combine(portal.DataDir, "reply_backup_get_schedule.json"), reply);
+        File.WriteAllText(Path.Combine(portal.DataDir, "schedule.json"), schedule);
+        await portal.SignUpAsync();
+        await portal.SignInAsync();
+
+        var saved = await AppServices.BackupScheduleRepository.GetAsync();
+        Assert.True(saved!.IsEnabled);
+        Assert.Equal((null, 30), (saved.RunWeekday, saved.RetentionDays));
+    }
+
     [Fact]
     public async Task After_sign_in_the_licence_check_is_refused_by_the_server()
     {
@@ -84,6 +102,20 @@ public class PortalTests
         TestDb.Reset();
         Assert.True(BackupService.Restore(downloaded).Success);
         Assert.Equal(2, (await AppServices.ProductRepository.GetAllAsync()).Count);
+    }
+
+    [Fact]
+    public async Task A_backup_listed_with_its_size_as_text_or_null_is_listed_with_size_0()
+    {
+        TestDb.Reset();
+        using var portal = PortalStub.Start();
+        await portal.SignUpAsync();
+        File.WriteAllText(Path.Combine(portal.DataDir, "reply_backup_list.json"),
+            "{\"files\": [{\"file_name\": \"a.db\", \"size_bytes\": \"2048\"}, {\"file_name\": \"b.db\", \"size_bytes\": null}]}");
+
+        var list = await DorreviaPosApiClient.ListBackupsAsync(Api, License, Secret);
+        Assert.True(list.ok, list.error);
+        Assert.Equal(new[] { ("a.db", 0L), ("b.db", 0L) }, list.files.Select(f => (f.FileName, f.SizeBytes)));
     }
 
     [Fact]
