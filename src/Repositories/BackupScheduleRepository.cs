@@ -108,7 +108,7 @@ ON CONFLICT(ScheduleId) DO UPDATE SET
                 TimezoneName = r.IsDBNull(8) ? "Asia/Kolkata" : r.GetString(8),
                 RetentionDays = r.GetInt32(9),
                 LastRunSlotKey = r.IsDBNull(10) ? null : r.GetString(10),
-                LastSyncedUtc = r.IsDBNull(11) ? null : DateTime.Parse(r.GetString(11), null, DateTimeStyles.AssumeUniversal)
+                LastSyncedUtc = r.IsDBNull(11) ? null : DateTime.Parse(r.GetString(11), null, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal)
             };
         }
     }
