@@ -471,14 +471,10 @@ public sealed partial class CatalogSyncService
 
         try
         {
-            var (_, upServerTime) = await UploadLocalChangesAsync(
+            // Nothing is downloaded here, so the stored sync time stays the lower bound of the next
+            // download: server edits made elsewhere since then still arrive.
+            await UploadLocalChangesAsync(
                 license, secret, categorySlug, null, false, ct).ConfigureAwait(false);
-            if (!string.IsNullOrWhiteSpace(upServerTime))
-            {
-                await AppServices.AppSettingsRepository.SetValueAsync(
-                    AppConstants.KeyCatalogLastSyncUtc,
-                    SyncTimeHelper.PickLatestServerTime(upServerTime)).ConfigureAwait(false);
-            }
 
             return true;
         }
@@ -499,6 +495,8 @@ public sealed partial class CatalogSyncService
         using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync(ct);
 
+        // Rows edited from this second on may not be in what is read and sent below.
+        var readUtc = SyncTimeHelper.UtcNowString();
         var categories = uploadAllLocalRows
             ? await ReadAllCategoriesAsync(conn, ct)
             : await ReadPendingCategoriesAsync(conn, ct);
@@ -561,7 +559,7 @@ public sealed partial class CatalogSyncService
             ? SyncTimeHelper.UtcNowString()
             : ExtractString(resp.Root.Value, "server_time") ?? SyncTimeHelper.UtcNowString();
         // Local rows are marked synced and re-stamped only after the server confirms every row.
-        await FinalizeSuccessfulUploadAsync(conn, serverTimeUtc, uploadAllLocalRows, ct);
+        await FinalizeSuccessfulUploadAsync(conn, serverTimeUtc, uploadAllLocalRows, readUtc, ct);
 
         return (pendingCount, serverTimeUtc);
     }
@@ -570,31 +568,34 @@ public sealed partial class CatalogSyncService
         SqliteConnection conn,
         string serverTimeUtc,
         bool uploadAllLocalRows,
+        string readUtc,
         CancellationToken ct)
     {
         // One transaction for the status change and the new timestamps, so a failure leaves both
         // as they were.
         using var tx = (SqliteTransaction)conn.BeginTransaction();
 
-        // Full upload marks every active row synced. An incremental upload marks only rows still
-        // pending.
+        // Full upload marks every active row synced. An incremental upload marks synced, with the
+        // server time as last_updated, only the pending rows edited before the read; rows edited
+        // while the request was in flight stay pending for the next upload.
         if (uploadAllLocalRows)
         {
             await MarkAllActiveCatalogSyncedAsync(conn, tx, ct);
         }
         else
         {
-            await MarkAllPendingSyncedAsync(conn, tx, ct);
+            await MarkAllPendingSyncedAsync(conn, tx, serverTimeUtc, readUtc, ct);
         }
 
-        // Every active row, not just those sent, gets the server time as last_updated. Older
-        // server edits then lose the next timestamp check against these rows.
-        await AlignLocalCatalogTimestampsAsync(conn, tx, serverTimeUtc, ct);
+        // A full upload gives every active row the server time as last_updated; an incremental one
+        // only the rows still pending. Rows not sent keep their own time, so server edits made
+        // elsewhere still win the next timestamp check against them.
+        await AlignLocalCatalogTimestampsAsync(conn, tx, serverTimeUtc, uploadAllLocalRows, ct);
 
         tx.Commit();
     }
 
-    private async Task MarkAllPendingSyncedAsync(SqliteConnection conn, SqliteTransaction tx, CancellationToken ct)
+    private async Task MarkAllPendingSyncedAsync(SqliteConnection conn, SqliteTransaction tx, string serverTimeUtc, string readUtc, CancellationToken ct)
     {
         foreach (var table in new[] { "Categories", "Products", "SpecialPriceTypes", "ProductSpecialPrices" })
         {
@@ -602,7 +603,9 @@ public sealed partial class CatalogSyncService
             cmd.Transaction = tx;
             // Pending rows read but filtered out, such as products without a valid barcode, are
             // marked synced here as well.
-            cmd.CommandText = $"UPDATE {table} SET sync_status = 'synced' WHERE COALESCE(sync_status, 'pending') = 'pending'";
+            cmd.CommandText = $"UPDATE {table} SET sync_status = 'synced', last_updated = @T WHERE COALESCE(sync_status, 'pending') = 'pending' AND last_updated < @Read";
+            cmd.Parameters.AddWithValue("@T", serverTimeUtc);
+            cmd.Parameters.AddWithValue("@Read", readUtc);
             await cmd.ExecuteNonQueryAsync(ct);
         }
     }
@@ -611,6 +614,7 @@ public sealed partial class CatalogSyncService
         SqliteConnection conn,
         SqliteTransaction tx,
         string serverTimeUtc,
+        bool uploadAllLocalRows,
         CancellationToken ct)
     {
         foreach (var sql in new[]
@@ -623,7 +627,7 @@ public sealed partial class CatalogSyncService
         {
             using var cmd = conn.CreateCommand();
             cmd.Transaction = tx;
-            cmd.CommandText = sql;
+            cmd.CommandText = uploadAllLocalRows ? sql : sql + " AND COALESCE(sync_status, 'pending') = 'pending'";
             cmd.Parameters.AddWithValue("@T", serverTimeUtc);
             await cmd.ExecuteNonQueryAsync(ct);
         }

@@ -52,6 +52,17 @@ public sealed class PortalStub : IDisposable
         return user!;
     }
 
+    /// <summary>Holds the stand-in's answers (SIGSTOP) until <see cref="Resume"/>, so requests stay in flight.</summary>
+    public void Pause() => Signal("STOP");
+
+    public void Resume() => Signal("CONT");
+
+    private void Signal(string signal)
+    {
+        using var kill = Process.Start(new ProcessStartInfo("kill", $"-{signal} {_process.Id}") { UseShellExecute = false })!;
+        kill.WaitForExit();
+    }
+
     public void Stop()
     {
         if (!_process.HasExited) _process.Kill();

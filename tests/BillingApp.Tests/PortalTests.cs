@@ -114,6 +114,50 @@ public class PortalTests
     }
 
     [Fact]
+    public async Task Server_edits_from_another_till_still_arrive_after_an_immediate_upload_here()
+    {
+        var (_, milk, rice) = await CoreTests.SeedAsync();
+        using var portal = PortalStub.Start();
+        await portal.SignUpAsync();
+        Assert.True((await AppServices.CatalogSyncService.RunOnDemandSyncAsync()).Ok);
+        var dbPath = DatabaseInitializer.GetDatabasePath();
+        var otherTill = Path.Combine(portal.DataDir, "other.db");
+        SqliteConnection.ClearAllPools();
+        File.Copy(dbPath, otherTill);
+        await Task.Delay(1100);
+        // This till's edit goes up at once (CatalogSyncImmediate); then the other till edits and uploads.
+        milk.SellingPrice = 58;
+        await AppServices.ProductRepository.UpdateAsync(milk);
+        SqliteConnection.ClearAllPools();
+        File.Copy(otherTill, dbPath, true);
+        rice.SellingPrice = 390;
+        await AppServices.ProductRepository.UpdateAsync(rice);
+
+        Assert.True((await AppServices.CatalogSyncService.RunOnDemandSyncAsync()).Ok);
+        Assert.Equal(58m, (await AppServices.ProductRepository.GetByIdAsync(milk.ProductId))!.SellingPrice);
+    }
+
+    [Fact]
+    public async Task An_edit_made_while_an_upload_is_in_flight_is_sent_by_the_next_upload()
+    {
+        var (_, milk, rice) = await CoreTests.SeedAsync();
+        using var portal = PortalStub.Start();
+        await portal.SignUpAsync();
+        portal.Pause();
+        milk.SellingPrice = 58;
+        var first = AppServices.ProductRepository.UpdateAsync(milk);
+        await Task.Delay(1500);
+        rice.SellingPrice = 390;
+        var second = AppServices.ProductRepository.UpdateAsync(rice);
+        await Task.Delay(600);
+        portal.Resume();
+        await Task.WhenAll(first, second);
+
+        var server = File.ReadAllText(Path.Combine(portal.DataDir, "catalog", AppConstants.DefaultCatalogCategorySlug + ".json"));
+        Assert.Contains("\"offer_price\": 390", server);
+    }
+
+    [Fact]
     public async Task A_bill_is_registered_for_its_share_link_and_the_token_returned()
     {
         TestDb.Reset();
