@@ -1290,9 +1290,9 @@ LIMIT 1";
             _serverSpecialPriceTypeSnapshotByCode[code] = $"name={ExtractString(item, "name") ?? ""}; deleted={(isDeleted ? 1 : 0)}";
 
             var localTypeId = await GetSpecialPriceTypeIdByCodeAsync(conn, tx, code, ct);
-            // The timestamp check uses the local row found by code when there is one, otherwise
-            // the server id. The upsert below still keys on the server id, so a local row with the
-            // same code under another id is not the row written.
+            // The timestamp check and the upsert below use the local row found by code when there is
+            // one, otherwise the server id, so a local type holding the server id under another code
+            // is left alone.
             var tie = localTypeId > 0 ? localTypeId : id;
             if (!await ShouldApplyServerRowAsync(conn, tx, "SpecialPriceTypes", "Id", tie, incoming, ct))
             {
@@ -1315,7 +1315,7 @@ ON CONFLICT(Id) DO UPDATE SET
     last_updated = excluded.last_updated,
     is_deleted = excluded.is_deleted,
     sync_status = 'synced'";
-            cmd.Parameters.AddWithValue("@Id", id);
+            cmd.Parameters.AddWithValue("@Id", tie);
             cmd.Parameters.AddWithValue("@Code", code);
             cmd.Parameters.AddWithValue("@Name", ExtractString(item, "name") ?? "");
             cmd.Parameters.AddWithValue("@Desc", (object?)ExtractString(item, "description") ?? DBNull.Value);
@@ -2050,7 +2050,19 @@ WHERE p.ProductId = @Id";
         req.Headers.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
         req.Content = new StringContent(JsonSerializer.Serialize(payload, _json), Encoding.UTF8, "application/json");
 
-        using var resp = await _http.SendAsync(req, token);
+        HttpResponseMessage sent;
+        try
+        {
+            sent = await _http.SendAsync(req, token);
+        }
+        catch (HttpRequestException ex)
+        {
+            // An unreachable server is a failed call like an error answer, so callers' offline
+            // fallbacks run.
+            return (false, $"Cannot reach sync API: {ex.Message}", null);
+        }
+
+        using var resp = sent;
         var body = await resp.Content.ReadAsStringAsync(token);
         try
         {

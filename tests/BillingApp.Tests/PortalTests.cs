@@ -158,6 +158,47 @@ public class PortalTests
     }
 
     [Fact]
+    public async Task Replace_permission_falls_back_to_the_cached_answer_when_the_portal_is_down()
+    {
+        TestDb.Reset();
+        using var portal = PortalStub.Start();
+        await portal.SignUpAsync();
+        File.WriteAllText(Path.Combine(portal.DataDir, "sync_options.json"), "{\"allow_replace_server_catalog\": 1}");
+        Assert.True((await AppServices.CatalogSyncService.GetInstallationSyncOptionsAsync()).AllowReplaceServerCatalog);
+        portal.Stop();
+
+        var offline = await AppServices.CatalogSyncService.GetInstallationSyncOptionsAsync();
+        Assert.True(offline.AllowReplaceServerCatalog);
+        Assert.StartsWith("Cannot reach", offline.Error);
+    }
+
+    /// <summary>Writes the server's own catalog (as the portal keeps it) with one row in one table.</summary>
+    private static void ServerCatalog(PortalStub portal, string table, string row)
+    {
+        Directory.CreateDirectory(Path.Combine(portal.DataDir, "catalog"));
+        File.WriteAllText(Path.Combine(portal.DataDir, "catalog", AppConstants.DefaultCatalogCategorySlug + ".json"),
+            $"{{\"categories\": [], \"products\": [], \"special_price_types\": [], \"product_special_prices\": [], \"{table}\": [{row}]}}");
+    }
+
+    [Fact]
+    public async Task A_server_price_type_with_a_local_code_under_another_id_updates_that_type()
+    {
+        TestDb.Reset();
+        using var portal = PortalStub.Start();
+        await portal.SignUpAsync();
+        await Task.Delay(1100);
+        // The server's own id 1 for WHOLESALE; locally 1 is MEMBER and WHOLESALE is 2.
+        ServerCatalog(portal, "special_price_types",
+            $"{{\"id\": 1, \"code\": \"WHOLESALE\", \"name\": \"Trade rate\", \"is_active\": 1, \"is_deleted\": 0, \"last_updated\": \"{SyncTimeHelper.UtcNowString()}\"}}");
+
+        var sync = await AppServices.CatalogSyncService.RunOnDemandSyncAsync();
+        Assert.True(sync.Ok, sync.Message);
+        var types = await AppServices.SpecialPriceTypeRepository.GetAllActiveAsync();
+        Assert.Equal((1, "MEMBER"), (types[0].Id, types[0].Code));
+        Assert.Equal((2, "Trade rate"), (types[1].Id, types[1].Name));
+    }
+
+    [Fact]
     public async Task A_bill_is_registered_for_its_share_link_and_the_token_returned()
     {
         TestDb.Reset();
