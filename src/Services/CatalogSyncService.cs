@@ -297,13 +297,11 @@ public sealed partial class CatalogSyncService
 
         progress?.Report(new CatalogSyncProgress
         {
-            Percent = 28,
+            Percent = 15,
             Message = "Checking local products for barcodes..."
         });
         await ScanMissingLocalBarcodesAsync(report, ct).ConfigureAwait(false);
 
-        // This progress value (20) is lower than the previous step's (28), so the bar moves
-        // backwards here.
         progress?.Report(new CatalogSyncProgress
         {
             Percent = 20,
@@ -2161,9 +2159,9 @@ WHERE p.ProductId = @Id";
             return n;
         }
 
-        // Parses with the current culture, so the decimal separator depends on the machine's
-        // settings.
-        if (v.ValueKind == JsonValueKind.String && decimal.TryParse(v.GetString(), out var s))
+        // Text is read with a dot as the decimal separator, as in JSON, whatever the machine's
+        // culture.
+        if (v.ValueKind == JsonValueKind.String && decimal.TryParse(v.GetString(), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var s))
         {
             return s;
         }
@@ -2172,18 +2170,19 @@ WHERE p.ProductId = @Id";
     }
 
     /// <summary>
-    /// Parses with the current culture and treats an unmarked time as local before converting to
-    /// UTC; text that fails to parse becomes "now", so a bad server timestamp always looks newer
-    /// than any local row.
+    /// Reads an unmarked time as UTC, as sync times are, whatever the machine's time zone and
+    /// culture; text that fails to parse becomes "now", so a bad server timestamp always looks
+    /// newer than any local row.
     /// </summary>
     private static string NormalizeTimestamp(string? raw)
     {
-        if (DateTime.TryParse(raw, out var dt))
+        if (DateTime.TryParse(raw, System.Globalization.CultureInfo.InvariantCulture,
+                System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal, out var dt))
         {
-            return dt.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss");
+            return dt.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
         }
 
-        return DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss");
+        return SyncTimeHelper.UtcNowString();
     }
 
     private sealed record PurgeServerResult(

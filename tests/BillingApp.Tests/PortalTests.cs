@@ -199,6 +199,59 @@ public class PortalTests
     }
 
     [Fact]
+    public async Task A_server_price_sent_as_text_is_read_the_same_with_a_comma_decimal_culture()
+    {
+        var (_, milk, _) = await CoreTests.SeedAsync();
+        using var portal = PortalStub.Start();
+        await portal.SignUpAsync();
+        await Task.Delay(1100);
+        ServerCatalog(portal, "products",
+            $"{{\"barcode\": \"{milk.BarcodeId}\", \"name\": \"Milk 1L\", \"category_name\": \"Grocery\", \"standard_price\": \"60.00\", \"offer_price\": \"58.50\", \"purchase_price\": \"55.00\", \"stock_quantity\": 50, \"is_deleted\": 0, \"last_updated\": \"{SyncTimeHelper.UtcNowString()}\"}}");
+        var culture = Thread.CurrentThread.CurrentCulture;
+        Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try
+        {
+            Assert.True((await AppServices.CatalogSyncService.RunOnDemandSyncAsync()).Ok);
+        }
+        finally
+        {
+            Thread.CurrentThread.CurrentCulture = culture;
+        }
+
+        Assert.Equal(58.5m, (await AppServices.ProductRepository.GetByIdAsync(milk.ProductId))!.SellingPrice);
+    }
+
+    [Fact]
+    public async Task A_server_row_keeps_its_utc_time_on_a_machine_ahead_of_utc()
+    {
+        var (_, milk, _) = await CoreTests.SeedAsync();
+        using var portal = PortalStub.Start();
+        await portal.SignUpAsync();
+        await Task.Delay(1100);
+        var stamp = SyncTimeHelper.UtcNowString();
+        ServerCatalog(portal, "products",
+            $"{{\"barcode\": \"{milk.BarcodeId}\", \"name\": \"Milk 1L\", \"category_name\": \"Grocery\", \"standard_price\": 60, \"offer_price\": 58, \"purchase_price\": 55, \"stock_quantity\": 50, \"is_deleted\": 0, \"last_updated\": \"{stamp}\"}}");
+        // A shop machine in India (UTC+5:30); Mono reads TZ again after ClearCachedData.
+        Environment.SetEnvironmentVariable("TZ", "Asia/Kolkata");
+        TimeZoneInfo.ClearCachedData();
+        try
+        {
+            Assert.True((await AppServices.CatalogSyncService.RunOnDemandSyncAsync()).Ok);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", null);
+            TimeZoneInfo.ClearCachedData();
+        }
+
+        using var conn = DbConnectionFactory.CreateConnection();
+        conn.Open();
+        using var cmd = conn.CreateCommand();
+        cmd.CommandText = $"SELECT last_updated FROM Products WHERE ProductId = {milk.ProductId}";
+        Assert.Equal(stamp, cmd.ExecuteScalar());
+    }
+
+    [Fact]
     public async Task A_bill_is_registered_for_its_share_link_and_the_token_returned()
     {
         TestDb.Reset();
