@@ -297,13 +297,11 @@ public sealed partial class CatalogSyncService
 
         progress?.Report(new CatalogSyncProgress
         {
-            Percent = 28,
+            Percent = 15,
             Message = "Checking local products for barcodes..."
         });
         await ScanMissingLocalBarcodesAsync(report, ct).ConfigureAwait(false);
 
-        // This progress value (20) is lower than the previous step's (28), so the bar moves
-        // backwards here.
         progress?.Report(new CatalogSyncProgress
         {
             Percent = 20,
@@ -471,14 +469,10 @@ public sealed partial class CatalogSyncService
 
         try
         {
-            var (_, upServerTime) = await UploadLocalChangesAsync(
+            // Nothing is downloaded here, so the stored sync time stays the lower bound of the next
+            // download: server edits made elsewhere since then still arrive.
+            await UploadLocalChangesAsync(
                 license, secret, categorySlug, null, false, ct).ConfigureAwait(false);
-            if (!string.IsNullOrWhiteSpace(upServerTime))
-            {
-                await AppServices.AppSettingsRepository.SetValueAsync(
-                    AppConstants.KeyCatalogLastSyncUtc,
-                    SyncTimeHelper.PickLatestServerTime(upServerTime)).ConfigureAwait(false);
-            }
 
             return true;
         }
@@ -499,6 +493,8 @@ public sealed partial class CatalogSyncService
         using var conn = DbConnectionFactory.CreateConnection();
         await conn.OpenAsync(ct);
 
+        // Rows edited from this second on may not be in what is read and sent below.
+        var readUtc = SyncTimeHelper.UtcNowString();
         var categories = uploadAllLocalRows
             ? await ReadAllCategoriesAsync(conn, ct)
             : await ReadPendingCategoriesAsync(conn, ct);
@@ -561,7 +557,7 @@ public sealed partial class CatalogSyncService
             ? SyncTimeHelper.UtcNowString()
             : ExtractString(resp.Root.Value, "server_time") ?? SyncTimeHelper.UtcNowString();
         // Local rows are marked synced and re-stamped only after the server confirms every row.
-        await FinalizeSuccessfulUploadAsync(conn, serverTimeUtc, uploadAllLocalRows, ct);
+        await FinalizeSuccessfulUploadAsync(conn, serverTimeUtc, uploadAllLocalRows, readUtc, ct);
 
         return (pendingCount, serverTimeUtc);
     }
@@ -570,31 +566,34 @@ public sealed partial class CatalogSyncService
         SqliteConnection conn,
         string serverTimeUtc,
         bool uploadAllLocalRows,
+        string readUtc,
         CancellationToken ct)
     {
         // One transaction for the status change and the new timestamps, so a failure leaves both
         // as they were.
         using var tx = (SqliteTransaction)conn.BeginTransaction();
 
-        // Full upload marks every active row synced. An incremental upload marks only rows still
-        // pending.
+        // Full upload marks every active row synced. An incremental upload marks synced, with the
+        // server time as last_updated, only the pending rows edited before the read; rows edited
+        // while the request was in flight stay pending for the next upload.
         if (uploadAllLocalRows)
         {
             await MarkAllActiveCatalogSyncedAsync(conn, tx, ct);
         }
         else
         {
-            await MarkAllPendingSyncedAsync(conn, tx, ct);
+            await MarkAllPendingSyncedAsync(conn, tx, serverTimeUtc, readUtc, ct);
         }
 
-        // Every active row, not just those sent, gets the server time as last_updated. Older
-        // server edits then lose the next timestamp check against these rows.
-        await AlignLocalCatalogTimestampsAsync(conn, tx, serverTimeUtc, ct);
+        // A full upload gives every active row the server time as last_updated; an incremental one
+        // only the rows still pending. Rows not sent keep their own time, so server edits made
+        // elsewhere still win the next timestamp check against them.
+        await AlignLocalCatalogTimestampsAsync(conn, tx, serverTimeUtc, uploadAllLocalRows, ct);
 
         tx.Commit();
     }
 
-    private async Task MarkAllPendingSyncedAsync(SqliteConnection conn, SqliteTransaction tx, CancellationToken ct)
+    private async Task MarkAllPendingSyncedAsync(SqliteConnection conn, SqliteTransaction tx, string serverTimeUtc, string readUtc, CancellationToken ct)
     {
         foreach (var table in new[] { "Categories", "Products", "SpecialPriceTypes", "ProductSpecialPrices" })
         {
@@ -602,7 +601,9 @@ public sealed partial class CatalogSyncService
             cmd.Transaction = tx;
             // Pending rows read but filtered out, such as products without a valid barcode, are
             // marked synced here as well.
-            cmd.CommandText = $"UPDATE {table} SET sync_status = 'synced' WHERE COALESCE(sync_status, 'pending') = 'pending'";
+            cmd.CommandText = $"UPDATE {table} SET sync_status = 'synced', last_updated = @T WHERE COALESCE(sync_status, 'pending') = 'pending' AND last_updated < @Read";
+            cmd.Parameters.AddWithValue("@T", serverTimeUtc);
+            cmd.Parameters.AddWithValue("@Read", readUtc);
             await cmd.ExecuteNonQueryAsync(ct);
         }
     }
@@ -611,6 +612,7 @@ public sealed partial class CatalogSyncService
         SqliteConnection conn,
         SqliteTransaction tx,
         string serverTimeUtc,
+        bool uploadAllLocalRows,
         CancellationToken ct)
     {
         foreach (var sql in new[]
@@ -623,7 +625,7 @@ public sealed partial class CatalogSyncService
         {
             using var cmd = conn.CreateCommand();
             cmd.Transaction = tx;
-            cmd.CommandText = sql;
+            cmd.CommandText = uploadAllLocalRows ? sql : sql + " AND COALESCE(sync_status, 'pending') = 'pending'";
             cmd.Parameters.AddWithValue("@T", serverTimeUtc);
             await cmd.ExecuteNonQueryAsync(ct);
         }
@@ -1286,9 +1288,9 @@ LIMIT 1";
             _serverSpecialPriceTypeSnapshotByCode[code] = $"name={ExtractString(item, "name") ?? ""}; deleted={(isDeleted ? 1 : 0)}";
 
             var localTypeId = await GetSpecialPriceTypeIdByCodeAsync(conn, tx, code, ct);
-            // The timestamp check uses the local row found by code when there is one, otherwise
-            // the server id. The upsert below still keys on the server id, so a local row with the
-            // same code under another id is not the row written.
+            // The timestamp check and the upsert below use the local row found by code when there is
+            // one, otherwise the server id, so a local type holding the server id under another code
+            // is left alone.
             var tie = localTypeId > 0 ? localTypeId : id;
             if (!await ShouldApplyServerRowAsync(conn, tx, "SpecialPriceTypes", "Id", tie, incoming, ct))
             {
@@ -1311,7 +1313,7 @@ ON CONFLICT(Id) DO UPDATE SET
     last_updated = excluded.last_updated,
     is_deleted = excluded.is_deleted,
     sync_status = 'synced'";
-            cmd.Parameters.AddWithValue("@Id", id);
+            cmd.Parameters.AddWithValue("@Id", tie);
             cmd.Parameters.AddWithValue("@Code", code);
             cmd.Parameters.AddWithValue("@Name", ExtractString(item, "name") ?? "");
             cmd.Parameters.AddWithValue("@Desc", (object?)ExtractString(item, "description") ?? DBNull.Value);
@@ -2046,7 +2048,19 @@ WHERE p.ProductId = @Id";
         req.Headers.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
         req.Content = new StringContent(JsonSerializer.Serialize(payload, _json), Encoding.UTF8, "application/json");
 
-        using var resp = await _http.SendAsync(req, token);
+        HttpResponseMessage sent;
+        try
+        {
+            sent = await _http.SendAsync(req, token);
+        }
+        catch (HttpRequestException ex)
+        {
+            // An unreachable server is a failed call like an error answer, so callers' offline
+            // fallbacks run.
+            return (false, $"Cannot reach sync API: {ex.Message}", null);
+        }
+
+        using var resp = sent;
         var body = await resp.Content.ReadAsStringAsync(token);
         try
         {
@@ -2145,9 +2159,9 @@ WHERE p.ProductId = @Id";
             return n;
         }
 
-        // Parses with the current culture, so the decimal separator depends on the machine's
-        // settings.
-        if (v.ValueKind == JsonValueKind.String && decimal.TryParse(v.GetString(), out var s))
+        // Text is read with a dot as the decimal separator, as in JSON, whatever the machine's
+        // culture.
+        if (v.ValueKind == JsonValueKind.String && decimal.TryParse(v.GetString(), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var s))
         {
             return s;
         }
@@ -2156,18 +2170,19 @@ WHERE p.ProductId = @Id";
     }
 
     /// <summary>
-    /// Parses with the current culture and treats an unmarked time as local before converting to
-    /// UTC; text that fails to parse becomes "now", so a bad server timestamp always looks newer
-    /// than any local row.
+    /// Reads an unmarked time as UTC, as sync times are, whatever the machine's time zone and
+    /// culture; text that fails to parse becomes "now", so a bad server timestamp always looks
+    /// newer than any local row.
     /// </summary>
     private static string NormalizeTimestamp(string? raw)
     {
-        if (DateTime.TryParse(raw, out var dt))
+        if (DateTime.TryParse(raw, System.Globalization.CultureInfo.InvariantCulture,
+                System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal, out var dt))
         {
-            return dt.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss");
+            return dt.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
         }
 
-        return DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss");
+        return SyncTimeHelper.UtcNowString();
     }
 
     private sealed record PurgeServerResult(

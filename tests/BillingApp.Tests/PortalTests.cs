@@ -146,6 +146,144 @@ public class PortalTests
     }
 
     [Fact]
+    public async Task Server_edits_from_another_till_still_arrive_after_an_immediate_upload_here()
+    {
+        var (_, milk, rice) = await CoreTests.SeedAsync();
+        using var portal = PortalStub.Start();
+        await portal.SignUpAsync();
+        Assert.True((await AppServices.CatalogSyncService.RunOnDemandSyncAsync()).Ok);
+        var dbPath = DatabaseInitializer.GetDatabasePath();
+        var otherTill = Path.Combine(portal.DataDir, "other.db");
+        SqliteConnection.ClearAllPools();
+        File.Copy(dbPath, otherTill);
+        await Task.Delay(1100);
+        // This till's edit goes up at once (CatalogSyncImmediate); then the other till edits and uploads.
+        milk.SellingPrice = 58;
+        await AppServices.ProductRepository.UpdateAsync(milk);
+        SqliteConnection.ClearAllPools();
+        File.Copy(otherTill, dbPath, true);
+        rice.SellingPrice = 390;
+        await AppServices.ProductRepository.UpdateAsync(rice);
+
+        Assert.True((await AppServices.CatalogSyncService.RunOnDemandSyncAsync()).Ok);
+        Assert.Equal(58m, (await AppServices.ProductRepository.GetByIdAsync(milk.ProductId))!.SellingPrice);
+    }
+
+    [Fact]
+    public async Task An_edit_made_while_an_upload_is_in_flight_is_sent_by_the_next_upload()
+    {
+        var (_, milk, rice) = await CoreTests.SeedAsync();
+        using var portal = PortalStub.Start();
+        await portal.SignUpAsync();
+        portal.Pause();
+        milk.SellingPrice = 58;
+        var first = AppServices.ProductRepository.UpdateAsync(milk);
+        await Task.Delay(1500);
+        rice.SellingPrice = 390;
+        var second = AppServices.ProductRepository.UpdateAsync(rice);
+        await Task.Delay(600);
+        portal.Resume();
+        await Task.WhenAll(first, second);
+
+        var server = File.ReadAllText(Path.Combine(portal.DataDir, "catalog", AppConstants.DefaultCatalogCategorySlug + ".json"));
+        Assert.Contains("\"offer_price\": 390", server);
+    }
+
+    [Fact]
+    public async Task Replace_permission_falls_back_to_the_cached_answer_when_the_portal_is_down()
+    {
+        TestDb.Reset();
+        using var portal = PortalStub.Start();
+        await portal.SignUpAsync();
+        File.WriteAllText(Path.Combine(portal.DataDir, "sync_options.json"), "{\"allow_replace_server_catalog\": 1}");
+        Assert.True((await AppServices.CatalogSyncService.GetInstallationSyncOptionsAsync()).AllowReplaceServerCatalog);
+        portal.Stop();
+
+        var offline = await AppServices.CatalogSyncService.GetInstallationSyncOptionsAsync();
+        Assert.True(offline.AllowReplaceServerCatalog);
+        Assert.StartsWith("Cannot reach", offline.Error);
+    }
+
+    /// <summary>Writes the server's own catalog (as the portal keeps it) with one row in one table.</summary>
+    private static void ServerCatalog(PortalStub portal, string table, string row)
+    {
+        Directory.CreateDirectory(Path.Combine(portal.DataDir, "catalog"));
+        File.WriteAllText(Path.Combine(portal.DataDir, "catalog", AppConstants.DefaultCatalogCategorySlug + ".json"),
+            $"{{\"categories\": [], \"products\": [], \"special_price_types\": [], \"product_special_prices\": [], \"{table}\": [{row}]}}");
+    }
+
+    [Fact]
+    public async Task A_server_price_type_with_a_local_code_under_another_id_updates_that_type()
+    {
+        TestDb.Reset();
+        using var portal = PortalStub.Start();
+        await portal.SignUpAsync();
+        await Task.Delay(1100);
+        // The server's own id 1 for WHOLESALE; locally 1 is MEMBER and WHOLESALE is 2.
+        ServerCatalog(portal, "special_price_types",
+            $"{{\"id\": 1, \"code\": \"WHOLESALE\", \"name\": \"Trade rate\", \"is_active\": 1, \"is_deleted\": 0, \"last_updated\": \"{SyncTimeHelper.UtcNowString()}\"}}");
+
+        var sync = await AppServices.CatalogSyncService.RunOnDemandSyncAsync();
+        Assert.True(sync.Ok, sync.Message);
+        var types = await AppServices.SpecialPriceTypeRepository.GetAllActiveAsync();
+        Assert.Equal((1, "MEMBER"), (types[0].Id, types[0].Code));
+        Assert.Equal((2, "Trade rate"), (types[1].Id, types[1].Name));
+    }
+
+    [Fact]
+    public async Task A_server_price_sent_as_text_is_read_the_same_with_a_comma_decimal_culture()
+    {
+        var (_, milk, _) = await CoreTests.SeedAsync();
+        using var portal = PortalStub.Start();
+        await portal.SignUpAsync();
+        await Task.Delay(1100);
+        ServerCatalog(portal, "products",
+            $"{{\"barcode\": \"{milk.BarcodeId}\", \"name\": \"Milk 1L\", \"category_name\": \"Grocery\", \"standard_price\": \"60.00\", \"offer_price\": \"58.50\", \"purchase_price\": \"55.00\", \"stock_quantity\": 50, \"is_deleted\": 0, \"last_updated\": \"{SyncTimeHelper.UtcNowString()}\"}}");
+        var culture = Thread.CurrentThread.CurrentCulture;
+        Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try
+        {
+            Assert.True((await AppServices.CatalogSyncService.RunOnDemandSyncAsync()).Ok);
+        }
+        finally
+        {
+            Thread.CurrentThread.CurrentCulture = culture;
+        }
+
+        Assert.Equal(58.5m, (await AppServices.ProductRepository.GetByIdAsync(milk.ProductId))!.SellingPrice);
+    }
+
+    [Fact]
+    public async Task A_server_row_keeps_its_utc_time_on_a_machine_ahead_of_utc()
+    {
+        var (_, milk, _) = await CoreTests.SeedAsync();
+        using var portal = PortalStub.Start();
+        await portal.SignUpAsync();
+        await Task.Delay(1100);
+        var stamp = SyncTimeHelper.UtcNowString();
+        ServerCatalog(portal, "products",
+            $"{{\"barcode\": \"{milk.BarcodeId}\", \"name\": \"Milk 1L\", \"category_name\": \"Grocery\", \"standard_price\": 60, \"offer_price\": 58, \"purchase_price\": 55, \"stock_quantity\": 50, \"is_deleted\": 0, \"last_updated\": \"{stamp}\"}}");
+        // A shop machine in India (UTC+5:30); Mono reads TZ again after ClearCachedData.
+        Environment.SetEnvironmentVariable("TZ", "Asia/Kolkata");
+        TimeZoneInfo.ClearCachedData();
+        try
+        {
+            Assert.True((await AppServices.CatalogSyncService.RunOnDemandSyncAsync()).Ok);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", null);
+            TimeZoneInfo.ClearCachedData();
+        }
+
+        using var conn = DbConnectionFactory.CreateConnection();
+        conn.Open();
+        using var cmd = conn.CreateCommand();
+        cmd.CommandText = $"SELECT last_updated FROM Products WHERE ProductId = {milk.ProductId}";
+        Assert.Equal(stamp, cmd.ExecuteScalar());
+    }
+
+    [Fact]
     public async Task A_bill_is_registered_for_its_share_link_and_the_token_returned()
     {
         TestDb.Reset();
