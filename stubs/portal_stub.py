@@ -11,8 +11,7 @@ catalog rows, bill payloads and sync reports are kept under --data.
 
 --port 0 picks a free port. The first line printed is the base URL. Files the stand-in keeps in
 --data and reads on every call: schedule.json (the backup schedule), sync_options.json
-(allow_replace_server_catalog) and, when present, shop.json (shop_name, shop_address, shop_phone)
-and reply_<dir>_<file>.json (fields that replace those of that path's JSON answer).
+(allow_replace_server_catalog) and, when present, shop.json (shop_name, shop_address, shop_phone).
 Python 3 standard library only.
 """
 import argparse, datetime, hashlib, json, os, re, secrets, sys, threading
@@ -307,7 +306,7 @@ class Handler(BaseHTTPRequestHandler):
             return self.send(400, {"ok": False, "error": "Bad request: %s" % e})
         if isinstance(answer, bytes):
             return self.send(200, answer, "application/octet-stream")
-        self.send(200, {"ok": True, **answer, **load("reply_%s_%s.json" % m.groups(), {})})
+        self.send(200, {"ok": True, **answer})
 
     def do_GET(self):
         """The bill link the program shares: bills/view.php?token=... shows the stored bill."""

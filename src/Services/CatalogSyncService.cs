@@ -586,9 +586,10 @@ public sealed partial class CatalogSyncService
         }
 
         // A full upload gives every active row the server time as last_updated; an incremental one
-        // only the rows still pending. Rows not sent keep their own time, so server edits made
+        // stamped the rows it sent above. Rows not sent keep their own time, so server edits made
         // elsewhere still win the next timestamp check against them.
-        await AlignLocalCatalogTimestampsAsync(conn, tx, serverTimeUtc, uploadAllLocalRows, ct);
+        if (uploadAllLocalRows)
+            await AlignLocalCatalogTimestampsAsync(conn, tx, serverTimeUtc, ct);
 
         tx.Commit();
     }
@@ -612,7 +613,6 @@ public sealed partial class CatalogSyncService
         SqliteConnection conn,
         SqliteTransaction tx,
         string serverTimeUtc,
-        bool uploadAllLocalRows,
         CancellationToken ct)
     {
         foreach (var sql in new[]
@@ -625,7 +625,7 @@ public sealed partial class CatalogSyncService
         {
             using var cmd = conn.CreateCommand();
             cmd.Transaction = tx;
-            cmd.CommandText = uploadAllLocalRows ? sql : sql + " AND COALESCE(sync_status, 'pending') = 'pending'";
+            cmd.CommandText = sql;
             cmd.Parameters.AddWithValue("@T", serverTimeUtc);
             await cmd.ExecuteNonQueryAsync(ct);
         }

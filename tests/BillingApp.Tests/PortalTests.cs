@@ -31,22 +31,41 @@ public class PortalTests
         Assert.Equal("Invalid licence key, username or password.", wrong.Message);
     }
 
-    [Theory]
-    [InlineData("{\"installation_id\": \"7\"}", "{\"is_enabled\": true}")]
-    [InlineData("{}", "{\"is_enabled\": true, \"run_weekday\": \"3\", \"retention_days\": \"14\"}")]
-    [InlineData("{}", "{\"is_enabled\": true, \"retention_days\": null}")]
-    public async Task Sign_in_keeps_a_schedule_whose_numbers_come_as_text_or_null_with_their_defaults(string reply, string schedule)
+    /// <summary>A portal that sends its numbers as other JSON types: one call answered with this body on a free local port.</summary>
+    private static async Task<T> AnsweredWith<T>(string body, Func<string, Task<T>> call)
     {
-        TestDb.Reset();
-        using var portal = PortalStub.Start();
-        File.WriteAllText(Path.Combine(portal.DataDir, "reply_backup_get_schedule.json"), reply);
-        File.WriteAllText(Path.Combine(portal.DataDir, "schedule.json"), schedule);
-        await portal.SignUpAsync();
-        await portal.SignInAsync();
+        var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        free.Start();
+        var url = $"http://127.0.0.1:{((System.Net.IPEndPoint)free.LocalEndpoint).Port}/";
+        free.Stop();
+        using var listener = new System.Net.HttpListener();
+        listener.Prefixes.Add(url);
+        listener.Start();
+        var answer = listener.GetContextAsync().ContinueWith(t =>
+        {
+            var bytes = System.Text.Encoding.UTF8.GetBytes(body);
+            t.Result.Response.ContentType = "application/json";
+            t.Result.Response.OutputStream.Write(bytes, 0, bytes.Length);
+            t.Result.Response.Close();
+        });
+        var result = await call(url);
+        await answer;
+        return result;
+    }
 
-        var saved = await AppServices.BackupScheduleRepository.GetAsync();
-        Assert.True(saved!.IsEnabled);
-        Assert.Equal((null, 30), (saved.RunWeekday, saved.RetentionDays));
+    [Theory]
+    [InlineData("\"7\"", "{\"is_enabled\": true}")]
+    [InlineData("7", "{\"is_enabled\": true, \"run_weekday\": \"3\", \"retention_days\": \"14\"}")]
+    [InlineData("null", "{\"is_enabled\": true, \"retention_days\": null}")]
+    public async Task A_schedule_whose_numbers_come_as_text_or_null_is_read_with_their_defaults(string installationId, string schedule)
+    {
+        var (ok, error, read, installId, _) = await AnsweredWith(
+            $"{{\"ok\": true, \"installation_id\": {installationId}, \"schedule\": {schedule}}}",
+            url => DorreviaPosApiClient.GetBackupScheduleAsync(url, License, Secret));
+
+        Assert.True(ok, error);
+        Assert.True(read!.IsEnabled);
+        Assert.Equal((installationId == "7" ? 7 : 0, null, 30), (installId, read.RunWeekday, read.RetentionDays));
     }
 
     [Fact]
@@ -107,13 +126,10 @@ public class PortalTests
     [Fact]
     public async Task A_backup_listed_with_its_size_as_text_or_null_is_listed_with_size_0()
     {
-        TestDb.Reset();
-        using var portal = PortalStub.Start();
-        await portal.SignUpAsync();
-        File.WriteAllText(Path.Combine(portal.DataDir, "reply_backup_list.json"),
-            "{\"files\": [{\"file_name\": \"a.db\", \"size_bytes\": \"2048\"}, {\"file_name\": \"b.db\", \"size_bytes\": null}]}");
+        var list = await AnsweredWith(
+            "{\"ok\": true, \"files\": [{\"file_name\": \"a.db\", \"size_bytes\": \"2048\"}, {\"file_name\": \"b.db\", \"size_bytes\": null}]}",
+            url => DorreviaPosApiClient.ListBackupsAsync(url, License, Secret));
 
-        var list = await DorreviaPosApiClient.ListBackupsAsync(Api, License, Secret);
         Assert.True(list.ok, list.error);
         Assert.Equal(new[] { ("a.db", 0L), ("b.db", 0L) }, list.files.Select(f => (f.FileName, f.SizeBytes)));
     }
