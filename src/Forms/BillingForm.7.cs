@@ -20,15 +20,15 @@ namespace BillingApp.Forms
 {
     public partial class BillingForm : Form
     {
-        private async Task AddProductToGridAsync(TabPage tab, BillingTabState state, Product product)
+        private async Task AddProductToGridAsync(TabPage tab, BillingTabState state, Product product, bool asNewLine = false)
         {
             // Re-reads the product so the row gets current price, stock and tax values; falls back
             // to the passed-in copy when the lookup returns null.
             var freshProduct = await AppServices.ProductRepository.GetByIdAsync(product.ProductId) ?? product;
             if (state.Grid == null) return;
             // A product already on the bill is matched by barcode, so scanning it again raises
-            // that line's quantity instead of adding a second row.
-            var existingRow = state.Grid.Rows.Cast<DataGridViewRow>()
+            // that line's quantity instead of adding a second row; asNewLine always adds a row.
+            var existingRow = asNewLine ? null : state.Grid.Rows.Cast<DataGridViewRow>()
                 .FirstOrDefault(r => r.Cells["Barcode"]?.Value?.ToString() == freshProduct.BarcodeId);
             int? addedRowIndex = null;
             if (existingRow != null)
@@ -65,8 +65,10 @@ namespace BillingApp.Forms
                 if (existingRow.Cells["GstSgstPct"] != null) existingRow.Cells["GstSgstPct"].Value = freshProduct.SgstPercent;
                 if (existingRow.Cells["HsnCode"] != null) existingRow.Cells["HsnCode"].Value = freshProduct.HsnCode ?? "";
                 // Fire-and-forget: the price-type selector and rate fill in after the row update,
-                // so totals recalculated below may still use the earlier rate.
-                _ = BindSpRowAsync(freshProduct.ProductId, existingRow);
+                // so totals recalculated below may still use the earlier rate. A line whose price
+                // type is already chosen keeps it and its rate.
+                if (GetRowSpKey(existingRow) == null)
+                    _ = BindSpRowAsync(freshProduct.ProductId, existingRow);
             }
             else
             {

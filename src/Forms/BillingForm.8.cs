@@ -619,11 +619,11 @@ public partial class BillingForm : Form
         {
             var product = await AppServices.ProductRepository.GetByIdAsync(line.ProductId);
             if (product == null) continue;
-            await AddProductToGridAsync(tabsBilling.SelectedTab, state, product);
-            // The row is found by product id after adding, so if a product appears in more than
-            // one held line, every match lands on the first row with that id.
+            await AddProductToGridAsync(tabsBilling.SelectedTab, state, product, asNewLine: true);
+            // Each held line is added as a row of its own, so a product on several held lines
+            // is found on the last row with that id, the one just added.
             var row = grid.Rows.Cast<DataGridViewRow>()
-                .FirstOrDefault(r => !r.IsNewRow && Convert.ToInt32(r.Cells["ProductId"].Value ?? 0) == line.ProductId);
+                .LastOrDefault(r => !r.IsNewRow && Convert.ToInt32(r.Cells["ProductId"].Value ?? 0) == line.ProductId);
             if (row == null) continue;
 
             // Marked busy as an add is, so the grid queues no row refresh for these cells; one
@@ -639,9 +639,11 @@ public partial class BillingForm : Form
 
         // Lines were added with their restored qty and prices, so totals are rebuilt here first.
         // RecalcTabTotal ends in UpdatePaymentPanel, which zeroes discount, paid and reward fields
-        // on the state, so the held discount and paid values must be written back after it, not
-        // before.
+        // on the state, so the held discount, paid and reward values must be written back after
+        // it, not before.
         RecalcTabTotal(tabsBilling.SelectedTab);
+        state.RedeemedPoints = snap.RedeemedPoints;
+        state.RewardDiscountAmount = snap.RewardDiscountAmount;
         state.DiscountIsPercent = snap.DiscountIsPercent;
         state.DiscountPercent = snap.DiscountPercent;
         state.DiscountAmount = snap.DiscountAmount;

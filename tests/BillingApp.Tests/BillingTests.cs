@@ -37,6 +37,8 @@ public class BillingTests
     {
         var form = Open(() => new BillingForm(Cashier));
         Until(() => Get<ComboBox>(form, "cmbCustomer").Items.Count > 0);
+        // Lets the screen's 300 ms focus timer run while it is open.
+        Pump(400);
         return form;
     }
 
@@ -59,6 +61,68 @@ public class BillingTests
         Until(() => list.Visible && list.Items.Count == 1);
         Button(Tab(form), "Add to bill").PerformClick();
         Until(() => Grid(form).Rows.Count == 2 && Total(form) == "460.00");
+    }
+
+    private static TextBox Search(BillingForm form) => All(Tab(form)).OfType<TextBox>().Except(All(Grid(form)).OfType<TextBox>()).Single();
+
+    private static void Scan(BillingForm form, string barcode)
+    {
+        Search(form).Text = barcode;
+        Raise(Search(form), "OnKeyDown", new KeyEventArgs(Keys.Enter));
+    }
+
+    /// <summary>Oil (MRP 150, sold at 140) scanned onto a bill whose price list offers MRP and a custom rate.</summary>
+    private static BillingForm OpenBillingWithOil()
+    {
+        Run(CoreTests.SeedAsync);
+        Run(async () =>
+        {
+            await AppServices.AppSettingsRepository.SetValueAsync("AllowCustomSpecialPriceInBilling", "1");
+            await AppServices.AppSettingsRepository.SetValueAsync("ShowMRPInBillingSpDropdown", "1");
+            var catId = (await AppServices.CategoryRepository.GetAllAsync()).First().CategoryId;
+            return await AppServices.ProductRepository.InsertAsync(new Product { BarcodeId = "8901000000035", ProductName = "Oil 1L", CategoryId = catId, MRP = 150, SellingPrice = 140, PurchasePrice = 120, StockQuantity = 50 });
+        });
+        var form = OpenBilling();
+        Scan(form, "8901000000035");
+        Until(() => Grid(form).Rows.Count == 1 && Total(form) == "140.00");
+        return form;
+    }
+
+    /// <summary>Clicks the line's price cell and picks the MRP entry in the price editor's list.</summary>
+    private static Forms.Controls.BillingSpEditorOverlay PickMrpPrice(BillingForm form)
+    {
+        var grid = Grid(form);
+        Raise(grid, "OnCellClick", new DataGridViewCellEventArgs(grid.Columns["Sp"]!.Index, 0));
+        var editor = All(grid).OfType<Forms.Controls.BillingSpEditorOverlay>().Single();
+        Until(() => editor.Visible);
+        var list = editor.Controls.OfType<ComboBox>().Single();
+        list.SelectedItem = list.Items.OfType<Forms.Controls.SpComboItem>().Single(i => i.Key == "mrp");
+        return editor;
+    }
+
+    /// <summary>The Hold button's steps short of its "held" message box.</summary>
+    private static void HoldAndReset(BillingForm form)
+    {
+        var state = Tab(form).Tag!;
+        var grid = Grid(form);
+        object Call(string name, params object[] args) =>
+            typeof(BillingForm).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(form, args)!;
+        var snapshot = JsonSerializer.Serialize(Call("BuildHoldSnapshot", state, grid));
+        Run(() => AppServices.HoldBillRepository.UpsertHeldAsync(new HoldBill { HoldCode = "HLD-1", ItemCount = grid.Rows.Count, SnapshotJson = snapshot }));
+        var reset = (Task)Call("ResetCurrentBillToFreshAsync", state, grid);
+        Until(() => reset.IsCompleted && grid.Rows.Count == 0);
+    }
+
+    /// <summary>Opens Recall and recalls the only held bill into the current tab.</summary>
+    private static void RecallOnlyHeldBill(BillingForm form)
+    {
+        WhenShown<RecallBillsForm>(d => All(d).OfType<DataGridView>().First().Rows.Count == 1, d =>
+        {
+            var held = All(d).OfType<DataGridView>().First();
+            held.CurrentCell = held.Rows[0].Cells["HoldCode"];
+            Button(d, "Recall").PerformClick();
+        });
+        Button(form, "Recall").PerformClick();
     }
 
     [Fact]
@@ -132,22 +196,9 @@ public class BillingTests
         Get<NumericUpDown>(form, "numDiscountValue").Value = 30;
         Get<NumericUpDown>(form, "numPaidValue").Value = 500;
 
-        // The Hold button's steps short of its "held" message box.
-        var state = Tab(form).Tag!;
-        object Call(string name, params object[] args) =>
-            typeof(BillingForm).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(form, args)!;
-        var snapshot = JsonSerializer.Serialize(Call("BuildHoldSnapshot", state, grid));
-        Run(() => AppServices.HoldBillRepository.UpsertHeldAsync(new HoldBill { HoldCode = "HLD-1", ItemCount = 2, SnapshotJson = snapshot }));
-        var reset = (Task)Call("ResetCurrentBillToFreshAsync", state, grid);
-        Until(() => reset.IsCompleted && grid.Rows.Count == 0);
+        HoldAndReset(form);
 
-        WhenShown<RecallBillsForm>(d => All(d).OfType<DataGridView>().First().Rows.Count == 1, d =>
-        {
-            var held = All(d).OfType<DataGridView>().First();
-            held.CurrentCell = held.Rows[0].Cells["HoldCode"];
-            Button(d, "Recall").PerformClick();
-        });
-        Button(form, "Recall").PerformClick();
+        RecallOnlyHeldBill(form);
         Until(() => grid.Rows.Count == 2 && Total(form) == "580.00");
         // Work the recall queued (row refreshes) runs before the amounts are read.
         Pump(500);
@@ -217,5 +268,75 @@ public class BillingTests
         Get<TextBox>(report, "txtBillNo").Text = "3";
         Get<Button>(report, "btnSearch").PerformClick();
         Until(() => summary.Text.StartsWith("Bills: 1 ") && summary.Text.Contains("₹120.00"));
+    }
+
+    [Fact]
+    public void Held_bill_with_one_product_on_two_lines_is_recalled_as_two_lines()
+    {
+        var (_, milk, _) = Run(CoreTests.SeedAsync);
+        var snapshot = $$"""{"Lines":[{"ProductId":{{milk.ProductId}},"Qty":2,"SpSelector":"custom","SpRate":55},{"ProductId":{{milk.ProductId}},"Qty":1,"SpSelector":"mrp","SpRate":60}]}""";
+        Run(() => AppServices.HoldBillRepository.UpsertHeldAsync(new HoldBill { HoldCode = "HLD-1", ItemCount = 2, SnapshotJson = snapshot }));
+        using var form = OpenBilling();
+
+        RecallOnlyHeldBill(form);
+        Until(() => Total(form) == "170.00");
+        Pump(300);
+        Assert.Equal(["2", "1"], Grid(form).Rows.Cast<DataGridViewRow>().Select(r => r.Cells["Qty"].Value.ToString()));
+        Assert.Equal("170.00", Total(form));
+    }
+
+    [Fact]
+    public void Held_bill_recalled_keeps_its_redeemed_reward_points()
+    {
+        var (_, _, rice) = Run(CoreTests.SeedAsync);
+        var meena = Run(async () =>
+        {
+            var id = await AppServices.CustomerRepository.InsertAsync(new Customer { Name = "Meena", Phone = "9876500000", CreatedDate = DateTime.Now, UpdatedDate = DateTime.Now });
+            // 600 paid earns 40 points.
+            await AppServices.BillingService.SaveInvoiceAsync(new Invoice { InvoiceNumber = "1", TotalAmount = 600, FinalAmount = 600, ActualPaid = 600 },
+                [CoreTests.Line(rice, 1.5m)], id);
+            return id;
+        });
+        using var form = OpenBilling();
+        AddMilkAndRice(form);
+        var customers = Get<ComboBox>(form, "cmbCustomer");
+        customers.SelectedItem = customers.Items.OfType<Customer>().Single(c => c.CustomerId == meena);
+        Raise(customers, "OnSelectionChangeCommitted", EventArgs.Empty);
+        var points = Get<NumericUpDown>(form, "numRedeemPoints");
+        Until(() => Tab(form).Text.StartsWith("Meena") && points.Maximum == 40);
+        points.Value = 10;
+        var final = Get<Label>(form, "lblFinalAmount").Text;
+        Assert.NotEqual("460.00", final);
+        HoldAndReset(form);
+
+        RecallOnlyHeldBill(form);
+        Until(() => Grid(form).Rows.Count == 2 && Total(form) == "460.00");
+        Pump(300);
+        Assert.Equal((10m, final), (points.Value, Get<Label>(form, "lblFinalAmount").Text));
+    }
+
+    [Fact]
+    public void Rescanning_a_line_keeps_the_price_the_cashier_picked()
+    {
+        using var form = OpenBillingWithOil();
+        var editor = PickMrpPrice(form);
+        Raise(editor.Controls.OfType<TextBox>().Single(), "OnKeyDown", new KeyEventArgs(Keys.Enter));
+        Until(() => Total(form) == "150.00");
+
+        Scan(form, "8901000000035");
+        Until(() => Grid(form).Rows[0].Cells["Qty"].Value.ToString() == "2");
+        Pump(300);
+        Assert.Equal("300.00", Total(form));
+    }
+
+    [Fact]
+    public void Tab_on_the_price_list_commits_the_picked_price()
+    {
+        using var form = OpenBillingWithOil();
+        var editor = PickMrpPrice(form);
+        var list = editor.Controls.OfType<ComboBox>().Single();
+        var tab = Message.Create(list.Handle, 0x100, (IntPtr)Keys.Tab, IntPtr.Zero);
+        list.PreProcessControlMessage(ref tab);
+        Until(() => !editor.Visible && Total(form) == "150.00");
     }
 }

@@ -62,7 +62,8 @@ public sealed class BillingSpEditorOverlay : Panel
         Controls.Add(_combo);
 
         // Marks Tab and Enter as input keys so they reach KeyDown instead of being consumed as
-        // focus navigation.
+        // focus navigation. On the combo only while its list is open, for the list to take them;
+        // with the list closed they reach ProcessDialogKey below, which commits.
         _rate.PreviewKeyDown += (_, e) =>
         {
             if (e.KeyCode is Keys.Tab or Keys.Enter)
@@ -71,7 +72,7 @@ public sealed class BillingSpEditorOverlay : Panel
 
         _combo.PreviewKeyDown += (_, e) =>
         {
-            if (e.KeyCode is Keys.Tab or Keys.Enter)
+            if (e.KeyCode is Keys.Tab or Keys.Enter && _combo.DroppedDown)
                 e.IsInputKey = true;
         };
 
