@@ -23,9 +23,12 @@ public partial class BillingForm : Form
     private void BillingForm_KeyDown(object? sender, KeyEventArgs e)
     {
         // A bare Ctrl press arms a double-tap. Two presses within 450 ms move focus to product
-        // search; any other key clears the pending tap.
+        // search; any other key clears the pending tap. The key's auto-repeat while Ctrl is held
+        // down is not a new press.
         if (e.KeyCode == Keys.ControlKey || e.KeyCode == Keys.LControlKey || e.KeyCode == Keys.RControlKey)
         {
+            if (_bareCtrlHeld) return;
+            _bareCtrlHeld = true;
             var now = DateTime.UtcNow;
             if (_lastBareCtrlDownUtc is { } prev && (now - prev).TotalMilliseconds <= 450)
             {
@@ -136,6 +139,13 @@ public partial class BillingForm : Form
             using var form = new BillReportForm(_currentUser);
             form.ShowDialog(this);
         }
+    }
+
+    /// <summary>Releasing Ctrl ends its press, so the next Ctrl down counts as a tap.</summary>
+    private void BillingForm_KeyUp(object? sender, KeyEventArgs e)
+    {
+        if (e.KeyCode == Keys.ControlKey || e.KeyCode == Keys.LControlKey || e.KeyCode == Keys.RControlKey)
+            _bareCtrlHeld = false;
     }
 
     private void FocusSearchBox()

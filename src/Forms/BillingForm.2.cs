@@ -433,7 +433,7 @@ namespace BillingApp.Forms
                 // within 0.02 of the saved amount. Otherwise it shows as a flat amount.
                 if (oldInvoice.TotalAmount > 0.001m && oldInvoice.DiscountAmount > 0.001m)
                 {
-                    var probePct = state.DiscountPercent;
+                    var probePct = Math.Round(state.DiscountPercent, 2, MidpointRounding.AwayFromZero);
                     var probeAmt = Math.Round(
                         oldInvoice.TotalAmount * (probePct / 100m),
                         2,
@@ -711,7 +711,6 @@ namespace BillingApp.Forms
             var searchToken = ++_customerSearchToken;
             try
             {
-                _customerComboUpdating = true;
                 List<Customer> customers = await AppServices.CustomerRepository.SearchForBillingAsync(
                     term,
                     _billingCustomerShowName,
@@ -723,6 +722,10 @@ namespace BillingApp.Forms
                 {
                     return;
                 }
+
+                // Raised only once the results are in, so keystrokes typed during the search
+                // still start searches of their own.
+                _customerComboUpdating = true;
 
                 cmbCustomer.BeginUpdate();
                 cmbCustomer.DataSource = null;

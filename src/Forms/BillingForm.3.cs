@@ -75,7 +75,7 @@ public partial class BillingForm
                     // Open full alphabetical list, keep selection highlighted.
                     await RefreshCustomerComboAsync(preferPhone: null, selectCustomerId: customer.CustomerId);
                 }
-                else if (t.Length > 0)
+                else if (t.Length > 0 && !string.Equals(t, "Select", StringComparison.OrdinalIgnoreCase))
                 {
                     // Respect typed filter when opening the dropdown.
                     await FilterCustomerComboByTypedTextAsync(cmbCustomer.Text ?? "");

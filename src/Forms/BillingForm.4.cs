@@ -226,7 +226,16 @@ public partial class BillingForm : Form
                     }
                 }
                 else
+                {
+                    // A mode no longer active leaves the tab with no mode and a zero fee, as
+                    // SyncPaymentModeToCombo does.
                     cmbPaymentMode.SelectedIndex = 0;
+                    if (state != null)
+                    {
+                        state.SelectedPaymentModeId = null;
+                        state.PaymentFeePercent = 0m;
+                    }
+                }
             }
             else
                 cmbPaymentMode.SelectedIndex = 0;

@@ -683,6 +683,7 @@ namespace BillingApp.Forms
             Enter += (_, _) => ReloadSettingsOnReturn();
             Load += BillingForm_Load;
             KeyDown += BillingForm_KeyDown;
+            KeyUp += BillingForm_KeyUp;
             loadingOverlay.ResumeLayout(false);
             loadingOverlay.PerformLayout();
             pnlPayment.ResumeLayout(false);

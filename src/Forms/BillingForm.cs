@@ -89,6 +89,7 @@ namespace BillingApp.Forms
         int _billingTabCloseCaptureIndex = -1;
         TabPage? _billingTabPrevPage;
         DateTime? _lastBareCtrlDownUtc;
+        bool _bareCtrlHeld;
         const int DoubleCtrlFocusSearchMaxMs = 450;
         int? _pendingInvoiceIdToLoad;
         DateTime _billingSearchLastKeyUtc = DateTime.MinValue;

@@ -339,4 +339,72 @@ public class BillingTests
         list.PreProcessControlMessage(ref tab);
         Until(() => !editor.Visible && Total(form) == "150.00");
     }
+
+    [Fact]
+    public void Bill_with_a_flat_discount_reopens_in_amount_mode()
+    {
+        var (_, milk, rice) = Run(CoreTests.SeedAsync);
+        Run(() => AppServices.BillingService.SaveInvoiceAsync(
+            new Invoice { InvoiceNumber = "1", TotalAmount = 460, DiscountAmount = 60, FinalAmount = 400, ActualPaid = 400 },
+            [CoreTests.Line(milk, 1), CoreTests.Line(rice, 1)], null));
+        using var shell = Open(() => new Form { IsMdiContainer = true });
+        var report = new BillReportForm(Cashier) { MdiParent = shell };
+        report.Show();
+        Until(() => Get<DataGridView>(report, "dgBills").Rows.Count == 1);
+
+        Get<Button>(report, "btnEdit").PerformClick();
+        var billing = shell.MdiChildren.OfType<BillingForm>().Single();
+        Until(() => Grid(billing).Rows.Count == 2 && Get<Label>(billing, "lblFinalAmount").Text == "400.00");
+        Pump(400);
+        Assert.Equal((1, 60m), (Get<ComboBox>(billing, "cmbDiscountMode").SelectedIndex, Get<NumericUpDown>(billing, "numDiscountValue").Value));
+    }
+
+    [Fact]
+    public void Payment_mode_switched_off_elsewhere_drops_its_fee_from_the_open_bill()
+    {
+        Run(CoreTests.SeedAsync);
+        using var form = OpenBilling();
+        AddMilkAndRice(form);
+        var modes = Get<ComboBox>(form, "cmbPaymentMode");
+        var card = modes.Items.OfType<PaymentMode>().Single(m => m.Name == "Credit Card");
+        modes.SelectedItem = card;
+        Raise(modes, "OnSelectionChangeCommitted", EventArgs.Empty);
+        Until(() => Get<Label>(form, "lblFinalAmount").Text == "469.20");
+
+        Run(async () => { await AppServices.PaymentModeRepository.SetActiveAsync(card.PaymentModeId, false); return 0; });
+        Raise(form, "OnActivated", EventArgs.Empty);
+        Until(() => Get<Label>(form, "lblFinalAmount").Text == "460.00");
+    }
+
+    [Fact]
+    public void Opening_the_customer_list_on_the_placeholder_lists_every_customer()
+    {
+        Run(CoreTests.SeedAsync);
+        using var form = OpenBilling();
+        var customers = Get<ComboBox>(form, "cmbCustomer");
+        customers.SelectedIndex = 0;
+        Assert.Equal("Select", customers.Text);
+
+        Raise(customers, "OnDropDown", EventArgs.Empty);
+        Pump(300);
+        Assert.Contains("Ravi", customers.Items.OfType<Customer>().Select(c => c.Name));
+    }
+
+    [Fact]
+    public void Holding_ctrl_down_is_not_a_double_tap()
+    {
+        Run(CoreTests.SeedAsync);
+        using var form = OpenBilling();
+        KeyEventArgs Press(string method)
+        {
+            var e = new KeyEventArgs(Keys.ControlKey | Keys.Control);
+            Raise(form, method, e);
+            return e;
+        }
+
+        Press("OnKeyDown");
+        Assert.False(Press("OnKeyDown").Handled, "an auto-repeated Ctrl counted as a second tap");
+        Press("OnKeyUp");
+        Assert.True(Press("OnKeyDown").Handled, "a second quick tap no longer moves to the search box");
+    }
 }
