@@ -525,7 +525,7 @@ public partial class BillingForm : Form
 
         if (btnWhatsApp != null)
         {
-            btnWhatsApp.Visible = true;
+            btnWhatsApp.Visible = _showWhatsAppButton;
         }
 
         // Keep each billing tab collection aligned with settings immediately.

@@ -400,8 +400,10 @@ public partial class BillingForm : Form
             if (e.Index < 0 || e.Index >= lstSuggestions.Items.Count) return;
             var isSelected = (e.State & DrawItemState.Selected) != 0;
             Color back = isSelected ? Color.FromArgb(200, 220, 245) : Color.White;
-            e.Graphics.FillRectangle(new SolidBrush(back), e.Bounds);
-            e.Graphics.DrawRectangle(new Pen(Color.FromArgb(224, 239, 251)), e.Bounds.X, e.Bounds.Bottom - 1, e.Bounds.Width, 1);
+            using (var backBrush = new SolidBrush(back))
+                e.Graphics.FillRectangle(backBrush, e.Bounds);
+            using (var linePen = new Pen(Color.FromArgb(224, 239, 251)))
+                e.Graphics.DrawRectangle(linePen, e.Bounds.X, e.Bounds.Bottom - 1, e.Bounds.Width, 1);
             if (lstSuggestions.Items[e.Index] is not BillingApp.Models.Product product)
                 return;
             var textBounds = new Rectangle(e.Bounds.X + 8, e.Bounds.Y + 4, e.Bounds.Width - 16, e.Bounds.Height - 8);

@@ -617,7 +617,7 @@ namespace BillingApp.Forms
                 Text = $"SMS app could not be opened automatically.\nPhone: {phone}\n\nCopy the message below and send manually:",
                 AutoSize = true,
                 Location = new Point(12, 10),
-                MaximumSize = new Size(DoubleCtrlFocusSearchMaxMs, 0),
+                MaximumSize = new Size(440, 0),
                 Font = new Font("Segoe UI", 9.5f)
             };
 

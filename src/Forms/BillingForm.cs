@@ -102,6 +102,7 @@ namespace BillingApp.Forms
         const string SpKeyMrp = "mrp";
         const string SpKeyCustom = "custom";
         static readonly Font BillingToolbarFont = new("Cambria", 11f, FontStyle.Bold);
+        static readonly Font BillingToolbarPrimaryFont = new("Segoe UI", 10F, FontStyle.Bold);
         const int ProductSearchSuggestionRowHeight = 38;
         const int DefaultBillingSearchSuggestionVisibleRows = 20;
         int _billingSearchSuggestionVisibleRows = DefaultBillingSearchSuggestionVisibleRows;
@@ -606,10 +607,10 @@ namespace BillingApp.Forms
                     break;
                 case BillingToolbarButtonKind.Primary:
                     btn.Height = pxBtn;
-                    btn.Width = MeasureToolbarTextButtonWidth(text, ScaledToolbarPx(92));
-                    // The primary button gets a new font on every call, and that font is not
-                    // shared with the other toolbar buttons.
-                    btn.Font = new Font("Segoe UI", 10F, FontStyle.Bold);
+                    btn.Width = MeasureToolbarTextButtonWidth(text, 92);
+                    // The primary button has a font of its own, not shared with the other toolbar
+                    // buttons.
+                    btn.Font = BillingToolbarPrimaryFont;
                     btn.FlatAppearance.BorderSize = 0;
                     btn.BackColor = BillingScreenTheme.AccentGreen;
                     btn.ForeColor = Color.White;

@@ -69,10 +69,10 @@ public sealed class RecallBillsForm : Form
 
     private async Task LoadHeldAsync()
     {
-        // Rows are cleared before the await, so the grid stays empty while the repository call
-        // runs.
-        _grid.Rows.Clear();
+        // Rows are cleared after the await, so two reloads that overlap each leave one copy of
+        // the list.
         var rows = await AppServices.HoldBillRepository.GetHeldAsync();
+        _grid.Rows.Clear();
         foreach (var h in rows)
         {
             _grid.Rows.Add(
