@@ -226,7 +226,16 @@ public partial class BillingForm : Form
                     }
                 }
                 else
+                {
+                    // A mode no longer active leaves the tab with no mode and a zero fee, as
+                    // SyncPaymentModeToCombo does.
                     cmbPaymentMode.SelectedIndex = 0;
+                    if (state != null)
+                    {
+                        state.SelectedPaymentModeId = null;
+                        state.PaymentFeePercent = 0m;
+                    }
+                }
             }
             else
                 cmbPaymentMode.SelectedIndex = 0;
@@ -516,7 +525,7 @@ public partial class BillingForm : Form
 
         if (btnWhatsApp != null)
         {
-            btnWhatsApp.Visible = true;
+            btnWhatsApp.Visible = _showWhatsAppButton;
         }
 
         // Keep each billing tab collection aligned with settings immediately.
