@@ -44,6 +44,7 @@ public class ProductForm : Form
     private static readonly Image BlankCellImage = new Bitmap(1, 1);
     private DateTime _searchLastKeyUtc = DateTime.MinValue;
     private int _searchRapidCharCount;
+    private int _searchToken;
     private bool _searchLooksLikeScannerInput;
 
     private Panel pnlTop = null!;
@@ -267,11 +268,17 @@ public class ProductForm : Form
         // A new search always goes back to the first page.
         _pageIndex = 0;
 
+        // Each search takes a token; the results of one that a later keystroke overtook are
+        // dropped, so an older search finishing last cannot replace newer results.
+        var token = ++_searchToken;
+        List<Product> found;
         if (string.IsNullOrEmpty(search))
-            _list = await ProductRepository.GetAllAsync();
+            found = await ProductRepository.GetAllAsync();
         else
-            _list = await ProductRepository.SearchAsync(search);
+            found = await ProductRepository.SearchAsync(search);
+        if (token != _searchToken) return;
 
+        _list = found;
         BindCurrentPage();
     }
     private void BindCurrentPage()
