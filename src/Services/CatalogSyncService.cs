@@ -2174,16 +2174,7 @@ WHERE p.ProductId = @Id";
     /// culture; text that fails to parse becomes "now", so a bad server timestamp always looks
     /// newer than any local row.
     /// </summary>
-    private static string NormalizeTimestamp(string? raw)
-    {
-        if (DateTime.TryParse(raw, System.Globalization.CultureInfo.InvariantCulture,
-                System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal, out var dt))
-        {
-            return dt.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
-        }
-
-        return SyncTimeHelper.UtcNowString();
-    }
+    private static string NormalizeTimestamp(string? raw) => SyncTimeHelper.PickLatestServerTime(raw);
 
     private sealed record PurgeServerResult(
         bool Ok,
