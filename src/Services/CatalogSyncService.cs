@@ -424,7 +424,7 @@ public sealed partial class CatalogSyncService
         foreach (var sql in statements)
         {
             using var cmd = conn.CreateCommand();
-            cmd.Transaction = (SqliteTransaction)tx;
+            cmd.Transaction = tx;
             cmd.CommandText = sql;
             cmd.Parameters.AddWithValue("@Now", now);
             await cmd.ExecuteNonQueryAsync(ct);
@@ -571,7 +571,7 @@ public sealed partial class CatalogSyncService
     {
         // One transaction for the status change and the new timestamps, so a failure leaves both
         // as they were.
-        using var tx = (SqliteTransaction)conn.BeginTransaction();
+        using var tx = conn.BeginTransaction();
 
         // Full upload marks every active row synced. An incremental upload marks synced, with the
         // server time as last_updated, only the pending rows edited before the read; rows edited
@@ -673,7 +673,7 @@ public sealed partial class CatalogSyncService
         await conn.OpenAsync(ct);
         // All four tables are applied in one transaction, so an exception rolls back the whole
         // download. Rows skipped inside a pass do not.
-        using var tx = (SqliteTransaction)conn.BeginTransaction();
+        using var tx = conn.BeginTransaction();
 
         var total = 0;
         var categoryIdMap = new Dictionary<int, int>();

@@ -27,7 +27,7 @@ namespace BillingApp.Services
         /// </summary>
         public static decimal CalculateCashInHand(DayClosing c) =>
             c.Count500 * 500m + c.Count200 * 200m + c.Count100 * 100m
-            + c.Count50 * 50m + c.Count20 * 20m + (decimal)c.Count10 * 10m + c.Count5 * 5m + c.Count2 * 2m + c.Count1 * 1m;
+            + c.Count50 * 50m + c.Count20 * 20m + c.Count10 * 10m + c.Count5 * 5m + c.Count2 * 2m + c.Count1 * 1m;
 
         public async Task<(DayClosingSalesSummary Summary, decimal AutoOpeningBalance, DayClosing? Existing)> LoadForDateAsync(
             DateTime businessDate)
