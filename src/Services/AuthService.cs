@@ -106,7 +106,7 @@ public class AuthService : IAuthService
             return (false, "License key is not configured. Use \"Online license settings\" on the sign-in screen.", null);
         }
 
-        var (loginOk, loginMessage, sessionToken, _, _, apiRole, shopName, shopEmail, shopPhone) =
+        var (loginOk, loginMessage, sessionToken, _, _, apiRole, shopName, shopAddress, shopPhone) =
             await DorreviaPosApiClient.PortalLoginAsync(apiBase, license, username, password);
         if (!loginOk || string.IsNullOrWhiteSpace(sessionToken))
         {
@@ -115,7 +115,7 @@ public class AuthService : IAuthService
 
         // The shop profile is applied before the local user is synced, so it is updated even if
         // the later checks fail.
-        await PortalShopProfileApplier.ApplyAsync(shopName, shopEmail, shopPhone);
+        await PortalShopProfileApplier.ApplyAsync(shopName, shopAddress, shopPhone);
 
         var portalUser = await EnsureLocalShadowUserAsync(username.Trim(), apiRole, isApproved: true);
         if (portalUser is null)
