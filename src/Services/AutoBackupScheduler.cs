@@ -67,7 +67,7 @@ public sealed class AutoBackupScheduler : IDisposable
 
         var destination = schedule.Destination.Trim().ToLowerInvariant();
         var result = await BackupService.RunScheduledBackupAsync(destination, false, ct).ConfigureAwait(false);
-        if (!result.Item1)
+        if (!result.Success)
             return;
 
         await AppServices.BackupScheduleRepository.SetLastRunSlotKeyAsync(slotKey).ConfigureAwait(false);
