@@ -173,14 +173,11 @@ public class AuthService : IAuthService
             return (false, err ?? "Registration failed.");
         }
 
-        var effectiveApproved = approvedToLogin;
-        {
-            // The server's role wins, with the requested role as fallback. The local shadow is
-            // saved even when the account is not yet approved.
-            var eff = NormalizeRole(serverRole ?? role);
-            await EnsureLocalShadowUserAsync(username.Trim(), eff, effectiveApproved);
-            return (true, msg ?? "Registration successful. An administrator must approve your account before you can sign in.");
-        }
+        // The server's role wins, with the requested role as fallback. The local shadow is
+        // saved even when the account is not yet approved.
+        var eff = NormalizeRole(serverRole ?? role);
+        await EnsureLocalShadowUserAsync(username.Trim(), eff, approvedToLogin);
+        return (true, msg ?? "Registration successful. An administrator must approve your account before you can sign in.");
     }
 
     public async Task ClearPortalSessionAsync()
