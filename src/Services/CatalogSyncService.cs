@@ -1291,8 +1291,8 @@ LIMIT 1";
             // The timestamp check and the upsert below use the local row found by code when there is
             // one, otherwise the server id, so a local type holding the server id under another code
             // is left alone.
-            var tie = localTypeId > 0 ? localTypeId : id;
-            if (!await ShouldApplyServerRowAsync(conn, tx, "SpecialPriceTypes", "Id", tie, incoming, ct))
+            var rowId = localTypeId > 0 ? localTypeId : id;
+            if (!await ShouldApplyServerRowAsync(conn, tx, "SpecialPriceTypes", "Id", rowId, incoming, ct))
             {
                 report.Skipped.Add(MakeReportRow("SpecialPriceType", "Server→Local", code, incoming, "Local kept", "Kept local version."));
                 continue;
@@ -1313,7 +1313,7 @@ ON CONFLICT(Id) DO UPDATE SET
     last_updated = excluded.last_updated,
     is_deleted = excluded.is_deleted,
     sync_status = 'synced'";
-            cmd.Parameters.AddWithValue("@Id", tie);
+            cmd.Parameters.AddWithValue("@Id", rowId);
             cmd.Parameters.AddWithValue("@Code", code);
             cmd.Parameters.AddWithValue("@Name", ExtractString(item, "name") ?? "");
             cmd.Parameters.AddWithValue("@Desc", (object?)ExtractString(item, "description") ?? DBNull.Value);
