@@ -7,6 +7,6 @@ internal static partial class RegexValidationRegistry
     /// <summary>
     /// Matches "P" followed by one or more digits, culture-invariant.
     /// </summary>
-    private static readonly Regex GstRegistrationCategoryRegex = new(@"^P\d+$", RegexOptions.CultureInvariant);
-    internal static Regex GstRegistrationCategory() => GstRegistrationCategoryRegex;
+    private static readonly Regex GeneratedBarcodeRegex = new(@"^P\d+$", RegexOptions.CultureInvariant);
+    internal static Regex GeneratedBarcode() => GeneratedBarcodeRegex;
 }
