@@ -5,9 +5,6 @@ using System.Drawing.Text;
 using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Text;
-using BmpColor = System.Drawing.Color;
-using BmpRect = System.Drawing.Rectangle;
-using BmpRectF = System.Drawing.RectangleF;
 using ZXing;
 using ZXing.Common;
 
@@ -306,10 +303,10 @@ public static class BarcodeStickerPrinter
         bmp.SetResolution(dpiX, dpiY);
 
         using var g = Graphics.FromImage(bmp);
-        g.Clear(BmpColor.White);
+        g.Clear(Color.White);
         g.PageUnit = GraphicsUnit.Pixel;
         g.TextRenderingHint = TextRenderingHint.ClearTypeGridFit;
-        DrawStickerContent(g, new BmpRect(0, 0, pxW, pxH), payload);
+        DrawStickerContent(g, new Rectangle(0, 0, pxW, pxH), payload);
 
         return bmp;
     }
@@ -323,14 +320,14 @@ public static class BarcodeStickerPrinter
         bmp.SetResolution(dpiX, dpiY);
 
         using var g = Graphics.FromImage(bmp);
-        g.Clear(BmpColor.White);
+        g.Clear(Color.White);
         g.PageUnit = GraphicsUnit.Pixel;
         g.TextRenderingHint = TextRenderingHint.ClearTypeGridFit;
 
         for (int i = 0; i < labelsInRow; i++)
         {
             int ox = i * stickerPxW;
-            DrawStickerContent(g, new BmpRect(ox, 0, stickerPxW, stickerPxH), payload);
+            DrawStickerContent(g, new Rectangle(ox, 0, stickerPxW, stickerPxH), payload);
         }
 
         return bmp;
@@ -340,14 +337,14 @@ public static class BarcodeStickerPrinter
     /// Lays out one sticker inside r top to bottom: shop, title, barcode, barcode text, prices,
     /// dates.
     /// </summary>
-    internal static void DrawStickerContent(Graphics g, BmpRect r, BarcodeStickerPayload p)
+    internal static void DrawStickerContent(Graphics g, Rectangle r, BarcodeStickerPayload p)
     {
         CultureInfo ci = CultureInfo.InvariantCulture;
 
         // Padding is 2% of the width but at least 1.5px; below 8px of usable space nothing is
         // drawn.
         float pad = Math.Max(1.5f, r.Width * 0.02f);
-        var inner = new BmpRectF(r.X + pad, r.Y + pad, r.Width - 2 * pad, r.Height - 2 * pad);
+        var inner = new RectangleF(r.X + pad, r.Y + pad, r.Width - 2 * pad, r.Height - 2 * pad);
         if (inner.Width < 8f || inner.Height < 8f) return;
 
         // Scale is relative to a 126×92px reference sticker; font sizes are clamped so tiny
@@ -364,7 +361,7 @@ public static class BarcodeStickerPrinter
         using var fontProd  = new Font("Segoe UI", prodSize,  FontStyle.Bold, GraphicsUnit.Point);
         using var fontPrice = new Font("Segoe UI", priceSize, FontStyle.Bold, GraphicsUnit.Point);
         using var fontDate  = new Font("Consolas", dateSize,  FontStyle.Bold, GraphicsUnit.Point);
-        using var brush = new SolidBrush(BmpColor.Black);
+        using var brush = new SolidBrush(Color.Black);
         using var sfLeft   = new StringFormat { Alignment = StringAlignment.Near,  LineAlignment = StringAlignment.Near, Trimming = StringTrimming.EllipsisCharacter };
         using var sfCenter = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center, Trimming = StringTrimming.EllipsisCharacter };
         using var sfRight  = new StringFormat { Alignment = StringAlignment.Far,   LineAlignment = StringAlignment.Near, Trimming = StringTrimming.EllipsisCharacter };
@@ -402,7 +399,7 @@ public static class BarcodeStickerPrinter
         }
         float y = inner.Y + bcGap;
         g.DrawString(p.ShopName, fontShop, brush,
-            new BmpRectF(inner.X, y, inner.Width, shopH), sfCenter);
+            new RectangleF(inner.X, y, inner.Width, shopH), sfCenter);
         y += shopH + gapL1;
 
         string productLine = string.IsNullOrWhiteSpace(p.MeasureUnitCode)
@@ -412,7 +409,7 @@ public static class BarcodeStickerPrinter
             ? p.ProductName
             : p.ProductName + "  " + productLine;
         g.DrawString(title, fontProd, brush,
-            new BmpRectF(inner.X, y, inner.Width, prodH), sfCenter);
+            new RectangleF(inner.X, y, inner.Width, prodH), sfCenter);
         y += prodH + gapL2;
 
         // The barcode is rendered at least 32×18px even on tiny stickers, then drawn into the
@@ -422,7 +419,7 @@ public static class BarcodeStickerPrinter
         string barcodeData = GetStickerBarcodeData(p);
         using (var code = BuildBarcodeBitmap(barcodeData, cw, ch))
         {
-            var dest = new BmpRectF(inner.X, y, inner.Width, barH);
+            var dest = new RectangleF(inner.X, y, inner.Width, barH);
             g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.NearestNeighbor;
             g.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.Half;
             g.DrawImage(code, Rectangle.Round(dest));
@@ -430,7 +427,7 @@ public static class BarcodeStickerPrinter
         y += barH + bdGap;
 
         g.DrawString(barcodeData, fontDate, brush,
-            new BmpRectF(inner.X, y, inner.Width, bcodeH), sfCenter);
+            new RectangleF(inner.X, y, inner.Width, bcodeH), sfCenter);
         y += bcodeH + gap3;
 
         // Invariant culture groups digits as 1,234.50, not the Indian 1,234.50 lakh style
@@ -440,9 +437,9 @@ public static class BarcodeStickerPrinter
         float half = inner.X + inner.Width * 0.48f;
 
         g.DrawString(mrp, fontPrice, brush,
-            new BmpRectF(inner.X, y, half - inner.X - 2, priceH), sfLeft);
+            new RectangleF(inner.X, y, half - inner.X - 2, priceH), sfLeft);
         g.DrawString(sp, fontPrice, brush,
-            new BmpRectF(half + 2, y, inner.Right - half - 2, priceH), sfCenter);
+            new RectangleF(half + 2, y, inner.Right - half - 2, priceH), sfCenter);
         y += priceH + gap4;
 
         string dateText = $"PKD: {p.PackedDate:dd-MM-yyyy}   EXP: {p.ExpiryDate:dd-MM-yyyy}";
@@ -451,7 +448,7 @@ public static class BarcodeStickerPrinter
         // overlaps the price line above.
         float maxY = inner.Bottom - bcWidth - dates;
         float safeY = Math.Min(minY, maxY);
-        g.DrawString(dateText, fontPrice, brush, new BmpRectF(inner.X, safeY, inner.Width, dates), sfLeft);
+        g.DrawString(dateText, fontPrice, brush, new RectangleF(inner.X, safeY, inner.Width, dates), sfLeft);
     }
 
     private static float MeasureLineHeight(Graphics g, string text, Font font, float maxWidth)
@@ -503,7 +500,7 @@ public static class BarcodeStickerPrinter
         {
             sg.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.NearestNeighbor;
             sg.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.Half;
-            sg.Clear(BmpColor.White);
+            sg.Clear(Color.White);
             sg.DrawImage(rawBitmap, 0, 0, targetWidthPx, targetHeightPx);
         }
         rawBitmap.Dispose();
