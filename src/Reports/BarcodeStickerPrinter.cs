@@ -354,8 +354,8 @@ public static class BarcodeStickerPrinter
         float prodSize  = Math.Clamp(4.8f * scale, 4.0f, 5.8f);
         float priceSize = Math.Clamp(3.9f * scale, 3.2f, 4.6f);
         float dateSize  = Math.Clamp(3.6f * scale, 3.0f, 4.2f);
-        float bcGap     = Math.Max(6f, inner.Height * 0.09f);
-        float bcWidth   = Math.Max(12f, inner.Height * 0.16f);
+        float topGap    = Math.Max(6f, inner.Height * 0.09f);
+        float bottomGap = Math.Max(12f, inner.Height * 0.16f);
 
         using var fontShop  = new Font("Segoe UI", shopSize,  FontStyle.Bold, GraphicsUnit.Point);
         using var fontProd  = new Font("Segoe UI", prodSize,  FontStyle.Bold, GraphicsUnit.Point);
@@ -370,13 +370,13 @@ public static class BarcodeStickerPrinter
         float prodH  = Math.Max(fontProd.Height * 0.95f, 7f);
         float bcodeH = Math.Max(fontDate.Height * 0.95f, 7f);
         float priceH = Math.Max(fontPrice.Height * 0.95f, 7f);
-        float dates  = priceH;
-        float meas   = Math.Max(10f, inner.Height * 0.14f);
+        float datesH = priceH;
+        float minBarH = Math.Max(10f, inner.Height * 0.14f);
         float gapL1 = 0.5f, gapL2 = 1.0f, bdGap = 6f, gap3 = 1.0f, gap4 = 1.0f;
-        float contentH = bcGap + shopH + gapL1 + prodH + gapL2 + bdGap + bcodeH + gap3 + priceH + gap4 + dates + bcWidth;
-        // The barcode takes the height left after the text, at least meas but never more than 22%
+        float contentH = topGap + shopH + gapL1 + prodH + gapL2 + bdGap + bcodeH + gap3 + priceH + gap4 + datesH + bottomGap;
+        // The barcode takes the height left after the text, at least minBarH but never more than 22%
         // of the inner height.
-        float barH = Math.Max(meas, inner.Height - contentH);
+        float barH = Math.Max(minBarH, inner.Height - contentH);
         barH = Math.Min(barH, inner.Height * 0.22f);
         float nominalH = contentH + barH;
         // When the fixed parts overflow, every height and gap shrinks by the same factor k so the
@@ -388,16 +388,16 @@ public static class BarcodeStickerPrinter
             prodH *= k;
             bcodeH *= k;
             priceH *= k;
-            dates  *= k;
+            datesH *= k;
             barH   *= k;
             gapL1 *= k;
             gapL2 *= k;
             bdGap *= k;
             gap3  *= k;
             gap4  *= k;
-            bcWidth *= k;
+            bottomGap *= k;
         }
-        float y = inner.Y + bcGap;
+        float y = inner.Y + topGap;
         g.DrawString(p.ShopName, fontShop, brush,
             new RectangleF(inner.X, y, inner.Width, shopH), sfCenter);
         y += shopH + gapL1;
@@ -444,11 +444,11 @@ public static class BarcodeStickerPrinter
 
         string dateText = $"PKD: {p.PackedDate:dd-MM-yyyy}   EXP: {p.ExpiryDate:dd-MM-yyyy}";
         float minY = y;
-        // The dates are pinned so they never run into the bottom bcWidth strip, even if that
+        // The dates are pinned so they never run into the bottomGap strip, even if that
         // overlaps the price line above.
-        float maxY = inner.Bottom - bcWidth - dates;
+        float maxY = inner.Bottom - bottomGap - datesH;
         float safeY = Math.Min(minY, maxY);
-        g.DrawString(dateText, fontPrice, brush, new RectangleF(inner.X, safeY, inner.Width, dates), sfLeft);
+        g.DrawString(dateText, fontPrice, brush, new RectangleF(inner.X, safeY, inner.Width, datesH), sfLeft);
     }
 
     private static float MeasureLineHeight(Graphics g, string text, Font font, float maxWidth)
