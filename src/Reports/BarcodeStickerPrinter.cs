@@ -228,7 +228,7 @@ public static class BarcodeStickerPrinter
     private static bool TryPrintTsplRows(BarcodeStickerPayload p, int copies, string printerName)
     {
         // Each row supports 3 labels. Convert pieces -> number of rows.
-        int rows = (int)Math.Ceiling(copies / 3.0);
+        int rows = (int)Math.Ceiling(copies / (double)LabelsPerRow);
         if (rows < 1) rows = 1;
         if (rows > 999) rows = 999;
 
