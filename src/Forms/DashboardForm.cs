@@ -120,21 +120,14 @@ namespace BillingApp.Forms
             root.Controls.Add(hdr, 0, 0);
 
             pnlCards = new Panel { Dock = DockStyle.Fill, BackColor = BgPage };
-            var (lblTodaySalesNew, _) = AddCard(pnlCards, 0, "💰", "Today's Revenue", AccBlue);
-            lblTodaySales = lblTodaySalesNew;
-            var (lblTodayBillsNew, _) = AddCard(pnlCards, 1, "🧾", "Bills Today", AccGrn);
-            lblTodayBills = lblTodayBillsNew;
-            var (lblMonthSalesNew, _) = AddCard(pnlCards, 2, "📈", "Month Revenue", AccPur);
-            lblMonthSales = lblMonthSalesNew;
-            var (lblMonthBillsNew, _) = AddCard(pnlCards, 3, "📋", "Month Bills", AccTeal);
-            lblMonthBills = lblMonthBillsNew;
-            var (lblCustomersNew, _) = AddCard(pnlCards, 4, "👥", "Customers", AccOrg);
-            lblCustomers = lblCustomersNew;
-            var (lblProductsNew, _) = AddCard(pnlCards, 5, "📦", "Products", AccBlue);
-            lblProducts = lblProductsNew;
+            (lblTodaySales, _) = AddCard(pnlCards, 0, "💰", "Today's Revenue", AccBlue);
+            (lblTodayBills, _) = AddCard(pnlCards, 1, "🧾", "Bills Today", AccGrn);
+            (lblMonthSales, _) = AddCard(pnlCards, 2, "📈", "Month Revenue", AccPur);
+            (lblMonthBills, _) = AddCard(pnlCards, 3, "📋", "Month Bills", AccTeal);
+            (lblCustomers, _) = AddCard(pnlCards, 4, "👥", "Customers", AccOrg);
+            (lblProducts, _) = AddCard(pnlCards, 5, "📦", "Products", AccBlue);
             // Card index 6 = Pending Dues
-            var (lblPendingDueNew, _) = AddCard(pnlCards, 6, "⏳", "Pending Dues (₹)", AccRed);
-            lblPendingDue = lblPendingDueNew;
+            (lblPendingDue, _) = AddCard(pnlCards, 6, "⏳", "Pending Dues (₹)", AccRed);
             pnlCards.SizeChanged += (_, _) => ArrangeCards(pnlCards);
             root.Controls.Add(pnlCards, 0, 1);
 
@@ -178,9 +171,8 @@ namespace BillingApp.Forms
             root.Controls.Add(pnlMiddle, 0, 2);
 
             pnlRecent = MakeCard();
-            var pnlRecentCard = pnlRecent;
-            pnlRecentCard.Dock = DockStyle.Fill;
-            pnlRecentCard.Controls.Add(CardTitle("Recent Transactions"));
+            pnlRecent.Dock = DockStyle.Fill;
+            pnlRecent.Controls.Add(CardTitle("Recent Transactions"));
             // Same pattern as pnlTopCard: title spans card width via Left|Top|Right anchor;
             // DataGridView sits at Y=48, anchored on all sides, resized in SizeChanged
             const int recentGridY = 48;
@@ -193,9 +185,9 @@ namespace BillingApp.Forms
             dgRecent.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Paid (₹)",  FillWeight = 15 });
             dgRecent.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Status",     FillWeight = 13 });
             dgRecent.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Date",       FillWeight = 20 });
-            pnlRecentCard.Controls.Add(dgRecent);
-            pnlRecentCard.SizeChanged += (_, _) =>
-                dgRecent.Size = new Size(pnlRecentCard.Width - 2, pnlRecentCard.Height - recentGridY - 4);
+            pnlRecent.Controls.Add(dgRecent);
+            pnlRecent.SizeChanged += (_, _) =>
+                dgRecent.Size = new Size(pnlRecent.Width - 2, pnlRecent.Height - recentGridY - 4);
             root.Controls.Add(pnlRecent, 0, 3);
 
             Controls.Add(root);
