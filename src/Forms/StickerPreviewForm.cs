@@ -136,8 +136,8 @@ namespace BillingApp.Forms
             int stickers = (int)_numCopies.Value;
             // Each chosen count prints three stickers; a count of 4 shows "Will print: 4 x 3 =
             // 12". Copies still returns the unmultiplied count.
-            int extract = stickers * 3;
-            _lblComputedCopies.Text = $"Will print: {stickers} x 3 = {extract}";
+            int totalStickers = stickers * 3;
+            _lblComputedCopies.Text = $"Will print: {stickers} x 3 = {totalStickers}";
         }
 
         /// <summary>
