@@ -27,7 +27,7 @@ public sealed class WhatsAppWebDialog : Form
         MinimizeBox = true;
         UITheme.ApplyForm(this);
 
-        var bottom = new Panel
+        var topBar = new Panel
         {
             Height = 44,
             Dock = DockStyle.Top,
@@ -55,11 +55,11 @@ public sealed class WhatsAppWebDialog : Form
         close.FlatAppearance.BorderSize = 0;
         close.Click += (_, _) => Close();
 
-        bottom.Controls.Add(label);
-        bottom.Controls.Add(close);
+        topBar.Controls.Add(label);
+        topBar.Controls.Add(close);
 
         Controls.Add(_webView);
-        Controls.Add(bottom);
+        Controls.Add(topBar);
 
         // Fires only after the window is actually on screen, so Screen.FromControl
         // below returns the monitor the window is on.
