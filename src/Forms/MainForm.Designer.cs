@@ -340,7 +340,7 @@ namespace BillingApp.Forms
         }
         #endregion
 
-        #region Link & Deactivate
+        #region Subscription & shortcuts dialogs
         private async Task ShowSubscriptionAsync()
         {
             var (valid, message, days) = await AppServices.LicenseService.ValidateLicenseAsync();
