@@ -168,7 +168,7 @@ namespace BillingApp.Forms
                 lblAppSub.Visible = false;
                 btnToggleSidebar.Text = "►";
                 btnToggleSidebar.Location = new Point(10, 38);
-                btnToggleSidebar.Size = new Size(32, NavSecH);
+                btnToggleSidebar.Size = new Size(32, 22);
 
                 lblCurrentUser.Visible = false;
                 lblCurrentRole.Visible = false;
@@ -208,7 +208,7 @@ namespace BillingApp.Forms
                 lblAppName.Location = new Point(12, 10);
                 lblAppSub.Visible = true;
                 btnToggleSidebar.Text = "◄";
-                btnToggleSidebar.Location = new Point(ExpandedWidth - 44, NavSecH);
+                btnToggleSidebar.Location = new Point(ExpandedWidth - 44, 22);
                 btnToggleSidebar.Size = new Size(32, 26);
 
                 lblCurrentUser.Visible = true;
@@ -475,7 +475,7 @@ namespace BillingApp.Forms
             {
                 Text = "SmartPOS",
                 AutoSize = false,
-                Location = new Point(12, NavBtnH),
+                Location = new Point(12, 36),
                 Size = new Size(158, 18),
                 Font = new Font("Segoe UI", 9f),
                 ForeColor = Color.FromArgb(130, 175, 230)
@@ -483,7 +483,7 @@ namespace BillingApp.Forms
             btnToggleSidebar = new Button
             {
                 Text = "◄",
-                Location = new Point(ExpandedWidth - 44, NavSecH),
+                Location = new Point(ExpandedWidth - 44, 22),
                 Size = new Size(32, 26),
                 FlatStyle = FlatStyle.Flat,
                 BackColor = Color.FromArgb(30, 55, 105),
