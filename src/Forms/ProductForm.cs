@@ -212,7 +212,7 @@ public class ProductForm : Form
         await LoadGrid();
     }
 
-    /// <summary>นับตัวอักษรแบบรัว ๆ ก่อน Enter = สแกนบาร์โค้ด</summary>
+    /// <summary>Counts keys typed in a fast burst before Enter; such a burst is a barcode scan.</summary>
     private void TxtSearch_KeyDownForScannerDetect(object? sender, KeyEventArgs e)
     {
         if (e.KeyCode is Keys.ShiftKey or Keys.ControlKey or Keys.Menu or Keys.Tab or Keys.Enter
@@ -380,7 +380,7 @@ public class ProductForm : Form
         _btnNextPage!.SetBounds(_pnlPaging.Width - 98, 6, 88, 34);
     }
 
-    /// <summary>Ctrl+F ค้นหาสินค้า · Ctrl+N เพิ่มสินค้า · Ctrl+E / F2 แก้ไข · Del ลบ · Enter แก้ไข (หรือเลือกแถวแรกเมื่อสแกนบาร์โค้ดในช่องค้นหา)</summary>
+    /// <summary>Ctrl+F search · Ctrl+N add product · Ctrl+E / F2 edit · Del delete (outside the search box) · Enter edit (or, after a barcode scan in the search box, select the first row)</summary>
     protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
     {
         // While a paging control has focus, keys go through default handling. This lets Enter,
