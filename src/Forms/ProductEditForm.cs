@@ -3,17 +3,10 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
-using Microsoft.Data.Sqlite;
 using BillingApp.Services;
 using BillingApp.Models;
 using BillingApp.Helpers;
-using BillingApp.Forms;
 using System.Threading.Tasks;
-using System.Text.Json;
-using ClosedXML.Excel;
-using System.Net.Mail;
-using System.Net.Sockets;
-using System.Security.Cryptography;
 
 namespace BillingApp.Forms;
 
