@@ -25,7 +25,7 @@ VALUES (@Cid, @InvId, @InvNo, @Type, @Delta, @Bal, @Note, @Created)";
             cmd.Parameters.AddWithValue("@Cid", row.CustomerId);
             // A missing invoice is stored as SQL NULL, since passing a null value as a parameter
             // would not bind.
-            cmd.Parameters.AddWithValue("@InvId", row.InvoiceId.HasValue ? (object)(int)row.InvoiceId.Value : DBNull.Value);
+            cmd.Parameters.AddWithValue("@InvId", row.InvoiceId.HasValue ? (object)row.InvoiceId.Value : DBNull.Value);
             cmd.Parameters.AddWithValue("@InvNo", row.InvoiceNumber);
             cmd.Parameters.AddWithValue("@Type", row.EntryType);
             // Points are stored as REAL, so decimal values go through double and can lose digits

@@ -99,7 +99,7 @@ VALUES (@InvNo, @CustId, @Parent, @SupersededBy, @EditRemarks, @Total, @Discount
             await cmd.ExecuteNonQueryAsync();
             // The last-insert row id is read on the same connection that ran the INSERT, because
             // on any other connection it would not refer to this row.
-            return (int)DbConnectionFactory.GetLastInsertRowId(conn);
+            return DbConnectionFactory.GetLastInsertRowId(conn);
         }
 
         public async Task<int> InsertInvoiceItemAsync(InvoiceItem item)
@@ -131,7 +131,7 @@ VALUES (@InvId, @ProdId, @Qty, @MRP, @Selling, @Purchase, @Total, @ProdUnit, @Ta
             cmd.Parameters.AddWithValue("@Hsn", string.IsNullOrWhiteSpace(item.HsnCode) ? "" : item.HsnCode!.Trim());
 
             await cmd.ExecuteNonQueryAsync();
-            return (int)DbConnectionFactory.GetLastInsertRowId(conn);
+            return DbConnectionFactory.GetLastInsertRowId(conn);
         }
 
         public async Task<Invoice?> GetByIdAsync(int invoiceId)

@@ -45,7 +45,7 @@ VALUES (@Name, @Address, datetime('now'), datetime('now'))";
         // are UTC from datetime('now').
         return new ShopDetail
         {
-            ShopId = Database.DbConnectionFactory.GetLastInsertRowId(conn),
+            ShopId = DbConnectionFactory.GetLastInsertRowId(conn),
             ShopName = "Sample Store",
             Address = "No. 1, Main Road, Sample Town, City - 000000",
             CreatedDate = DateTime.Now,
