@@ -187,25 +187,25 @@ INSERT OR IGNORE INTO AppSettings (SettingKey, SettingValue) VALUES ('AllowMRPCh
         var baseDir = AppPaths.ExecutableDirectory;
         var local = Path.Combine(baseDir, DbFileName);
 
-        var programData = Path.Combine(
+        var appDataDir = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "DorreVia SmartPOS");
-        var programDataFile = Path.Combine(programData, DbFileName);
+        var appDataFile = Path.Combine(appDataDir, DbFileName);
 
         // Installed builds under Program Files are often read-only — use the per-user data folder.
         if (ShouldUseAppDataDatabase(baseDir))
         {
             // The folder must exist before Open, because SQLite creates the file but not missing
             // directories.
-            Directory.CreateDirectory(programData);
+            Directory.CreateDirectory(appDataDir);
             // Copies a database found beside the executable only when the per-user file does not
             // exist yet, and never overwrites it. If the copy fails the database beside the
             // executable is used as it is, so the shop's data is not swapped for an empty file.
-            if (!File.Exists(programDataFile) && File.Exists(local))
+            if (!File.Exists(appDataFile) && File.Exists(local))
             {
-                try { File.Copy(local, programDataFile, overwrite: false); } catch { return local; }
+                try { File.Copy(local, appDataFile, overwrite: false); } catch { return local; }
             }
-            return programDataFile;
+            return appDataFile;
         }
 
         // When the executable folder is writable and outside Program Files, a file beside the
@@ -793,15 +793,15 @@ WHERE ProductId IN (SELECT ProductId FROM BarcodeProducts);
     {
         // Normalises CRLF so that lines can be found with a single split on '\n'.
         var lines = sql.Replace("\r\n", "\n").Split('\n');
-        var sb = new List<string>(lines.Length);
+        var kept = new List<string>(lines.Length);
         foreach (var line in lines)
         {
             if (line.TrimStart().StartsWith("--", StringComparison.Ordinal))
                 continue;
-            sb.Add(line);
+            kept.Add(line);
         }
 
-        return string.Join('\n', sb);
+        return string.Join('\n', kept);
     }
 
 }
