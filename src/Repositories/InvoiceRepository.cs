@@ -10,7 +10,7 @@ namespace BillingApp.Repositories
         /// <summary>
         /// Invariant culture keeps bill-number parsing the same on any Windows regional setting.
         /// </summary>
-        private static readonly System.Globalization.CultureInfo? Inv = System.Globalization.CultureInfo.InvariantCulture;
+        private static readonly System.Globalization.CultureInfo? Invariant = System.Globalization.CultureInfo.InvariantCulture;
 
         /// <summary>Persists whether this invoice’s van delivery qty was added to <c>ProductStocks</c>.</summary>
         public async Task<int> SetDeliveryVanSelectedAsync(int invoiceId, bool selected)
@@ -49,9 +49,9 @@ namespace BillingApp.Repositories
                 // that fails to parse falls through to the plain parse, which also fails, so it is
                 // ignored.
                 if (s.Length > 1 && s.StartsWith("B", StringComparison.OrdinalIgnoreCase)
-                    && int.TryParse(s.AsSpan(1), System.Globalization.NumberStyles.Integer, Inv, out var bNum))
+                    && int.TryParse(s.AsSpan(1), System.Globalization.NumberStyles.Integer, Invariant, out var bNum))
                     max = Math.Max(max, bNum);
-                else if (int.TryParse(s, System.Globalization.NumberStyles.Integer, Inv, out var n))
+                else if (int.TryParse(s, System.Globalization.NumberStyles.Integer, Invariant, out var n))
                     max = Math.Max(max, n);
             }
 
