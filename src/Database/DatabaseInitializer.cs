@@ -287,9 +287,7 @@ INSERT OR IGNORE INTO AppSettings (SettingKey, SettingValue) VALUES ('AllowMRPCh
             RunSchema(conn, schema);
         }
         // The column migrations run on a new database too, so its first bill finds every column.
-        {
-            ApplyColumnMigrations(conn);
-        }
+        ApplyColumnMigrations(conn);
 
         // Always apply versioned migrations
         DatabaseMigrations.ApplyPending(conn);
