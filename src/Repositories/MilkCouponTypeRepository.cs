@@ -52,8 +52,8 @@ VALUES (@Code, @Name, @Desc, @MilkProdId, @MilkPrice, @Freq, @Dur, @Active)";
             cmd.Parameters.AddWithValue("@MilkPrice", type.MilkPricePerPacket);
             cmd.Parameters.AddWithValue("@Freq", type.FrequencyDays);
             cmd.Parameters.AddWithValue("@Dur", type.DurationDays);
-            // A null IsActive is stored as active (1); only an explicit false stores 0.
-            cmd.Parameters.AddWithValue("@Active", type.IsActive != false ? 1 : 0);
+            // IsActive is stored as 1 or 0.
+            cmd.Parameters.AddWithValue("@Active", type.IsActive ? 1 : 0);
             await cmd.ExecuteNonQueryAsync();
             return DbConnectionFactory.GetLastInsertRowId(conn);
         }
@@ -77,7 +77,7 @@ WHERE CouponTypeId=@Id";
             cmd.Parameters.AddWithValue("@MilkPrice", type.MilkPricePerPacket);
             cmd.Parameters.AddWithValue("@Freq", type.FrequencyDays);
             cmd.Parameters.AddWithValue("@Dur", type.DurationDays);
-            cmd.Parameters.AddWithValue("@Active", type.IsActive != false ? 1 : 0);
+            cmd.Parameters.AddWithValue("@Active", type.IsActive ? 1 : 0);
             return await cmd.ExecuteNonQueryAsync();
         }
 
