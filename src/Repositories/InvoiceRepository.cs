@@ -10,7 +10,7 @@ namespace BillingApp.Repositories
         /// <summary>
         /// Invariant culture keeps bill-number parsing the same on any Windows regional setting.
         /// </summary>
-        private static readonly System.Globalization.CultureInfo? Inv = System.Globalization.CultureInfo.InvariantCulture;
+        private static readonly System.Globalization.CultureInfo? Invariant = System.Globalization.CultureInfo.InvariantCulture;
 
         /// <summary>Persists whether this invoice’s van delivery qty was added to <c>ProductStocks</c>.</summary>
         public async Task<int> SetDeliveryVanSelectedAsync(int invoiceId, bool selected)
@@ -49,9 +49,9 @@ namespace BillingApp.Repositories
                 // that fails to parse falls through to the plain parse, which also fails, so it is
                 // ignored.
                 if (s.Length > 1 && s.StartsWith("B", StringComparison.OrdinalIgnoreCase)
-                    && int.TryParse(s.AsSpan(1), System.Globalization.NumberStyles.Integer, Inv, out var bNum))
+                    && int.TryParse(s.AsSpan(1), System.Globalization.NumberStyles.Integer, Invariant, out var bNum))
                     max = Math.Max(max, bNum);
-                else if (int.TryParse(s, System.Globalization.NumberStyles.Integer, Inv, out var n))
+                else if (int.TryParse(s, System.Globalization.NumberStyles.Integer, Invariant, out var n))
                     max = Math.Max(max, n);
             }
 
@@ -99,7 +99,7 @@ VALUES (@InvNo, @CustId, @Parent, @SupersededBy, @EditRemarks, @Total, @Discount
             await cmd.ExecuteNonQueryAsync();
             // The last-insert row id is read on the same connection that ran the INSERT, because
             // on any other connection it would not refer to this row.
-            return (int)DbConnectionFactory.GetLastInsertRowId(conn);
+            return DbConnectionFactory.GetLastInsertRowId(conn);
         }
 
         public async Task<int> InsertInvoiceItemAsync(InvoiceItem item)
@@ -131,7 +131,7 @@ VALUES (@InvId, @ProdId, @Qty, @MRP, @Selling, @Purchase, @Total, @ProdUnit, @Ta
             cmd.Parameters.AddWithValue("@Hsn", string.IsNullOrWhiteSpace(item.HsnCode) ? "" : item.HsnCode!.Trim());
 
             await cmd.ExecuteNonQueryAsync();
-            return (int)DbConnectionFactory.GetLastInsertRowId(conn);
+            return DbConnectionFactory.GetLastInsertRowId(conn);
         }
 
         public async Task<Invoice?> GetByIdAsync(int invoiceId)
