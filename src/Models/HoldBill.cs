@@ -19,7 +19,7 @@ public class HoldBill
     public decimal FinalAmount { get; set; }
     public int ItemCount { get; set; }
 
-    /// <summary>Held | Done | Deleted</summary>
+    /// <summary>Held | Converted (saved as a bill); a deleted hold is removed.</summary>
     public string Status { get; set; } = "Held";
 
     public DateTime CreatedDate { get; set; }

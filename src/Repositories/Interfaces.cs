@@ -151,10 +151,10 @@ public interface IAppSettingsRepository
 public interface IBackupScheduleRepository
 {
     /// <summary>
-    /// Returns a value that is never null, matching the single-row PosBackupSchedule table whose
-    /// ScheduleId is fixed at 1.
+    /// Returns the single row of the PosBackupSchedule table (ScheduleId fixed at 1), or null
+    /// when no schedule is saved yet.
     /// </summary>
-    Task<PosBackupSchedule> GetAsync();
+    Task<PosBackupSchedule?> GetAsync();
     Task UpsertAsync(PosBackupSchedule schedule);
     /// <summary>
     /// Recording the last run slot is how repeated backups within one schedule slot are detected.

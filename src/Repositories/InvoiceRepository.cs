@@ -12,7 +12,7 @@ namespace BillingApp.Repositories
         /// </summary>
         private static readonly System.Globalization.CultureInfo? Invariant = System.Globalization.CultureInfo.InvariantCulture;
 
-        /// <summary>Persists whether this invoice’s van delivery qty was added to <c>ProductStocks</c>.</summary>
+        /// <summary>Persists whether this invoice is ticked for the delivery van.</summary>
         public async Task<int> SetDeliveryVanSelectedAsync(int invoiceId, bool selected)
         {
             using var conn = DbConnectionFactory.CreateConnection();
