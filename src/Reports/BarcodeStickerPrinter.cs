@@ -430,8 +430,7 @@ public static class BarcodeStickerPrinter
             new RectangleF(inner.X, y, inner.Width, bcodeH), sfCenter);
         y += bcodeH + gap3;
 
-        // Invariant culture groups digits as 1,234.50, not the Indian 1,234.50 lakh style
-        // grouping.
+        // Invariant culture groups digits as 123,456.50, not in the Indian lakh style 1,23,456.50.
         string mrp = "MRP: ₹" + p.MRP.ToString("N2", ci);
         string sp  = "SP: ₹" + p.SellingPrice.ToString("N2", ci);
         float half = inner.X + inner.Width * 0.48f;
