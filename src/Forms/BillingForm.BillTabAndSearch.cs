@@ -28,7 +28,7 @@ public partial class BillingForm : Form
         {
             Dock = DockStyle.Fill,
             BackColor = BillingScreenTheme.ContentBack,
-            Padding = new Padding(10, 10, 10, DefaultBillingSearchSuggestionVisibleRows)
+            Padding = new Padding(10, 10, 10, 20)
         };
         var dg = new DataGridView
         {
@@ -65,7 +65,7 @@ public partial class BillingForm : Form
         dg.AlternatingRowsDefaultCellStyle.ForeColor = BillingScreenTheme.TextDark;
         dg.GridColor = BillingScreenTheme.GridLine;
         dg.CellBorderStyle = DataGridViewCellBorderStyle.SingleHorizontal;
-        dg.RowTemplate.Height = BillingToolbarTextHorizontalPad;
+        dg.RowTemplate.Height = 36;
         // Hidden ProductId column only; logic still uses ProductId for repository lookups.
         dg.Columns.Add(new DataGridViewTextBoxColumn { Name = "ProductId", HeaderText = "ProductId", Visible = false });
         dg.Columns.Add(new DataGridViewTextBoxColumn { Name = "Barcode", HeaderText = "Barcode", ReadOnly = true, Width = 100, Visible = false });

@@ -203,7 +203,7 @@ namespace BillingApp.Forms
             tlpRewardInner.SetColumnSpan(lblEarnThisBill, 2);
             lblEarnThisBill.Font = new System.Drawing.Font("Segoe UI", 9.5F, System.Drawing.FontStyle.Italic);
             lblEarnThisBill.ForeColor = System.Drawing.Color.FromArgb(0, 110, 75);
-            lblEarnThisBill.Location = new System.Drawing.Point(2, ProductSearchSuggestionRowHeight);
+            lblEarnThisBill.Location = new System.Drawing.Point(2, 38);
             lblEarnThisBill.Margin = new System.Windows.Forms.Padding(0, 0, 0, 8);
             lblEarnThisBill.Name = "lblEarnThisBill";
             lblEarnThisBill.Size = new System.Drawing.Size(154, 25);
@@ -220,7 +220,7 @@ namespace BillingApp.Forms
             lblRedeem.Location = new System.Drawing.Point(2, 77);
             lblRedeem.Margin = new System.Windows.Forms.Padding(0, 6, 4, 0);
             lblRedeem.Name = "lblRedeem";
-            lblRedeem.Size = new System.Drawing.Size(87, BillingToolbarTextHorizontalPad);
+            lblRedeem.Size = new System.Drawing.Size(87, 36);
             lblRedeem.TabIndex = 2;
             lblRedeem.Text = "Redeem pts:";
             lblRedeem.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
@@ -311,7 +311,7 @@ namespace BillingApp.Forms
             cmbDiscountMode.Location = new System.Drawing.Point(2, 4);
             cmbDiscountMode.Margin = new System.Windows.Forms.Padding(4);
             cmbDiscountMode.Name = "cmbDiscountMode";
-            cmbDiscountMode.Size = new System.Drawing.Size(106, BillingToolbarTextHorizontalPad);
+            cmbDiscountMode.Size = new System.Drawing.Size(106, 36);
             cmbDiscountMode.TabIndex = 0;
             // 
             // numDiscountValue
@@ -437,7 +437,7 @@ namespace BillingApp.Forms
             cmbPaymentMode.Location = new System.Drawing.Point(924, 156);
             cmbPaymentMode.Margin = new System.Windows.Forms.Padding(4);
             cmbPaymentMode.Name = "cmbPaymentMode";
-            cmbPaymentMode.Size = new System.Drawing.Size(331, BillingToolbarTextHorizontalPad);
+            cmbPaymentMode.Size = new System.Drawing.Size(331, 36);
             cmbPaymentMode.TabIndex = 13;
             // 
             // lblPaymentFee
@@ -458,7 +458,7 @@ namespace BillingApp.Forms
             chkCredit.Location = new System.Drawing.Point(924, 62);
             chkCredit.Margin = new System.Windows.Forms.Padding(4);
             chkCredit.Name = "chkCredit";
-            chkCredit.Size = new System.Drawing.Size(225, BillingToolbarTextHorizontalPad);
+            chkCredit.Size = new System.Drawing.Size(225, 36);
             chkCredit.TabIndex = 15;
             chkCredit.Text = "Credit (Pay later)";
             chkCredit.UseVisualStyleBackColor = false;
@@ -484,7 +484,7 @@ namespace BillingApp.Forms
             cmbCustomer.Location = new System.Drawing.Point(922, 294);
             cmbCustomer.Margin = new System.Windows.Forms.Padding(4);
             cmbCustomer.Name = "cmbCustomer";
-            cmbCustomer.Size = new System.Drawing.Size(333, BillingToolbarTextHorizontalPad);
+            cmbCustomer.Size = new System.Drawing.Size(333, 36);
             cmbCustomer.TabIndex = 17;
             // 
             // pnlRewardPayRow

@@ -200,9 +200,7 @@ public partial class BillingForm
                 lblBalance.SetBounds(112, y, w - 100, 28);
             }
 
-            // The round-off row uses ProductSearchSuggestionRowHeight as its row step instead of a
-            // fixed pixel value, so changing that constant moves every row below it.
-            y += ProductSearchSuggestionRowHeight;
+            y += 38;
             if (lblRoundOffLabel != null)
             {
                 lblRoundOffLabel.SetBounds(12, y + 2, 100, 24);
@@ -213,7 +211,7 @@ public partial class BillingForm
                 lblRoundOffAmt.SetBounds(112, y, w - 100, 28);
             }
 
-            y += ProductSearchSuggestionRowHeight;
+            y += 38;
             if (lblRoundOffLabel != null)
             {
                 lblRoundOffLabel.Text = "R/O:";
@@ -282,9 +280,9 @@ public partial class BillingForm
                 pnlRewardPayRow.SetBounds(12, y, w, payRowH);
                 y += payRowH + 6;
             }
-            // The scroll extent is the final y plus DefaultBillingSearchSuggestionVisibleRows used
-            // as extra pixels, so the last row can be scrolled fully into view.
-            pnlPayment.AutoScrollMinSize = new Size(0, y + DefaultBillingSearchSuggestionVisibleRows);
+            // The scroll extent is the final y plus 20 extra pixels, so the last row can be
+            // scrolled fully into view.
+            pnlPayment.AutoScrollMinSize = new Size(0, y + 20);
             pnlPayment.Invalidate();
         }
         }

@@ -422,7 +422,7 @@ namespace BillingApp.Forms
                         ? it.ProductUnit.Trim()
                         : "",
                     ["qty"] = it.Quantity.ToString("0.##", CultureInfo.InvariantCulture),
-                    [SpKeyMrp] = "₹ " + it.MRP.ToString("N2", CultureInfo.InvariantCulture),
+                    ["mrp"] = "₹ " + it.MRP.ToString("N2", CultureInfo.InvariantCulture),
                     ["selling"] = "₹ " + it.SellingPrice.ToString("N2", CultureInfo.InvariantCulture),
                     ["sav_per_unit"] = "₹ " + savingPerUnit.ToString("N2", CultureInfo.InvariantCulture),
                     ["sav_line"] = "₹ " + savingLine.ToString("N2", CultureInfo.InvariantCulture),

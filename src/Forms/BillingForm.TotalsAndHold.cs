@@ -284,7 +284,7 @@ public partial class BillingForm : Form
         // the text red.
         var plColor = profitRupees >= -0.005m
             ? Color.FromArgb(0, 120, 0)
-            : Color.FromArgb(190, DefaultBillingSearchSuggestionVisibleRows, DefaultBillingSearchSuggestionVisibleRows);
+            : Color.FromArgb(190, 20, 20);
 
         e.PaintBackground(e.CellBounds, (e.State & DataGridViewElementStates.Selected) == DataGridViewElementStates.Selected);
 
