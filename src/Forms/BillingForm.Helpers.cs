@@ -59,12 +59,12 @@ public partial class BillingForm
 
             // The toolbar is never shorter than one scaled button row plus its padding, even when
             // every child is hidden.
-            int minToolbarHeight = ScaledToolbarPx(50) + flpBillingToolbar.Padding.Vertical;
+            int minToolbarHeight = ScaledToolbarPx(BillingToolbarBtnHeight) + flpBillingToolbar.Padding.Vertical;
             int toolbarHeight = Math.Max(preferred.Height, Math.Max(contentBottom + flpBillingToolbar.Padding.Bottom, minToolbarHeight));
             // Example at 100% scale with zero panel padding: the floor is 50 + 0 + 12 = 62. A
             // two-row toolbar measuring 110 gives 110 + 0 + 4 = 114, so the footer becomes 114 px
             // tall.
-            int targetHeight = Math.Max(ScaledToolbarPx(50) + pnlBillingFooter.Padding.Vertical + ScaledToolbarPx(12), toolbarHeight + pnlBillingFooter.Padding.Vertical + ScaledToolbarPx(4));
+            int targetHeight = Math.Max(ScaledToolbarPx(BillingToolbarBtnHeight) + pnlBillingFooter.Padding.Vertical + ScaledToolbarPx(12), toolbarHeight + pnlBillingFooter.Padding.Vertical + ScaledToolbarPx(4));
             // Height changes of 2 px or less are ignored so that rounding jitter between passes
             // does not cause endless relayout.
             if (targetHeight > 0 && Math.Abs(pnlBillingFooter.Height - targetHeight) > 2)
@@ -461,7 +461,7 @@ public partial class BillingForm
                     btnAddProduct.Image = CreateAddProductIconBitmap();
                 }
                 btnAddProduct.ImageAlign = ContentAlignment.MiddleCenter;
-                btnAddProduct.Size = new Size(ScaledToolbarPx(50), ScaledToolbarPx(50));
+                btnAddProduct.Size = new Size(ScaledToolbarPx(BillingToolbarBtnHeight), ScaledToolbarPx(BillingToolbarBtnHeight));
                 btnAddProduct.TabStop = true;
                 tt.SetToolTip(btnAddProduct, "Add product");
             }

@@ -30,7 +30,7 @@ public partial class BillingForm : Form
             if (_bareCtrlHeld) return;
             _bareCtrlHeld = true;
             var now = DateTime.UtcNow;
-            if (_lastBareCtrlDownUtc is { } prev && (now - prev).TotalMilliseconds <= 450)
+            if (_lastBareCtrlDownUtc is { } prev && (now - prev).TotalMilliseconds <= DoubleCtrlFocusSearchMaxMs)
             {
                 // Clearing here makes a third quick press start a new pair instead of firing
                 // again.
