@@ -74,7 +74,7 @@ public partial class BillingForm : Form
         dg.Columns.Add(new DataGridViewTextBoxColumn { Name = "BaseProductName", HeaderText = "BaseProductName", Visible = false });
         dg.Columns.Add(new DataGridViewTextBoxColumn { Name = "Unit", HeaderText = "Unit", ReadOnly = true, Width = BillingGridColumnSettings.GetWidth(_billingColWidths, "Unit"), Visible = _printUnitOnBillingGrid });
         dg.Columns.Add(new DataGridViewTextBoxColumn { Name = "PurchasePrice", HeaderText = "PP", Width = BillingGridColumnSettings.GetWidth(_billingColWidths, "PurchasePrice"), ReadOnly = false, Visible = _showPurchasePriceInBilling });
-        dg.Columns.Add(new DataGridViewTextBoxColumn { Name = SpSelectorMrp, HeaderText = SpSelectorMrp, Width = BillingGridColumnSettings.GetWidth(_billingColWidths, SpSelectorMrp), ReadOnly = !_allowMRPChange });
+        dg.Columns.Add(new DataGridViewTextBoxColumn { Name = "MRP", HeaderText = "MRP", Width = BillingGridColumnSettings.GetWidth(_billingColWidths, "MRP"), ReadOnly = !_allowMRPChange });
         dg.Columns.Add(new DataGridViewTextBoxColumn { Name = "BaseListPrice", HeaderText = "BaseList", Visible = false });
         dg.Columns.Add(new DataGridViewTextBoxColumn { Name = "GstCgstPct", HeaderText = "CGST%", Width = BillingGridColumnSettings.GetWidth(_billingColWidths, "GstCgstPct"), ReadOnly = true, Visible = _showGstOnBilling });
         dg.Columns.Add(new DataGridViewTextBoxColumn { Name = "GstSgstPct", HeaderText = "SGST%", Width = BillingGridColumnSettings.GetWidth(_billingColWidths, "GstSgstPct"), ReadOnly = true, Visible = _showGstOnBilling });

@@ -237,7 +237,7 @@ namespace BillingApp.Forms
                 // allowed. Otherwise only t:{id} keys update the cache, because UpdateSpCachePrice
                 // ignores mrp and custom.
                 if (key == SpKeyMrp && _allowMRPChange)
-                    row.Cells[SpSelectorMrp].Value = rate;
+                    row.Cells["MRP"].Value = rate;
                 else
                     UpdateSpCachePrice(pid, key, rate);
             }
@@ -291,7 +291,7 @@ namespace BillingApp.Forms
             // MRP is read from the row's MRP cell and custom from the base list price; values that
             // cannot be read give 0.
             if (key == SpKeyMrp)
-                return row.Cells[SpSelectorMrp].Value != null && decimal.TryParse(row.Cells[SpSelectorMrp].Value.ToString(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out var m) ? m : 0m;
+                return row.Cells["MRP"].Value != null && decimal.TryParse(row.Cells["MRP"].Value.ToString(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out var m) ? m : 0m;
             if (key == SpKeyCustom)
                 return row.Cells["BaseListPrice"].Value != null && decimal.TryParse(row.Cells["BaseListPrice"].Value.ToString(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out var c) ? c : 0m;
             // For t:{id} keys the rate comes only from the cache, so 0 is returned until the
@@ -455,7 +455,7 @@ namespace BillingApp.Forms
             int productId = (int)(row.Cells["ProductId"]!.Value ?? 0);
             // This parse throws on text that is not a number; validation is expected to run before
             // invoices are built.
-            decimal mrp = decimal.Parse(row.Cells[SpSelectorMrp].Value?.ToString() ?? "0", System.Globalization.CultureInfo.CurrentCulture);
+            decimal mrp = decimal.Parse(row.Cells["MRP"].Value?.ToString() ?? "0", System.Globalization.CultureInfo.CurrentCulture);
             var sellingPrice = GetLineSellingPriceForTotals(row);
             decimal purchasePrice = decimal.Parse(row.Cells["PurchasePrice"].Value?.ToString() ?? "0", System.Globalization.CultureInfo.CurrentCulture);
             decimal qty = decimal.Parse(row.Cells["Qty"].Value?.ToString() ?? "1", System.Globalization.CultureInfo.CurrentCulture);
@@ -517,7 +517,7 @@ namespace BillingApp.Forms
         private static bool TryGetRowMrp(DataGridViewRow row, out decimal mrp)
         {
             mrp = 0;
-            var mrpValue = row.Cells[SpSelectorMrp]?.Value?.ToString();
+            var mrpValue = row.Cells["MRP"]?.Value?.ToString();
             if (string.IsNullOrWhiteSpace(mrpValue)) return false;
             if (decimal.TryParse(mrpValue, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out mrp))
                 return true;
@@ -653,7 +653,7 @@ namespace BillingApp.Forms
                 {
                     if (_allowMRPChange)
                     {
-                        row.Cells[SpSelectorMrp].Value = rate;
+                        row.Cells["MRP"].Value = rate;
                         await AppServices.ProductRepository.UpdateMRPAsync(productId, rate);
                     }
                 }
@@ -674,8 +674,8 @@ namespace BillingApp.Forms
                 return;
             }
 
-            if (_allowMRPChange && row.Cells[SpSelectorMrp].Value != null
-                && decimal.TryParse(row.Cells[SpSelectorMrp].Value.ToString(), System.Globalization.NumberStyles.Any,
+            if (_allowMRPChange && row.Cells["MRP"].Value != null
+                && decimal.TryParse(row.Cells["MRP"].Value.ToString(), System.Globalization.NumberStyles.Any,
                     System.Globalization.CultureInfo.CurrentCulture, out var m))
                 await AppServices.ProductRepository.UpdateMRPAsync(productId, m);
         }

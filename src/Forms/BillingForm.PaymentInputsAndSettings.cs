@@ -545,7 +545,7 @@ public partial class BillingForm : Form
     /// <summary>Which columns show and which price cells are editable, as the settings say.</summary>
     private void ApplyBillingGridColumnModeFromSettings(DataGridView grid)
     {
-        if (grid.Columns[SpSelectorMrp] is DataGridViewTextBoxColumn mrpCol)
+        if (grid.Columns["MRP"] is DataGridViewTextBoxColumn mrpCol)
             mrpCol.ReadOnly = !_allowMRPChange;
         if (grid.Columns["PurchasePrice"] != null)
         {

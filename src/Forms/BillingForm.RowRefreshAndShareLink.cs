@@ -21,17 +21,17 @@ namespace BillingApp.Forms
             if (dg == null || tab?.Tag is not BillingTabState state) return;
             try
             {
-                if (columnName == SpSelectorMrp ||
+                if (columnName == "MRP" ||
                     columnName == "PurchasePrice")
                 {
                     if (row.Cells["ProductId"].Value is int pid && pid > 0)
                     {
                         // Write the parsed number back so the cell holds a decimal, not the typed
                         // text, before it is saved to the product.
-                        if (columnName == SpSelectorMrp && TryReadDecimalFromGridCell(dg, row.Cells[SpSelectorMrp], out var newMrp))
+                        if (columnName == "MRP" && TryReadDecimalFromGridCell(dg, row.Cells["MRP"], out var newMrp))
                         {
                             // Sanitize display DataGridViewCell.Value with code value (e.g. "50.0%")
-                            row.Cells[SpSelectorMrp].Value = newMrp;
+                            row.Cells["MRP"].Value = newMrp;
                             // When this row's selling price is keyed to MRP, the applied rate
                             // follows the new MRP so the line total stays consistent.
                             if (GetRowSpKey(row) == SpKeyMrp) row.Cells["SpRate"].Value = newMrp;

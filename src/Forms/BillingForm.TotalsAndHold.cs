@@ -573,7 +573,7 @@ public partial class BillingForm : Form
             {
                 ProductId = Convert.ToInt32(row.Cells["ProductId"].Value ?? 0),
                 Qty = decimal.TryParse(row.Cells["Qty"].Value?.ToString(), out var q) ? q : 1,
-                MRP = decimal.TryParse(row.Cells[SpSelectorMrp].Value?.ToString(), out var mrp) ? mrp : null,
+                MRP = decimal.TryParse(row.Cells["MRP"].Value?.ToString(), out var mrp) ? mrp : null,
                 PurchasePrice = decimal.TryParse(row.Cells["PurchasePrice"].Value?.ToString(), out var pp) ? pp : null,
                 SpSelector = row.Cells["SpSelector"]?.Value?.ToString(),
                 SpRate = decimal.TryParse(row.Cells["SpRate"].Value?.ToString(), out var sr) ? sr : null
@@ -631,7 +631,7 @@ public partial class BillingForm : Form
             state.GridAddBusy = true;
             // A stored quantity of zero or less comes back as 1.
             row.Cells["Qty"].Value = line.Qty <= 0 ? 1 : line.Qty;
-            if (line.MRP.HasValue) row.Cells[SpSelectorMrp].Value = line.MRP.Value;
+            if (line.MRP.HasValue) row.Cells["MRP"].Value = line.MRP.Value;
             if (line.PurchasePrice.HasValue) row.Cells["PurchasePrice"].Value = line.PurchasePrice.Value;
             RestoreSpRowFromHoldSnapshot(row, line.ProductId, line);
             state.GridAddBusy = false;
