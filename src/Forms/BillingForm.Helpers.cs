@@ -573,14 +573,14 @@ public partial class BillingForm
         Graphics g = e.Graphics;
         using Pen pen = new Pen(BillingScreenTheme.BorderSoft, 1.5F);
         // The two numbers passed here are the frame's horizontal and vertical padding.
-        var b = new TutorialPaintCtx { panel = panel, e = e, pen = pen };
-        DrawTutorialFrameOnNestedPanel(pnlDiscHost, 6, 5, ref b);
-        DrawTutorialFrameOnNestedPanel(pnlPaidHost, 6, 5, ref b);
-        DrawTutorialFrameOnNestedPanel(numRedeemPoints, 6, 5, ref b);
-        DrawTutorialFrameOnNestedPanel(chkCredit, 6, 5, ref b);
-        DrawTutorialFrameOnNestedPanel(cmbPaymentMode, 6, 5, ref b);
-        DrawTutorialFrameOnNestedPanel(cmbCustomer, 6, 5, ref b);
-        DrawTutorialFrameOnNestedPanel(pnlRewardPoints, 6, 6, ref b);
+        var b = new FramePaintContext { panel = panel, e = e, pen = pen };
+        DrawFrameOnNestedPanel(pnlDiscHost, 6, 5, ref b);
+        DrawFrameOnNestedPanel(pnlPaidHost, 6, 5, ref b);
+        DrawFrameOnNestedPanel(numRedeemPoints, 6, 5, ref b);
+        DrawFrameOnNestedPanel(chkCredit, 6, 5, ref b);
+        DrawFrameOnNestedPanel(cmbPaymentMode, 6, 5, ref b);
+        DrawFrameOnNestedPanel(cmbCustomer, 6, 5, ref b);
+        DrawFrameOnNestedPanel(pnlRewardPoints, 6, 6, ref b);
     }
 
     private void ConfigureShareToolbarButtons()

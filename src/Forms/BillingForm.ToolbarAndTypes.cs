@@ -34,10 +34,10 @@ namespace BillingApp.Forms
         }
 
         /// <summary>Frame around a control rect in panel coordinates.</summary>
-        private static void DrawTutorialFrameOnPanel(Control ctrl, int padX, int padY, ref TutorialPaintCtx b)
+        private static void DrawFrameOnPanel(Control ctrl, int padX, int padY, ref FramePaintContext b)
         {
             // Only direct children of the panel are framed, since their Left/Top are already panel
-            // coordinates; deeper controls go through DrawTutorialFrameOnNestedPanel.
+            // coordinates; deeper controls go through DrawFrameOnNestedPanel.
             if (ctrl == null || !ctrl.Visible || ctrl.Parent != b.panel) return;
             // Left and top are clamped at 0 and the size is capped at what remains of the client
             // area, so a frame near an edge stays inside the panel.
@@ -52,16 +52,16 @@ namespace BillingApp.Forms
                 b.e.Graphics.DrawRectangle(b.pen, r);
         }
 
-        private static void DrawTutorialFrameOnPanel(Control ctrl, ref TutorialPaintCtx b)
+        private static void DrawFrameOnPanel(Control ctrl, ref FramePaintContext b)
         {
-            DrawTutorialFrameOnPanel(ctrl, 6, 4, ref b);
+            DrawFrameOnPanel(ctrl, 6, 4, ref b);
         }
 
-        /// <summary>Same as <see cref="DrawTutorialFrameOnPanel(Control, int, int, ref TutorialPaintCtx)"/> but for controls nested anywhere inside the panel.</summary>
-        private static void DrawTutorialFrameOnNestedPanel(Control ctrl, int padX, int padY, ref TutorialPaintCtx b)
+        /// <summary>Same as <see cref="DrawFrameOnPanel(Control, int, int, ref FramePaintContext)"/> but for controls nested anywhere inside the panel.</summary>
+        private static void DrawFrameOnNestedPanel(Control ctrl, int padX, int padY, ref FramePaintContext b)
         {
             if (ctrl == null || !ctrl.Visible) return;
-            // Walks up the parent chain until the tutorial panel is found; a control outside the
+            // Walks up the parent chain until the panel is found; a control outside the
             // panel gets no frame.
             for (Control? p = ctrl.Parent; p != null; p = p.Parent)
             {
@@ -81,9 +81,9 @@ namespace BillingApp.Forms
             }
         }
 
-        private static void DrawTutorialFrameOnNestedPanel(Control ctrl, ref TutorialPaintCtx b)
+        private static void DrawFrameOnNestedPanel(Control ctrl, ref FramePaintContext b)
         {
-            DrawTutorialFrameOnNestedPanel(ctrl, 6, 5, ref b);
+            DrawFrameOnNestedPanel(ctrl, 6, 5, ref b);
         }
 
         /// <summary>Strips icon glyph ink (e.g. flaky 🔔 in emoji-capable fonts); keeps toolbar action chrome text-only.</summary>
@@ -103,7 +103,7 @@ namespace BillingApp.Forms
         /// Passed by ref so the panel, paint args and pen reach the helpers without copying the
         /// struct each time.
         /// </summary>
-        private struct TutorialPaintCtx
+        private struct FramePaintContext
         {
             public Control panel;
             public PaintEventArgs e;
