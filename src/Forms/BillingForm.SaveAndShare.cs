@@ -55,7 +55,7 @@ namespace BillingApp.Forms
             state.SearchTextBox?.Clear();
             if (state.SuggestionList != null)
                 state.SuggestionList.Visible = false;
-            RefreshShareIconDots(state);
+            RefreshShareCheckmarks(state);
             UpdatePaymentPanel(state);
             // The customer list is refreshed before the payment modes and rewards are synced,
             // because those steps depend on the customer selection that has just been cleared.
@@ -74,7 +74,7 @@ namespace BillingApp.Forms
             var state = GetSelectedState();
             if (state == null) return;
             state.SendPrint = !state.SendPrint;
-            RefreshShareIconDots(state);
+            RefreshShareCheckmarks(state);
         }
 
         /// <summary>
@@ -498,7 +498,7 @@ namespace BillingApp.Forms
             var state = GetSelectedState();
             if (state == null) return;
             state.SendWhatsApp = !state.SendWhatsApp;
-            RefreshShareIconDots(state);
+            RefreshShareCheckmarks(state);
         }
 
         private void btnSmsIcon_Click(object? sender, EventArgs e)
@@ -506,7 +506,7 @@ namespace BillingApp.Forms
             var state = GetSelectedState();
             if (state == null) return;
             state.SendSms = !state.SendSms;
-            RefreshShareIconDots(state);
+            RefreshShareCheckmarks(state);
         }
 
         private void btnDeliveryVanIcon_Click(object? sender, EventArgs e)
@@ -514,7 +514,7 @@ namespace BillingApp.Forms
             var state = GetSelectedState();
             if (state == null) return;
             state.DeliveryVanSelected = !state.DeliveryVanSelected;
-            RefreshShareIconDots(state);
+            RefreshShareCheckmarks(state);
         }
 
         /// <summary>Short plain-text bill summary for SMS.</summary>

@@ -64,7 +64,7 @@ namespace BillingApp.Forms
 
             // Runs after both buttons exist, so they can get checkmarks. Buttons created earlier
             // are skipped by the null check in AttachSelectionCheckmark.
-            AttachSelectionDots();
+            AttachShareCheckmarks();
         }
 
         // ────── HOLD/RECALL BUTTONS ──────
@@ -223,7 +223,7 @@ namespace BillingApp.Forms
         /// <summary>
         /// Send mode uses a green checkmark when active.
         /// </summary>
-        private void AttachSelectionDots()
+        private void AttachShareCheckmarks()
         {
             AttachSelectionCheckmark(btnPrintIcon, ref _chkPrint);
             AttachSelectionCheckmark(btnWhatsApp, ref _chkWhatsApp);
@@ -277,7 +277,7 @@ namespace BillingApp.Forms
             checkField = chk;
         }
 
-        private void RefreshShareIconDots(BillingTabState state)
+        private void RefreshShareCheckmarks(BillingTabState state)
         {
             SetShareCheckmark(_chkPrint, state.SendPrint);
             SetShareCheckmark(_chkWhatsApp, state.SendWhatsApp);
@@ -507,7 +507,7 @@ namespace BillingApp.Forms
             state.PriorBalanceLastCustomerId = null;
             await SyncCustomerPriorBalanceUiAsync(state, allowPriorBalancePopup: false);
             UpdateBillingTabCaption();
-            RefreshShareIconDots(state);
+            RefreshShareCheckmarks(state);
         }
 
         // Show loading overlay with message

@@ -404,7 +404,7 @@ public partial class BillingForm : Form
         await SyncCustomerPriorBalanceUiAsync(state, allowPriorBalancePopup: false);
         RefreshPaymentFromState(state);
         UpdateEarnPointsLabel(state);
-        RefreshShareIconDots(state);
+        RefreshShareCheckmarks(state);
         // Focus is queued with BeginInvoke so it runs after the tab change finishes processing;
         // setting it directly here could be overridden by the tab control.
         BeginInvoke(new Action(FocusSearchBox));
@@ -651,7 +651,7 @@ public partial class BillingForm : Form
         await SyncCustomerComboFromTabStateAsync(state);
         await LoadRewardPointsForSelectedCustomerAsync(resetRedemption: false);
         RefreshPaymentFromState(state);
-        RefreshShareIconDots(state);
+        RefreshShareCheckmarks(state);
         UpdateBillingTabCaption();
     }
 }
