@@ -436,7 +436,7 @@ public partial class BillingForm
             }
 
             // The footer is restyled after the walk because the walk gives it PaymentPanelBack
-            // only when it appears as a child; line 398 sets that colour directly either way.
+            // only when it appears as a child; the assignment below sets that colour directly either way.
             StylePaymentChildren(pnlPayment!);
             if (pnlBillingFooter != null)
             {
@@ -570,7 +570,6 @@ public partial class BillingForm
             return;
         }
 
-        Graphics g = e.Graphics;
         using Pen pen = new Pen(BillingScreenTheme.BorderSoft, 1.5F);
         // The two numbers passed here are the frame's horizontal and vertical padding.
         var b = new FramePaintContext { panel = panel, e = e, pen = pen };

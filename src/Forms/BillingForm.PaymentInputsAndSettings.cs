@@ -377,8 +377,7 @@ public partial class BillingForm : Form
         var round = await AppServices.AppSettingsRepository.GetValueAsync("RoundOffBillAmount");
         _roundOffAmount = round == "1";
 
-        var shopName = await AppServices.AppSettingsRepository.GetValueAsync("ShopName");
-        _shopName = shopName;
+        _shopName = await AppServices.AppSettingsRepository.GetValueAsync("ShopName");
         if (string.IsNullOrWhiteSpace(_shopName))
             _shopName = "My Billing Store";
 
@@ -534,9 +533,8 @@ public partial class BillingForm : Form
             var grid = bts.Grid;
             if (grid == null) continue;
             ApplyBillingGridColumnModeFromSettings(grid);
-            var gridForLayout = grid;
             // Width and order layout is deferred to run on the UI thread once it is ready.
-            RunOnUiWhenReady(() => ApplyBillingGridColumnLayout(gridForLayout));
+            RunOnUiWhenReady(() => ApplyBillingGridColumnLayout(grid));
         }
 
         ApplyCustomerComboPresentationAfterSettingsLoaded();

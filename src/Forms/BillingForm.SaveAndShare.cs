@@ -200,7 +200,7 @@ namespace BillingApp.Forms
 
         private async void btnViewBillIcon_Click(object? sender, EventArgs e)
         {
-            var state = (tabsBilling.SelectedTab?.Tag as BillingTabState);
+            var state = tabsBilling.SelectedTab?.Tag as BillingTabState;
             if (state == null) return;
             var grid = state.Grid;
 
