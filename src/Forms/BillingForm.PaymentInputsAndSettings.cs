@@ -493,12 +493,12 @@ public partial class BillingForm : Form
         _printUnitOnReceiptPreview = rcp == "1";
         var prB = await AppServices.AppSettingsRepository.GetValueAsync("PrintUnitOnBillPrint");
         _printUnitOnBillPrint = prB == "1";
-        var cs1 = await AppServices.AppSettingsRepository.GetValueAsync("BillingCustomerShowName");
-        _billingCustomerShowName = cs1 != "0";
-        var cs2 = await AppServices.AppSettingsRepository.GetValueAsync("BillingCustomerShowBlock");
-        _billingCustomerShowBlock = cs2 != "0";
-        var cs3 = await AppServices.AppSettingsRepository.GetValueAsync("BillingCustomerShowMobile");
-        _billingCustomerShowMobile = cs3 != "0";
+        var showName = await AppServices.AppSettingsRepository.GetValueAsync("BillingCustomerShowName");
+        _billingCustomerShowName = showName != "0";
+        var showBlock = await AppServices.AppSettingsRepository.GetValueAsync("BillingCustomerShowBlock");
+        _billingCustomerShowBlock = showBlock != "0";
+        var showMobile = await AppServices.AppSettingsRepository.GetValueAsync("BillingCustomerShowMobile");
+        _billingCustomerShowMobile = showMobile != "0";
         // Never leave billing with every billing-list summary segment hidden.
         if (!_billingCustomerShowName && !_billingCustomerShowBlock && !_billingCustomerShowMobile)
         {
