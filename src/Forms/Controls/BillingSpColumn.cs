@@ -6,10 +6,10 @@ namespace BillingApp.Forms.Controls;
 /// <summary>A read-only combo item: <see cref="DisplayName"/> plus its price in the shown list.</summary>
 public sealed class SpComboItem
 {
-    /// <summary>Stable id (StandardPrice.PriceId; customer code prefixed with "C" for customer columns).</summary>
+    /// <summary>Stable key: "mrp", "custom" or "t:{SpecialPriceTypeId}".</summary>
     public string Key { get; init; } = "";
 
-    /// <summary>Plain name (StandardPrice.PriceListName / customer name) — logic and column menus.</summary>
+    /// <summary>Plain name of the price option (MRP, Custom or the special price type's name).</summary>
     public string DisplayName { get; init; } = "";
 
     /// <summary>This item's current price — always shown as <c>DisplayName - price</c>.</summary>
@@ -22,7 +22,7 @@ public sealed class SpComboItem
 }
 
 /// <summary>
-/// A read-only, dropdown-only column for the billing grid (Customer or Sales-Price).
+/// A read-only, dropdown-only column for the billing grid's selling price (SP).
 /// The list source and current selection are supplied per-row.
 /// </summary>
 public sealed class BillingSpColumn : DataGridViewColumn
