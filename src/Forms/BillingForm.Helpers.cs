@@ -59,12 +59,12 @@ public partial class BillingForm
 
             // The toolbar is never shorter than one scaled button row plus its padding, even when
             // every child is hidden.
-            int minToolbarHeight = ScaledToolbarPx(50) + flpBillingToolbar.Padding.Vertical;
+            int minToolbarHeight = ScaledToolbarPx(BillingToolbarBtnHeight) + flpBillingToolbar.Padding.Vertical;
             int toolbarHeight = Math.Max(preferred.Height, Math.Max(contentBottom + flpBillingToolbar.Padding.Bottom, minToolbarHeight));
             // Example at 100% scale with zero panel padding: the floor is 50 + 0 + 12 = 62. A
             // two-row toolbar measuring 110 gives 110 + 0 + 4 = 114, so the footer becomes 114 px
             // tall.
-            int targetHeight = Math.Max(ScaledToolbarPx(50) + pnlBillingFooter.Padding.Vertical + ScaledToolbarPx(12), toolbarHeight + pnlBillingFooter.Padding.Vertical + ScaledToolbarPx(4));
+            int targetHeight = Math.Max(ScaledToolbarPx(BillingToolbarBtnHeight) + pnlBillingFooter.Padding.Vertical + ScaledToolbarPx(12), toolbarHeight + pnlBillingFooter.Padding.Vertical + ScaledToolbarPx(4));
             // Height changes of 2 px or less are ignored so that rounding jitter between passes
             // does not cause endless relayout.
             if (targetHeight > 0 && Math.Abs(pnlBillingFooter.Height - targetHeight) > 2)
@@ -200,9 +200,7 @@ public partial class BillingForm
                 lblBalance.SetBounds(112, y, w - 100, 28);
             }
 
-            // The round-off row uses ProductSearchSuggestionRowHeight as its row step instead of a
-            // fixed pixel value, so changing that constant moves every row below it.
-            y += ProductSearchSuggestionRowHeight;
+            y += 38;
             if (lblRoundOffLabel != null)
             {
                 lblRoundOffLabel.SetBounds(12, y + 2, 100, 24);
@@ -213,7 +211,7 @@ public partial class BillingForm
                 lblRoundOffAmt.SetBounds(112, y, w - 100, 28);
             }
 
-            y += ProductSearchSuggestionRowHeight;
+            y += 38;
             if (lblRoundOffLabel != null)
             {
                 lblRoundOffLabel.Text = "R/O:";
@@ -282,9 +280,9 @@ public partial class BillingForm
                 pnlRewardPayRow.SetBounds(12, y, w, payRowH);
                 y += payRowH + 6;
             }
-            // The scroll extent is the final y plus DefaultBillingSearchSuggestionVisibleRows used
-            // as extra pixels, so the last row can be scrolled fully into view.
-            pnlPayment.AutoScrollMinSize = new Size(0, y + DefaultBillingSearchSuggestionVisibleRows);
+            // The scroll extent is the final y plus 20 extra pixels, so the last row can be
+            // scrolled fully into view.
+            pnlPayment.AutoScrollMinSize = new Size(0, y + 20);
             pnlPayment.Invalidate();
         }
         }
@@ -438,7 +436,7 @@ public partial class BillingForm
             }
 
             // The footer is restyled after the walk because the walk gives it PaymentPanelBack
-            // only when it appears as a child; line 398 sets that colour directly either way.
+            // only when it appears as a child; the assignment below sets that colour directly either way.
             StylePaymentChildren(pnlPayment!);
             if (pnlBillingFooter != null)
             {
@@ -463,7 +461,7 @@ public partial class BillingForm
                     btnAddProduct.Image = CreateAddProductIconBitmap();
                 }
                 btnAddProduct.ImageAlign = ContentAlignment.MiddleCenter;
-                btnAddProduct.Size = new Size(ScaledToolbarPx(50), ScaledToolbarPx(50));
+                btnAddProduct.Size = new Size(ScaledToolbarPx(BillingToolbarBtnHeight), ScaledToolbarPx(BillingToolbarBtnHeight));
                 btnAddProduct.TabStop = true;
                 tt.SetToolTip(btnAddProduct, "Add product");
             }
@@ -572,17 +570,16 @@ public partial class BillingForm
             return;
         }
 
-        Graphics g = e.Graphics;
         using Pen pen = new Pen(BillingScreenTheme.BorderSoft, 1.5F);
         // The two numbers passed here are the frame's horizontal and vertical padding.
-        var b = new TutorialPaintCtx { panel = panel, e = e, pen = pen };
-        DrawTutorialFrameOnNestedPanel(pnlDiscHost, 6, 5, ref b);
-        DrawTutorialFrameOnNestedPanel(pnlPaidHost, 6, 5, ref b);
-        DrawTutorialFrameOnNestedPanel(numRedeemPoints, 6, 5, ref b);
-        DrawTutorialFrameOnNestedPanel(chkCredit, 6, 5, ref b);
-        DrawTutorialFrameOnNestedPanel(cmbPaymentMode, 6, 5, ref b);
-        DrawTutorialFrameOnNestedPanel(cmbCustomer, 6, 5, ref b);
-        DrawTutorialFrameOnNestedPanel(pnlRewardPoints, 6, 6, ref b);
+        var b = new FramePaintContext { panel = panel, e = e, pen = pen };
+        DrawFrameOnNestedPanel(pnlDiscHost, 6, 5, ref b);
+        DrawFrameOnNestedPanel(pnlPaidHost, 6, 5, ref b);
+        DrawFrameOnNestedPanel(numRedeemPoints, 6, 5, ref b);
+        DrawFrameOnNestedPanel(chkCredit, 6, 5, ref b);
+        DrawFrameOnNestedPanel(cmbPaymentMode, 6, 5, ref b);
+        DrawFrameOnNestedPanel(cmbCustomer, 6, 5, ref b);
+        DrawFrameOnNestedPanel(pnlRewardPoints, 6, 6, ref b);
     }
 
     private void ConfigureShareToolbarButtons()

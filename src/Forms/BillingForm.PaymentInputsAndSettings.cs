@@ -377,8 +377,7 @@ public partial class BillingForm : Form
         var round = await AppServices.AppSettingsRepository.GetValueAsync("RoundOffBillAmount");
         _roundOffAmount = round == "1";
 
-        var shopName = await AppServices.AppSettingsRepository.GetValueAsync("ShopName");
-        _shopName = shopName;
+        _shopName = await AppServices.AppSettingsRepository.GetValueAsync("ShopName");
         if (string.IsNullOrWhiteSpace(_shopName))
             _shopName = "My Billing Store";
 
@@ -494,12 +493,12 @@ public partial class BillingForm : Form
         _printUnitOnReceiptPreview = rcp == "1";
         var prB = await AppServices.AppSettingsRepository.GetValueAsync("PrintUnitOnBillPrint");
         _printUnitOnBillPrint = prB == "1";
-        var cs1 = await AppServices.AppSettingsRepository.GetValueAsync("BillingCustomerShowName");
-        _billingCustomerShowName = cs1 != "0";
-        var cs2 = await AppServices.AppSettingsRepository.GetValueAsync("BillingCustomerShowBlock");
-        _billingCustomerShowBlock = cs2 != "0";
-        var cs3 = await AppServices.AppSettingsRepository.GetValueAsync("BillingCustomerShowMobile");
-        _billingCustomerShowMobile = cs3 != "0";
+        var showName = await AppServices.AppSettingsRepository.GetValueAsync("BillingCustomerShowName");
+        _billingCustomerShowName = showName != "0";
+        var showBlock = await AppServices.AppSettingsRepository.GetValueAsync("BillingCustomerShowBlock");
+        _billingCustomerShowBlock = showBlock != "0";
+        var showMobile = await AppServices.AppSettingsRepository.GetValueAsync("BillingCustomerShowMobile");
+        _billingCustomerShowMobile = showMobile != "0";
         // Never leave billing with every billing-list summary segment hidden.
         if (!_billingCustomerShowName && !_billingCustomerShowBlock && !_billingCustomerShowMobile)
         {
@@ -534,9 +533,8 @@ public partial class BillingForm : Form
             var grid = bts.Grid;
             if (grid == null) continue;
             ApplyBillingGridColumnModeFromSettings(grid);
-            var gridForLayout = grid;
             // Width and order layout is deferred to run on the UI thread once it is ready.
-            RunOnUiWhenReady(() => ApplyBillingGridColumnLayout(gridForLayout));
+            RunOnUiWhenReady(() => ApplyBillingGridColumnLayout(grid));
         }
 
         ApplyCustomerComboPresentationAfterSettingsLoaded();
@@ -545,7 +543,7 @@ public partial class BillingForm : Form
     /// <summary>Which columns show and which price cells are editable, as the settings say.</summary>
     private void ApplyBillingGridColumnModeFromSettings(DataGridView grid)
     {
-        if (grid.Columns[SpSelectorMrp] is DataGridViewTextBoxColumn mrpCol)
+        if (grid.Columns["MRP"] is DataGridViewTextBoxColumn mrpCol)
             mrpCol.ReadOnly = !_allowMRPChange;
         if (grid.Columns["PurchasePrice"] != null)
         {

@@ -28,7 +28,7 @@ public partial class BillingForm : Form
         {
             Dock = DockStyle.Fill,
             BackColor = BillingScreenTheme.ContentBack,
-            Padding = new Padding(10, 10, 10, DefaultBillingSearchSuggestionVisibleRows)
+            Padding = new Padding(10, 10, 10, 20)
         };
         var dg = new DataGridView
         {
@@ -65,7 +65,7 @@ public partial class BillingForm : Form
         dg.AlternatingRowsDefaultCellStyle.ForeColor = BillingScreenTheme.TextDark;
         dg.GridColor = BillingScreenTheme.GridLine;
         dg.CellBorderStyle = DataGridViewCellBorderStyle.SingleHorizontal;
-        dg.RowTemplate.Height = BillingToolbarTextHorizontalPad;
+        dg.RowTemplate.Height = 36;
         // Hidden ProductId column only; logic still uses ProductId for repository lookups.
         dg.Columns.Add(new DataGridViewTextBoxColumn { Name = "ProductId", HeaderText = "ProductId", Visible = false });
         dg.Columns.Add(new DataGridViewTextBoxColumn { Name = "Barcode", HeaderText = "Barcode", ReadOnly = true, Width = 100, Visible = false });
@@ -74,7 +74,7 @@ public partial class BillingForm : Form
         dg.Columns.Add(new DataGridViewTextBoxColumn { Name = "BaseProductName", HeaderText = "BaseProductName", Visible = false });
         dg.Columns.Add(new DataGridViewTextBoxColumn { Name = "Unit", HeaderText = "Unit", ReadOnly = true, Width = BillingGridColumnSettings.GetWidth(_billingColWidths, "Unit"), Visible = _printUnitOnBillingGrid });
         dg.Columns.Add(new DataGridViewTextBoxColumn { Name = "PurchasePrice", HeaderText = "PP", Width = BillingGridColumnSettings.GetWidth(_billingColWidths, "PurchasePrice"), ReadOnly = false, Visible = _showPurchasePriceInBilling });
-        dg.Columns.Add(new DataGridViewTextBoxColumn { Name = SpSelectorMrp, HeaderText = SpSelectorMrp, Width = BillingGridColumnSettings.GetWidth(_billingColWidths, SpSelectorMrp), ReadOnly = !_allowMRPChange });
+        dg.Columns.Add(new DataGridViewTextBoxColumn { Name = "MRP", HeaderText = "MRP", Width = BillingGridColumnSettings.GetWidth(_billingColWidths, "MRP"), ReadOnly = !_allowMRPChange });
         dg.Columns.Add(new DataGridViewTextBoxColumn { Name = "BaseListPrice", HeaderText = "BaseList", Visible = false });
         dg.Columns.Add(new DataGridViewTextBoxColumn { Name = "GstCgstPct", HeaderText = "CGST%", Width = BillingGridColumnSettings.GetWidth(_billingColWidths, "GstCgstPct"), ReadOnly = true, Visible = _showGstOnBilling });
         dg.Columns.Add(new DataGridViewTextBoxColumn { Name = "GstSgstPct", HeaderText = "SGST%", Width = BillingGridColumnSettings.GetWidth(_billingColWidths, "GstSgstPct"), ReadOnly = true, Visible = _showGstOnBilling });

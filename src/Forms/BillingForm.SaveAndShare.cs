@@ -55,7 +55,7 @@ namespace BillingApp.Forms
             state.SearchTextBox?.Clear();
             if (state.SuggestionList != null)
                 state.SuggestionList.Visible = false;
-            RefreshShareIconDots(state);
+            RefreshShareCheckmarks(state);
             UpdatePaymentPanel(state);
             // The customer list is refreshed before the payment modes and rewards are synced,
             // because those steps depend on the customer selection that has just been cleared.
@@ -74,7 +74,7 @@ namespace BillingApp.Forms
             var state = GetSelectedState();
             if (state == null) return;
             state.SendPrint = !state.SendPrint;
-            RefreshShareIconDots(state);
+            RefreshShareCheckmarks(state);
         }
 
         /// <summary>
@@ -200,7 +200,7 @@ namespace BillingApp.Forms
 
         private async void btnViewBillIcon_Click(object? sender, EventArgs e)
         {
-            var state = (tabsBilling.SelectedTab?.Tag as BillingTabState);
+            var state = tabsBilling.SelectedTab?.Tag as BillingTabState;
             if (state == null) return;
             var grid = state.Grid;
 
@@ -422,7 +422,7 @@ namespace BillingApp.Forms
                         ? it.ProductUnit.Trim()
                         : "",
                     ["qty"] = it.Quantity.ToString("0.##", CultureInfo.InvariantCulture),
-                    [SpKeyMrp] = "₹ " + it.MRP.ToString("N2", CultureInfo.InvariantCulture),
+                    ["mrp"] = "₹ " + it.MRP.ToString("N2", CultureInfo.InvariantCulture),
                     ["selling"] = "₹ " + it.SellingPrice.ToString("N2", CultureInfo.InvariantCulture),
                     ["sav_per_unit"] = "₹ " + savingPerUnit.ToString("N2", CultureInfo.InvariantCulture),
                     ["sav_line"] = "₹ " + savingLine.ToString("N2", CultureInfo.InvariantCulture),
@@ -498,7 +498,7 @@ namespace BillingApp.Forms
             var state = GetSelectedState();
             if (state == null) return;
             state.SendWhatsApp = !state.SendWhatsApp;
-            RefreshShareIconDots(state);
+            RefreshShareCheckmarks(state);
         }
 
         private void btnSmsIcon_Click(object? sender, EventArgs e)
@@ -506,7 +506,7 @@ namespace BillingApp.Forms
             var state = GetSelectedState();
             if (state == null) return;
             state.SendSms = !state.SendSms;
-            RefreshShareIconDots(state);
+            RefreshShareCheckmarks(state);
         }
 
         private void btnDeliveryVanIcon_Click(object? sender, EventArgs e)
@@ -514,7 +514,7 @@ namespace BillingApp.Forms
             var state = GetSelectedState();
             if (state == null) return;
             state.DeliveryVanSelected = !state.DeliveryVanSelected;
-            RefreshShareIconDots(state);
+            RefreshShareCheckmarks(state);
         }
 
         /// <summary>Short plain-text bill summary for SMS.</summary>
