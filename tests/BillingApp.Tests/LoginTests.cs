@@ -36,6 +36,8 @@ public class LoginTests
         Until(() => form.DialogResult == DialogResult.OK);
         Assert.Equal(PortalStub.User, form.LoggedInUser!.Username);
         Assert.True(form.LoggedInUser.UserId > 0);
+        // Sign-in leaves the backup schedule sync running; the next test's fresh database waits for it.
+        Until(() => Run(() => AppServices.BackupScheduleRepository.GetAsync()) is not null);
     }
 
     [Fact]
