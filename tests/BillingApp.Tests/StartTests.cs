@@ -40,6 +40,7 @@ public class StartTests
         Assert.Equal(2, logins);
         Assert.Contains(seen, s => s.StartsWith("License: Subscription not active: the local portal stand-in refuses"));
         Assert.Equal("owner", Run(() => AppServices.UserRepository.GetByUsernameAsync("owner"))!.Username);
+        Until(() => Run(() => AppServices.BackupScheduleRepository.GetAsync()) is not null);
     }
 
     [Fact]
